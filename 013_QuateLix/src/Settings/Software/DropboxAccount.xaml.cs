@@ -1,0 +1,69 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using QuateLix.Services;
+using WDDM.Services;
+using System.Globalization;
+using LormeVia;
+
+namespace QuateLix.Settings.Software
+{
+    public partial class DropboxAccount : System.Windows.Controls.UserControl
+    {
+        public delegate void DelegateSetFriendlyName();
+        DelegateSetFriendlyName SetFriendlyName;
+        
+        /// <summary>
+        /// Subscribes the refresh to SetFriendlyName and runs it once, so the names are filled in
+        /// at load.
+        /// </summary>
+        public DropboxAccount()
+        {
+            InitializeComponent();
+            SetFriendlyName += new DelegateSetFriendlyName(DoSetFriendlyName);
+            DoSetFriendlyName();
+        }
+
+        void OnSetAcount(object sender, RoutedEventArgs e)
+        {
+            App.SwitchDropboxAccount(OnSetFriendlyName);
+            SetFriendlyName();
+        }
+        void OnSetBaiduAcount(object sender, RoutedEventArgs e)
+        {
+            App.SwitchBaiduAccount(OnSetFriendlyName);
+            SetFriendlyName();
+        }
+
+        void DoSetFriendlyName()
+        {
+        }
+        
+
+        /// <summary>
+        /// Queues the refresh on this control's dispatcher, so the account switch may report back
+        /// from another thread.
+        /// </summary>
+        void OnSetFriendlyName()
+        {
+            Dispatcher.BeginInvoke(SetFriendlyName, null);
+        }
+
+        
+        /// <summary>
+        /// Visible only when LocaleMgr treats the current culture as Chinese. It is evaluated on
+        /// every read and not cached.
+        /// </summary>
+        public Visibility ChineseVisibility
+        {
+            get
+            {
+                Visibility visibility = LocaleMgr.IsChinese(CultureInfo.CurrentCulture) ? Visibility.Visible : Visibility.Collapsed;
+                return visibility;
+            }
+        }
+
+        
+
+    }
+}
