@@ -173,7 +173,7 @@ namespace WDGoogleAnalytics
       {
         // Send failures are swallowed; the item has already been dequeued, so it is not resent.
         HttpWebRequest request = _httpHelper.GetRequest(_urlToUse, info.Info, logInfo: info.LogInfo);
-        _httpHelper.GetResponse(request, logInfo: info.LogInfo, incrementRetActivity: false);
+        _httpHelper.GetResponse(request, logInfo: info.LogInfo, incrementRetActivity: false)?.Close();
       }
       catch
       {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using QuateLix;  // for WinApi native functions
 using LormeVia;     // for LocaleMgr string resources
 
-namespace QuateLix.Utilities
+namespace WDUtilities
 {
     /// <summary>
     /// Static helpers that describe the local machine. The OS name comes from locale resources, so
