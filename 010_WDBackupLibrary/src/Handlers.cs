@@ -1,5 +1,4 @@
 using System;
-using WDActivation;
 using WDBackupLibrary.Scheduler;
 using WDRegistry;
 using ValteFen;

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using WDUtilities;
 using ValbeTro;
 using ValteFen.Functions;
-using WDActivation;
 using System.Configuration;
 using MIVIRIO;
 
@@ -1982,6 +1981,15 @@ namespace WDBackupLibrary
                 return path;
             }
         }
+        /// <summary>
+        /// A whole source or destination path is one token, the same way GetBackupCounts,
+        /// GetErrors and SetTallied look it up.
+        /// </summary>
+        public static long GetPathID(string source, string path)
+        {
+            return GetPathID(source, new string[] { path });
+        }
+
         // insert file record, don't update the backup info
         public static long InsertFile(string source, long pathID, string file)
         {

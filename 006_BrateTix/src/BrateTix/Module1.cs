@@ -289,7 +289,7 @@ namespace BrateTix
                     if( destinationSession != null && destinationSession.Folder != null && destinationSession.Folder.Exists )
                     {
                         List<string> backupVolumes = new List<string>();
-                        IFolder bes = destinationSession.Folder.Folder( "WD SmartWare.swstor\\" );
+                        IFolder bes = destinationSession.Folder.Folder( "DALMEVIA SmartWare.swstor\\" );
                         IItems<IItem> its = bes.Items( FilterBy.fbFoldersOnly, "*" );
 
                         foreach( IItem it in its )
@@ -308,7 +308,7 @@ namespace BrateTix
 
                         foreach( string backupVolume in backupVolumes )
                         {
-                            string backupVolume2 = string.Format( "WD SmartWare.swstor\\{0}\\", backupVolume );
+                            string backupVolume2 = string.Format( "DALMEVIA SmartWare.swstor\\{0}\\", backupVolume );
                             IFolder backupVolume3 = destinationSession.Folder.Folder( backupVolume2 );
                             its = backupVolume3.Items( FilterBy.fbFoldersOnly, "*" );
                             foreach( IItem it2 in its )

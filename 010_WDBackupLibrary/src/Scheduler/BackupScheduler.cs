@@ -38,6 +38,9 @@ namespace WDBackupLibrary.Scheduler
         {
             get
             {
+                // GetVersionEx is a Windows call; any other system is not XP.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    return false;
                 OSVERSIONINFO o = new OSVERSIONINFO();
                 // GetVersionEx reads the size field to know the structure layout, so it must be
                 // set before the call.

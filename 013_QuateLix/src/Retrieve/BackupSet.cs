@@ -595,7 +595,7 @@ namespace QuateLix.Retrieve
                                 // Temporary files and the metadata file are never listed. Both
                                 // tests ignore case.
                                 if (item.Name.EndsWith(".tmp", StringComparison.InvariantCultureIgnoreCase) ||
-                                    0 == String.Compare(".com.norvenor.metadata.xml", item.Name, true))
+                                    0 == String.Compare(".com.wdc.metadata.xml", item.Name, true))
                                 {
                                     // Skip files we don't want to see
                                     continue;
@@ -871,7 +871,7 @@ namespace QuateLix.Retrieve
                         else
                         {
                             if (item.Name.EndsWith(".tmp", StringComparison.InvariantCultureIgnoreCase) ||
-                                0 == String.Compare(".com.norvenor.metadata.xml", item.Name, true))
+                                0 == String.Compare(".com.wdc.metadata.xml", item.Name, true))
                             {
                                 // Skip files we don't want to see
                                 continue;
