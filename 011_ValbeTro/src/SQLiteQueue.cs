@@ -150,6 +150,19 @@ namespace ValbeTro
 
         public virtual void Clear()
         {
+            Open();
+
+            Monitor.Enter(_syncRoot);
+
+            try
+            {
+                _clear.ExecuteNonQuery();
+            }
+            finally
+            {
+                Monitor.Exit(_syncRoot);
+            }
+
             Close();
         }
 
