@@ -42,7 +42,7 @@ namespace ValteFen.Factories
         /// Factories are tried in import order and the first whose TransportType pattern matches
         /// the path is used, so overlapping patterns depend on that order.
         /// </summary>
-        public static ISession GetSession(string path, string configPath, LocaleLookupDelegate localeLookup)
+        public static ISession GetSession(string path, string configPath, LocaleLookupDelegate localeLookup = null)
         {
             foreach (var factory in Factory.SessionFactories)
             {
