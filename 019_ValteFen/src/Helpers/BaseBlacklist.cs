@@ -336,16 +336,23 @@ namespace ValteFen.Helpers
 
         protected virtual string GetRecycleBin()
         {
-            // get translated strings from system resources
-            IntPtr resDll = LoadLibrary("Shell32.dll");
-
             StringBuilder strRecycleBin = new StringBuilder(255);
 
-            // The text is read from the Shell32 string table. If nothing loads, the buffer stays
-            // empty and the fallback below is used.
-            LoadString(resDll, 8964, strRecycleBin, 255);
+            try
+            {
+                // get translated strings from system resources
+                IntPtr resDll = LoadLibrary("Shell32.dll");
 
-            FreeLibrary(resDll);
+                // The text is read from the Shell32 string table. If nothing loads, the buffer
+                // stays empty and the fallback below is used.
+                LoadString(resDll, 8964, strRecycleBin, 255);
+
+                FreeLibrary(resDll);
+            }
+            catch (Exception)
+            {
+                // no Shell32 (Mono on Linux): the fallback below is used
+            }
 
             string path = strRecycleBin.ToString();
 
