@@ -77,8 +77,11 @@ namespace MIVIRIO
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Closes the folder walk; from the finalizer (b false) there is nothing left to close.
+        /// </summary>
         protected virtual void Dispose(bool b) {
-            if (null != _entries) {
+            if (b && null != _entries) {
                 _entries.Dispose();
                 _entries = null;
             }
