@@ -55,6 +55,11 @@ namespace WDDriveManager
         [DispId(-4)]
         [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
         new IEnumerator GetEnumerator();
+
+        int Count //read only property
+        {
+            get;
+        }
     }
 
 
