@@ -4,7 +4,8 @@ namespace ValteFen.Functions
 {
     /// <summary>
     /// Item attributes carry the Win32 file attribute bits, so the numeric entries of the blacklist
-    /// ("2", "4", "256", "1024") parse to the matching flag.
+    /// ("2", "4", "256", "1024") parse to the matching flag. All stands for any item, a file or a
+    /// folder, like FilterBy.All; attributes that cannot be read are all bits set (-1 as int).
     /// </summary>
     [Flags]
     public enum ItemAttributes : uint
@@ -16,6 +17,6 @@ namespace ValteFen.Functions
         Normal = 0x80,
         Temporary = 0x100,
         ReparsePoint = 0x400,
-        All = 0xFFFFFFFF
+        All = Directory | Normal
     }
 }

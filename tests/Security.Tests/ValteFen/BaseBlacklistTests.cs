@@ -29,6 +29,10 @@ namespace Security.Tests.ValteFen
                 Assert.False(blacklist.IsBlacklisted(@"C:\data\a.doc", ItemAttributes.Normal));
                 Assert.False(blacklist.IsBlacklisted(@"C:\data\cached.doc", ItemAttributes.System));
                 Assert.False(blacklist.IsBlacklisted(string.Empty, ItemAttributes.Hidden));
+
+                // Without attributes only the path rules apply.
+                Assert.True(blacklist.IsBlacklisted(@"C:\data\a.zzz"));
+                Assert.False(blacklist.IsBlacklisted(@"C:\data\a.doc"));
             }
             finally
             {
