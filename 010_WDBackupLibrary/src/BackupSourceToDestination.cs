@@ -135,8 +135,8 @@ namespace WDBackupLibrary
 
         public BackupSourceToDestination(string source, string destination, bool isTrialPeriodBound)
         {
-            SourceSession = SessionFactory.GetSession(source, RulesManifest.GetSessionConfigPath(source), null);
-            DestinationSession = SessionFactory.GetSession(destination, RulesManifest.GetSessionConfigPath(destination), null);
+            SourceSession = SessionFactory.GetSession(source, RulesManifest.GetSessionConfigPath(new string[] { source }), null);
+            DestinationSession = SessionFactory.GetSession(destination, RulesManifest.GetSessionConfigPath(new string[] { destination }), null);
 
             IsTrialPeriodBound = isTrialPeriodBound;
 

@@ -35,7 +35,7 @@ namespace WDBackupLibrary
         {
             try
             {
-                FileInfo assembly = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                System.IO.FileInfo assembly = new System.IO.FileInfo(Assembly.GetExecutingAssembly().Location);
                 StringBuilder path = new StringBuilder(assembly.DirectoryName);
                 char sep = System.IO.Path.DirectorySeparatorChar;
                 // Adds a separator only when the directory lacks one, so the path never gets a
@@ -74,7 +74,7 @@ namespace WDBackupLibrary
         {
             try
             {
-                FileInfo assembly = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                System.IO.FileInfo assembly = new System.IO.FileInfo(Assembly.GetExecutingAssembly().Location);
                 StringBuilder path = new StringBuilder(assembly.DirectoryName);
                 char sep = System.IO.Path.DirectorySeparatorChar;
                 if (!assembly.DirectoryName.EndsWith(sep.ToString()))

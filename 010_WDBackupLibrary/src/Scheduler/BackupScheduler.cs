@@ -58,12 +58,12 @@ namespace WDBackupLibrary.Scheduler
             {
                 // The helper executable is expected next to this assembly, wherever it is
                 // installed.
-                FileInfo file = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                System.IO.FileInfo file = new System.IO.FileInfo(Assembly.GetExecutingAssembly().Location);
                 System.Text.StringBuilder path = new System.Text.StringBuilder(file.DirectoryName);
                 // The name of a root directory already ends with a separator, so one is only
                 // appended when it is missing.
-                if (!file.DirectoryName.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                    path.Append(Path.DirectorySeparatorChar);
+                if (!file.DirectoryName.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                    path.Append(System.IO.Path.DirectorySeparatorChar);
                 path.Append("BackupTask.exe");
                 return path.ToString();
             }
