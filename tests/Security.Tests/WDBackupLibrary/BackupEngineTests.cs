@@ -1,0 +1,193 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using WDBackupLibrary;
+using WDBackupLibrary.Scheduler;
+using WDCollections;
+using Xunit;
+
+namespace Security.Tests.WDBackupLibrary
+{
+    /// <summary>
+    /// The engine over temp folders: rules, backups through BackupManager.OnBackupNow and the
+    /// scheduler. Each test uses its own folders, so the shared rules store never sees the same
+    /// source twice.
+    /// </summary>
+    [Collection("WDBackupLibrary")]
+    public class BackupEngineTests : IDisposable
+    {
+        private readonly string _root;
+        private readonly string _source;
+        private readonly string _destination;
+        private readonly string _user = "user" + Guid.NewGuid().ToString("N");
+
+        public BackupEngineTests()
+        {
+            _root = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+            _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
+            _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(_source);
+            Directory.CreateDirectory(_destination);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+        }
+
+        private WDDictionary Parameters(params object[] pairs)
+        {
+            WDDictionary dictionary = new WDDictionary();
+            dictionary.Add(BackupRules.keyUser, _user);
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                dictionary.Add((string)pairs[i], pairs[i + 1]);
+            }
+            return dictionary;
+        }
+
+        /// <summary>
+        /// Includes the source folder for the destination and enables the file and folder backup
+        /// as a scheduled one, the way the user interface does.
+        /// </summary>
+        private void IncludeSource(BackupRules rules)
+        {
+            Assert.Equal(Result.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyDestination, _destination,
+                BackupRules.keyInclude, true, BackupRules.keyEnabled, true)));
+            Assert.Equal(Result.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(BackupRules.keyScheduled, true)));
+            Assert.Equal(Result.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
+                BackupRules.keySource, _source, BackupRules.keyDestination, _destination,
+                BackupRules.keyCategoryBackup, false, BackupRules.keyEnabled, true, BackupRules.keyScheduled, true,
+                BackupRules.keySessionConfigPath, _source)));
+        }
+
+        private string Store
+        {
+            get { return Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single(); }
+        }
+
+        [Fact]
+        public void ExecuteRule_sets_rules_and_reads_them_back()
+        {
+            BackupRules rules = new BackupRules();
+            IncludeSource(rules);
+
+            Assert.Equal(Result.Enabled, rules.ExecuteRule("IsBackupEnabledByUser", Parameters(
+                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategoryBackup, false)));
+            Assert.Equal(Result.Disabled, rules.ExecuteRule("IsBackupEnabledByUser", Parameters(
+                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategoryBackup, true)));
+
+            // A file excluded below the included folder.
+            Assert.Equal(Result.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyFile, "skip.txt", BackupRules.keyDestination, _destination,
+                BackupRules.keyInclude, false, BackupRules.keyEnabled, true)));
+            Assert.Equal(Result.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters()));
+
+            Assert.Equal(Result.IncludedExplicit, rules.ExecuteRule("IsIncludedByUser", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyDestination, _destination,
+                BackupRules.keyAttributes, ValteFen.Functions.ItemAttributes.Directory)));
+            Assert.Equal(Result.ExcludedExplicit, rules.ExecuteRule("IsIncludedByUser", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyFile, "skip.txt", BackupRules.keyDestination, _destination,
+                BackupRules.keyAttributes, ValteFen.Functions.ItemAttributes.Normal)));
+
+            string folder = _root + Path.DirectorySeparatorChar;
+            Assert.Equal(Result.Success, rules.ExecuteRule("SetCategoryRule", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyDestination, _destination,
+                BackupRules.keyIncludedCategories, Categories.Documents | Categories.Pictures,
+                BackupRules.keyFolderCurrentUser, folder, BackupRules.keyFolderApplicationData, folder,
+                BackupRules.keyFolderLocalApplicationData, folder, BackupRules.keyFolderProgramFiles, folder,
+                BackupRules.keyFolderSystemRoot, folder, BackupRules.keyFolderUsers, folder,
+                BackupRules.keyFolderLocalTemp, folder, BackupRules.keyFolderRootTemp, folder,
+                BackupRules.keyFolderProgramData, folder, BackupRules.keyFolderPublic, folder,
+                BackupRules.keyFolderInternetCache, folder)));
+            Assert.Equal(Result.IncludedExplicit, rules.ExecuteRule("IsCategoryIncludedByUser", Parameters(
+                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategory, Categories.Pictures)));
+            Assert.Equal(Result.ExcludedExplicit, rules.ExecuteRule("IsCategoryIncludedByUser", Parameters(
+                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategory, Categories.Music)));
+        }
+
+        [Fact]
+        public void OnBackupNow_copies_the_tree_then_keeps_versions_up_to_MaxVersions()
+        {
+            ushort maxVersions = BackupManager.MaxVersions;
+            try
+            {
+                BackupManager.MaxVersions = 2;
+                IncludeSource(new BackupRules());
+                Directory.CreateDirectory(Path.Combine(_source, "sub"));
+                File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
+                File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
+
+                BackupManager.OnBackupNow(_source, _destination);
+
+                Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
+                Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
+
+                // Two more changes: the first old copy becomes a version, the second pushes it out.
+                foreach (string text in new[] { "two", "three" })
+                {
+                    File.WriteAllText(Path.Combine(_source, "a.txt"), text);
+                    File.SetLastWriteTimeUtc(Path.Combine(_source, "a.txt"), DateTime.UtcNow.AddMinutes(text.Length));
+                    BackupManager.OnBackupNow(_source, _destination);
+                }
+
+                Assert.Equal("three", File.ReadAllText(Path.Combine(Store, "a.txt")));
+                string[] versions = Directory.GetFiles(Store, "a@*.txt");
+                Assert.Equal("two", File.ReadAllText(Assert.Single(versions)));
+            }
+            finally
+            {
+                BackupManager.MaxVersions = maxVersions;
+            }
+        }
+
+        [Fact]
+        public void OnBackupNow_records_an_unreadable_file_as_an_error()
+        {
+            IncludeSource(new BackupRules());
+            File.WriteAllText(Path.Combine(_source, "ok.txt"), "fine");
+            string locked = Path.Combine(_source, "locked.txt");
+            File.WriteAllText(locked, "busy");
+
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                BackupManager.OnBackupNow(_source, _destination);
+            }
+
+            Assert.True(File.Exists(Path.Combine(Store, "ok.txt")));
+            Assert.False(File.Exists(Path.Combine(Store, "locked.txt")));
+            DataTable table = null;
+            SourceManifest.GetErrors(_source, _destination, ref table, 0);
+            DataRow row = Assert.Single(table.Rows.Cast<DataRow>());
+            Assert.Equal("locked.txt", SourceManifest.GetBackupErrorItem(_source, Convert.ToInt64(row["FileID"])).Name);
+        }
+
+        [Fact]
+        public void ScheduleDaily_is_read_back_with_its_next_run_and_deleted()
+        {
+            string store = Path.Combine(_root, "tasks.xml");
+            Environment.SetEnvironmentVariable("TASKSCHEDULER_STORE", store);
+            try
+            {
+                BackupScheduler.ScheduleDaily(_source, _destination, new DateTime(2000, 1, 1, 3, 30, 0), 1);
+
+                ushort interval, hour, minute, days, weeks;
+                BackupScheduler.GetSchedule(_source, _destination, out interval, out hour, out minute, out days, out weeks);
+                Assert.Equal(new ushort[] { 0, 3, 30, 0, 0 }, new[] { interval, hour, minute, days, weeks });
+
+                DateTime next = BackupScheduler.GetNextRunTime(_source, _destination);
+                DateTime today = DateTime.Today.AddHours(3).AddMinutes(30);
+                Assert.Equal(today > DateTime.Now ? today : today.AddDays(1), next);
+
+                BackupScheduler.DeleteSchedule(_source, _destination);
+                Assert.Throws<InvalidOperationException>(() => BackupScheduler.GetNextRunTime(_source, _destination));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TASKSCHEDULER_STORE", null);
+            }
+        }
+    }
+}
