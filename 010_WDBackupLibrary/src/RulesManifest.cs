@@ -155,7 +155,9 @@ namespace WDBackupLibrary
                             string directory = tokens[i].TrimEnd(new char[] { '\\', '/' });
 
                             // Account for empty entries.
-                            if (!string.IsNullOrEmpty(directory))
+                            // On Linux the first token of an absolute path is its root, which is empty; it is
+                            // kept as the level "\", so a stored path starts at the root.
+                            if (!string.IsNullOrEmpty(directory) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
                                 string temp = string.Format(@"{0}\", directory);
 
@@ -266,7 +268,9 @@ namespace WDBackupLibrary
                             string directory = tokens[i].TrimEnd(new char[] { '\\', '/' });
 
                             // Account for empty entries.
-                            if (!string.IsNullOrEmpty(directory))
+                            // On Linux the first token of an absolute path is its root, which is empty; it is
+                            // kept as the level "\", so a stored path starts at the root.
+                            if (!string.IsNullOrEmpty(directory) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
                                 string temp = string.Format(@"{0}\", directory);
 

@@ -96,7 +96,9 @@ namespace WDBackupLibrary
                             // "a\" and "a/" therefore all map to the same row. Tokens that are
                             // empty after trimming are skipped and do not add a level.
                             string token = tokens[i].TrimEnd('\\', '/');
-                            if (!string.IsNullOrEmpty(token))
+                            // On Linux the first token of an absolute path is its root, which is empty; it is
+                            // kept as the level "\", so a stored path starts at the root.
+                            if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
                                 string path = String.Format("{0}\\", token);
                                 commandSelect.Parameters["@Name"].Value = path;
@@ -161,7 +163,9 @@ namespace WDBackupLibrary
                         for (int i = 0; i < nCount; i++)
                         {
                             string token = tokens[i].TrimEnd('\\', '/');
-                            if (!string.IsNullOrEmpty(token))
+                            // On Linux the first token of an absolute path is its root, which is empty; it is
+                            // kept as the level "\", so a stored path starts at the root.
+                            if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
                                 string path = String.Format("{0}\\", token);
                                 commandSelect.Parameters["@Name"].Value = path;
@@ -1576,7 +1580,9 @@ namespace WDBackupLibrary
                     for (int i = 0; i < nCount; i++)
                     {
                         string token = tokens[i].TrimEnd('\\', '/');
-                        if (!string.IsNullOrEmpty(token))
+                        // On Linux the first token of an absolute path is its root, which is empty; it is
+                        // kept as the level "\", so a stored path starts at the root.
+                        if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                         {
                             string path = String.Format("{0}\\", token);
                             commandSelect.Parameters["@Name"].Value = path;
@@ -1626,7 +1632,9 @@ namespace WDBackupLibrary
                     for (int i = 0; i < nCount; i++)
                     {
                         string token = tokens[i].TrimEnd('\\', '/');
-                        if (!string.IsNullOrEmpty(token))
+                        // On Linux the first token of an absolute path is its root, which is empty; it is
+                        // kept as the level "\", so a stored path starts at the root.
+                        if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                         {
                             string path = String.Format("{0}\\", token);
                             commandSelect.Parameters["@Name"].Value = path;

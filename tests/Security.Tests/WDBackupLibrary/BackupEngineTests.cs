@@ -6,19 +6,21 @@ using WDBackupLibrary;
 using WDBackupLibrary.Scheduler;
 using WDCollections;
 using Xunit;
+using ItemAttributes = ValteFen.Functions.ItemAttributes;
 
 namespace Security.Tests.WDBackupLibrary
 {
     /// <summary>
     /// The engine over temp folders: rules, backups through BackupManager.OnBackupNow and the
-    /// scheduler. Each test uses its own folders, so the shared rules store never sees the same
-    /// source twice.
+    /// scheduler. A backup source is a volume (here the root of the temp folder) and the rules
+    /// pick the folders on it; each test uses its own folders and destination.
     /// </summary>
     [Collection("WDBackupLibrary")]
     public class BackupEngineTests : IDisposable
     {
         private readonly string _root;
         private readonly string _source;
+        private readonly string _volume;
         private readonly string _destination;
         private readonly string _user = "user" + Guid.NewGuid().ToString("N");
 
@@ -27,6 +29,7 @@ namespace Security.Tests.WDBackupLibrary
             _root = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
             _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
             _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
+            _volume = Path.GetPathRoot(_source);
             Directory.CreateDirectory(_source);
             Directory.CreateDirectory(_destination);
         }
@@ -58,14 +61,21 @@ namespace Security.Tests.WDBackupLibrary
                 BackupRules.keyInclude, true, BackupRules.keyEnabled, true)));
             Assert.Equal(Result.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(BackupRules.keyScheduled, true)));
             Assert.Equal(Result.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
-                BackupRules.keySource, _source, BackupRules.keyDestination, _destination,
+                BackupRules.keySource, _volume, BackupRules.keyDestination, _destination,
                 BackupRules.keyCategoryBackup, false, BackupRules.keyEnabled, true, BackupRules.keyScheduled, true,
                 BackupRules.keySessionConfigPath, _source)));
         }
 
+        /// <summary>
+        /// The copy of the source folder inside the destination's store.
+        /// </summary>
         private string Store
         {
-            get { return Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single(); }
+            get
+            {
+                string store = Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single();
+                return Path.Combine(store, _source.Substring(_volume.Length));
+            }
         }
 
         [Fact]
@@ -75,9 +85,9 @@ namespace Security.Tests.WDBackupLibrary
             IncludeSource(rules);
 
             Assert.Equal(Result.Enabled, rules.ExecuteRule("IsBackupEnabledByUser", Parameters(
-                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategoryBackup, false)));
+                BackupRules.keySource, _volume, BackupRules.keyDestination, _destination, BackupRules.keyCategoryBackup, false)));
             Assert.Equal(Result.Disabled, rules.ExecuteRule("IsBackupEnabledByUser", Parameters(
-                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategoryBackup, true)));
+                BackupRules.keySource, _volume, BackupRules.keyDestination, _destination, BackupRules.keyCategoryBackup, true)));
 
             // A file excluded below the included folder.
             Assert.Equal(Result.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
@@ -87,10 +97,10 @@ namespace Security.Tests.WDBackupLibrary
 
             Assert.Equal(Result.IncludedExplicit, rules.ExecuteRule("IsIncludedByUser", Parameters(
                 BackupRules.keyPath, _source, BackupRules.keyDestination, _destination,
-                BackupRules.keyAttributes, ValteFen.Functions.ItemAttributes.Directory)));
+                BackupRules.keyAttributes, ItemAttributes.Directory)));
             Assert.Equal(Result.ExcludedExplicit, rules.ExecuteRule("IsIncludedByUser", Parameters(
                 BackupRules.keyPath, _source, BackupRules.keyFile, "skip.txt", BackupRules.keyDestination, _destination,
-                BackupRules.keyAttributes, ValteFen.Functions.ItemAttributes.Normal)));
+                BackupRules.keyAttributes, ItemAttributes.Normal)));
 
             string folder = _root + Path.DirectorySeparatorChar;
             Assert.Equal(Result.Success, rules.ExecuteRule("SetCategoryRule", Parameters(
@@ -103,9 +113,9 @@ namespace Security.Tests.WDBackupLibrary
                 BackupRules.keyFolderProgramData, folder, BackupRules.keyFolderPublic, folder,
                 BackupRules.keyFolderInternetCache, folder)));
             Assert.Equal(Result.IncludedExplicit, rules.ExecuteRule("IsCategoryIncludedByUser", Parameters(
-                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategory, Categories.Pictures)));
+                BackupRules.keySource, _volume, BackupRules.keyDestination, _destination, BackupRules.keyCategory, Categories.Pictures)));
             Assert.Equal(Result.ExcludedExplicit, rules.ExecuteRule("IsCategoryIncludedByUser", Parameters(
-                BackupRules.keySource, _source, BackupRules.keyDestination, _destination, BackupRules.keyCategory, Categories.Music)));
+                BackupRules.keySource, _volume, BackupRules.keyDestination, _destination, BackupRules.keyCategory, Categories.Music)));
         }
 
         [Fact]
@@ -120,7 +130,7 @@ namespace Security.Tests.WDBackupLibrary
                 File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
                 File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
 
-                BackupManager.OnBackupNow(_source, _destination);
+                BackupManager.OnBackupNow(_volume, _destination);
 
                 Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
                 Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
@@ -130,7 +140,7 @@ namespace Security.Tests.WDBackupLibrary
                 {
                     File.WriteAllText(Path.Combine(_source, "a.txt"), text);
                     File.SetLastWriteTimeUtc(Path.Combine(_source, "a.txt"), DateTime.UtcNow.AddMinutes(text.Length));
-                    BackupManager.OnBackupNow(_source, _destination);
+                    BackupManager.OnBackupNow(_volume, _destination);
                 }
 
                 Assert.Equal("three", File.ReadAllText(Path.Combine(Store, "a.txt")));
@@ -153,15 +163,15 @@ namespace Security.Tests.WDBackupLibrary
 
             using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
-                BackupManager.OnBackupNow(_source, _destination);
+                BackupManager.OnBackupNow(_volume, _destination);
             }
 
             Assert.True(File.Exists(Path.Combine(Store, "ok.txt")));
             Assert.False(File.Exists(Path.Combine(Store, "locked.txt")));
             DataTable table = null;
-            SourceManifest.GetErrors(_source, _destination, ref table, 0);
+            SourceManifest.GetErrors(_volume, _destination, ref table, 0);
             DataRow row = Assert.Single(table.Rows.Cast<DataRow>());
-            Assert.Equal("locked.txt", SourceManifest.GetBackupErrorItem(_source, Convert.ToInt64(row["FileID"])).Name);
+            Assert.Equal("locked.txt", SourceManifest.GetBackupErrorItem(_volume, Convert.ToInt64(row["FileID"])).Name);
         }
 
         [Fact]
