@@ -198,9 +198,9 @@ namespace ValteFenWin32.Functions
 
                 try
                 {
-                    // The object is created by CLSID and cast to the class type, so it must be
-                    // registered and implement BackupFiles.
-                    VSS = (WDLockedFiles.BackupFiles)System.Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("C8A21E00-DF29-489B-A4A8-D249B28F6D69")));
+                    // The snapshot object is the managed WDLockedFiles.BackupFiles: creating a COM
+                    // class by CLSID aborts Mono.
+                    VSS = new WDLockedFiles.BackupFiles();
                     VSS.SnapshotVolumes(new[] { Volume }, ShadowCopyEnlistWriters ? VSS_CTX_BACKUP : VSS_CTX_FILE_SHARE_BACKUP);
                     EventLogger.Singleton.LogInformation("VSS Snapshot", Volume);
                 }
@@ -231,7 +231,7 @@ namespace ValteFenWin32.Functions
 
                             // VSS is cleared even if the release throws, so a second Dispose does
                             // nothing.
-                            try { Marshal.ReleaseComObject(VSS); }
+                            try { if (Marshal.IsComObject(VSS)) Marshal.ReleaseComObject(VSS); }
                             finally { VSS = null; }
 
                             EventLogger.Singleton.LogInformation("VSS release", Volume);
