@@ -96,12 +96,14 @@ namespace Security.Tests.ValteFenWin32
             copy.CopyAsync(source, CancellationToken.None).Wait();
             Assert.Equal("content", Read(copy));
 
-            // Without overwrite an existing destination refuses the copy and the move.
-            Assert.ThrowsAny<Exception>(() => copy.Copy(source));
+            // Without overwrite an existing destination refuses the copy and the move with
+            // ERROR_ALREADY_EXISTS, and keeps its content.
+            const int alreadyExists = unchecked((int)0x800700B7);
+            Assert.Equal(alreadyExists, Assert.ThrowsAny<Exception>(() => copy.Copy(source)).GetBaseException().HResult);
             Assert.Equal("content", Read(copy));
             var moved = _session.Folder.File("moved.txt");
             Write(moved, "old");
-            Assert.ThrowsAny<IOException>(() => copy.Move(moved.FullName, false));
+            Assert.Equal(alreadyExists, Assert.ThrowsAny<Exception>(() => copy.Move(moved.FullName, false)).HResult);
             copy.Move(moved.FullName, true);
             Assert.False(copy.Exists);
             Assert.Equal("content", Read(moved));
