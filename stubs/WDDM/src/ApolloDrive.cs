@@ -102,6 +102,8 @@ namespace WDDriveManager
         public bool IsInvertedLabel { get; set; }
         public uint StandByTimer { get; set; }
         public SelfTestCodes RunningTest { get; set; }
+        /// <summary>Set to stop the running self test.</summary>
+        internal volatile bool CancelTest;
 
         public bool IsLocked
         {
