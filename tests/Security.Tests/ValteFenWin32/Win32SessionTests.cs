@@ -151,7 +151,8 @@ namespace Security.Tests.ValteFenWin32
             Assert.True(_session.StorageInfo.TotalCapacity > 0);
             Assert.True(_session.StorageInfo.FreeCapacity <= _session.StorageInfo.TotalCapacity);
 
-            // No change journal: the engine takes its full-scan path.
+            // The volume's change journal (017's reader) reports none here, so the engine takes
+            // its no-journal, full-scan path.
             Assert.Throws<NotSupportedException>(() => _session.CreateJournal());
         }
     }

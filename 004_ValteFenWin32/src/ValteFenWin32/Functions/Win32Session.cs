@@ -117,7 +117,7 @@ namespace ValteFenWin32.Functions
 
         public IJournal CreateJournal()
         {
-            throw new NotSupportedException();
+            return new Win32Journal(this);
         }
 
         public IFolder Snapshot(bool enlistWriters)
