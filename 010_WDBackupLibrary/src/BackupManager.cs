@@ -202,6 +202,9 @@ namespace WDBackupLibrary
         /// </summary>
         public static void OnBackupNow(string source, string destination)
         {
+            // The rules key a source by the root of its paths (its volume), so a folder given as
+            // the source stands for the volume that holds it.
+            source = ValteFen.Factories.SessionFactory.GetSession(source, string.Empty).Tokenize(source)[0] + System.IO.Path.DirectorySeparatorChar;
             BackupSourceToDestination backup = new BackupSourceToDestination(source, destination, IsTrialPeriodBound(destination));
             backup.Start(true, false);
             if (null != backup.Task)

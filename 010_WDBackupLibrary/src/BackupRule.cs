@@ -258,7 +258,7 @@ namespace WDBackupLibrary
 
             // The first token is taken as the users root, so sourcePathTokens must hold at least
             // one element.
-            var usersFolder = String.Format(@"{0}\", sourcePathTokens[0]);
+            var usersFolder = sourcePathTokens[0] + System.IO.Path.DirectorySeparatorChar;
             
             var swStorFolder = System.IO.Path.Combine(usersFolder, @"DALMEVIA SmartWare.swstor");
             // Rules whose SourcePath lies inside the .swstor folder under that root never match
@@ -274,7 +274,7 @@ namespace WDBackupLibrary
                         var builder = new StringBuilder();
                         for (var i = 0; i < length; i++)
                         {
-                            builder.AppendFormat(@"{0}\", sourcePathTokens[i]);
+                            builder.Append(sourcePathTokens[i]).Append(System.IO.Path.DirectorySeparatorChar);
                         }
                         length--;
                         

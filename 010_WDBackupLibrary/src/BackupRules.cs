@@ -329,7 +329,7 @@ namespace WDBackupLibrary
                 StringBuilder sbPath = new StringBuilder();
                 for (int i = 0; i < count; ++i)
                 {
-                    sbPath.AppendFormat("{0}\\", tokens[i]);
+                    sbPath.Append(tokens[i]).Append(System.IO.Path.DirectorySeparatorChar);
                 }
                 // The count is decremented after the path is built, so the first key tried holds
                 // every token.

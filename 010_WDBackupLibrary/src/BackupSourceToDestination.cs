@@ -97,6 +97,9 @@ namespace WDBackupLibrary
                             // A new delegate over the same target and method compares equal, so
                             // this removes the handler added above.
                             BackupRules.Events.BackupChanged -= new BackupChangedHandler(x.OnBackupChanged);
+                            // Released before it is closed: Mono keeps a named mutex that is still
+                            // owned by a live (pool) thread, which would skip the next run on it.
+                            mutex.ReleaseMutex();
                         }
                     }
                 }
@@ -128,6 +131,7 @@ namespace WDBackupLibrary
                     finally
                     {
                         BackupRules.Events.BackupChanged -= new BackupChangedHandler(x.OnBackupChanged);
+                        mutex.ReleaseMutex();
                     }
                 }
             }

@@ -134,7 +134,7 @@ namespace WDBackupLibrary
                 /// <summary>
                 /// Walks the path one level at a time. Each level is looked up by name and parent
                 /// ID, and inserted if missing. The root level uses parent -1. Every stored name
-                /// ends in a backslash; for example, {"C:\", "Docs"} is stored as "C:\" (parent
+                /// ends in the directory separator (a backslash on Windows); for example, {"C:\", "Docs"} is stored as "C:\" (parent
                 /// -1), then "Docs\" whose parent is that row. Returns the ID of the last level, or
                 /// -1 for a null or empty array.
                 /// </summary>
@@ -150,16 +150,16 @@ namespace WDBackupLibrary
 
                         for (int i = 0; i < count; i++)
                         {
-                            // Trailing slashes of either kind are stripped before one backslash is
+                            // Trailing slashes of either kind are stripped before one separator is
                             // added, so "Docs", "Docs\" and "Docs/" map to the same row.
                             string directory = tokens[i].TrimEnd(new char[] { '\\', '/' });
 
                             // Account for empty entries.
                             // On Linux the first token of an absolute path is its root, which is empty; it is
-                            // kept as the level "\", so a stored path starts at the root.
+                            // kept as the level "/", so a stored path starts at the root.
                             if (!string.IsNullOrEmpty(directory) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
-                                string temp = string.Format(@"{0}\", directory);
+                                string temp = directory + System.IO.Path.DirectorySeparatorChar;
 
                                 path.Append(temp);
 
@@ -269,10 +269,10 @@ namespace WDBackupLibrary
 
                             // Account for empty entries.
                             // On Linux the first token of an absolute path is its root, which is empty; it is
-                            // kept as the level "\", so a stored path starts at the root.
+                            // kept as the level "/", so a stored path starts at the root.
                             if (!string.IsNullOrEmpty(directory) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
-                                string temp = string.Format(@"{0}\", directory);
+                                string temp = directory + System.IO.Path.DirectorySeparatorChar;
 
                                 // Do we already exist?
                                 commandSelect.Parameters[DBFile.ParameterHead + DBCommon.NameColumn].Value = temp;

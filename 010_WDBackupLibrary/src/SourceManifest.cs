@@ -92,15 +92,15 @@ namespace WDBackupLibrary
                         int nCount = tokens.Length;
                         for (int i = 0; i < nCount; i++)
                         {
-                            // Trailing slashes are stripped and one backslash is added back. "a",
+                            // Trailing slashes are stripped and one separator is added back. "a",
                             // "a\" and "a/" therefore all map to the same row. Tokens that are
                             // empty after trimming are skipped and do not add a level.
                             string token = tokens[i].TrimEnd('\\', '/');
                             // On Linux the first token of an absolute path is its root, which is empty; it is
-                            // kept as the level "\", so a stored path starts at the root.
+                            // kept as the level "/", so a stored path starts at the root.
                             if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
-                                string path = String.Format("{0}\\", token);
+                                string path = token + System.IO.Path.DirectorySeparatorChar;
                                 commandSelect.Parameters["@Name"].Value = path;
                                 commandSelect.Parameters["@ParentID"].Value = ID;
                                 object value = commandSelect.ExecuteScalar();
@@ -164,10 +164,10 @@ namespace WDBackupLibrary
                         {
                             string token = tokens[i].TrimEnd('\\', '/');
                             // On Linux the first token of an absolute path is its root, which is empty; it is
-                            // kept as the level "\", so a stored path starts at the root.
+                            // kept as the level "/", so a stored path starts at the root.
                             if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
-                                string path = String.Format("{0}\\", token);
+                                string path = token + System.IO.Path.DirectorySeparatorChar;
                                 commandSelect.Parameters["@Name"].Value = path;
                                 commandSelect.Parameters["@ParentID"].Value = ID;
                                 object value = commandSelect.ExecuteScalar();
@@ -259,7 +259,9 @@ namespace WDBackupLibrary
                     {
                         if (null == _commandShadowCopyDelete)
                         {
-                            _commandShadowCopyDelete = PrepareShadowCopyDeleteCommand();
+                            // A recorded copy ends both the wait for a snapshot copy and the
+                            // pending (or failed) state that ErrorFiles holds for the file.
+                            _commandShadowCopyDelete = PrepareClearFileRetryCommand();
                         }
                         _commandShadowCopyDelete.Parameters["@FileID"].Value = fileID;
                         _commandShadowCopyDelete.Parameters["@DirectoryID"].Value = destinationID;
@@ -1581,10 +1583,10 @@ namespace WDBackupLibrary
                     {
                         string token = tokens[i].TrimEnd('\\', '/');
                         // On Linux the first token of an absolute path is its root, which is empty; it is
-                        // kept as the level "\", so a stored path starts at the root.
+                        // kept as the level "/", so a stored path starts at the root.
                         if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                         {
-                            string path = String.Format("{0}\\", token);
+                            string path = token + System.IO.Path.DirectorySeparatorChar;
                             commandSelect.Parameters["@Name"].Value = path;
                             commandSelect.Parameters["@ParentID"].Value = ID;
                             object value = commandSelect.ExecuteScalar();
@@ -1633,10 +1635,10 @@ namespace WDBackupLibrary
                     {
                         string token = tokens[i].TrimEnd('\\', '/');
                         // On Linux the first token of an absolute path is its root, which is empty; it is
-                        // kept as the level "\", so a stored path starts at the root.
+                        // kept as the level "/", so a stored path starts at the root.
                         if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                         {
-                            string path = String.Format("{0}\\", token);
+                            string path = token + System.IO.Path.DirectorySeparatorChar;
                             commandSelect.Parameters["@Name"].Value = path;
                             commandSelect.Parameters["@ParentID"].Value = ID;
                             object value = commandSelect.ExecuteScalar();
@@ -2112,8 +2114,8 @@ namespace WDBackupLibrary
                     if (setDestinationStats)
                     {
                         // The destination copy is recorded with deleteShadowCopy always true, so a
-                        // successful statistics update also clears any waiting shadow-copy row for
-                        // this file and destination.
+                        // successful statistics update also clears any waiting shadow-copy and
+                        // error rows for this file and destination.
                         manifest.Manifest.SetFileInfoForDestination(destinationID, fileID, bytes, lastWriteTime, true);
                         manifest.Manifest.SetFileStatistics(session, rules, path, pathTokens, file, attributes, bytes, fileID, new long[] { destinationID }, destination, destinationID);
                     }

@@ -34,7 +34,7 @@ CREATE TABLE IF NOT EXISTS [ErrorFiles] (
     [FileID] INTEGER NOT NULL REFERENCES [Files] ([FileID]) ON DELETE CASCADE,
     [DirectoryID] INTEGER NOT NULL,
     [Bytes] INTEGER NOT NULL DEFAULT (0),
-    [HRESULT] INTEGER NOT NULL DEFAULT (0),
+    [HRESULT] INT NOT NULL DEFAULT (0),
     [Failed] DATETIME NOT NULL DEFAULT (CURRENT_TIMESTAMP),
     PRIMARY KEY ([FileID], [DirectoryID])
 );
@@ -46,7 +46,7 @@ CREATE TABLE IF NOT EXISTS [ShadowCopyFiles] (
     PRIMARY KEY ([FileID], [DirectoryID])
 );
 
--- Change-journal position per folder and destination.
+-- Change-journal position per folder and destination. Columns read as Int32 are declared INT.
 CREATE TABLE IF NOT EXISTS [JournalDirectories] (
     [DirectoryID] INTEGER PRIMARY KEY AUTOINCREMENT,
     [ParentDirectoryID] INTEGER NOT NULL DEFAULT (-1),
@@ -57,7 +57,7 @@ CREATE TABLE IF NOT EXISTS [JournalDirectories] (
 CREATE TABLE IF NOT EXISTS [Journal] (
     [DirectoryID] INTEGER NOT NULL,
     [DestinationID] INTEGER NOT NULL,
-    [Categories] INTEGER NOT NULL DEFAULT (0),
+    [Categories] INT NOT NULL DEFAULT (0),
     [JournalID] TEXT NOT NULL DEFAULT (''),
     [NextUSN] TEXT NOT NULL DEFAULT (''),
     PRIMARY KEY ([DirectoryID], [DestinationID])

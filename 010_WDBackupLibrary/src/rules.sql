@@ -23,7 +23,7 @@ CREATE TABLE IF NOT EXISTS [Rules] (
     [Include] [bit] NOT NULL DEFAULT (1),
     [IncludeSubDirectories] [bit] NOT NULL DEFAULT (1),
     [IgnoreBlacklist] [bit] NOT NULL DEFAULT (0),
-    [IncludedCategories] INTEGER NOT NULL DEFAULT (0),
+    [IncludedCategories] INT NOT NULL DEFAULT (0),
     [Enabled] [bit] NOT NULL DEFAULT (0),
     UNIQUE ([UserID], [SourcePathID], [SourceFile], [DestinationID], [TypeCategoryBackup])
 );

@@ -105,6 +105,7 @@ namespace Security.Tests.WDBackupLibrary
             string folder = _root + Path.DirectorySeparatorChar;
             Assert.Equal(Result.Success, rules.ExecuteRule("SetCategoryRule", Parameters(
                 BackupRules.keyPath, _source, BackupRules.keyDestination, _destination,
+                BackupRules.keyInclude, true, BackupRules.keyIncludeSubDirectories, true, BackupRules.keyScheduled, true,
                 BackupRules.keyIncludedCategories, Categories.Documents | Categories.Pictures,
                 BackupRules.keyFolderCurrentUser, folder, BackupRules.keyFolderApplicationData, folder,
                 BackupRules.keyFolderLocalApplicationData, folder, BackupRules.keyFolderProgramFiles, folder,
@@ -130,7 +131,7 @@ namespace Security.Tests.WDBackupLibrary
                 File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
                 File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
 
-                BackupManager.OnBackupNow(_volume, _destination);
+                BackupManager.OnBackupNow(_source, _destination);
 
                 Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
                 Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
@@ -140,7 +141,7 @@ namespace Security.Tests.WDBackupLibrary
                 {
                     File.WriteAllText(Path.Combine(_source, "a.txt"), text);
                     File.SetLastWriteTimeUtc(Path.Combine(_source, "a.txt"), DateTime.UtcNow.AddMinutes(text.Length));
-                    BackupManager.OnBackupNow(_volume, _destination);
+                    BackupManager.OnBackupNow(_source, _destination);
                 }
 
                 Assert.Equal("three", File.ReadAllText(Path.Combine(Store, "a.txt")));
@@ -163,7 +164,7 @@ namespace Security.Tests.WDBackupLibrary
 
             using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
-                BackupManager.OnBackupNow(_volume, _destination);
+                BackupManager.OnBackupNow(_source, _destination);
             }
 
             Assert.True(File.Exists(Path.Combine(Store, "ok.txt")));
