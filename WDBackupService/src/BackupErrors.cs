@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Runtime.InteropServices;
 using MIVIRIO;
+using WDBackupLibrary;
 
 namespace WDBackupService
 {
@@ -20,7 +21,33 @@ namespace WDBackupService
 
         public uint Count(string bstrSource, string bstrDestination)
         {
-            throw new NotImplementedException();
+            try
+            {
+                List<string> sources = new List<string>();
+                // With no source, every source recorded for the destination is checked.
+                if (!string.IsNullOrEmpty(bstrSource))
+                {
+                    sources.Add(bstrSource);
+                }
+                else
+                {
+                    sources.AddRange(new WDBackupLibrary.BackupRules().GetDestinationFileFolderSources(bstrDestination));
+                }
+                foreach (string item in sources)
+                {
+                    if (!string.IsNullOrEmpty(item))
+                    {
+                        SourceManifest.GetErrors(item, bstrDestination, ref _table, (long)_sources.Count);
+                        _sources.Add(item);
+                    }
+                }
+                return (uint)_table.Rows.Count;
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("BackupErrors::Count", ex.ToString());
+                throw;
+            }
         }
 
         /// <summary>
@@ -29,7 +56,22 @@ namespace WDBackupService
         /// </summary>
         public void Error(int index, out string source, out string file, out long directoryId, out long bytes, out int hResult, out ulong failed)
         {
-            throw new NotImplementedException();
+            try
+            {
+                DataRow row = _table.Rows[index];
+                source = _sources[Convert.ToInt32(row["SourceID"])];
+                BackupErrorItem item = SourceManifest.GetBackupErrorItem(source, Convert.ToInt64(row["FileID"]));
+                file = item.Name;
+                directoryId = item.DirectoryID;
+                bytes = item.Bytes;
+                hResult = item.HResult;
+                failed = (ulong)item.Failed;
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("BackupErrors::Error", ex.ToString());
+                throw;
+            }
         }
     }
 }

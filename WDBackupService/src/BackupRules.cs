@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using MIVIRIO;
+using WDCollections;
 
 namespace WDBackupService
 {
@@ -25,20 +26,38 @@ namespace WDBackupService
     public class BackupRules : IBackupRules
     {
         private readonly object _sync = new object();
-        private object _rules;
+        private WDBackupLibrary.BackupRules _rules;
 
         /// <summary>
         /// The lock covers only the lazy creation of the rules object, so concurrent first calls
         /// create one instance; the rule calls run unlocked.
         /// </summary>
-        private object Rules
+        private WDBackupLibrary.BackupRules Rules
         {
-            get { throw new NotImplementedException(); }
+            get
+            {
+                lock (_sync)
+                {
+                    if (null == _rules)
+                    {
+                        _rules = new WDBackupLibrary.BackupRules();
+                    }
+                    return _rules;
+                }
+            }
         }
 
         public WorkflowResult ExecuteRule(string strRuleName, object punk)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return (WorkflowResult)Rules.ExecuteRule(strRuleName, (WDDictionary)punk);
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("CBackupRules::ExecuteRule", ex.Message);
+                throw;
+            }
         }
 
         /// <summary>
@@ -46,17 +65,43 @@ namespace WDBackupService
         /// </summary>
         public WorkflowResult IsBlacklisted(string bstrSourcePath, string bstrSourceFile, uint dwAttributes)
         {
-            throw new NotImplementedException();
+            try
+            {
+                // A null file is treated as an empty file name, so only the path is checked.
+                return Rules.IsBlacklisted(bstrSourcePath, bstrSourceFile ?? string.Empty, (ValteFen.Functions.ItemAttributes)dwAttributes)
+                    ? WorkflowResult.Skip : WorkflowResult.Continue;
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("CBackupRules::IsBlacklisted", ex.Message);
+                throw;
+            }
         }
 
         public CategoryFlags GetIncludedCategories(string bstrSource)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return (CategoryFlags)(int)Rules.GetIncludedCategories(bstrSource);
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("CBackupRules::GetIncludedCategories", ex.Message);
+                throw;
+            }
         }
 
         public long GetDirectoryId(string bstrDestination)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return Rules.GetDirectoryID(bstrDestination);
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("CBackupRules::GetDirectoryID", ex.Message);
+                throw;
+            }
         }
 
         /// <summary>
@@ -65,7 +110,22 @@ namespace WDBackupService
         /// </summary>
         public bool ShouldOnBoard(string bstrUser)
         {
-            throw new NotImplementedException();
+            try
+            {
+                WDBackupLibrary.BackupRules rules = Rules;
+                // If the legacy rules database exists, the user is taken as having rules without
+                // reading the rules object.
+                if (System.IO.File.Exists(WDBackupManager.LegacyRulesPath))
+                {
+                    return false;
+                }
+                return !rules.UserHasAnyRules(bstrUser);
+            }
+            catch (Exception ex)
+            {
+                EventLogger.Singleton.LogError("CBackupRules::ShouldOnBoard", ex.Message);
+                throw;
+            }
         }
     }
 }

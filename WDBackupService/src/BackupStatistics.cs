@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using MIVIRIO;
+using WDBackupLibrary;
 
 namespace WDBackupService
 {
@@ -31,7 +32,15 @@ namespace WDBackupService
         /// </summary>
         public void Subscribe(string bstrUser, string bstrSource, string bstrDestination)
         {
-            throw new NotImplementedException();
+            string key = string.Format("{0}*{1}*{2}", bstrUser, bstrSource, bstrDestination);
+            lock (_subscriptions)
+            {
+                int index = _subscriptions.BinarySearch(key, StringComparer.InvariantCultureIgnoreCase);
+                if (index < 0)
+                {
+                    _subscriptions.Insert(~index, key);
+                }
+            }
         }
 
         /// <summary>
@@ -40,7 +49,29 @@ namespace WDBackupService
         /// </summary>
         private void StatisticsProc()
         {
-            throw new NotImplementedException();
+            int timeout = 0;
+            while (!_stop.WaitOne(timeout))
+            {
+                try
+                {
+                    List<string> subscriptions;
+                    // Copied under the lock so the slow refresh runs on a snapshot.
+                    lock (_subscriptions)
+                    {
+                        subscriptions = new List<string>(_subscriptions);
+                    }
+                    foreach (string subscription in subscriptions)
+                    {
+                        string[] parts = subscription.Split('*');
+                        FireStatistics(parts[0], parts[1], parts[2]);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    EventLogger.Singleton.LogError("BackupStatistics::StatisticsProc", ex.Message);
+                }
+                timeout = 1000;
+            }
         }
 
         /// <summary>
@@ -49,7 +80,23 @@ namespace WDBackupService
         /// </summary>
         private void FireStatistics(string user, string source, string destination)
         {
-            throw new NotImplementedException();
+            StatisticsHandler handler = Statistics;
+            if (null == handler)
+            {
+                return;
+            }
+            BackupCategoryCounts s = SourceManifest.GetStatistics(source, user, source, source);
+            BackupCategoryCounts d = SourceManifest.GetStatistics(source, user, destination, null);
+            uint initial = SourceManifest.GetTallied(source, destination);
+            handler(user, source, destination, initial,
+                s.FileFolderCount.Bytes, s.FileFolderCount.Files, d.FileFolderCount.Bytes, d.FileFolderCount.Files,
+                s.DocumentCount.Bytes, s.DocumentCount.Files, d.DocumentCount.Bytes, d.DocumentCount.Files,
+                s.MailCount.Bytes, s.MailCount.Files, d.MailCount.Bytes, d.MailCount.Files,
+                s.MovieCount.Bytes, s.MovieCount.Files, d.MovieCount.Bytes, d.MovieCount.Files,
+                s.MusicCount.Bytes, s.MusicCount.Files, d.MusicCount.Bytes, d.MusicCount.Files,
+                s.OtherCount.Bytes, s.OtherCount.Files, d.OtherCount.Bytes, d.OtherCount.Files,
+                s.PictureCount.Bytes, s.PictureCount.Files, d.PictureCount.Bytes, d.PictureCount.Files,
+                d.ErrorCount.Bytes, d.ErrorCount.Files);
         }
 
         /// <summary>
@@ -57,7 +104,8 @@ namespace WDBackupService
         /// </summary>
         public void Dispose()
         {
-            throw new NotImplementedException();
+            _stop.Set();
+            _thread.Join(20000);
         }
     }
 }

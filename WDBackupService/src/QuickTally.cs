@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using MIVIRIO;
+using WDBackupLibrary;
 
 namespace WDBackupService
 {
@@ -18,7 +19,8 @@ namespace WDBackupService
 
         public void Add(long bytes)
         {
-            throw new NotImplementedException();
+            Files++;
+            Bytes += bytes;
         }
     }
 
@@ -56,17 +58,55 @@ namespace WDBackupService
         /// </summary>
         public void DoTally(string bstrUser, string bstrVolume)
         {
-            throw new NotImplementedException();
+            try
+            {
+                string key = string.Format("{0}+{1}", bstrUser, bstrVolume);
+                VolumeTally volumeTally;
+                lock (_volumeTallies)
+                {
+                    _volumeTallies.TryGetValue(key, out volumeTally);
+                    if (null == volumeTally)
+                    {
+                        Task running;
+                        if (!_tallying.TryGetValue(key, out running) || running.IsCompleted)
+                        {
+                            CancellationToken token = _cancel.Token;
+                            _tallying[key] = Task.Factory.StartNew(() => Tally(bstrUser, bstrVolume, key, token), token, TaskCreationOptions.LongRunning, System.Threading.Tasks.TaskScheduler.Default);
+                        }
+                        return;
+                    }
+                }
+                FireAddTally(bstrUser, bstrVolume, volumeTally);
+            }
+            catch (Exception exception)
+            {
+                EventLogger.Singleton.LogError("CQuickTally::DoTally", exception.Message);
+                throw;
+            }
         }
 
         private void FireAddTally(string user, string volume, VolumeTally volumeTally)
         {
-            throw new NotImplementedException();
+            AddTallyHandler handler = AddTally;
+            if (null == handler)
+            {
+                return;
+            }
+            handler(user, volume, (short)Categories.Documents, volumeTally.Documents.Files, volumeTally.Documents.Bytes);
+            handler(user, volume, (short)Categories.Mail, volumeTally.Mail.Files, volumeTally.Mail.Bytes);
+            handler(user, volume, (short)Categories.Movies, volumeTally.Movies.Files, volumeTally.Movies.Bytes);
+            handler(user, volume, (short)Categories.Music, volumeTally.Music.Files, volumeTally.Music.Bytes);
+            handler(user, volume, (short)Categories.Other, volumeTally.Other.Files, volumeTally.Other.Bytes);
+            handler(user, volume, (short)Categories.Pictures, volumeTally.Pictures.Files, volumeTally.Pictures.Bytes);
         }
 
         private void FireOpenTally(string user, string volume, bool isActive)
         {
-            throw new NotImplementedException();
+            OpenTallyHandler handler = OpenTally;
+            if (null != handler)
+            {
+                handler(user, volume, isActive);
+            }
         }
 
         /// <summary>
@@ -75,15 +115,70 @@ namespace WDBackupService
         /// </summary>
         private void Tally(string user, string volume, string key, CancellationToken token)
         {
-            throw new NotImplementedException();
+            FireOpenTally(user, volume, true);
+            try
+            {
+                VolumeTally volumeTally = new VolumeTally();
+                foreach (string path in new WDBackupLibrary.BackupRules().GetCategoryTallyScanPaths(user, volume))
+                {
+                    if (!System.IO.Directory.Exists(path))
+                    {
+                        continue;
+                    }
+                    foreach (string file in System.IO.Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                    {
+                        token.ThrowIfCancellationRequested();
+                        AddToTally(volumeTally, WDBackupLibrary.BackupRules.MatchCategories(file), new System.IO.FileInfo(file).Length);
+                    }
+                }
+                lock (_volumeTallies)
+                {
+                    _volumeTallies[key] = volumeTally;
+                }
+                FireAddTally(user, volume, volumeTally);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception exception)
+            {
+                EventLogger.Singleton.LogError("CQuickTally::Tally", exception.Message);
+            }
+            finally
+            {
+                FireOpenTally(user, volume, false);
+            }
         }
 
         /// <summary>
         /// The categories are bits: one file can count toward several categories.
         /// </summary>
-        private static void AddToTally(VolumeTally volumeTally, int categories, long size)
+        private static void AddToTally(VolumeTally volumeTally, Categories categories, long size)
         {
-            throw new NotImplementedException();
+            if ((categories & Categories.Documents) != 0)
+            {
+                volumeTally.Documents.Add(size);
+            }
+            if ((categories & Categories.Mail) != 0)
+            {
+                volumeTally.Mail.Add(size);
+            }
+            if ((categories & Categories.Movies) != 0)
+            {
+                volumeTally.Movies.Add(size);
+            }
+            if ((categories & Categories.Music) != 0)
+            {
+                volumeTally.Music.Add(size);
+            }
+            if ((categories & Categories.Other) != 0)
+            {
+                volumeTally.Other.Add(size);
+            }
+            if ((categories & Categories.Pictures) != 0)
+            {
+                volumeTally.Pictures.Add(size);
+            }
         }
 
         /// <summary>
@@ -91,7 +186,12 @@ namespace WDBackupService
         /// </summary>
         public void StopTallies()
         {
-            throw new NotImplementedException();
+            lock (_volumeTallies)
+            {
+                _cancel.Cancel();
+                _cancel = new CancellationTokenSource();
+                _tallying.Clear();
+            }
         }
     }
 }

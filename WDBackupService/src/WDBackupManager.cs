@@ -3,6 +3,11 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using MIVIRIO;
+using Licensing;
+using WDBackupLibrary;
+using WDBackupLibrary.Scheduler;
+using WDCollections;
+using WDRegistry;
 
 namespace WDBackupService
 {
@@ -17,6 +22,26 @@ namespace WDBackupService
 
         static WDBackupManager()
         {
+            // The backups of this process report here whether a destination is being backed up.
+            WDBackupLibrary.BackupManager.DestinationBackupActive += (destination, isActive) =>
+            {
+                lock (_activeDestinations)
+                {
+                    if (isActive)
+                    {
+                        _activeDestinations.Add(destination);
+                    }
+                    else
+                    {
+                        _activeDestinations.Remove(destination);
+                    }
+                }
+                BackupStatusHandler handler = BackupStatus;
+                if (null != handler)
+                {
+                    handler(destination, isActive);
+                }
+            };
         }
 
         /// <summary>
@@ -26,7 +51,7 @@ namespace WDBackupService
 
         private static void Log(string function, Exception ex)
         {
-            throw new NotImplementedException();
+            EventLogger.Singleton.LogError("CWDBackupManager::" + function, ex.Message);
         }
 
         /// <summary>
@@ -34,64 +59,139 @@ namespace WDBackupService
         /// </summary>
         public void BackupNow(string bstrSource, string bstrDestination)
         {
-            throw new NotImplementedException();
+            try
+            {
+                WDBackupLibrary.BackupManager.OnBackupNow(bstrSource, bstrDestination);
+            }
+            catch (Exception ex)
+            {
+                Log("BackupNow", ex);
+                throw;
+            }
         }
 
         public bool GetBackupStatus(string bstrDestination)
         {
-            throw new NotImplementedException();
+            lock (_activeDestinations)
+            {
+                return _activeDestinations.Contains(bstrDestination);
+            }
         }
 
         public void ScheduleHourly(string bstrSource, string bstrDestination)
         {
-            throw new NotImplementedException();
+            try
+            {
+                BackupScheduler.ScheduleHourly(bstrSource, bstrDestination);
+            }
+            catch (Exception ex)
+            {
+                Log("ScheduleHourly", ex);
+                throw;
+            }
         }
 
         private static DateTime At(int hour, int minute)
         {
-            throw new NotImplementedException();
+            return DateTime.Today.AddHours(hour).AddMinutes(minute);
         }
 
         public void ScheduleDaily(string bstrSource, string bstrDestination, int hour, int minute, uint recurs)
         {
-            throw new NotImplementedException();
+            try
+            {
+                BackupScheduler.ScheduleDaily(bstrSource, bstrDestination, At(hour, minute), (int)recurs);
+            }
+            catch (Exception ex)
+            {
+                Log("ScheduleDaily", ex);
+                throw;
+            }
         }
 
         public void ScheduleWeekly(string bstrSource, string bstrDestination, int hour, int minute, ushort days)
         {
-            throw new NotImplementedException();
+            try
+            {
+                BackupScheduler.ScheduleWeekly(bstrSource, bstrDestination, At(hour, minute), days);
+            }
+            catch (Exception ex)
+            {
+                Log("ScheduleWeekly", ex);
+                throw;
+            }
         }
 
         public void ScheduleMonthly(string bstrSource, string bstrDestination, int hour, int minute, ushort days, ushort weeks)
         {
-            throw new NotImplementedException();
+            try
+            {
+                BackupScheduler.ScheduleMonthly(bstrSource, bstrDestination, At(hour, minute), days, weeks);
+            }
+            catch (Exception ex)
+            {
+                Log("ScheduleMonthly", ex);
+                throw;
+            }
         }
 
         public void GetSchedule(string bstrSource, string bstrDestination, out ushort interval, out ushort hour, out ushort minute, out ushort days, out ushort weeks)
         {
-            throw new NotImplementedException();
+            try
+            {
+                BackupScheduler.GetSchedule(bstrSource, bstrDestination, out interval, out hour, out minute, out days, out weeks);
+            }
+            catch (Exception ex)
+            {
+                Log("GetSchedule", ex);
+                throw;
+            }
         }
 
         public void DeleteSchedule(string bstrSource, string bstrDestination)
         {
-            throw new NotImplementedException();
+            try
+            {
+                BackupScheduler.DeleteSchedule(bstrSource, bstrDestination);
+            }
+            catch (Exception ex)
+            {
+                Log("DeleteSchedule", ex);
+                throw;
+            }
         }
 
         public void GetNextRunTime(string bstrSource, string bstrDestination, out _SYSTEMTIME nextRunTime)
         {
-            throw new NotImplementedException();
+            try
+            {
+                nextRunTime = _SYSTEMTIME.FromDateTime(BackupScheduler.GetNextRunTime(bstrSource, bstrDestination));
+            }
+            catch (Exception ex)
+            {
+                Log("GetNextRunTime", ex);
+                throw;
+            }
         }
 
         public void GetMostRecentBackupTime(string bstrSource, string bstrDestination, out _SYSTEMTIME lastRunTime)
         {
-            throw new NotImplementedException();
+            try
+            {
+                lastRunTime = _SYSTEMTIME.FromDateTime(BackupScheduler.GetMostRecentRunTime(bstrSource, bstrDestination));
+            }
+            catch (Exception ex)
+            {
+                Log("GetMostRecentBackupTime", ex);
+                throw;
+            }
         }
 
         public short MaxVersions
         {
-            get { throw new NotImplementedException(); }
+            get { return (short)WDBackupLibrary.BackupManager.MaxVersions; }
             // A negative short becomes a large ushort. For example, -1 becomes 65535.
-            set { throw new NotImplementedException(); }
+            set { WDBackupLibrary.BackupManager.MaxVersions = (ushort)value; }
         }
 
         /// <summary>
@@ -99,7 +199,15 @@ namespace WDBackupService
         /// </summary>
         public string GetDirectory(string bstrVolume, long directoryId)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return SourceManifest.GetPath(bstrVolume, directoryId);
+            }
+            catch (Exception ex)
+            {
+                Log("GetDirectory", ex);
+                throw;
+            }
         }
 
         /// <summary>
@@ -108,7 +216,24 @@ namespace WDBackupService
         /// </summary>
         public void UpgradeFrom12(bool active, object punk)
         {
-            throw new NotImplementedException();
+            try
+            {
+                WDDictionary dictionary = (WDDictionary)punk;
+                if (!dictionary.ContainsKey("Enabled"))
+                {
+                    dictionary.Add("Enabled", active);
+                }
+                WDBackupLibrary.BackupRules rules = new WDBackupLibrary.BackupRules();
+                if (Result.Success == rules.ExecuteRule("CacheSetUpgradeRule", dictionary))
+                {
+                    rules.ExecuteRule("CacheFileFolderApply", dictionary);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log("UpgradeFrom12", ex);
+                throw;
+            }
         }
 
         /// <summary>
@@ -116,12 +241,25 @@ namespace WDBackupService
         /// </summary>
         public void UpgradeFrom13(object punk)
         {
-            throw new NotImplementedException();
+            try
+            {
+                WDDictionary dictionary = (WDDictionary)punk;
+                string rules = LegacyRulesPath;
+                if (MIVIRIO.File.Exists(rules))
+                {
+                    throw new NotSupportedException("Importing " + rules + " is not supported.");
+                }
+            }
+            catch (Exception ex)
+            {
+                Log("UpgradeFrom13", ex);
+                throw;
+            }
         }
 
         internal static string LegacyRulesPath
         {
-            get { throw new NotImplementedException(); }
+            get { return System.IO.Path.Combine(System.IO.Path.Combine(SpecialFolderPath.ProgramData(), SpecialFolderPath.CompanyName()), System.IO.Path.Combine(SpecialFolderPath.ProductName(), "LegacyRules.db3")); }
         }
 
         #region Activation
@@ -131,12 +269,12 @@ namespace WDBackupService
 
         public int ActivateSoftware(string bstrKey, string bstrEmail)
         {
-            throw new NotImplementedException();
+            return LicenceServer.Activate(bstrKey, bstrEmail);
         }
 
         public int DeactivateSoftware()
         {
-            throw new NotImplementedException();
+            return LicenceServer.Deactivate(RegistrySettings.GetActivationCode(WDBackupLibrary.BackupManager.TrialHiveLocation));
         }
 
         /// <summary>
@@ -146,7 +284,16 @@ namespace WDBackupService
         /// </summary>
         public void GetActivationInfo(out int freeDays, out bool trialStarted, out bool activated)
         {
-            throw new NotImplementedException();
+            string hive = WDBackupLibrary.BackupManager.TrialHiveLocation;
+            DateTime start = RegistrySettings.GetTrialStartTime(hive);
+            trialStarted = start.Year > DateTime.MinValue.Year;
+            freeDays = 0;
+            if (trialStarted && !WDBackupLibrary.BackupManager.IsTrialExpired)
+            {
+                freeDays = Math.Max(0, (int)Math.Ceiling((start.AddDays(RegistrySettings.GetTrialPeriod(hive)) - DateTime.Now).TotalDays));
+            }
+            string code = RegistrySettings.GetActivationCode(hive);
+            activated = !string.IsNullOrEmpty(code) && 0 == LicenceServer.Validate(code);
         }
 
         /// <summary>
@@ -154,32 +301,36 @@ namespace WDBackupService
         /// </summary>
         public void StartFreeTrial()
         {
-            throw new NotImplementedException();
+            int hr = LicenceServer.StartTrial(RegistrySettings.GetComputerID(WDBackupLibrary.BackupManager.TrialHiveLocation));
+            if (hr < 0)
+            {
+                Marshal.ThrowExceptionForHR(hr);
+            }
         }
 
         public int ActivateFreeUpgrade(string bstrFirstName, string bstrLastName, string bstrEmail, string bstrPID, string bstrModel, string bstrSerial, string bstrCulture)
         {
-            throw new NotImplementedException();
+            return LicenceServer.ActivateFreeUpgrade(bstrFirstName, bstrLastName, bstrEmail, bstrPID, bstrModel, bstrSerial, bstrCulture);
         }
 
         public bool ShowFreeTrialExpired
         {
-            set { throw new NotImplementedException(); }
+            set { RegistrySettings.ShowFreeTrialExpired = value; }
         }
 
         public bool ShowFreeTrialCountdown
         {
-            set { throw new NotImplementedException(); }
+            set { RegistrySettings.ShowFreeTrialCountdown = value; }
         }
 
         public WDBackupUserRequestResult GetPurchaseURL(string bstrCulture, out string url)
         {
-            throw new NotImplementedException();
+            return (0 == LicenceServer.GetPurchaseURL(bstrCulture, out url)) ? WDBackupUserRequestResult.Success : WDBackupUserRequestResult.Failed;
         }
 
         public void GetRemainingLicenses(string bstrPID, string bstrModel, string bstrSerial, out string licenses, out int errorCode)
         {
-            throw new NotImplementedException();
+            errorCode = LicenceServer.GetRemainingLicenses(bstrPID, bstrModel, bstrSerial, out licenses);
         }
 
         #endregion
@@ -191,12 +342,24 @@ namespace WDBackupService
         /// </summary>
         public void GetUpdateConfiguration(out bool enabled, out uint hour, out uint interval, out _SYSTEMTIME lastUpdate)
         {
-            throw new NotImplementedException();
+            using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath))
+            {
+                enabled = 0 != Convert.ToUInt32(regKey.GetValue("AutoUpdate", 1u));
+                hour = Convert.ToUInt32(regKey.GetValue("AutoUpdateHour", 0u));
+                interval = Convert.ToUInt32(regKey.GetValue("AutoUpdateInterval", 1u));
+                lastUpdate = _SYSTEMTIME.FromDateTime(DateTime.FromFileTime(Convert.ToInt64(regKey.GetValue("LastUpdate", 0L))));
+            }
         }
 
         public void SetUpdateConfiguration(bool enabled, uint hour, uint interval, _SYSTEMTIME lastUpdate)
         {
-            throw new NotImplementedException();
+            using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath))
+            {
+                regKey.SetValue("AutoUpdate", enabled ? 1u : 0u, RegistryValueKind.DWord);
+                regKey.SetValue("AutoUpdateHour", hour, RegistryValueKind.DWord);
+                regKey.SetValue("AutoUpdateInterval", interval, RegistryValueKind.DWord);
+                regKey.SetValue("LastUpdate", lastUpdate.ToDateTime().ToFileTime(), RegistryValueKind.QWord);
+            }
         }
 
         #endregion

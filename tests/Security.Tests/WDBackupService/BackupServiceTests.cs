@@ -1,0 +1,199 @@
+using System;
+using System.IO;
+using System.Linq;
+using WDBackupService;
+using WDCollections;
+using Xunit;
+using Keys = WDBackupLibrary.BackupRules;
+
+namespace Security.Tests.WDBackupService
+{
+    /// <summary>
+    /// The backup service's jobs as 001 BackupTask and 013 QuateLix call them, over temp folders.
+    /// The rules store is shared with the engine's tests, so they run in one collection.
+    /// </summary>
+    [Collection("WDBackupLibrary")]
+    public class BackupServiceTests : IDisposable
+    {
+        private readonly string _root;
+        private readonly string _source;
+        private readonly string _destination;
+        private readonly string _user = "user" + Guid.NewGuid().ToString("N");
+
+        public BackupServiceTests()
+        {
+            _root = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
+            _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
+            _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(_source);
+            Directory.CreateDirectory(_destination);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+        }
+
+        private WDDictionary Parameters(params object[] pairs)
+        {
+            WDDictionary dictionary = new WDDictionary();
+            dictionary.Add(Keys.keyUser, _user);
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                dictionary.Add((string)pairs[i], pairs[i + 1]);
+            }
+            return dictionary;
+        }
+
+        /// <summary>
+        /// Includes the source folder for the destination through IBackupRules, as the user
+        /// interface's rules proxy does.
+        /// </summary>
+        private void IncludeSource()
+        {
+            IBackupRules rules = new BackupRules();
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
+                Keys.keyPath, _source, Keys.keyDestination, _destination, Keys.keyInclude, true, Keys.keyEnabled, true)));
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(Keys.keyScheduled, true)));
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
+                Keys.keySource, _source, Keys.keyDestination, _destination, Keys.keyCategoryBackup, false, Keys.keyEnabled, true,
+                Keys.keyScheduled, true, Keys.keySessionConfigPath, _source)));
+        }
+
+        private string Store
+        {
+            get { return Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single(); }
+        }
+
+        [Fact]
+        public void BackupNow_copies_the_source_into_the_store_before_it_returns()
+        {
+            IncludeSource();
+            Directory.CreateDirectory(Path.Combine(_source, "sub"));
+            File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
+            File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
+
+            IWDBackupManager2 manager = new WDBackupManager();
+            manager.BackupNow(_source, _destination);
+
+            Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
+            Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
+            Assert.False(manager.GetBackupStatus(_destination));
+        }
+
+        [Fact]
+        public void ShouldOnBoard_until_the_user_has_a_rule()
+        {
+            BackupRules rules = new BackupRules();
+            Assert.True(rules.ShouldOnBoard(_user));
+
+            IncludeSource();
+
+            Assert.False(rules.ShouldOnBoard(_user));
+        }
+
+        [Fact]
+        public void BackupErrors_lists_a_file_that_failed()
+        {
+            IncludeSource();
+            File.WriteAllText(Path.Combine(_source, "ok.txt"), "fine");
+            string locked = Path.Combine(_source, "locked.txt");
+            File.WriteAllText(locked, "busy");
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                new WDBackupManager().BackupNow(_source, _destination);
+            }
+
+            BackupErrors errors = new BackupErrors();
+            Assert.Equal(1u, errors.Count(_source, _destination));
+            string source, file;
+            long directoryId, bytes;
+            int hr;
+            ulong failed;
+            errors.Error(0, out source, out file, out directoryId, out bytes, out hr, out failed);
+            Assert.Equal(_source, source);
+            Assert.Equal("locked.txt", file);
+            Assert.NotEqual(0, hr);
+            Assert.Equal(_source, new WDBackupManager().GetDirectory(_source, directoryId));
+        }
+
+        [Fact]
+        public void Retrieve_lists_the_store_and_copies_a_file_back_with_its_times()
+        {
+            IncludeSource();
+            string original = Path.Combine(_source, "a.txt");
+            File.WriteAllText(original, "one");
+            DateTime written = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(original, written);
+            new WDBackupManager().BackupNow(_source, _destination);
+
+            Retrieve retrieve = new Retrieve();
+            retrieve.SetSourceSession(_destination, _root);
+            BackupStores stores = retrieve.StoresOnSource();
+            Assert.Equal(1, stores.Count);
+            BackupStore store = stores[0];
+            Assert.Equal(Environment.MachineName, store.Machine, StringComparer.InvariantCultureIgnoreCase);
+
+            IItems items = store == null ? null : retrieve.Items(store.StorePath);
+            IItem found = null;
+            while (items.MoveNext())
+            {
+                if ("a.txt" == items.Current.Name)
+                {
+                    found = items.Current;
+                }
+            }
+            Assert.NotNull(found);
+            Assert.Equal(3ul, found.bytes);
+            Assert.Equal((ulong)written.ToFileTime(), found.Modified);
+
+            string back = Path.Combine(_root, "back");
+            Directory.CreateDirectory(back);
+            retrieve.SetDestinationSession(back, _root);
+            string target = Path.Combine(back, "restored", "a.txt");
+            Assert.False(retrieve.DestinationFileExists(target));
+            retrieve.Copy(found.FullName, target);
+            Assert.True(retrieve.DestinationFileExists(target));
+            Assert.Equal("one", File.ReadAllText(target));
+            Assert.Equal(written, File.GetLastWriteTimeUtc(target));
+        }
+
+        [Fact]
+        public void A_daily_schedule_is_read_back_and_deleted()
+        {
+            Environment.SetEnvironmentVariable("TASKSCHEDULER_STORE", Path.Combine(_root, "tasks.xml"));
+            try
+            {
+                IWDBackupManager2 manager = new WDBackupManager();
+                manager.ScheduleDaily(_source, _destination, 3, 30, 1);
+
+                ushort interval, hour, minute, days, weeks;
+                manager.GetSchedule(_source, _destination, out interval, out hour, out minute, out days, out weeks);
+                Assert.Equal(new ushort[] { 0, 3, 30, 0, 0 }, new[] { interval, hour, minute, days, weeks });
+                _SYSTEMTIME next;
+                manager.GetNextRunTime(_source, _destination, out next);
+                Assert.Equal(new ushort[] { 3, 30 }, new[] { next.wHour, next.wMinute });
+
+                manager.DeleteSchedule(_source, _destination);
+                Assert.ThrowsAny<Exception>(() => manager.GetNextRunTime(_source, _destination, out next));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TASKSCHEDULER_STORE", null);
+            }
+        }
+
+        [Fact]
+        public void Activation_is_refused_and_the_software_stays_unactivated()
+        {
+            IWDBackupManager2 manager = new WDBackupManager();
+
+            Assert.NotEqual(0, manager.ActivateSoftware("ABCDE-FGHIJ-KLMNO-PQRST", "user@example.com"));
+
+            int freeDays;
+            bool trialStarted, activated;
+            manager.GetActivationInfo(out freeDays, out trialStarted, out activated);
+            Assert.False(activated);
+        }
+    }
+}
