@@ -56,17 +56,35 @@ namespace WDBackupService
 
         /// <summary>
         /// Backs the source up to the destination now; returns when the backup has ended.
+        /// A source or destination the backup cannot find fails the call with
+        /// DirectoryNotFoundException (HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)).
         /// </summary>
         public void BackupNow(string bstrSource, string bstrDestination)
         {
+            // The backup reports a missing folder through these events, on the calling thread.
+            System.Threading.Thread caller = System.Threading.Thread.CurrentThread;
+            string missing = null;
+            SourceNotFoundHandler onSourceNotFound = (source) => { if (caller == System.Threading.Thread.CurrentThread) missing = bstrSource; };
+            DestinationNotFoundHandler onDestinationNotFound = (destination) => { if (caller == System.Threading.Thread.CurrentThread) missing = bstrDestination; };
+            WDBackupLibrary.BackupManager.SourceNotFound += onSourceNotFound;
+            WDBackupLibrary.BackupManager.DestinationNotFound += onDestinationNotFound;
             try
             {
                 WDBackupLibrary.BackupManager.OnBackupNow(bstrSource, bstrDestination);
+                if (null != missing)
+                {
+                    throw new System.IO.DirectoryNotFoundException(missing);
+                }
             }
             catch (Exception ex)
             {
                 Log("BackupNow", ex);
                 throw;
+            }
+            finally
+            {
+                WDBackupLibrary.BackupManager.SourceNotFound -= onSourceNotFound;
+                WDBackupLibrary.BackupManager.DestinationNotFound -= onDestinationNotFound;
             }
         }
 

@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using WDBackupService;
+using WDCollections;
 using Xunit;
+using Keys = WDBackupLibrary.BackupRules;
 
 namespace Security.Tests.BackupTask
 {
@@ -19,6 +22,17 @@ namespace Security.Tests.BackupTask
             Directory.Delete(_root, true);
         }
 
+        private static WDDictionary Parameters(params object[] pairs)
+        {
+            WDDictionary dictionary = new WDDictionary();
+            dictionary.Add(Keys.keyUser, Environment.UserName);
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                dictionary.Add((string)pairs[i], pairs[i + 1]);
+            }
+            return dictionary;
+        }
+
         private static int Run(params string[] args)
         {
             MethodInfo main = Assembly.Load("BackupTask").EntryPoint;
@@ -33,6 +47,11 @@ namespace Security.Tests.BackupTask
             Directory.CreateDirectory(source);
             Directory.CreateDirectory(destination);
             File.WriteAllText(Path.Combine(source, "a.txt"), "one");
+            // The rules the user interface sets for a scheduled backup of the folder.
+            IBackupRules rules = new BackupRules();
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
+                Keys.keyPath, source, Keys.keyDestination, destination, Keys.keyInclude, true, Keys.keyEnabled, true)));
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(Keys.keyScheduled, true)));
 
             Assert.Equal(0, Run(source, destination));
             string store = Directory.GetDirectories(Directory.GetDirectories(Path.Combine(destination, "DALMEVIA SmartWare.swstor")).Single()).Single();
