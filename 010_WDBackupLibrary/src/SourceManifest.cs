@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using WDUtilities;
 using ValbeTro;
 using ValteFen.Functions;
-using WDActivation;
 using System.Configuration;
 using MIVIRIO;
 
@@ -97,7 +96,9 @@ namespace WDBackupLibrary
                             // "a\" and "a/" therefore all map to the same row. Tokens that are
                             // empty after trimming are skipped and do not add a level.
                             string token = tokens[i].TrimEnd('\\', '/');
-                            if (!string.IsNullOrEmpty(token))
+                            // On Linux the first token of an absolute path is its root, which is empty; it is
+                            // kept as the level "\", so a stored path starts at the root.
+                            if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
                                 string path = String.Format("{0}\\", token);
                                 commandSelect.Parameters["@Name"].Value = path;
@@ -162,7 +163,9 @@ namespace WDBackupLibrary
                         for (int i = 0; i < nCount; i++)
                         {
                             string token = tokens[i].TrimEnd('\\', '/');
-                            if (!string.IsNullOrEmpty(token))
+                            // On Linux the first token of an absolute path is its root, which is empty; it is
+                            // kept as the level "\", so a stored path starts at the root.
+                            if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                             {
                                 string path = String.Format("{0}\\", token);
                                 commandSelect.Parameters["@Name"].Value = path;
@@ -1577,7 +1580,9 @@ namespace WDBackupLibrary
                     for (int i = 0; i < nCount; i++)
                     {
                         string token = tokens[i].TrimEnd('\\', '/');
-                        if (!string.IsNullOrEmpty(token))
+                        // On Linux the first token of an absolute path is its root, which is empty; it is
+                        // kept as the level "\", so a stored path starts at the root.
+                        if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                         {
                             string path = String.Format("{0}\\", token);
                             commandSelect.Parameters["@Name"].Value = path;
@@ -1627,7 +1632,9 @@ namespace WDBackupLibrary
                     for (int i = 0; i < nCount; i++)
                     {
                         string token = tokens[i].TrimEnd('\\', '/');
-                        if (!string.IsNullOrEmpty(token))
+                        // On Linux the first token of an absolute path is its root, which is empty; it is
+                        // kept as the level "\", so a stored path starts at the root.
+                        if (!string.IsNullOrEmpty(token) || (0 == i && '/' == System.IO.Path.DirectorySeparatorChar))
                         {
                             string path = String.Format("{0}\\", token);
                             commandSelect.Parameters["@Name"].Value = path;
@@ -1982,6 +1989,15 @@ namespace WDBackupLibrary
                 return path;
             }
         }
+        /// <summary>
+        /// A whole source or destination path is one token, the same way GetBackupCounts,
+        /// GetErrors and SetTallied look it up.
+        /// </summary>
+        public static long GetPathID(string source, string path)
+        {
+            return GetPathID(source, new string[] { path });
+        }
+
         // insert file record, don't update the backup info
         public static long InsertFile(string source, long pathID, string file)
         {
