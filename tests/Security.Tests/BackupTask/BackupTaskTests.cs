@@ -44,6 +44,7 @@ namespace Security.Tests.BackupTask
         {
             string source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
             string destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
+            string volume = Path.GetPathRoot(source);
             Directory.CreateDirectory(source);
             Directory.CreateDirectory(destination);
             File.WriteAllText(Path.Combine(source, "a.txt"), "one");
@@ -52,12 +53,16 @@ namespace Security.Tests.BackupTask
             Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
                 Keys.keyPath, source, Keys.keyDestination, destination, Keys.keyInclude, true, Keys.keyEnabled, true)));
             Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(Keys.keyScheduled, true)));
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
+                Keys.keySource, volume, Keys.keyDestination, destination, Keys.keyCategoryBackup, false,
+                Keys.keyEnabled, true, Keys.keyScheduled, true, Keys.keySessionConfigPath, source)));
 
-            Assert.Equal(0, Run(source, destination));
+            Assert.Equal(0, Run(volume, destination));
             string store = Directory.GetDirectories(Directory.GetDirectories(Path.Combine(destination, "DALMEVIA SmartWare.swstor")).Single()).Single();
-            Assert.Equal("one", File.ReadAllText(Path.Combine(store, "a.txt")));
+            Assert.Equal("one", File.ReadAllText(Path.Combine(store, source.Substring(volume.Length), "a.txt")));
 
-            Assert.True(Run(source, Path.Combine(_root, "missing") + Path.DirectorySeparatorChar) < 0);
+            // HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)
+            Assert.Equal(unchecked((int)0x80070003), Run(volume, Path.Combine(_root, "missing") + Path.DirectorySeparatorChar));
         }
     }
 }

@@ -17,6 +17,7 @@ namespace Security.Tests.WDBackupService
     {
         private readonly string _root;
         private readonly string _source;
+        private readonly string _volume;
         private readonly string _destination;
         private readonly string _user = "user" + Guid.NewGuid().ToString("N");
 
@@ -25,6 +26,8 @@ namespace Security.Tests.WDBackupService
             _root = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
             _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
             _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
+            // A backup source is a volume; the rules pick the folders on it.
+            _volume = Path.GetPathRoot(_source);
             Directory.CreateDirectory(_source);
             Directory.CreateDirectory(_destination);
         }
@@ -56,13 +59,24 @@ namespace Security.Tests.WDBackupService
                 Keys.keyPath, _source, Keys.keyDestination, _destination, Keys.keyInclude, true, Keys.keyEnabled, true)));
             Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(Keys.keyScheduled, true)));
             Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
-                Keys.keySource, _source, Keys.keyDestination, _destination, Keys.keyCategoryBackup, false, Keys.keyEnabled, true,
+                Keys.keySource, _volume, Keys.keyDestination, _destination, Keys.keyCategoryBackup, false, Keys.keyEnabled, true,
                 Keys.keyScheduled, true, Keys.keySessionConfigPath, _source)));
         }
 
-        private string Store
+        /// <summary>
+        /// The volume's store in the destination.
+        /// </summary>
+        private string VolumeStore
         {
             get { return Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single(); }
+        }
+
+        /// <summary>
+        /// The copy of the source folder inside the volume's store.
+        /// </summary>
+        private string Store
+        {
+            get { return Path.Combine(VolumeStore, _source.Substring(_volume.Length)); }
         }
 
         [Fact]
@@ -74,7 +88,7 @@ namespace Security.Tests.WDBackupService
             File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
 
             IWDBackupManager2 manager = new WDBackupManager();
-            manager.BackupNow(_source, _destination);
+            manager.BackupNow(_volume, _destination);
 
             Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
             Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
@@ -101,20 +115,20 @@ namespace Security.Tests.WDBackupService
             File.WriteAllText(locked, "busy");
             using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
-                new WDBackupManager().BackupNow(_source, _destination);
+                new WDBackupManager().BackupNow(_volume, _destination);
             }
 
             BackupErrors errors = new BackupErrors();
-            Assert.Equal(1u, errors.Count(_source, _destination));
+            Assert.Equal(1u, errors.Count(_volume, _destination));
             string source, file;
             long directoryId, bytes;
             int hr;
             ulong failed;
             errors.Error(0, out source, out file, out directoryId, out bytes, out hr, out failed);
-            Assert.Equal(_source, source);
+            Assert.Equal(_volume, source);
             Assert.Equal("locked.txt", file);
             Assert.NotEqual(0, hr);
-            Assert.Equal(_source, new WDBackupManager().GetDirectory(_source, directoryId));
+            Assert.Equal(_source, new WDBackupManager().GetDirectory(_volume, directoryId));
         }
 
         [Fact]
@@ -125,7 +139,7 @@ namespace Security.Tests.WDBackupService
             File.WriteAllText(original, "one");
             DateTime written = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(original, written);
-            new WDBackupManager().BackupNow(_source, _destination);
+            new WDBackupManager().BackupNow(_volume, _destination);
 
             Retrieve retrieve = new Retrieve();
             retrieve.SetSourceSession(_destination, _root);
@@ -134,7 +148,8 @@ namespace Security.Tests.WDBackupService
             BackupStore store = stores[0];
             Assert.Equal(Environment.MachineName, store.Machine, StringComparer.InvariantCultureIgnoreCase);
 
-            IItems items = store == null ? null : retrieve.Items(store.StorePath);
+            Assert.Equal(_volume, store.Volume);
+            IItems items = retrieve.Items(Path.Combine(store.StorePath, _source.Substring(_volume.Length)));
             IItem found = null;
             while (items.MoveNext())
             {
