@@ -622,7 +622,7 @@ namespace QuateLix
                 {
                     try
                     {
-                        _backupManager = (WDBackupManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("81213AB4-5937-4340-88CD-66B4BC80DF73")));
+                        _backupManager = new WDBackupManager();
                     }
                     catch (Exception ex)
                     {
@@ -643,7 +643,7 @@ namespace QuateLix
                 {
                     try
                     {
-                        _driveManager = (WDDriveManager.DriveManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("2E3EA04A-5ECA-47C0-9CD1-AEFDF7BEFC20")));
+                        _driveManager = new WDDriveManager.DriveManager();
                     }
                     catch (Exception ex)
                     {
@@ -910,6 +910,18 @@ namespace QuateLix
             {
                 ApplicationLog.Instance.LogEvent(ex.ToString());
             }
+        }
+
+        /// <summary>
+        /// Loads the activation state from the backup service on a worker task (GetActivationInfo
+        /// may block for minutes), then lets the tabs and the trial countdown see it.
+        /// </summary>
+        private void SetUpActivationInfo()
+        {
+            GetActivationInfo();
+            this.OnPropertyChanged("IsDeviceSelectedForBackup");
+            this.OnPropertyChanged("IsDeviceSelected");
+            this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(CheckFreeTrialCountdown));
         }
 
         public void CheckFreeTrialCountdown()
@@ -1398,6 +1410,9 @@ namespace QuateLix
 
         public static void SwitchDropboxAccount(QuateLix.Settings.Software.DropboxAuthenticatedDelegate onAuthenticated)
         {
+            App app = App.Current as App;
+            Window window = app.MainWindow;
+            Task.Factory.StartNew(() => app.asyncSwitchDropboxAccount(window.Dispatcher, window, CloudDrive, null, onAuthenticated));
         }
 
         private Action<Dispatcher, Window, WdDrive, WdDrive, QuateLix.Settings.Software.DropboxAuthenticatedDelegate>
@@ -1468,6 +1483,9 @@ namespace QuateLix
 
         public static void SwitchBaiduAccount(QuateLix.Settings.Software.BaiduAuthenticatedDelegate onAuthenticated = null)
         {
+            App app = App.Current as App;
+            Window window = app.MainWindow;
+            Task.Factory.StartNew(() => app.asyncSwitchBaiduAccount(window.Dispatcher, window, CloudDrive, null, onAuthenticated));
         }
 
         private Action<Dispatcher, Window, WdDrive, WdDrive, QuateLix.Settings.Software.BaiduAuthenticatedDelegate>

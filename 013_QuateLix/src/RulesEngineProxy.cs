@@ -22,9 +22,7 @@ namespace QuateLix
                 // instance.
                 if (null == _rules)
                 {
-                    Rules = (BackupRules) Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(
-                            new Guid("59484148-65C9-4467-A092-3F8380023772")));
+                    Rules = new BackupRules();
                 }
                 return _rules; 
             }
@@ -33,9 +31,7 @@ namespace QuateLix
 
         public void LoadRules()
         {
-            Rules = (BackupRules)Activator.CreateInstance(
-                Type.GetTypeFromCLSID(
-                    new Guid("59484148-65C9-4467-A092-3F8380023772")));
+            Rules = new BackupRules();
         }
 
         public bool DeleteRules(string destination)
@@ -43,9 +39,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("Destination", destination);
                 // The rule is given a category value here even though only a destination is being
@@ -91,9 +85,7 @@ namespace QuateLix
             }
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", Environment.UserName);
                 data.Add("Source Path", desiredRetrieveFolder);
@@ -119,9 +111,7 @@ namespace QuateLix
             {
                 try
                 {
-                    var data = (WDDictionary)Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(
-                            new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                    var data = new WDDictionary();
                     data.RemoveAll();
                     data.Add("User", userName);
                     data.Add("Source", sourceVolume);
@@ -152,9 +142,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);
@@ -210,9 +198,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);
@@ -236,9 +222,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);
@@ -312,9 +296,7 @@ namespace QuateLix
             bool? bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source Path", sourcePath);
@@ -417,9 +399,7 @@ namespace QuateLix
                                 break;
                         }
                     }
-                    var data = (WDDictionary)Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(
-                            new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                    var data = new WDDictionary();
                     data.RemoveAll();
                     data.Add("User", userName);
                     data.Add("Source Path", sourcePath);
@@ -497,9 +477,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source Path", sourcePath);
@@ -526,9 +504,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Scheduled", bScheduled);
@@ -548,9 +524,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 WorkflowResult res = 
                     Rules.ExecuteRule("CacheFileFolderRevert", data);
@@ -569,9 +543,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 WorkflowResult res =
                     Rules.ExecuteRule("CanFileFolderApplyOrRevert", data);
@@ -624,9 +596,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);

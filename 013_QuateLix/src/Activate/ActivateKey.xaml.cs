@@ -104,9 +104,8 @@ namespace QuateLix.Activate
       {
          try
          {
-            // Creates the backup service COM object from its class ID. If creation or the call
-            // throws, the catch below reports it and Next is never run.
-            WDBackupService.IWDBackupManager2 ibackupmgr = (WDBackupService.WDBackupManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("81213AB4-5937-4340-88CD-66B4BC80DF73")));
+            // Creates the backup service's manager. If creation or the call throws, the catch below reports it and Next is never run.
+            WDBackupService.IWDBackupManager2 ibackupmgr = new WDBackupService.WDBackupManager();
             // The key is sent exactly as typed, dashes included.
             this.ResultCode = ibackupmgr.ActivateSoftware(this.PART_Key.Text, this.PART_Email.Text);
 

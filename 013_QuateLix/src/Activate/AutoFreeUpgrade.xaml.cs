@@ -234,11 +234,9 @@ namespace QuateLix.Activate
                     return;
                 
                 #region DLL Activation Hookup
-                // The object is created through COM by class id. Any failure here, including in
-                // the call itself, goes to ShowException, and then neither the result event nor
+                // Any failure here, including in the call itself, goes to ShowException, and then neither the result event nor
                 // Next runs.
-                WDBackupService.IWDBackupManager2 backup = (WDBackupService.WDBackupManager)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(Guid.Parse("81213AB4-5937-4340-88CD-66B4BC80DF73")));
+                WDBackupService.IWDBackupManager2 backup = new WDBackupService.WDBackupManager();
                 ResultCode = backup.ActivateFreeUpgrade(PART_FirstName.Text, PART_LastName.Text, PART_Email.Text,
                                         string.IsNullOrEmpty(SelectedDrive.PID) ? string.Empty : SelectedDrive.PID,
                                         string.IsNullOrEmpty(SelectedDrive.ModelNumber) ? string.Empty : SelectedDrive.ModelNumber,

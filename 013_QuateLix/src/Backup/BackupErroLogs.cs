@@ -40,7 +40,7 @@ namespace QuateLix.Backup {
 
         public BackupErrorsList(string source, string destination) {
             //  instantiate the utility's COM instance...
-            Errors = (BackupErrors)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("27F6C88F-7ED8-4BBD-9129-D5187563B1B1")));
+            Errors = new BackupErrors();
             _count = Errors.Count(source, destination);
 
             // The array starts all null; a null slot means "not fetched yet".

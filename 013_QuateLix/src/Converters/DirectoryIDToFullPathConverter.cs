@@ -36,9 +36,7 @@ namespace QuateLix.Converters
                     string directory = string.Empty;
                     try
                     {
-                        var backupManager = (WDBackupManager)Activator.CreateInstance(
-                            Type.GetTypeFromCLSID(
-                                new Guid("81213AB4-5937-4340-88CD-66B4BC80DF73")));
+                        var backupManager = new WDBackupManager();
                         directory = backupManager.GetDirectory(Volume, LastDirectoryID);
                     }
                     catch (Exception ex)

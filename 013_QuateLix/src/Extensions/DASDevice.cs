@@ -23,6 +23,14 @@ namespace QuateLix.Extensions
     public class DASDevice : WdDrive
     {
         /// <summary>
+        /// A drive the drive manager lists; its partitions are loaded by DevicePartitions.
+        /// </summary>
+        public DASDevice(ApolloDrive drive)
+            : base(drive)
+        {
+        }
+
+        /// <summary>
         /// Constructor
         /// </summary>
         public DASDevice(WdDrive src, PartitionInfo partition)

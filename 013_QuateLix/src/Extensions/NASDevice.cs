@@ -100,6 +100,14 @@ namespace QuateLix.Extensions
 			};
 
 		#region Constructor
+		/// <summary>
+		/// A NAS the drive manager lists; the device opens and owns its session.
+		/// </summary>
+		public NASDevice(WDDriveManager.NASDrive drive) : base(drive)
+		{
+			OwnsSession = true;
+		}
+
 		public NASDevice(WDDM.WdDrive src, WDDM.PartitionInfo partition) : base(src, partition)
 		{
 			OwnsSession = true;

@@ -474,10 +474,8 @@ namespace QuateLix.Extensions
         public static int GetRemainingLicenses(this WdDrive device)
         {
             int RemainingLicenses = 0;
-            // Creates the backup manager as a COM object from a fixed CLSID. It is created anew on
-            // every call and is never cached.
-            Type t = System.Type.GetTypeFromCLSID(new Guid("81213AB4-5937-4340-88CD-66B4BC80DF73"));
-            WDBackupService.WDBackupManager backupManager = (WDBackupService.WDBackupManager)Activator.CreateInstance(t);
+            // The backup manager is created anew on every call and is never cached.
+            WDBackupService.WDBackupManager backupManager = new WDBackupService.WDBackupManager();
 
             string licenseString;
             int errorCode;

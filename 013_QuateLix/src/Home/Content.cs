@@ -58,6 +58,35 @@ namespace QuateLix.Home
         private BackgroundWorker statisticsWorker;
         private BackgroundWorker ecoSystemWorker;
 
+        public Content()
+        {
+            // The device workers, the lock they share and the safe remove handler are in place
+            // before the XAML loads, because OnInitialized starts the workers.
+            this.syncDevices = new object();
+            this._workingSetDAS = new List<WdDrive>();
+            this._workingSetNAS = new List<WdDrive>();
+            this.asyncDASDeviceChanged = AsyncDASDeviceChanged;
+            this.asyncNASDeviceChanged = AsyncNASDeviceChanged;
+            this.asyncDropboxDeviceChanged = AsyncDropboxDeviceChanged;
+            this.asyncBaiduDeviceChanged = AsyncBaiduDeviceChanged;
+            this.asyncSetUsedCapacity = AsyncSetUsedCapacity;
+            this.SafeRemove = this.OnSafeRemoveDrive;
+
+            InitializeComponent();
+
+            this.PART_Ecosystem.ItemsSource = App.EcoSystem;
+
+            // The drive menus (DASDevice, NASDevice, LocalSourceDevice, DropboxDevice) route their
+            // commands to the stack they were opened on, which sits inside this content.
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.Explorer, this.OnExplorer, this.CanExecuteExplorer));
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.Properties, this.OnProperties, this.CanExecuteProperties));
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.SafeRemove, this.OnSafeRemove));
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.Dashboard, this.OnDashboard));
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.MapDriveLetter, this.OnMapDriveLetter, this.CanExecuteMapDriveLetter));
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.CreateShortcut, this.OnCreateShortcut, this.CanExecuteCreateShortcut));
+            this.CommandBindings.Add(new CommandBinding(CommandLibrary.Alerts, this.OnAlerts, this.CanExecuteAlerts));
+        }
+
         protected void OnPropertyChanged(string name)
         {
             PropertyChangedEventHandler handler = PropertyChanged;
@@ -1530,12 +1559,71 @@ namespace QuateLix.Home
             }
         }
 
+        private static void AsyncDASDeviceChanged(Dispatcher dispatcher, DriveManager driveManager, Content content)
+        {
+            bool lockTaken = false;
+            try
+            {
+                Monitor.TryEnter(content._workingSetDAS, 0, ref lockTaken);
+                if (lockTaken)
+                {
+                    try
+                    {
+                        List<WdDrive> currentSet = new List<WdDrive>();
+                        IApolloDrives drives = driveManager.Drives;
+                        if (drives != null && drives.Count > 0)
+                        {
+                            foreach (IApolloDrive drive in drives)
+                            {
+                                WdDrive device = new DASDevice(drive as ApolloDrive);
+                                currentSet.Add(device);
+                            }
+                        }
+                        content.DoDeviceChanged(dispatcher, currentSet, content._workingSetDAS, content);
+                    }
+                    catch (Exception exc)
+                    {
+                        ApplicationLog.Instance.LogEvent("Home.Content.asyncDASDeviceChanged - " + exc.ToString());
+                    }
+                }
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(content._workingSetDAS);
+                }
+            }
+        }
+
         private static void AsyncDropboxDeviceChanged(Dispatcher dispatcher, DriveManager driveManager, Content content)
         {
+            try
+            {
+                // The account is one device for the life of the window; its session follows the
+                // partition App.DropboxPartition names.
+                DropboxDevice device = new DropboxDevice();
+                device.PropertyChanged += content.OnDropboxDrivePropertyChanged;
+                content.DoDeviceChanged(dispatcher, new List<WdDrive> { device }, new List<WdDrive>(), content);
+            }
+            catch (Exception exc)
+            {
+                ApplicationLog.Instance.LogEvent("Home.Content.asyncDropboxDeviceChanged - " + exc.ToString());
+            }
         }
 
         private static void AsyncBaiduDeviceChanged(Dispatcher dispatcher, DriveManager driveManager, Content content)
         {
+            try
+            {
+                BaiduDevice device = new BaiduDevice();
+                device.PropertyChanged += content.OnBaiduDrivePropertyChanged;
+                content.DoDeviceChanged(dispatcher, new List<WdDrive> { device }, new List<WdDrive>(), content);
+            }
+            catch (Exception exc)
+            {
+                ApplicationLog.Instance.LogEvent("Home.Content.asyncBaiduDeviceChanged - " + exc.ToString());
+            }
         }
 
         private static void AsyncSetUsedCapacity(DiskGaugeStack stack)

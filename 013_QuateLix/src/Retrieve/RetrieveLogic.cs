@@ -1119,9 +1119,7 @@ namespace QuateLix.Retrieve
         {
             NotificationAutomationId = 3999;
             NotificationAutomationName = "RetrieveNotification";
-            // The Retrieve service is a COM object created from its class id; this throws if it is
-            // not registered.
-            Retrieve = (WDBackupService.Retrieve)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("279EC379-63FD-4F19-9069-882068B1B074")));
+            Retrieve = new WDBackupService.Retrieve();
         } 
 
         protected System.Windows.DataTemplate _listViewNameTemplate;

@@ -448,20 +448,15 @@ namespace QuateLix.Statistics
 				long bytes = 0L;
 				long files = 0L;
 
-				WDBackupService.Retrieve retrieve = (WDBackupService.Retrieve)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("279EC379-63FD-4F19-9069-882068B1B074")));
+				WDBackupService.Retrieve retrieve = new WDBackupService.Retrieve();
 				try
 				{
 					retrieve.OtherBackups(s, d, App.ConfigPath, out files, out bytes);
 				}
 				finally
 				{
-					// Release the COM object even when OtherBackups throws, so the reference is
-					// not held until finalization.
-					if (retrieve != null)
-					{
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(retrieve);
-						retrieve = null;
-					}
+					// Drop the reference even when OtherBackups throws.
+					retrieve = null;
 				}
 
 				x.BytesTally = (ulong)bytes;
@@ -745,6 +740,25 @@ namespace QuateLix.Statistics
 		private static WDBackupService.QuickTally QuickTally = null;
 		private static WDBackupService.BackupStatistics BackupStatistics = null;
 		private static WDBackupService.WDBackupManager BackupManager = null;
+
+		/// <summary>
+		/// Creates the entry list and subscribes to the service's tally, statistics and backup
+		/// status events. Callers hold the GaugeStatistics type lock and call it once.
+		/// </summary>
+		private static void Initialize()
+		{
+			_statistics = new List<GaugeStatistics>();
+
+			QuickTally = new WDBackupService.QuickTally();
+			QuickTally.OpenTally += OnVolumeTallyActive;
+			QuickTally.AddTally += OnTally;
+
+			BackupStatistics = new WDBackupService.BackupStatistics();
+			BackupStatistics.Statistics += OnStatistics;
+
+			BackupManager = new WDBackupService.WDBackupManager();
+			WDBackupService.WDBackupManager.BackupStatus += OnBackupStatus;
+		}
 
 		/// <summary>
 		/// Returns false when no source-only entry exists for the volume, or when the lookup
