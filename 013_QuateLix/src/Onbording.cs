@@ -193,6 +193,28 @@ namespace QuateLix
       }
     }
 
+    /// <summary>
+    /// Shows the drive selection page, then lists the attached and network drives and starts the
+    /// refresh loop (once) that keeps the partitions current and auto-selects a destination.
+    /// </summary>
+    private void DoDriveSelection()
+    {
+      CurrentPageType = PageType.Page_SelectBackupDrive;
+      PART_Content.ContentTemplate = FindResource("SelectDevice") as DataTemplate;
+      PART_Title.Text = LocaleMgr.Instance.LookupString("SELECTBACKUPPLAN_BACKUP_DRIVE_TITLE");
+
+      OnDASDeviceChanged();
+      OnNASDeviceChanged();
+
+      if (null == _ecoSystemWorker)
+      {
+        _ecoSystemWorker = new BackgroundWorker();
+        _ecoSystemWorker.DoWork += OnEcoSystemRefresh;
+        _ecoSystemWorker.RunWorkerAsync();
+      }
+      System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+    }
+
     private void OnCancel(object sender, RoutedEventArgs e)
     {
       App.UpgradeResult = QuateLix.Activate.ActivationResult.Cancel;
@@ -288,6 +310,34 @@ namespace QuateLix
       {
         // Requery runs even after an exception, so Next and Back re-evaluate.
         System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+      }
+    }
+
+    private void OnDASDeviceChanged()
+    {
+      lock (_workingSetDAS)
+      {
+        try
+        {
+          // enumerate the drives
+          List<WdDrive> currentSetDAS = new List<WdDrive>();
+
+          IApolloDrives drives = DriveManager.Drives;
+          if (null != drives && drives.Count > 0)
+          {
+            foreach (IApolloDrive drive in drives)
+            {
+              WdDrive das = new DASDevice(drive as ApolloDrive);
+              currentSetDAS.Add(das);
+            }
+          }
+
+          _workingSetDAS = DoDeviceChanged(currentSetDAS, _workingSetDAS);
+        }
+        catch (Exception ex)
+        {
+          ApplicationLog.Instance.LogEvent("OnBording.OnDASDeviceChanged - " + ex.ToString());
+        }
       }
     }
 
