@@ -40,7 +40,7 @@ namespace QuateLix.Utilities
         /// negative values, is shown in KB, so 512 bytes with format "#0" shows as "1 KB" after
         /// rounding.
         /// </summary>
-        internal static string TotalString(double TotalBytes, string format, bool bAddUnits)
+        public static string TotalString(double TotalBytes, string format, bool bAddUnits)
         {
             // Fallback text only; every branch below overwrites it.
             string totalBytes = string.Format("0 {0}", bAddUnits? LocaleMgr.Instance.LookupString("GENERIC_UNIT_KB"): string.Empty);
@@ -69,12 +69,12 @@ namespace QuateLix.Utilities
             return totalBytes;
         }
 
-        internal static string TotalString(double TotalBytes, string format)
+        public static string TotalString(double TotalBytes, string format)
         {
             return TotalString(TotalBytes, format, true);
         }
 
-        internal static string TotalString(double TotalBytes)
+        public static string TotalString(double TotalBytes)
         {
             return TotalString(TotalBytes, "#0");
         }
