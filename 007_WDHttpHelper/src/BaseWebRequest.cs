@@ -169,9 +169,9 @@ namespace WDHttpHelper
             // An error occurred
             try
             {
-                // Checks run in order: error, then cancellation, then success, so a cancelled call
-                // that also carries an error reports the error.
-                if (e.Error != null)
+                // WebClient reports a cancelled call with a RequestCanceled error as well, so the
+                // error branch is taken only when the call was not cancelled.
+                if (e.Error != null && !e.Cancelled)
                 {
                     if (e.Error is WebException)
                     {
