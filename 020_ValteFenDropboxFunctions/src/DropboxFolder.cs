@@ -52,13 +52,13 @@ namespace ValteFenDropbox.Functions
         public DropboxFolder(string name, IFolder parent)
         {
             // We need to terminate with a directory seperator as part of the contract
-            if (name.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            if (name.EndsWith("\\"))
             {
                 // no-op
             }
             else
             {
-                name += Path.DirectorySeparatorChar;
+                name += '\\';
             }
 
             Name = name;
@@ -149,13 +149,13 @@ namespace ValteFenDropbox.Functions
             Session = session;
 
             // We need to terminate with a directory seperator as part of the contract
-            if (name.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            if (name.EndsWith("\\"))
             {
                 // no-op
             }
             else
             {
-                name += Path.DirectorySeparatorChar;
+                name += '\\';
             }
 
             // Conversion happens after the separator is appended, so the converted path keeps the
