@@ -85,7 +85,7 @@ namespace WDBackupService
             {
                 return;
             }
-            BackupCategoryCounts s = SourceManifest.GetStatistics(source, user, source, source);
+            BackupCategoryCounts s = SourceManifest.GetStatistics(source, user, destination, destination);
             BackupCategoryCounts d = SourceManifest.GetStatistics(source, user, destination, null);
             uint initial = SourceManifest.GetTallied(source, destination);
             handler(user, source, destination, initial,
