@@ -75,7 +75,7 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// The source's manifest gives the counts: on the source (tallied, _S) and on the
+        /// The source's manifest gives the counts: found for backup to the destination (_S), on the
         /// destination (backed up, _D), and the categories whose first backup has ended.
         /// </summary>
         private void FireStatistics(string user, string source, string destination)
