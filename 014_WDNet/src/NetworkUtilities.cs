@@ -8,7 +8,7 @@ namespace WDNet
 {
 #pragma warning disable 169
     #region Native calling interface
-    static class NativeMethods
+    static partial class NativeMethods
     {
         #region Win32 API Errors
         public const uint ERROR_SUCCESS = 0;

@@ -27,6 +27,17 @@ namespace Security.Tests.ElsaVio
         }
     }
 
+    /// <summary>
+    /// ElsaVio encodes its queries with System.Web, and on Mono System.Web's first use puts its
+    /// own configuration in place of the program's: appSettings read empty from then on. Tests
+    /// in this collection run on their own after all the others.
+    /// </summary>
+    [CollectionDefinition("System.Web", DisableParallelization = true)]
+    public class SystemWebCollection
+    {
+    }
+
+    [Collection("System.Web")]
     public class ElsaVioTests
     {
         [Fact]
