@@ -3,14 +3,8 @@ using System.Windows;
 using System.Threading;
 using MIVIRIO;
 using WDUpdateUI;
-using QuateLix.Popups;
-using QuateLix.Pages;
 using QuateLix.Utilities;
-using QuateLix.RemoteAccess.WC;
-using QuateLix.RemoteAccess.Dropbox;
-using QuateLix.RemoteAccess.Google;
 using QuateLix.Controls;
-using QuateLix.RemoteAccess.WD;
 
 namespace QuateLix {
     /// <summary>

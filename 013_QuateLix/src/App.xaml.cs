@@ -23,7 +23,6 @@ using System.Runtime.InteropServices;
 using WDActivation;
 using QuateLix.Activate;
 using QuateLix.Controls;
-using QuateLix.Themes;
 using QuateLix.Extensions;
 using QuateLix.Statistics;
 using QuateLix.Utilities;

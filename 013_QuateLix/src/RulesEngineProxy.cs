@@ -307,7 +307,7 @@ namespace QuateLix
         /// children differ from the folder, and false for anything else, including errors.
         /// </summary>
         public bool? IsFileFolderIncluded(string userName, string sourcePath,
-            string sourceFile, FileAttributes srcAttributes, string destination, bool bCategoryBackup)
+            string sourceFile, ValteFen.Functions.ItemAttributes srcAttributes, string destination, bool bCategoryBackup)
         {
             bool? bRes = false;
             try

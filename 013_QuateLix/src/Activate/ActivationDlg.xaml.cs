@@ -37,6 +37,14 @@ namespace QuateLix.Activate
 				OnActivate));
 
 			base.CommandBindings.Add(new CommandBinding(
+				CommandLibrary.Buy,
+				OnBuy));
+
+			base.CommandBindings.Add(new CommandBinding(
+				CommandLibrary.TryForFree,
+				OnTryForFree));
+
+			base.CommandBindings.Add(new CommandBinding(
 				CommandLibrary.Upgrade,
 				OnUpgrade));
 
@@ -66,14 +74,18 @@ namespace QuateLix.Activate
 			PerformAction();
 		}
 
-		/// <summary>
-		/// Only Activate and Upgrade run a command. Any other starting option leaves the content as
-		/// it is.
-		/// </summary>
 		protected void PerformAction()
 		{
 			switch (_startingOption)
 			{
+				case ActivationOption.Try:
+					DoCommand(CommandLibrary.TryForFree);
+					break;
+
+				case ActivationOption.Buy:
+					DoCommand(CommandLibrary.Buy);
+					break;
+
 				case ActivationOption.Activate:
 					DoCommand(CommandLibrary.Activate);
 					break;
@@ -94,6 +106,14 @@ namespace QuateLix.Activate
 
 		private void OnTryForFree(object sender, RoutedEventArgs e)
 		{
+			_selectedOption = ActivationOption.Try;
+			WDBackupService.IWDBackupManager2 mgr = new WDBackupService.WDBackupManager() as WDBackupService.IWDBackupManager2;
+			mgr.StartFreeTrial();
+
+			App.UpgradeResult = ActivationResult.Success;
+			App.ShowActivationMessage(LocaleMgr.Instance.LookupString("ACTIVATION_FREE_TRIAL_BEGINS_TITLE"),
+									  SmartWareLocaleMgr.Instance.LookupString("ACTIVATION_FREE_TRIAL_BEGINS_DESC"));
+			DoCommand(CommandLibrary.Next);
 		}
 
 		private void OnActivate(object sender, RoutedEventArgs e)
@@ -106,6 +126,9 @@ namespace QuateLix.Activate
 
 		private void OnBuy(object sender, RoutedEventArgs e)
 		{
+			_selectedOption = ActivationOption.Buy;
+			this.PART_Content.ContentTemplate = FindResource("Buy") as DataTemplate;
+			Buy.OnActivationResult += App.DoActivationResult;
 		}
 
 		private void OnUpgrade(object sender, RoutedEventArgs e)

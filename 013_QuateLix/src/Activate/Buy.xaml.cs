@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Runtime.InteropServices;
 using mshtml;
-using NativeMethods;
 using System.Windows.Threading;
 using QuateLix.Controls;
 using LormeVia;

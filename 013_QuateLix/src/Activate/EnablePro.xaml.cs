@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using NativeMethods;
 using System.Windows.Threading;
 using QuateLix.Controls;
 using System.Windows.Interop;
@@ -101,10 +100,12 @@ namespace QuateLix.Activate
 
         private void OnTryForFree(object sender, RoutedEventArgs e)
         {
+            DoCommand(CommandLibrary.TryForFree);
         }
 
         private void OnBuy(object sender, RoutedEventArgs e)
         {
+            DoCommand(CommandLibrary.Buy);
         }
 
         private void OnActivate(object sender, RoutedEventArgs e)

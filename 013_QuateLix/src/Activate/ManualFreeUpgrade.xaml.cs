@@ -9,7 +9,6 @@ using LormeVia;
 using QuateLix.Controls;
 using QuateLix.Utilities;
 using WDUtilities;
-using WDUtilities.Dispatchers;
 using WDActivation;
 
 #endregion // using

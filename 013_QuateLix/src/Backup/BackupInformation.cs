@@ -1,8 +1,6 @@
 using QuateLix.Controls;
 using System.ComponentModel;
 using System.Windows.Threading;
-using QuateLix.Configuration;
-using QuateLix.Controls.Configuration;
 using QuateLix.Dialogs;
 using QuateLix.Properties;
 using WDDM;

@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 using QuateLix.Properties;
 using LormeVia;
 using QuateLix.Controls;
-using QuateLix.Configuration;
 using QuateLix.Dialogs;
 
 namespace QuateLix.Backup

@@ -8,9 +8,6 @@ using QuateLix.Settings;
 
 
 using QuateLix.Controls;
-using DAS = ValteFen.DeviceAdmin.DeviceAdminService;
-using QuateLix.Preferences.Tools;
-using QuateLix.Drive.Configure;
 using QuateLix.Extensions;
 using QuateLix.Backup.FileFolder;
 

@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 
 using QuateLix.Extensions;
 
-using WdPreferences;
 
 #endregion
 

@@ -13,6 +13,7 @@ using QuateLix.Properties;
 using System.IO;
 using LormeVia;
 using WDUtilities;
+using QuateLix.Utilities;
 
 namespace QuateLix.Dialogs
 {

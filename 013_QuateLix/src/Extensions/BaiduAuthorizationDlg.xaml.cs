@@ -9,7 +9,6 @@ using QuateLix.Dialogs;
 using ValteFen.Factories;
 using ValteFen.Functions;
 using WDUtilities;
-using WDUtilities.Filesystem;
 using System.Windows.Threading;
 using QuateLix.Utilities;
 using System.Timers;

@@ -13,7 +13,6 @@ using WDDM;
 using QuateLix.Utilities;
 using ValteFen.Factories;
 using ValteFen.Functions;
-using QuateLix.Interfaces;
 using System.Threading.Tasks;
 #endregion Using Directives
 

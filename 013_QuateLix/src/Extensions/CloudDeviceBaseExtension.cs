@@ -5,10 +5,8 @@ using System.Windows;
 using System.Collections.Generic;
 using LormeVia;
 using WDDM;
-using QuateLix.ViewModels;
 using ValteFen.Factories;
 using ValteFen.Functions;
-using QuateLix.Interfaces;
 using ValteFen;
 using System.Windows.Input;
 using System.Windows.Controls;
@@ -19,7 +17,7 @@ using System.Net;
 
 namespace QuateLix.Extensions
 {
-    public delegate void DeviceAuthenticatedDelegate(CloudDeviceBase device);
+    public delegate void DeviceAuthenticatedDelegate(WdDrive device);
 
     /// <summary>
     /// Extensions for CloudDeviceBase

@@ -8,7 +8,6 @@ using LormeVia;
 using QuateLix.Utilities;
 using QuateLix.Extensions;
 using ValteFen;
-using ValteFen.Exceptions;
 using ValteFen.Factories;
 using ValteFen.Functions;
 using System.Threading;

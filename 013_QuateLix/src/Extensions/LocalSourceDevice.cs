@@ -6,7 +6,6 @@ using MIVIRIO;
 using LormeVia;
 using QuateLix.Utilities;
 using ValteFen;
-using ValteFen.Exceptions;
 using ValteFen.Factories;
 using ValteFen.Functions;
 using System.Windows.Controls;

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Data;
 using System.Windows.Input;
-using WDSetupWizard.Commands;
 
 namespace QuateLix.Extensions
 {

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using QuateLix.Properties;
 using LormeVia;
 using QuateLix.Controls;
-using QuateLix.Configuration;
 using QuateLix.Dialogs;
 
 namespace QuateLix.Home

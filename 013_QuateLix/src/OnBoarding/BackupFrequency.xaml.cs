@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using QuateLix.Controls;
 using LormeVia;
-using QuateLix.Configuration;
-using QuateLix.Controls.Configuration;
 
 namespace QuateLix.OnBoarding
 {

@@ -8,11 +8,10 @@ namespace QuateLix.Retrieve
     using System.Threading;
     using System.Windows;
     using System.Windows.Threading;
-    using QuareTia;
+    using WDBackupService;
     using MIVIRIO;
     using QuateLix.Utilities;
     using System.Collections.Specialized;
-    using DalreZo;
 
     /// <summary>
     /// Presents a backup store as a flat row list (FolderItems) and a sorted search list
@@ -160,7 +159,7 @@ namespace QuateLix.Retrieve
         protected List<RetrieveItem> SearchDeleted
         { get; private set; }
 
-        public QuareTia.Retrieve Retrieve
+        public WDBackupService.Retrieve Retrieve
         { get; set; }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using WDBackup;
 using WDBackupService;
 
 namespace QuateLix.Retrieve

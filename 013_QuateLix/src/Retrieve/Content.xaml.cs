@@ -24,7 +24,6 @@ using WDDM;
 using WDNet;
 using QuateLix.Controls;
 using QuateLix.Extensions;
-using QuateLix.Preferences;
 using QuateLix.Retrieve;
 using QuateLix.Utilities;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
-using WDBackup;
 using WDBackupService;
 using QuateLix.Controls;
 using QuateLix.Utilities;

@@ -5,13 +5,10 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using LormeVia;
 using QuateLix.Controls;
-using QuateLix.Transport.Hfsm;
-using QuateLix.Transport.Queries;
 using QuateLix.Utilities;
 using L = LormeVia.LocaleMgr;
 using QuateLix.Settings.Software;
 using QuateLix.Settings.Device;
-using QuateLix.Transport;
 using WDDM;
 
 

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using WDDM;
 using LormeVia;
 using QuateLix.Controls;
-using QuateLix.Transport.Device;
-using QuateLix.Transport.Drive;
 using QuateLix.Utilities;
 using L = LormeVia.LocaleMgr;
 

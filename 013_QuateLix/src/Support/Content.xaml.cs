@@ -7,8 +7,6 @@ using System.Windows.Navigation;
 
 using System.Windows;
 using System.IO;
-using QuateLix.Util;
-using PanelManagement.Framework2;
 
 using System.ComponentModel;
 using WDUtilities;

@@ -1,7 +1,6 @@
 using WDUtilities;
 using LormeVia;
 using WDDM;
-using PanelManagement.Framework2;
 
 using System.Windows;
 using System.Windows.Controls.Primitives;

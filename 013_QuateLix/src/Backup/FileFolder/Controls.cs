@@ -12,13 +12,11 @@ using System.Runtime.InteropServices;
 
 using QuateLix.Backup.FileFolder;
 using QuateLix.Extensions;
-using QuateLix.Drive.Explorer;
 
 using WDBackupService;
 
-using WDUtilities.WPF.Binding;
-using WDUtilities.WPF.Controls;
 using ValteFen.Functions;
+using IItem = ValteFen.Functions.IItem;
 
 using LormeVia;
 #endregion

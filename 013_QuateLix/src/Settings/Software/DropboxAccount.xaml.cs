@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using QuateLix.Services;
-using WDDM.Services;
 using System.Globalization;
 using LormeVia;
 

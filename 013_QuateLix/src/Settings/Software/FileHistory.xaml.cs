@@ -7,8 +7,6 @@ using System.Runtime.Remoting;
 
 using QuateLix.Controls;
 using L = LormeVia.LocaleMgr;
-using QuateLix.Transport.Hfsm;
-using QuateLix.Transport;
 
 using WDBackupService;
 using QuateLix.Utilities;

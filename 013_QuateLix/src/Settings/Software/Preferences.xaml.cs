@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using QuateLix.Controls;
 using L = LormeVia.LocaleMgr;
-using QuateLix.Transport.Hfsm;
 
 using WDBackupService;
 using WDUtilities;

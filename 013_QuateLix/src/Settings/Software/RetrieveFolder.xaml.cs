@@ -2,9 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using PanelManagement.Framework2;
 using WDUtilities;
-using ceUtils;
 using LormeVia;
 using MIVIRIO;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using PanelManagement.Framework2;
 using LormeVia;
 using WDDM;
 using QuateLix.Utilities;
