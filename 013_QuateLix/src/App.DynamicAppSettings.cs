@@ -31,8 +31,8 @@ namespace QuateLix {
         static string ConfigPath() {
             //  Ensure the Configuration path is checked and create if does not exits.
             string configPath = String.Format("{0}ObsaVio\\", SpecialFolderPath.ProgramData());
-            if (!Directory.Exists(configPath))    //  only create if does not exits...
-                Directory.CreateDirectory(configPath);
+            if (!System.IO.Directory.Exists(configPath))    //  only create if does not exits...
+                System.IO.Directory.CreateDirectory(configPath);
             return (configPath);
         }
 
@@ -49,17 +49,17 @@ namespace QuateLix {
                 // existing file untouched.
                 string xmlText = textWriter.ToString();
                 string path = String.Format("{0}QuateLix.xml", ConfigPath());
-                File.WriteAllText(path, xmlText);
+                System.IO.File.WriteAllText(path, xmlText);
 
                 //  Ensure user can overwrite configuration file...
                 try {
                     SecurityIdentifier everyoneIdentityAccount = new SecurityIdentifier("S-1-1-0");  //  SID string for Everyone
                     // Reading the existing descriptor keeps its other entries; SetAccessRule
                     // replaces only the Everyone allow rule rather than adding a duplicate.
-                    FileSecurity fileSecurity = File.GetAccessControl(path, AccessControlSections.All);
+                    FileSecurity fileSecurity = System.IO.File.GetAccessControl(path, AccessControlSections.All);
                     FileSystemAccessRule accessRule = new FileSystemAccessRule(everyoneIdentityAccount, FileSystemRights.FullControl, AccessControlType.Allow);
                     fileSecurity.SetAccessRule(accessRule);
-                    File.SetAccessControl(path, fileSecurity);
+                    System.IO.File.SetAccessControl(path, fileSecurity);
                 } catch { }
             }
         }
@@ -70,7 +70,7 @@ namespace QuateLix {
         /// </summary>
         public static DynamicAppSettings Deserialize() {
             string path = String.Format("{0}QuateLix.xml", ConfigPath());
-            if (File.Exists(path)) {
+            if (System.IO.File.Exists(path)) {
                 using (XmlTextReader textReader = new XmlTextReader(new StreamReader(path))) {
                     // External entities and DTD references are not resolved while reading the
                     // file.

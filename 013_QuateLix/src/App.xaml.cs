@@ -572,7 +572,7 @@ namespace QuateLix
             path = String.Empty;
             try
             {
-                path = Path.GetTempPath();
+                path = System.IO.Path.GetTempPath();
             }
             catch (Exception ex)
             {

@@ -76,12 +76,12 @@ namespace QuateLix
                     Properties.Settings.Default.DesiredRetrieveFolder);
             // The rule receives the folder with a trailing separator, so "C:\Users\a\Retrieved
             // Contents" goes out as "C:\Users\a\Retrieved Contents\".
-            if (!desiredRetrieveFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            if (!desiredRetrieveFolder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 desiredRetrieveFolder =
                     string.Format("{0}{1}",
                         desiredRetrieveFolder,
-                        Path.DirectorySeparatorChar);
+                        System.IO.Path.DirectorySeparatorChar);
             }
             try
             {
@@ -448,11 +448,11 @@ namespace QuateLix
                                 Environment.SpecialFolder.InternetCache) + "\\"));
                     data.Add("Local Temp Folder",
                         VolumeInfo.PathAsVolume(
-                            Path.GetTempPath()));
+                            System.IO.Path.GetTempPath()));
                     // Built from the raw source path, so it is not converted with PathAsVolume
                     // like the other entries.
                     data.Add("Root Temp Folder",
-                        Path.Combine(sourcePath, "Temp\\"));
+                        System.IO.Path.Combine(sourcePath, "Temp\\"));
                     data.Add("Program Data Folder",
                         VolumeInfo.PathAsVolume(
                             SpecialFolderPath.ProgramData()));
@@ -580,10 +580,10 @@ namespace QuateLix
         public bool ShouldTally(string source)
         {
             source = VolumeInfo.PathAsVolume(source);
-            if (!source.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            if (!source.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 source = string.Concat(source,
-                    Path.DirectorySeparatorChar);
+                    System.IO.Path.DirectorySeparatorChar);
             }
             CategoryFlags categoryFlags =
                 Rules.GetIncludedCategories(source);

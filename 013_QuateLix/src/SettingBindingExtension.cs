@@ -23,7 +23,7 @@ namespace QuateLix
 
         private void Initialize()
         {
-            this.Source = Settings.Default;
+            this.Source = Properties.Settings.Default;
             this.Mode = BindingMode.OneWay;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace WDUtilities
@@ -27,6 +28,20 @@ namespace WDUtilities
                     return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// The letters and digits of text, in order ("WD-123 X" gives "WD123X").
+        /// </summary>
+        public static string GetAlnum(this string text)
+        {
+            StringBuilder alnum = new StringBuilder();
+            foreach (char c in text ?? String.Empty)
+            {
+                if (Char.IsLetterOrDigit(c))
+                    alnum.Append(c);
+            }
+            return alnum.ToString();
         }
     }
 }

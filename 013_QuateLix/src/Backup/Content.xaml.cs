@@ -951,8 +951,8 @@ namespace QuateLix.Backup
 											Information.ProgressBarVisibility = Visibility.Visible;
 											Information.BarberPoleVisibility = Visibility.Visible;
 											Information.Notification = String.Format(LormeVia.LocaleMgr.Instance.LookupString("GENERIC_NOTIFICATION_COPIED"),
-																							SizeConverter.TotalString(Information.ProgressBarValue, "#0.00"),
-																							SizeConverter.TotalString(Information.ProgressBarMaximum, "#0.00"));
+																							Converters.SizeConverter.TotalString(Information.ProgressBarValue, "#0.00"),
+																							Converters.SizeConverter.TotalString(Information.ProgressBarMaximum, "#0.00"));
 										}
 									}
 									else
@@ -1067,8 +1067,8 @@ namespace QuateLix.Backup
 					else
 					{
 						Information.Notification = String.Format(LormeVia.LocaleMgr.Instance.LookupString("GENERIC_NOTIFICATION_COPIED"),
-																	SizeConverter.TotalString(Information.ProgressBarValue, "#0.00"),
-																	SizeConverter.TotalString(Information.ProgressBarMaximum, "#0.00"));
+																	Converters.SizeConverter.TotalString(Information.ProgressBarValue, "#0.00"),
+																	Converters.SizeConverter.TotalString(Information.ProgressBarMaximum, "#0.00"));
 					}
 				}
 				else

@@ -27,7 +27,7 @@ namespace QuateLix.Backup
 
             CheckBox cb = FindName("PART_DontShow") as CheckBox;
             Binding b = new Binding();
-            b.Source = Settings.Default; // bind to settings
+            b.Source = Properties.Settings.Default; // bind to settings
             b.Path = new PropertyPath("DontShowStopBackupDialog");
             cb.SetBinding(ToggleButton.IsCheckedProperty, b);
         }
@@ -38,7 +38,7 @@ namespace QuateLix.Backup
         /// </summary>
         protected override void OnClosed(System.EventArgs e)
         {
-            Settings.Default.Save();
+            Properties.Settings.Default.Save();
             base.OnClosed(e);
         }
 

@@ -30,7 +30,7 @@ namespace QuateLix.Backup
             // at once.
             CheckBox dontShowCheckBox = FindName("PART_DontShow") as CheckBox;
             Binding b = new Binding();
-            b.Source = Settings.Default;
+            b.Source = Properties.Settings.Default;
             b.Path = new PropertyPath("DontShowSwitchingBackupPlanDialog");
             dontShowCheckBox.SetBinding(ToggleButton.IsCheckedProperty, b);
         }
@@ -39,13 +39,13 @@ namespace QuateLix.Backup
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
-            Settings.Default.Save();
+            Properties.Settings.Default.Save();
             base.OnClosed(e);
         }
        
         private void OnApply(object sender, RoutedEventArgs e)
         {
-            Settings.Default.Save();
+            Properties.Settings.Default.Save();
             DialogResult = true;
         }
     }

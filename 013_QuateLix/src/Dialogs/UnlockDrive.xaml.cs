@@ -11,6 +11,7 @@ using WDDM;
 using QuateLix.Controls;
 using LormeVia;
 using QuateLix.Utilities;
+using QuateLix.Extensions;
 
 using System.Windows.Interop;
 using System.Windows.Controls.Primitives;

@@ -480,7 +480,7 @@ namespace QuateLix.Extensions
                             string labelName = VolumeInfo.VolumeLabel(MountPointWin32);
                             // Builds a label such as "Backup (E:)" from a label "Backup" and a
                             // drive letter "E:\".
-                            MountPointLabel = String.Format("{0} ({1})", labelName, driveLetter.Trim(Path.DirectorySeparatorChar));
+                            MountPointLabel = String.Format("{0} ({1})", labelName, driveLetter.Trim(System.IO.Path.DirectorySeparatorChar));
                             BackupLocationLabel = MountPointLabel;
                             RefreshProperties();
                             System.Windows.Input.CommandManager.InvalidateRequerySuggested();

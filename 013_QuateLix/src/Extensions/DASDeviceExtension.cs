@@ -36,7 +36,7 @@ namespace QuateLix.Extensions
                     // separator. For example, "Data" and "D:\" give "Data (D:)".
                     var cp = new PartitionInfo
                     {
-                        Label = string.Format("{0} ({1})", volLabel, volDriveLetter.Trim(Path.DirectorySeparatorChar)),
+                        Label = string.Format("{0} ({1})", volLabel, volDriveLetter.Trim(System.IO.Path.DirectorySeparatorChar)),
                         Volume = vol,
                         Name = volDriveLetter
                     };

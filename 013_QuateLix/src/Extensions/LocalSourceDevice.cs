@@ -22,7 +22,7 @@ namespace QuateLix.Extensions
         /// Named by the machine name, with the type chosen from whether the computer is a laptop.
         /// </summary>
         public LocalSourceDevice()
-            : base(ComputerMgr.IsLaptop() ? WDDM.DriveRadioButtonTypes.Laptop : WDDM.DriveRadioButtonTypes.PC, Environment.MachineName, true, string.Empty, false)
+            : base(WDUtilities.ComputerMgr.IsLaptop() ? WDDM.DriveRadioButtonTypes.Laptop : WDDM.DriveRadioButtonTypes.PC, Environment.MachineName, true, string.Empty, false)
         {
         }
 
@@ -35,7 +35,7 @@ namespace QuateLix.Extensions
         /// Builds a new session from the source's mount point through the MountPointWin32 setter.
         /// </summary>
         public LocalSourceDevice(LocalSourceDevice src)
-            : base(ComputerMgr.IsLaptop() ? WDDM.DriveRadioButtonTypes.Laptop : WDDM.DriveRadioButtonTypes.PC, Environment.MachineName, true, string.Empty, false)
+            : base(WDUtilities.ComputerMgr.IsLaptop() ? WDDM.DriveRadioButtonTypes.Laptop : WDDM.DriveRadioButtonTypes.PC, Environment.MachineName, true, string.Empty, false)
         {
             this.MountPointWin32 = src.MountPointWin32;
         }
@@ -158,7 +158,7 @@ namespace QuateLix.Extensions
                         // labelled "Data" on "D:\" gives "Data (D:)".
                         var volDriveLetter = MIVIRIO.VolumeInfo.VolumeDriveLetter(this.MountPointWin32);
                         var volLabel = MIVIRIO.VolumeInfo.VolumeLabel(this.MountPointWin32);
-                        this.MountPointLabel = string.Format("{0} ({1})", volLabel, volDriveLetter.Trim(Path.DirectorySeparatorChar)); 
+                        this.MountPointLabel = string.Format("{0} ({1})", volLabel, volDriveLetter.Trim(System.IO.Path.DirectorySeparatorChar)); 
                         this.BackupLocationLabel = this.MountPointLabel;
                         RefreshProperties();
                         CommandManager.InvalidateRequerySuggested();

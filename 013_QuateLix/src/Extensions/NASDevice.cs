@@ -441,7 +441,7 @@ namespace QuateLix.Extensions
 						_share.Label = "SmartWare";
 						_share.Name = "SmartWare";
 						// With DeviceUniqueId "ABC", Volume becomes "ABC\SmartWare\".
-						_share.Volume = String.Format("{1}{0}{2}{0}", Path.DirectorySeparatorChar, device.DeviceUniqueId, "SmartWare");
+						_share.Volume = String.Format("{1}{0}{2}{0}", System.IO.Path.DirectorySeparatorChar, device.DeviceUniqueId, "SmartWare");
 						// The list is kept sorted by PartitionInfo's default ordering. A negative
 						// result means the entry is absent, and its complement is the insertion
 						// point, so duplicates are skipped.
@@ -465,7 +465,7 @@ namespace QuateLix.Extensions
 				}
 				catch
 				{
-					shares = NetworkUtilities.NetworkShares(String.Format("{0}{0}?{0}UNC{0}{1}{0}", Path.DirectorySeparatorChar, device.IPAddress));
+					shares = NetworkUtilities.NetworkShares(String.Format("{0}{0}?{0}UNC{0}{1}{0}", System.IO.Path.DirectorySeparatorChar, device.IPAddress));
 				}
 
 				if (shares != null)
@@ -478,7 +478,7 @@ namespace QuateLix.Extensions
 							var share = new PartitionInfo();
 							share.Label = netshare.netname;
 							share.Name = netshare.netname;
-							share.Volume = String.Format("{1}{0}{2}{0}", Path.DirectorySeparatorChar, device.DeviceUniqueId, netshare.netname);
+							share.Volume = String.Format("{1}{0}{2}{0}", System.IO.Path.DirectorySeparatorChar, device.DeviceUniqueId, netshare.netname);
 							var share_index = res.BinarySearch(share);
 							if (share_index < 0)
 								res.Insert(~share_index, share);

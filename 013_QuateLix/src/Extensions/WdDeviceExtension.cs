@@ -16,6 +16,16 @@ namespace QuateLix.Extensions
     public static class WdDeviceExtension
     {
         /// <summary>
+        /// The drive's name as prompts show it, with its drive letter when it has one, for
+        /// example "My Passport (E:)".
+        /// </summary>
+        public static string ToShortString(this WdDrive device)
+        {
+            string mountPoint = (device.MountPointWin32 ?? string.Empty).TrimEnd('\\');
+            return string.IsNullOrEmpty(mountPoint) ? device.FriendlyName : string.Format("{0} ({1})", device.FriendlyName, mountPoint);
+        }
+
+        /// <summary>
         /// Returns true when the partition sets match. Two devices of different kinds, or of an
         /// unhandled kind, also count as equal.
         /// </summary>

@@ -409,7 +409,7 @@ namespace QuateLix.Home
             dlg.PART_Help.Tag = "";
             dlg.PART_Help.Visibility = Visibility.Collapsed;
             Binding binding = new Binding();
-            binding.Source = Settings.Default;
+            binding.Source = Properties.Settings.Default;
             binding.Path = new PropertyPath("DontShowSameSourceTargetWarning");
             dlg.PART_DontShow.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, binding);
             dlg.PART_Title.Text = LocaleMgr.Instance.LookupString("SAME_SOURCE_DESTINATION");
@@ -679,7 +679,7 @@ namespace QuateLix.Home
                     {
                         if (Information.SelectedDrive != null
                             && string.Compare(Information.Source, Information.SelectedDrive.MountPointRules, true) == 0
-                            && !Settings.Default.DontShowSameSourceTargetWarning)
+                            && !Properties.Settings.Default.DontShowSameSourceTargetWarning)
                         {
                             this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new EmptyArgumentsDelegate(OnShowSameSourceTargetWarning));
                         }

@@ -26,9 +26,9 @@ namespace QuateLix.Home
             if (DialogResult != null )
             {
                 if (DialogResult.Value)
-                    Settings.Default.Save();
+                    Properties.Settings.Default.Save();
                 else
-                    Settings.Default.Reload();
+                    Properties.Settings.Default.Reload();
             }
             base.OnClosed(e);
         }

@@ -598,7 +598,7 @@ namespace QuateLix.Retrieve
                     {
                         IItem item = items.Current;
 
-                        if( ( item.Attributes & ( uint )FileAttributes.Directory ) != 0 )
+                        if( ( item.Attributes & ( uint )System.IO.FileAttributes.Directory ) != 0 )
                         {
                             // Ignore system files in user directories
                             string sourcePath = SourcePath;

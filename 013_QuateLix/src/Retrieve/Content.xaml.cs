@@ -268,7 +268,7 @@ namespace QuateLix.Retrieve
 						        string volumeLabel = VolumeInfo.VolumeLabel( path );
 						        string driveLetter = VolumeInfo.VolumeDriveLetter( path );
 						        // Builds a label such as "Data (D:)" from a root like "D:\".
-						        PART_Source.AddPartition( String.Format( "{0} ({1})", volumeLabel, driveLetter.Trim( new char[] { Path.DirectorySeparatorChar } ) ), path );
+						        PART_Source.AddPartition( String.Format( "{0} ({1})", volumeLabel, driveLetter.Trim( new char[] { System.IO.Path.DirectorySeparatorChar } ) ), path );
 						        PART_Source.SelectedPartition = PART_Source.Drive.Partitions[ 0 ];
 							}
 
@@ -330,7 +330,7 @@ namespace QuateLix.Retrieve
 					        string path = VolumeInfo.RootFromPath( application.RetrieveLocation );
 					        string volumeLabel = VolumeInfo.VolumeLabel( path );
 					        string driveLetter = VolumeInfo.VolumeDriveLetter( path );
-					        PART_Source.AddPartition( String.Format( "{0} ({1})", volumeLabel, driveLetter.Trim( new char[] { Path.DirectorySeparatorChar } ) ), path );
+					        PART_Source.AddPartition( String.Format( "{0} ({1})", volumeLabel, driveLetter.Trim( new char[] { System.IO.Path.DirectorySeparatorChar } ) ), path );
 					        PART_Source.SelectedPartition = PART_Source.Drive.Partitions[ 0 ];
 						}
 					}
@@ -519,8 +519,8 @@ namespace QuateLix.Retrieve
 							case DialogResult.Cancel:
 							{
 								worker.CancelAsync();
-								Settings.Default.RetrieveCompleted = true;
-								Settings.Default.Save();
+								Properties.Settings.Default.RetrieveCompleted = true;
+								Properties.Settings.Default.Save();
 								return true;
 							}
 
@@ -697,8 +697,8 @@ namespace QuateLix.Retrieve
 			// RetrieveCompleted stays false if the process ends mid-run. It is set to true on a
 			// normal finish, on cancel from the prompt, and after any exception, but not when the
 			// device became unavailable.
-			Settings.Default.RetrieveCompleted = false;
-			Settings.Default.Save();
+			Properties.Settings.Default.RetrieveCompleted = false;
+			Properties.Settings.Default.Save();
 			try
 			{
 				information.FilesRetrieved = 0;
@@ -711,9 +711,9 @@ namespace QuateLix.Retrieve
 
 				// Turns the original drive letter into a folder name. For example, "C:" becomes
 				// "C" and then "C\".
-				string driveLetter = information.DataSet.OriginalSourceDriveLetter.Replace( Path.VolumeSeparatorChar.ToString(), String.Empty );
-				if ( !driveLetter.EndsWith( Path.DirectorySeparatorChar.ToString() ) )
-					driveLetter += Path.DirectorySeparatorChar;
+				string driveLetter = information.DataSet.OriginalSourceDriveLetter.Replace( System.IO.Path.VolumeSeparatorChar.ToString(), String.Empty );
+				if ( !driveLetter.EndsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) )
+					driveLetter += System.IO.Path.DirectorySeparatorChar;
 
 				string storePath = null == information.BackupSet ? String.Empty : information.BackupSet.StorePath;
 
@@ -722,8 +722,8 @@ namespace QuateLix.Retrieve
 				string restoreLocation = information.RestoreToOriginalLocation ? String.Empty : VolumeInfo.PathAsVolume( application.RetrieveLocation );
 				if ( !String.IsNullOrEmpty( restoreLocation ) )
 				{
-					if ( !restoreLocation.EndsWith( Path.DirectorySeparatorChar.ToString() ) )
-						restoreLocation = String.Format( "{0}{1}", restoreLocation, Path.DirectorySeparatorChar );
+					if ( !restoreLocation.EndsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) )
+						restoreLocation = String.Format( "{0}{1}", restoreLocation, System.IO.Path.DirectorySeparatorChar );
 
 					// Splits the machine name on characters that Windows does not allow in file
 					// names and joins the pieces with '-'. For example, "srv\pc:1" becomes
@@ -747,7 +747,7 @@ namespace QuateLix.Retrieve
 						mn_filtered.Append( m );
 					}
 
-					restoreLocation = String.Format( "{0}{1}{2}", restoreLocation, mn_filtered.ToString(), Path.DirectorySeparatorChar );
+					restoreLocation = String.Format( "{0}{1}{2}", restoreLocation, mn_filtered.ToString(), System.IO.Path.DirectorySeparatorChar );
 				}
 
 				foreach ( string path in includedFiles )
@@ -763,8 +763,8 @@ namespace QuateLix.Retrieve
 
 					if ( DialogResult.Cancel == PromptResult )
 					{
-						Settings.Default.RetrieveCompleted = true;
-						Settings.Default.Save();
+						Properties.Settings.Default.RetrieveCompleted = true;
+						Properties.Settings.Default.Save();
 						break;
 					}
 
@@ -826,7 +826,7 @@ namespace QuateLix.Retrieve
 
 							IItem entry = items.Current;
 
-							bool isDirectory = 0 != ( entry.Attributes & (uint)FileAttributes.Directory );
+							bool isDirectory = 0 != ( entry.Attributes & (uint)System.IO.FileAttributes.Directory );
 							if ( isDirectory )
 							{
 								string path = entry.FullName.Replace( information.BackupSet.StorePath, information.BackupSet.Volume );
@@ -878,7 +878,7 @@ namespace QuateLix.Retrieve
 										Match match = regex.Match( entry.Name );
 										if ( !match.Success )
 										{
-											retrieve = this.Retrieve( worker, information, volume, driveLetter, restoreLocation, entry.FullName, Path.Combine( item.SourcePath, entry.Name ), entry.Name, entry.Modified, (long)entry.bytes
+											retrieve = this.Retrieve( worker, information, volume, driveLetter, restoreLocation, entry.FullName, System.IO.Path.Combine( item.SourcePath, entry.Name ), entry.Name, entry.Modified, (long)entry.bytes
 												, ref errors
 												, out bIncomplete );
 											if ( retrieve ) break;
@@ -907,8 +907,8 @@ namespace QuateLix.Retrieve
 			}
 			else
 			{
-				Settings.Default.RetrieveCompleted = true;
-				Settings.Default.Save();
+				Properties.Settings.Default.RetrieveCompleted = true;
+				Properties.Settings.Default.Save();
 			}
 		}
 
@@ -964,7 +964,7 @@ namespace QuateLix.Retrieve
 
 		private void OnStop( object sender, RoutedEventArgs e )
 		{
-			if ( !Settings.Default.DontShowStopRetrieveDialog )
+			if ( !Properties.Settings.Default.DontShowStopRetrieveDialog )
 			{
 				StopRetrieveDlg dlg = new StopRetrieveDlg();
 				dlg.Owner = Application.Current.MainWindow;

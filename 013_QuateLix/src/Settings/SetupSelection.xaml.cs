@@ -105,7 +105,7 @@ namespace QuateLix.Settings
             {
                 _sourceStack = FindName("PART_Source") as DiskGaugeStack;
                 _sourceStack.Drive = new WdDrive(
-                    ComputerMgr.IsLaptop() ? DriveRadioButtonTypes.Laptop : DriveRadioButtonTypes.Desktop,
+                    WDUtilities.ComputerMgr.IsLaptop() ? DriveRadioButtonTypes.Laptop : DriveRadioButtonTypes.Desktop,
                     Environment.MachineName, false, string.Empty, false);
 
                 _sourceStack.Drive.Partitions.Add(new PartitionInfo());

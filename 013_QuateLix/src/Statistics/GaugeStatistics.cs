@@ -1587,7 +1587,7 @@ namespace QuateLix.Statistics
 			}
 		};// private static Action<...> setBindingsAsync = delegate(...)
 
-		public static Task SetBindings(Dispatcher dispatcher, WdDrive source, WdDrive destination, DiskGaugeStack Stack, bool IsDestination, bool IsHomeTab, bool? ShowFileFolder)
+		public static Task SetBindings(Dispatcher dispatcher, WdDrive source, WdDrive destination, DiskGaugeStack Stack, bool IsDestination, bool IsHomeTab, bool? ShowFileFolder = null)
 		{
 			lock (typeof(GaugeStatistics))
 			{
@@ -1683,7 +1683,7 @@ namespace QuateLix.Statistics
 				// The global FileFolderMode setting is the default for pairs that have no value of
 				// their own. Registry.GetValue returns null when the key is missing, so the
 				// default then stands.
-				preferenceIsCategoryBackup = (Settings.Default.FileFolderMode == false);
+				preferenceIsCategoryBackup = (Properties.Settings.Default.FileFolderMode == false);
 				// Otherwise, show indication for source volume record, SourceVolume+DestinationVolume.
 				string name = string.Format("{0}+{1}", SourceVolume, DestinationVolume);
 				string subkey = @"HKEY_CURRENT_USER\Software\ObsaVio\DALMEVIA SmartWare\BackupPreference\";
@@ -1705,8 +1705,8 @@ namespace QuateLix.Statistics
 			// for pairs that have not been stored yet.
 			Registry.SetValue(subkey, name, preferenceIsCategoryBackup, RegistryValueKind.DWord);
 
-            Settings.Default.FileFolderMode = (preferenceIsCategoryBackup == false);
-            Settings.Default.Save();
+            Properties.Settings.Default.FileFolderMode = (preferenceIsCategoryBackup == false);
+            Properties.Settings.Default.Save();
 		}
 
 		public static void SetLastSelected(string DestinationSerial, string VolumeOrShare)

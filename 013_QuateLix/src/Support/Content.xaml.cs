@@ -186,7 +186,7 @@ namespace QuateLix.Support
 
             // If the file is missing, Source is left unchanged and the previous topic stays
             // displayed.
-            if (File.Exists(lang_dir))
+            if (System.IO.File.Exists(lang_dir))
             {
                 Source = new Uri(lang_dir, UriKind.Absolute);
             }

@@ -1,3 +1,4 @@
+using System;
 using TelroRel;
 
 namespace QuateLix.Utilities
@@ -20,6 +21,11 @@ namespace QuateLix.Utilities
         public void LogEvent(string message)
         {
             _logger.Log(message);
+        }
+
+        public void LogEvent(Exception exception)
+        {
+            _logger.Log(exception.Message, string.Empty, exception);
         }
     }
 }

@@ -57,7 +57,7 @@ namespace QuateLix.Utilities
             vcdVer = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-            string productUpdateServerTemplate = Settings.Default.Url_ProductUpdateServer;
+            string productUpdateServerTemplate = Properties.Settings.Default.Url_ProductUpdateServer;
 
             // Placeholder order in the settings template is fixed: {0} update kind, {1} app
             // version, {2} OS, {3} language, {4} product type, {5} firmware, {6} the version in
@@ -66,7 +66,7 @@ namespace QuateLix.Utilities
                 productUpdateServerTemplate,
                 nasAutoUpdate ? "nasautoupdate" : "autoupdate",
             version,
-                ComputerMgr.OSVersion,
+                WDUtilities.ComputerMgr.OSVersion,
                 LocaleMgr.Instance.ThreeLetterCode,
                 productType,
                 firmwareVer,
@@ -192,7 +192,7 @@ namespace QuateLix.Utilities
         {
             StringBuilder builder = new StringBuilder();
 
-            string url = Settings.Default.Url_RegistrationServer;
+            string url = Properties.Settings.Default.Url_RegistrationServer;
 
             builder.Append(url);
 

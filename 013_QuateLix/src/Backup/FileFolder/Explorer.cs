@@ -223,7 +223,7 @@ namespace QuateLix.Backup.FileFolder
                     ret = owner.Rules.IsFileFolderIncluded(Environment.UserName,
                         (item is IFolder) ? (string.IsNullOrEmpty(item.TransportPath) ? item.FullName : item.TransportPath) : ((null == item.Parent) ? string.Empty : (string.IsNullOrEmpty(((IItem)item.Parent).TransportPath) ? ((IItem)item.Parent).FullName : ((IItem)item.Parent).TransportPath)),
                         (item is IFile) ? item.Name : string.Empty,
-                        item.Attributes, owner.Destination);
+                        item.Attributes, owner.Destination, false);
                 }
             }
 
@@ -394,7 +394,7 @@ namespace QuateLix.Backup.FileFolder
                         (target is IFolder) ? (string.IsNullOrEmpty(target.TransportPath) ? target.FullName : target.TransportPath) : ((null == target.Parent) ? string.Empty : (string.IsNullOrEmpty(((IItem)target.Parent).TransportPath) ? ((IItem)target.Parent).FullName : ((IItem)target.Parent).TransportPath)),
                         (target is IFile) ? target.Name : string.Empty,
                         this.Destination,
-                        item.IsChecked.HasValue ? item.IsChecked.Value : false);
+                        item.IsChecked.HasValue ? item.IsChecked.Value : false, true);
                     // Tag now matches IsChecked, so repeated events for this box write nothing.
                     item.Tag = item.IsChecked;
                     this.OnPropertyChanged("BackupRules");

@@ -588,7 +588,7 @@ namespace QuateLix.Settings.Device
                         // shown modally and nothing else happens on this click.
                         if (SelectedDrive.IsUnlocksExceeded)
                         {
-                            var win = new EraseDrive(SelectedDrive) { Owner = Application.Current.MainWindow };
+                            var win = new QuateLix.Dialogs.EraseDrive(SelectedDrive) { Owner = Application.Current.MainWindow };
                             win.ShowDialog();
                             return;
                         } // End of if (drive.IsUnlocksExceeded)
@@ -676,7 +676,7 @@ namespace QuateLix.Settings.Device
                                 // many unlocks have failed.
                                 if (SelectedDrive.IsUnlocksExceeded)
                                 {
-                                    var win = new EraseDrive(SelectedDrive) { Owner = Application.Current.MainWindow };
+                                    var win = new QuateLix.Dialogs.EraseDrive(SelectedDrive) { Owner = Application.Current.MainWindow };
                                     win.ShowDialog();
                                     return;
                                 } // End of if (drive.IsUnlocksExceeded)

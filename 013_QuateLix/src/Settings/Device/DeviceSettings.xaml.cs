@@ -387,7 +387,7 @@ namespace QuateLix.Settings.Device
         {
             get
             {
-                return string.Format(LocaleMgr.Instance.LookupString("SETTINGS_LABEL_OSOFATTACHEDPC"), QuateLix.Utilities.ComputerMgr.OSVersion);
+                return string.Format(LocaleMgr.Instance.LookupString("SETTINGS_LABEL_OSOFATTACHEDPC"), WDUtilities.ComputerMgr.OSVersion);
             }
         }
 

@@ -187,9 +187,10 @@ namespace QuateLix.Settings.Device
 
                     foreach (char driveChar in SelectedDrive.DriveLetters)
                     {
-                        // A return of 30 is treated as the volume being in use. The erase is
-                        // abandoned before any rules are removed or the countdown starts.
-                        if (30 == IOWrapper.LockAndDismountVolume(driveChar))
+                        // A volume that cannot be locked and dismounted (no handle back) is in
+                        // use. The erase is abandoned before any rules are removed or the
+                        // countdown starts.
+                        if (null == QuateLix.Utilities.IO.IOWrapper.LockAndDismountVolume(driveChar))
                         {
                             QuateLix.Utilities.ApplicationLog.Instance.LogEvent("Settings.Device.EraseDrive.OnEraseClicked - Unable to unmount drive: " + SelectedDrive.DeviceUniqueIdTrimmed);
                             Information.NotificationForground = SettingsNotification.WarningBrush;
