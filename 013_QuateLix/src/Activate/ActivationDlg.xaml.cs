@@ -66,10 +66,6 @@ namespace QuateLix.Activate
 			PerformAction();
 		}
 
-		/// <summary>
-		/// Only Activate and Upgrade run a command. Any other starting option leaves the content as
-		/// it is.
-		/// </summary>
 		protected void PerformAction()
 		{
 			switch (_startingOption)
@@ -79,7 +75,14 @@ namespace QuateLix.Activate
 					break;
 
 				case ActivationOption.Upgrade:
+				case ActivationOption.LicenseFreeUpgrade:
 					DoCommand(CommandLibrary.Upgrade);
+					break;
+
+				case ActivationOption.All:
+				case 0:
+					// The overview that offers try, buy and activate.
+					this.PART_Content.ContentTemplate = FindResource("EnablePro") as DataTemplate;
 					break;
 			}
 		}
