@@ -91,7 +91,14 @@ namespace QuateLix.Activate
 					break;
 
 				case ActivationOption.Upgrade:
+				case ActivationOption.LicenseFreeUpgrade:
 					DoCommand(CommandLibrary.Upgrade);
+					break;
+
+				case ActivationOption.All:
+				case 0:
+					// The overview that offers try, buy and activate.
+					this.PART_Content.ContentTemplate = FindResource("EnablePro") as DataTemplate;
 					break;
 			}
 		}
