@@ -22,9 +22,7 @@ namespace QuateLix
                 // instance.
                 if (null == _rules)
                 {
-                    Rules = (BackupRules) Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(
-                            new Guid("59484148-65C9-4467-A092-3F8380023772")));
+                    Rules = new BackupRules();
                 }
                 return _rules; 
             }
@@ -33,9 +31,7 @@ namespace QuateLix
 
         public void LoadRules()
         {
-            Rules = (BackupRules)Activator.CreateInstance(
-                Type.GetTypeFromCLSID(
-                    new Guid("59484148-65C9-4467-A092-3F8380023772")));
+            Rules = new BackupRules();
         }
 
         public bool DeleteRules(string destination)
@@ -43,9 +39,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("Destination", destination);
                 // The rule is given a category value here even though only a destination is being
@@ -82,18 +76,16 @@ namespace QuateLix
                     Properties.Settings.Default.DesiredRetrieveFolder);
             // The rule receives the folder with a trailing separator, so "C:\Users\a\Retrieved
             // Contents" goes out as "C:\Users\a\Retrieved Contents\".
-            if (!desiredRetrieveFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            if (!desiredRetrieveFolder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 desiredRetrieveFolder =
                     string.Format("{0}{1}",
                         desiredRetrieveFolder,
-                        Path.DirectorySeparatorChar);
+                        System.IO.Path.DirectorySeparatorChar);
             }
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", Environment.UserName);
                 data.Add("Source Path", desiredRetrieveFolder);
@@ -119,9 +111,7 @@ namespace QuateLix
             {
                 try
                 {
-                    var data = (WDDictionary)Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(
-                            new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                    var data = new WDDictionary();
                     data.RemoveAll();
                     data.Add("User", userName);
                     data.Add("Source", sourceVolume);
@@ -152,9 +142,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);
@@ -210,9 +198,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);
@@ -236,9 +222,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);
@@ -307,14 +291,12 @@ namespace QuateLix
         /// children differ from the folder, and false for anything else, including errors.
         /// </summary>
         public bool? IsFileFolderIncluded(string userName, string sourcePath,
-            string sourceFile, FileAttributes srcAttributes, string destination, bool bCategoryBackup)
+            string sourceFile, ValteFen.Functions.ItemAttributes srcAttributes, string destination, bool bCategoryBackup)
         {
             bool? bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source Path", sourcePath);
@@ -417,9 +399,7 @@ namespace QuateLix
                                 break;
                         }
                     }
-                    var data = (WDDictionary)Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(
-                            new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                    var data = new WDDictionary();
                     data.RemoveAll();
                     data.Add("User", userName);
                     data.Add("Source Path", sourcePath);
@@ -468,11 +448,11 @@ namespace QuateLix
                                 Environment.SpecialFolder.InternetCache) + "\\"));
                     data.Add("Local Temp Folder",
                         VolumeInfo.PathAsVolume(
-                            Path.GetTempPath()));
+                            System.IO.Path.GetTempPath()));
                     // Built from the raw source path, so it is not converted with PathAsVolume
                     // like the other entries.
                     data.Add("Root Temp Folder",
-                        Path.Combine(sourcePath, "Temp\\"));
+                        System.IO.Path.Combine(sourcePath, "Temp\\"));
                     data.Add("Program Data Folder",
                         VolumeInfo.PathAsVolume(
                             SpecialFolderPath.ProgramData()));
@@ -497,9 +477,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source Path", sourcePath);
@@ -526,9 +504,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Scheduled", bScheduled);
@@ -548,9 +524,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 WorkflowResult res = 
                     Rules.ExecuteRule("CacheFileFolderRevert", data);
@@ -569,9 +543,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 WorkflowResult res =
                     Rules.ExecuteRule("CanFileFolderApplyOrRevert", data);
@@ -608,10 +580,10 @@ namespace QuateLix
         public bool ShouldTally(string source)
         {
             source = VolumeInfo.PathAsVolume(source);
-            if (!source.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            if (!source.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 source = string.Concat(source,
-                    Path.DirectorySeparatorChar);
+                    System.IO.Path.DirectorySeparatorChar);
             }
             CategoryFlags categoryFlags =
                 Rules.GetIncludedCategories(source);
@@ -624,9 +596,7 @@ namespace QuateLix
             bool bRes = false;
             try
             {
-                var data = (WDDictionary)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
-                        new Guid("56D318C1-B3D5-4A2E-8251-B6AB958AD6E5")));
+                var data = new WDDictionary();
                 data.RemoveAll();
                 data.Add("User", userName);
                 data.Add("Source", sourceVolume);

@@ -6,10 +6,8 @@ using WDDM;
 using MIVIRIO;
 using LormeVia;
 using ValteFen.Factories;
-using QuateLix.Picasa;
 using QuateLix.Utilities;
 using WDDriveManager;
-using WDUtilities.Interop;
 using System.IO;
 using ValteFen.Functions;
 using System.Windows;
@@ -22,6 +20,14 @@ namespace QuateLix.Extensions
     /// </summary>
     public class DASDevice : WdDrive
     {
+        /// <summary>
+        /// A drive the drive manager lists; its partitions are loaded by DevicePartitions.
+        /// </summary>
+        public DASDevice(ApolloDrive drive)
+            : base(drive)
+        {
+        }
+
         /// <summary>
         /// Constructor
         /// </summary>
@@ -474,7 +480,7 @@ namespace QuateLix.Extensions
                             string labelName = VolumeInfo.VolumeLabel(MountPointWin32);
                             // Builds a label such as "Backup (E:)" from a label "Backup" and a
                             // drive letter "E:\".
-                            MountPointLabel = String.Format("{0} ({1})", labelName, driveLetter.Trim(Path.DirectorySeparatorChar));
+                            MountPointLabel = String.Format("{0} ({1})", labelName, driveLetter.Trim(System.IO.Path.DirectorySeparatorChar));
                             BackupLocationLabel = MountPointLabel;
                             RefreshProperties();
                             System.Windows.Input.CommandManager.InvalidateRequerySuggested();

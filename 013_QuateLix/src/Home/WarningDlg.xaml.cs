@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using QuateLix.Properties;
 using LormeVia;
 using QuateLix.Controls;
-using QuateLix.Configuration;
 using QuateLix.Dialogs;
 
 namespace QuateLix.Home
@@ -27,9 +26,9 @@ namespace QuateLix.Home
             if (DialogResult != null )
             {
                 if (DialogResult.Value)
-                    Settings.Default.Save();
+                    Properties.Settings.Default.Save();
                 else
-                    Settings.Default.Reload();
+                    Properties.Settings.Default.Reload();
             }
             base.OnClosed(e);
         }
