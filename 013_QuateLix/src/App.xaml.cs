@@ -23,7 +23,6 @@ using System.Runtime.InteropServices;
 using WDActivation;
 using QuateLix.Activate;
 using QuateLix.Controls;
-using QuateLix.Themes;
 using QuateLix.Extensions;
 using QuateLix.Statistics;
 using QuateLix.Utilities;
@@ -573,7 +572,7 @@ namespace QuateLix
             path = String.Empty;
             try
             {
-                path = Path.GetTempPath();
+                path = System.IO.Path.GetTempPath();
             }
             catch (Exception ex)
             {

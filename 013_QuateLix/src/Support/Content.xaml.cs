@@ -7,8 +7,6 @@ using System.Windows.Navigation;
 
 using System.Windows;
 using System.IO;
-using QuateLix.Util;
-using PanelManagement.Framework2;
 
 using System.ComponentModel;
 using WDUtilities;
@@ -188,7 +186,7 @@ namespace QuateLix.Support
 
             // If the file is missing, Source is left unchanged and the previous topic stays
             // displayed.
-            if (File.Exists(lang_dir))
+            if (System.IO.File.Exists(lang_dir))
             {
                 Source = new Uri(lang_dir, UriKind.Absolute);
             }
