@@ -35,6 +35,8 @@ namespace QuateLix.Settings.Software
 
         void DoSetFriendlyName()
         {
+            // The Dropbox source device's session holds the signed-in account's display name.
+            PART_CurrentAccount.Text = App.CloudDrive.FriendlyName;
         }
         
 
