@@ -8,11 +8,14 @@ using Xunit;
 namespace Security.Tests.WDRegistry
 {
     /// <summary>
-    /// The settings live under HKLM (root under Mono); App.config points them at test keys.
+    /// The settings live under HKLM (root under Mono); App.config points them at test keys. The
+    /// engine's tests read the same settings, so both run in one collection, one at a time.
     /// </summary>
+    [Collection("WDBackupLibrary")]
     public class RegistrySettingsTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "wdregistry-" + Guid.NewGuid().ToString("N"));
+        private readonly string _device = "device-" + Guid.NewGuid().ToString("N");
 
         public RegistrySettingsTests()
         {
@@ -21,8 +24,8 @@ namespace Security.Tests.WDRegistry
 
         public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SecurityTests", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\SecurityTests", false);
+            Registry.LocalMachine.DeleteSubKeyTree(RegistrySettings.RegistryAppPath + @"\Devices\" + _device, false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\SecurityTests\WDPA", false);
             try { Directory.Delete(_dir, true); }
             catch { }
         }
@@ -31,23 +34,35 @@ namespace Security.Tests.WDRegistry
         public void WritesAndReadsBackSettings()
         {
             Assert.Equal(@"SOFTWARE\SecurityTests\Backup", RegistrySettings.RegistryAppPath);
+            try
+            {
+                // With nothing stored the config's value counts.
+                DeleteMaxVersions();
+                Assert.Equal(3, RegistrySettings.MaxVersions);
+                RegistrySettings.MaxVersions = 12;
+                Assert.Equal(12, RegistrySettings.MaxVersions);
+            }
+            finally
+            {
+                DeleteMaxVersions();
+            }
 
-            // With nothing stored the config's value counts.
-            Registry.LocalMachine.DeleteSubKeyTree(RegistrySettings.RegistryAppPath, false);
-            Assert.Equal(3, RegistrySettings.MaxVersions);
-            RegistrySettings.MaxVersions = 12;
-            Assert.Equal(12, RegistrySettings.MaxVersions);
+            // A device's values are kept only once its key exists.
+            RegistrySettings.SetDeviceName(_device, "Office NAS");
+            Assert.Equal(string.Empty, RegistrySettings.GetDeviceName(_device));
+            Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath + @"\Devices\" + _device).Close();
+            RegistrySettings.SetDeviceName(_device, "Office NAS");
+            RegistrySettings.SetIsDeviceConnected(_device, true);
+            RegistrySettings.SetLastPollTime(_device, 1234u);
+            Assert.Equal("Office NAS", RegistrySettings.GetDeviceName(_device));
+            Assert.True(RegistrySettings.GetIsDeviceConnected(_device));
+            Assert.Equal(1234u, RegistrySettings.GetLastPollTime(_device));
+        }
 
-            var id = "device-" + Guid.NewGuid().ToString("N");
-            Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath + @"\Devices\" + id).Close();
-            RegistrySettings.SelectedID = id;
-            RegistrySettings.SelectedDeviceName = "Office NAS";
-            RegistrySettings.IsDeviceConnected = true;
-            RegistrySettings.SetLastPollTime(id, 1234u);
-            Assert.Equal("Office NAS", RegistrySettings.GetDeviceName(id));
-            Assert.True(RegistrySettings.GetIsDeviceConnected(id));
-            Assert.Equal(1234u, RegistrySettings.LastPollTime);
-            Assert.Equal(string.Empty, RegistrySettings.GetDeviceName("no-such-device"));
+        private static void DeleteMaxVersions()
+        {
+            using (var app = Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath))
+                app.DeleteValue("MaxVersions", false);
         }
 
         [Fact]
