@@ -10,12 +10,21 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Data;
 using System.Windows.Input;
-using WDSetupWizard.Commands;
 
 namespace QuateLix.Extensions
 {
     public static class WdDeviceExtension
     {
+        /// <summary>
+        /// The drive's name as prompts show it, with its drive letter when it has one, for
+        /// example "My Passport (E:)".
+        /// </summary>
+        public static string ToShortString(this WdDrive device)
+        {
+            string mountPoint = (device.MountPointWin32 ?? string.Empty).TrimEnd('\\');
+            return string.IsNullOrEmpty(mountPoint) ? device.FriendlyName : string.Format("{0} ({1})", device.FriendlyName, mountPoint);
+        }
+
         /// <summary>
         /// Returns true when the partition sets match. Two devices of different kinds, or of an
         /// unhandled kind, also count as equal.
@@ -474,10 +483,8 @@ namespace QuateLix.Extensions
         public static int GetRemainingLicenses(this WdDrive device)
         {
             int RemainingLicenses = 0;
-            // Creates the backup manager as a COM object from a fixed CLSID. It is created anew on
-            // every call and is never cached.
-            Type t = System.Type.GetTypeFromCLSID(new Guid("81213AB4-5937-4340-88CD-66B4BC80DF73"));
-            WDBackupService.WDBackupManager backupManager = (WDBackupService.WDBackupManager)Activator.CreateInstance(t);
+            // The backup manager is created anew on every call and is never cached.
+            WDBackupService.WDBackupManager backupManager = new WDBackupService.WDBackupManager();
 
             string licenseString;
             int errorCode;

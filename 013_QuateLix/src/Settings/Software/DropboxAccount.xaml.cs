@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using QuateLix.Services;
-using WDDM.Services;
 using System.Globalization;
 using LormeVia;
 
@@ -37,6 +35,8 @@ namespace QuateLix.Settings.Software
 
         void DoSetFriendlyName()
         {
+            // The Dropbox source device's session holds the signed-in account's display name.
+            PART_CurrentAccount.Text = App.CloudDrive.FriendlyName;
         }
         
 
