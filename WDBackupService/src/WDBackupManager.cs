@@ -315,14 +315,15 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// The trial is started by the licence server; a refusal is thrown as its HRESULT.
+        /// The trial is started by the licence server; a refusal is logged and leaves the trial
+        /// values as they are, so the trial stays unstarted.
         /// </summary>
         public void StartFreeTrial()
         {
             int hr = LicenceServer.StartTrial(RegistrySettings.GetComputerID(WDBackupLibrary.BackupManager.TrialHiveLocation));
             if (hr < 0)
             {
-                Marshal.ThrowExceptionForHR(hr);
+                EventLogger.Singleton.LogError("CWDBackupManager::StartFreeTrial", string.Format("0x{0:X8}", hr));
             }
         }
 

@@ -215,6 +215,14 @@ namespace Security.Tests.WDBackupService
             bool trialStarted, activated;
             manager.GetActivationInfo(out freeDays, out trialStarted, out activated);
             Assert.False(activated);
+
+            // The trial is the server's to start too: its refusal leaves the trial values as
+            // they were.
+            manager.StartFreeTrial();
+            int freeDaysAfter;
+            bool trialStartedAfter;
+            manager.GetActivationInfo(out freeDaysAfter, out trialStartedAfter, out activated);
+            Assert.Equal(new object[] { freeDays, trialStarted, false }, new object[] { freeDaysAfter, trialStartedAfter, activated });
         }
     }
 }
