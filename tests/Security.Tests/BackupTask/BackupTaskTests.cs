@@ -39,7 +39,7 @@ namespace Security.Tests.BackupTask
             return (int)main.Invoke(null, new object[] { args });
         }
 
-        [Fact(Skip = Security.Tests.WDBackupService.BackupServiceTests.WaitsForEngine)]
+        [Fact]
         public void Main_backs_the_source_up_and_exits_0_or_with_the_HRESULT_of_a_missing_destination()
         {
             string source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;

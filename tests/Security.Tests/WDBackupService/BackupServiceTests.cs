@@ -15,12 +15,6 @@ namespace Security.Tests.WDBackupService
     [Collection("WDBackupLibrary")]
     public class BackupServiceTests : IDisposable
     {
-        /// <summary>
-        /// The engine does not copy rule-included files yet (its own backup tests are held out
-        /// of the build too); these tests run once WDBackupLibrary's backups do.
-        /// </summary>
-        internal const string WaitsForEngine = "waits for WDBackupLibrary (010) to copy a backup";
-
         private readonly string _root;
         private readonly string _source;
         private readonly string _volume;
@@ -85,7 +79,7 @@ namespace Security.Tests.WDBackupService
             get { return Path.Combine(VolumeStore, _source.Substring(_volume.Length)); }
         }
 
-        [Fact(Skip = WaitsForEngine)]
+        [Fact]
         public void BackupNow_copies_the_source_into_the_store_before_it_returns()
         {
             IncludeSource();
@@ -112,7 +106,7 @@ namespace Security.Tests.WDBackupService
             Assert.False(rules.ShouldOnBoard(_user));
         }
 
-        [Fact(Skip = WaitsForEngine)]
+        [Fact]
         public void BackupErrors_lists_a_file_that_failed()
         {
             IncludeSource();
@@ -137,7 +131,7 @@ namespace Security.Tests.WDBackupService
             Assert.Equal(_source, new WDBackupManager().GetDirectory(_volume, directoryId));
         }
 
-        [Fact(Skip = WaitsForEngine)]
+        [Fact]
         public void Retrieve_lists_the_store_and_copies_a_file_back_with_its_times()
         {
             IncludeSource();
