@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using WDBackupLibrary;
 using WDBackupLibrary.Scheduler;
 using WDCollections;
@@ -54,15 +55,15 @@ namespace Security.Tests.WDBackupLibrary
         /// Includes the source folder for the destination and enables the file and folder backup
         /// as a scheduled one, the way the user interface does.
         /// </summary>
-        private void IncludeSource(BackupRules rules)
+        private void IncludeSource(BackupRules rules, bool scheduled = true, bool enabled = true)
         {
             Assert.Equal(Result.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
                 BackupRules.keyPath, _source, BackupRules.keyDestination, _destination,
                 BackupRules.keyInclude, true, BackupRules.keyEnabled, true)));
-            Assert.Equal(Result.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(BackupRules.keyScheduled, true)));
+            Assert.Equal(Result.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(BackupRules.keyScheduled, scheduled)));
             Assert.Equal(Result.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
                 BackupRules.keySource, _volume, BackupRules.keyDestination, _destination,
-                BackupRules.keyCategoryBackup, false, BackupRules.keyEnabled, true, BackupRules.keyScheduled, true,
+                BackupRules.keyCategoryBackup, false, BackupRules.keyEnabled, enabled, BackupRules.keyScheduled, scheduled,
                 BackupRules.keySessionConfigPath, _source)));
         }
 
@@ -173,6 +174,31 @@ namespace Security.Tests.WDBackupLibrary
             SourceManifest.GetErrors(_volume, _destination, ref table, 0);
             DataRow row = Assert.Single(table.Rows.Cast<DataRow>());
             Assert.Equal("locked.txt", SourceManifest.GetBackupErrorItem(_volume, Convert.ToInt64(row["FileID"])).Name);
+        }
+
+        [Fact]
+        public void Main_runs_the_continuous_backup_of_an_unscheduled_pair_until_the_exit_event()
+        {
+            IncludeSource(new BackupRules(), false);
+            File.WriteAllText(Path.Combine(_source, "c.txt"), "continuous");
+            ManualResetEvent exit = new ManualResetEvent(false);
+            Thread service = new Thread(() => new BackupManager().Main(exit));
+            service.Start();
+            try
+            {
+                for (int i = 0; i < 100 && 0 == Directory.GetFiles(_destination, "c.txt", SearchOption.AllDirectories).Length; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal("continuous", File.ReadAllText(Path.Combine(Store, "c.txt")));
+            }
+            finally
+            {
+                exit.Set();
+                Assert.True(service.Join(20000));
+                // The pair is switched off, so no later service loop looks for this destination.
+                IncludeSource(new BackupRules(), false, false);
+            }
         }
 
         [Fact]
