@@ -5,7 +5,7 @@ namespace WDBackupService
 {
     /// <summary>
     /// The backup service: runs the continuous backups (WDBackupLibrary.BackupManager.Main) until
-    /// it is told to stop, by Ctrl+C (SIGINT) or the end of its standard input, and then sets the
+    /// it is told to stop, by Ctrl+C at a terminal or the end of its standard input, and then sets the
     /// exit event and waits for the backups to end.
     /// </summary>
     static class Program
