@@ -96,6 +96,32 @@ namespace Security.Tests.WDBackupService
         }
 
         [Fact]
+        public void Statistics_report_the_files_backed_up_for_a_subscription()
+        {
+            IncludeSource();
+            File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
+            File.WriteAllText(Path.Combine(_source, "b.txt"), "two2");
+            new WDBackupManager().BackupNow(_volume, _destination);
+
+            long files = -1, bytes = -1;
+            using (System.Threading.ManualResetEvent reported = new System.Threading.ManualResetEvent(false))
+            using (BackupStatistics statistics = new BackupStatistics())
+            {
+                statistics.Statistics += (user, source, destination, initial,
+                    ffbs, fffs, ffbd, fffd, dbs, dfs, dbd, dfd, mbs, mfs, mbd, mfd, vbs, vfs, vbd, vfd,
+                    ubs, ufs, ubd, ufd, obs, ofs, obd, ofd, pbs, pfs, pbd, pfd, ebd, efd) =>
+                {
+                    files = fffd;
+                    bytes = ffbd;
+                    reported.Set();
+                };
+                statistics.Subscribe(_user, _volume, _destination);
+                Assert.True(reported.WaitOne(5000));
+            }
+            Assert.Equal(new long[] { 2, 7 }, new[] { files, bytes });
+        }
+
+        [Fact]
         public void ShouldOnBoard_until_the_user_has_a_rule()
         {
             BackupRules rules = new BackupRules();
