@@ -23,12 +23,12 @@ namespace BackupTask
                 {
                     // Check if onboarding should occur now.
                     WDBackupService.BackupRules backupRules = new WDBackupService.BackupRules();
-                    // Every argument containing "smartware.exe" is started, so a duplicate entry
+                    // Every argument containing "quatelix.exe" (the user interface) is started, so a duplicate entry
                     // starts it twice.
                     if (backupRules.ShouldOnBoard(Environment.UserName))
                         // Launch Smartware.
                         foreach (string process in args)
-                            if (process.ToLower().Contains("smartware.exe"))
+                            if (process.ToLower().Contains("quatelix.exe"))
                                 Process.Start(process, "/onboard");
                 }
                 else

@@ -76,7 +76,7 @@ namespace WDDriveManager
         public string Alerts { get; set; }
         /// <summary>The port of a NAS device's REST interface.</summary>
         public int RestPort { get; set; }
-        /// <summary>True when a NAS device has the share SmartWare backs up to.</summary>
+        /// <summary>True when a NAS device has the share the program backs up to.</summary>
         public bool HasSmartWareShare { get; set; }
         public long Capacity { get; set; }
         public long FreeSpace { get; set; }

@@ -58,7 +58,7 @@ namespace Security.Tests.BackupTask
                 Keys.keyEnabled, true, Keys.keyScheduled, true, Keys.keySessionConfigPath, source)));
 
             Assert.Equal(0, Run(volume, destination));
-            string store = Directory.GetDirectories(Directory.GetDirectories(Path.Combine(destination, "DALMEVIA SmartWare.swstor")).Single()).Single();
+            string store = Directory.GetDirectories(Directory.GetDirectories(Directory.GetDirectories(destination, "*.swstor").Single()).Single()).Single();
             Assert.Equal("one", File.ReadAllText(Path.Combine(store, source.Substring(volume.Length), "a.txt")));
 
             // HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)

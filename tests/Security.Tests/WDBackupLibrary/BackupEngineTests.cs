@@ -74,7 +74,7 @@ namespace Security.Tests.WDBackupLibrary
         {
             get
             {
-                string store = Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single();
+                string store = Directory.GetDirectories(Directory.GetDirectories(Directory.GetDirectories(_destination, "*.swstor").Single()).Single()).Single();
                 return Path.Combine(store, _source.Substring(_volume.Length));
             }
         }

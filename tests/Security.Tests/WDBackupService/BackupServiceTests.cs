@@ -68,7 +68,7 @@ namespace Security.Tests.WDBackupService
         /// </summary>
         private string VolumeStore
         {
-            get { return Directory.GetDirectories(Directory.GetDirectories(Path.Combine(_destination, "DALMEVIA SmartWare.swstor")).Single()).Single(); }
+            get { return Directory.GetDirectories(Directory.GetDirectories(Directory.GetDirectories(_destination, "*.swstor").Single()).Single()).Single(); }
         }
 
         /// <summary>
