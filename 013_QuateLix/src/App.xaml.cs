@@ -189,9 +189,9 @@ namespace QuateLix
                     }
                 }
 
-                // A Dropbox source also needs pro access, even if the destination alone would
-                // qualify.
-                if (isSelected && !string.IsNullOrEmpty(_selectedSourcePartition) && (@"Dropbox" == _selectedSourcePartition))
+                // A Dropbox source (its partition is App.DropboxPartition, "dropbox:<id>\dropbox\")
+                // also needs pro access, even if the destination alone would qualify.
+                if (isSelected && !string.IsNullOrEmpty(_selectedSourcePartition) && _selectedSourcePartition.StartsWith(@"dropbox:", StringComparison.OrdinalIgnoreCase))
                 {
                     isSelected = !IsLockedOut;
                 }

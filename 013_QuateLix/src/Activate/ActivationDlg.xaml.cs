@@ -117,6 +117,17 @@ namespace QuateLix.Activate
 			WDBackupService.IWDBackupManager2 mgr = new WDBackupService.WDBackupManager() as WDBackupService.IWDBackupManager2;
 			mgr.StartFreeTrial();
 
+			// The service logs a refused trial instead of failing the call, so the licence state is
+			// read again: only a running trial counts as success.
+			App app = Application.Current as App;
+			app.IsSetUp = false;
+			App.GetActivationInfo();
+			if (!app.FreeTrialStarted || 0 >= app.FreeTrialDaysLeft)
+			{
+				App.UpgradeResult = ActivationResult.Fail;
+				return;
+			}
+
 			App.UpgradeResult = ActivationResult.Success;
 			App.ShowActivationMessage(LocaleMgr.Instance.LookupString("ACTIVATION_FREE_TRIAL_BEGINS_TITLE"),
 									  SmartWareLocaleMgr.Instance.LookupString("ACTIVATION_FREE_TRIAL_BEGINS_DESC"));

@@ -9,6 +9,7 @@ using System.Windows.Navigation;
 using System.Windows.Automation.Peers;
 
 using QuateLix.Controls;
+using QuateLix.Utilities;
 
 
 
@@ -63,6 +64,17 @@ namespace QuateLix.Support
 
         private void OnRequestNavigate(object sender, RequestNavigateEventArgs e)
         {
+            try
+            {
+                // The links' addresses come from the settings (Url_KnowledgeBase, Url_ContactUs,
+                // Url_OnlineUserManual, Url_WDStore) and open in the browser.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+                e.Handled = true;
+            }
+            catch (System.Exception ex)
+            {
+                ApplicationLog.Instance.LogEvent("Support.Support.OnRequestNavigate - " + ex.ToString());
+            }
         }
         #endregion
     }

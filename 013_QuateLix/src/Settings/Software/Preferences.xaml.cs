@@ -89,6 +89,14 @@ namespace QuateLix.Settings.Software
 
         private void OnCheckNow(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                WDUpdateUI.SoftwareUpdate.CheckForUpdate();
+            }
+            catch (Exception ex)
+            {
+                WindowHelper.ShowException(ex);
+            }
         }
     }
 }
