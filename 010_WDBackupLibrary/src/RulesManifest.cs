@@ -575,7 +575,7 @@ namespace WDBackupLibrary
                     long source_path_id = this.GetDirectoryID(sourcePath);
                     long destination_id = -1;
 
-                    if ((null != destination) && (0 != destination.Length))
+                    if ((null != destination) && (0 != destination.Length) && !string.IsNullOrEmpty(destination[0]))
                     {
                         destination_id = this.GetDirectoryID((new string[] { destination[0] }));
                     }
@@ -676,7 +676,7 @@ namespace WDBackupLibrary
                     long source_path_id = this.GetDirectoryID(sourcePath);
                     long destination_id = -1;
 
-                    if ((null != destination) && (0 != destination.Length))
+                    if ((null != destination) && (0 != destination.Length) && !string.IsNullOrEmpty(destination[0]))
                     {
                         destination_id = this.GetDirectoryID((new string[] { destination[0] }));
                     }
@@ -1321,7 +1321,7 @@ namespace WDBackupLibrary
                     long sourceID = GetDirectoryID((new string[] { source[0] }));
                     long destinationID = -1;
 
-                    if ((null != destination) && (0 != destination.Length))
+                    if ((null != destination) && (0 != destination.Length) && !string.IsNullOrEmpty(destination[0]))
                     {
                         destinationID = GetDirectoryID((new string[] { destination[0] }));
                     }

@@ -110,8 +110,9 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// Walks the user's category scan paths of the volume and adds each file to the category
-        /// its name matches. A stopped tally is dropped.
+        /// Walks the user's category scan paths of the volume, going into the folders and counting
+        /// the files the category rules include (MatchTally), each file once, in the category its
+        /// name matches. A stopped tally is dropped.
         /// </summary>
         private void Tally(string user, string volume, string key, CancellationToken token)
         {
@@ -119,16 +120,34 @@ namespace WDBackupService
             try
             {
                 VolumeTally volumeTally = new VolumeTally();
-                foreach (string path in new WDBackupLibrary.BackupRules().GetCategoryTallyScanPaths(user, volume))
+                WDBackupLibrary.BackupRules rules = new WDBackupLibrary.BackupRules();
+                ValteFen.Factories.ISession session = ValteFen.Factories.SessionFactory.GetSession(volume, string.Empty);
+                HashSet<string> walked = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+                Queue<string> folders = new Queue<string>(rules.GetCategoryTallyScanPaths(user, volume));
+                while (0 < folders.Count)
                 {
-                    if (!System.IO.Directory.Exists(path))
+                    string path = folders.Dequeue();
+                    if (!walked.Add(path) || !System.IO.Directory.Exists(path))
                     {
                         continue;
                     }
-                    foreach (string file in System.IO.Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                    string[] tokens = session.Tokenize(path);
+                    foreach (FileSystemInfo item in new System.IO.DirectoryInfo(path).EnumerateFileSystemInfos())
                     {
                         token.ThrowIfCancellationRequested();
-                        AddToTally(volumeTally, WDBackupLibrary.BackupRules.MatchCategories(file), new System.IO.FileInfo(file).Length);
+                        ValteFen.Functions.ItemAttributes attributes = (ValteFen.Functions.ItemAttributes)(uint)item.Attributes;
+                        if (item is System.IO.DirectoryInfo)
+                        {
+                            string folder = item.FullName + System.IO.Path.DirectorySeparatorChar;
+                            if (IsIncluded(rules.MatchTally(session, folder, session.Tokenize(folder), string.Empty, attributes, true)))
+                            {
+                                folders.Enqueue(folder);
+                            }
+                        }
+                        else if (IsIncluded(rules.MatchTally(session, path, tokens, item.Name, attributes, true)))
+                        {
+                            AddToTally(volumeTally, WDBackupLibrary.BackupRules.MatchCategories(item.Name), ((System.IO.FileInfo)item).Length);
+                        }
                     }
                 }
                 lock (_volumeTallies)
@@ -148,6 +167,11 @@ namespace WDBackupService
             {
                 FireOpenTally(user, volume, false);
             }
+        }
+
+        private static bool IsIncluded(Result result)
+        {
+            return Result.IncludedImplicit == result || Result.IncludedExplicit == result;
         }
 
         /// <summary>
