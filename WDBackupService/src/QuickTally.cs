@@ -131,23 +131,31 @@ namespace WDBackupService
                     {
                         continue;
                     }
-                    string[] tokens = session.Tokenize(path);
-                    foreach (FileSystemInfo item in new System.IO.DirectoryInfo(path).EnumerateFileSystemInfos())
+                    // A folder that cannot be read is logged and left out, as the backup's full scan does.
+                    try
                     {
-                        token.ThrowIfCancellationRequested();
-                        ValteFen.Functions.ItemAttributes attributes = (ValteFen.Functions.ItemAttributes)(uint)item.Attributes;
-                        if (item is System.IO.DirectoryInfo)
+                        string[] tokens = session.Tokenize(path);
+                        foreach (FileSystemInfo item in new System.IO.DirectoryInfo(path).EnumerateFileSystemInfos())
                         {
-                            string folder = item.FullName + System.IO.Path.DirectorySeparatorChar;
-                            if (IsIncluded(rules.MatchTally(session, folder, session.Tokenize(folder), string.Empty, attributes, true)))
+                            token.ThrowIfCancellationRequested();
+                            ValteFen.Functions.ItemAttributes attributes = (ValteFen.Functions.ItemAttributes)(uint)item.Attributes;
+                            if (item is System.IO.DirectoryInfo)
                             {
-                                folders.Enqueue(folder);
+                                string folder = item.FullName + System.IO.Path.DirectorySeparatorChar;
+                                if (IsIncluded(rules.MatchTally(session, folder, session.Tokenize(folder), string.Empty, attributes, true)))
+                                {
+                                    folders.Enqueue(folder);
+                                }
+                            }
+                            else if (IsIncluded(rules.MatchTally(session, path, tokens, item.Name, attributes, true)))
+                            {
+                                AddToTally(volumeTally, WDBackupLibrary.BackupRules.MatchCategories(item.Name), ((System.IO.FileInfo)item).Length);
                             }
                         }
-                        else if (IsIncluded(rules.MatchTally(session, path, tokens, item.Name, attributes, true)))
-                        {
-                            AddToTally(volumeTally, WDBackupLibrary.BackupRules.MatchCategories(item.Name), ((System.IO.FileInfo)item).Length);
-                        }
+                    }
+                    catch (Exception exception) when (!(exception is OperationCanceledException))
+                    {
+                        EventLogger.Singleton.LogError("CQuickTally::Tally", string.Format("{0} - {1}", path, exception.Message));
                     }
                 }
                 lock (_volumeTallies)

@@ -52,11 +52,30 @@ namespace Security.Tests.WDBackupService
             Assert.Equal(Tuple.Create(1L, 2L), counts[CategoryFlags.Other]);
             Assert.Equal(Tuple.Create(0L, 0L), counts[CategoryFlags.Music]);
 
-            // A tally already taken is reported again at once; StopTallies leaves it.
+            // A tally already taken is reported again at once.
             counts.Clear();
-            tally.StopTallies();
             tally.DoTally(_user, volume);
             Assert.Equal(6, counts.Count);
+        }
+
+        [Fact]
+        public void StopTallies_stops_a_running_tally_without_a_report()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "home"));
+            File.WriteAllText(Path.Combine(_root, "home", "a.doc"), "12345");
+            IBackupRules rules = new BackupRules();
+            Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("SetCategoryRule", CategoryTests.CategoryRule(_user, _root, string.Empty, Categories.All)));
+
+            QuickTally tally = new QuickTally();
+            int reports = 0;
+            ManualResetEvent done = new ManualResetEvent(false);
+            tally.AddTally += (user, source, flags, files, bytes) => reports++;
+            // Stopped as soon as it starts, before it reads the first folder.
+            tally.OpenTally += (user, source, active) => { if (active) tally.StopTallies(); else done.Set(); };
+            tally.DoTally(_user, Path.GetPathRoot(_root));
+            Assert.True(done.WaitOne(20000));
+
+            Assert.Equal(0, reports);
         }
     }
 }
