@@ -1600,11 +1600,17 @@ namespace QuateLix.Home
         {
             try
             {
-                // The account is one device for the life of the window; its session follows the
-                // partition App.DropboxPartition names.
-                DropboxDevice device = new DropboxDevice();
-                device.PropertyChanged += content.OnDropboxDrivePropertyChanged;
-                content.DoDeviceChanged(dispatcher, new List<WdDrive> { device }, new List<WdDrive>(), content);
+                // The account is one device; it is offered again every few seconds until the program
+                // exits, so that CheckDevices reloads its session when an account switch has changed
+                // the partition App.DropboxPartition names (App.DropboxPartitionChanged).
+                List<WdDrive> workingSet = new List<WdDrive>();
+                do
+                {
+                    DropboxDevice device = new DropboxDevice();
+                    device.PropertyChanged += content.OnDropboxDrivePropertyChanged;
+                    workingSet = content.DoDeviceChanged(dispatcher, new List<WdDrive> { device }, workingSet, content);
+                }
+                while (WinApi.WaitForSingleObject(App.hExitEvent, 5000) != WinApi.WAIT_OBJECT_0);
             }
             catch (Exception exc)
             {
@@ -1616,9 +1622,15 @@ namespace QuateLix.Home
         {
             try
             {
-                BaiduDevice device = new BaiduDevice();
-                device.PropertyChanged += content.OnBaiduDrivePropertyChanged;
-                content.DoDeviceChanged(dispatcher, new List<WdDrive> { device }, new List<WdDrive>(), content);
+                // As the Dropbox account (App.BaiduPartitionChanged).
+                List<WdDrive> workingSet = new List<WdDrive>();
+                do
+                {
+                    BaiduDevice device = new BaiduDevice();
+                    device.PropertyChanged += content.OnBaiduDrivePropertyChanged;
+                    workingSet = content.DoDeviceChanged(dispatcher, new List<WdDrive> { device }, workingSet, content);
+                }
+                while (WinApi.WaitForSingleObject(App.hExitEvent, 5000) != WinApi.WAIT_OBJECT_0);
             }
             catch (Exception exc)
             {
