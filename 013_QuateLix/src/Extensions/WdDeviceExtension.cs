@@ -17,7 +17,7 @@ namespace QuateLix.Extensions
     {
         /// <summary>
         /// The drive's name as prompts show it, with its drive letter when it has one, for
-        /// example "My Passport (E:)".
+        /// example "Backup Drive (E:)".
         /// </summary>
         public static string ToShortString(this WdDrive device)
         {
