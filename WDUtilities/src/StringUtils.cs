@@ -31,7 +31,7 @@ namespace WDUtilities
         }
 
         /// <summary>
-        /// The letters and digits of text, in order ("WD-123 X" gives "WD123X").
+        /// The letters and digits of text, in order ("AB-123 X" gives "AB123X").
         /// </summary>
         public static string GetAlnum(this string text)
         {
