@@ -17,38 +17,11 @@ namespace Security.Tests.WDBackupLibrary
     /// pick the folders on it; each test uses its own folders and destination.
     /// </summary>
     [Collection("WDBackupLibrary")]
-    public class BackupEngineTests : IDisposable
+    public class BackupEngineTests : BackupFolders
     {
-        private readonly string _root;
-        private readonly string _source;
-        private readonly string _volume;
-        private readonly string _destination;
-        private readonly string _user = "user" + Guid.NewGuid().ToString("N");
-
         public BackupEngineTests()
+            : base("engine-")
         {
-            _root = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
-            _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
-            _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
-            _volume = Path.GetPathRoot(_source);
-            Directory.CreateDirectory(_source);
-            Directory.CreateDirectory(_destination);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_root, true);
-        }
-
-        private WDDictionary Parameters(params object[] pairs)
-        {
-            WDDictionary dictionary = new WDDictionary();
-            dictionary.Add(BackupRules.keyUser, _user);
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                dictionary.Add((string)pairs[i], pairs[i + 1]);
-            }
-            return dictionary;
         }
 
         /// <summary>

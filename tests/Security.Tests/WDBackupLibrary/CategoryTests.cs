@@ -12,27 +12,11 @@ namespace Security.Tests.WDBackupLibrary
     /// the user interface sets pick the files a backup copies.
     /// </summary>
     [Collection("WDBackupLibrary")]
-    public class CategoryTests : IDisposable
+    public class CategoryTests : BackupFolders
     {
-        private readonly string _root;
-        private readonly string _source;
-        private readonly string _volume;
-        private readonly string _destination;
-        private readonly string _user = "user" + Guid.NewGuid().ToString("N");
-
         public CategoryTests()
+            : base("category-")
         {
-            _root = Path.Combine(Path.GetTempPath(), "category-" + Guid.NewGuid().ToString("N"));
-            _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
-            _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
-            _volume = Path.GetPathRoot(_source);
-            Directory.CreateDirectory(_source);
-            Directory.CreateDirectory(_destination);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_root, true);
         }
 
         /// <summary>

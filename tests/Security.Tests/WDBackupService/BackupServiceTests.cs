@@ -13,39 +13,11 @@ namespace Security.Tests.WDBackupService
     /// The rules store is shared with the engine's tests, so they run in one collection.
     /// </summary>
     [Collection("WDBackupLibrary")]
-    public class BackupServiceTests : IDisposable
+    public class BackupServiceTests : Security.Tests.WDBackupLibrary.BackupFolders
     {
-        private readonly string _root;
-        private readonly string _source;
-        private readonly string _volume;
-        private readonly string _destination;
-        private readonly string _user = "user" + Guid.NewGuid().ToString("N");
-
         public BackupServiceTests()
+            : base("service-")
         {
-            _root = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
-            _source = Path.Combine(_root, "src") + Path.DirectorySeparatorChar;
-            _destination = Path.Combine(_root, "dst") + Path.DirectorySeparatorChar;
-            // A backup source is a volume; the rules pick the folders on it.
-            _volume = Path.GetPathRoot(_source);
-            Directory.CreateDirectory(_source);
-            Directory.CreateDirectory(_destination);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_root, true);
-        }
-
-        private WDDictionary Parameters(params object[] pairs)
-        {
-            WDDictionary dictionary = new WDDictionary();
-            dictionary.Add(Keys.keyUser, _user);
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                dictionary.Add((string)pairs[i], pairs[i + 1]);
-            }
-            return dictionary;
         }
 
         /// <summary>
