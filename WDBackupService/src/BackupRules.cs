@@ -14,8 +14,6 @@ namespace WDBackupService
 
         CategoryFlags GetIncludedCategories(string bstrSource);
 
-        long GetDirectoryId(string bstrDestination);
-
         bool ShouldOnBoard(string bstrUser);
     }
 
@@ -87,19 +85,6 @@ namespace WDBackupService
             catch (Exception ex)
             {
                 EventLogger.Singleton.LogError("CBackupRules::GetIncludedCategories", ex.Message);
-                throw;
-            }
-        }
-
-        public long GetDirectoryId(string bstrDestination)
-        {
-            try
-            {
-                return Rules.GetDirectoryID(bstrDestination);
-            }
-            catch (Exception ex)
-            {
-                EventLogger.Singleton.LogError("CBackupRules::GetDirectoryID", ex.Message);
                 throw;
             }
         }
