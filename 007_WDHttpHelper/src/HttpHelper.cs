@@ -319,20 +319,12 @@ namespace WDHttpHelper
 
         #region GetResponse
 
-        private long _retActivity = 0;
-        /// <summary>Number of responses received through GetResponse calls that counted themselves.</summary>
-        public long RetActivity { get { return System.Threading.Interlocked.Read(ref _retActivity); } }
-
         public WebResponse GetResponse(HttpWebRequest request, bool logInfo = true, bool logStatus = false, bool incrementRetActivity = true)
         {
             WebResponse response = null;
             try
             {
                 response = request.GetResponse();
-                if (incrementRetActivity)
-                {
-                    System.Threading.Interlocked.Increment(ref _retActivity);
-                }
                 SaveHttpStatus(response, logStatus);
             }
             catch (Exception ex)
