@@ -8,24 +8,8 @@ namespace MIVIRIO
             return System.IO.Directory.Exists(path);
         }
 
-        public static void CreateDirectory(string path) {
-            System.IO.Directory.CreateDirectory(path);
-        }
-
-        public static void Delete(string path) {
-            System.IO.Directory.Delete(path);
-        }
-
-        public static void Delete(string path, bool recursive) {
-            System.IO.Directory.Delete(path, recursive);
-        }
-
         public static string[] GetDirectories(string path) {
             return System.IO.Directory.GetDirectories(path);
-        }
-
-        public static string[] GetFileSystemEntries(string path) {
-            return System.IO.Directory.GetFileSystemEntries(path);
         }
 
         /// <summary>

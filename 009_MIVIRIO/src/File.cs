@@ -13,16 +13,5 @@ namespace MIVIRIO
         public static void Move(string source, string destination) {
             System.IO.File.Move(source, destination);
         }
-
-        /// <summary>
-        /// Puts source in destination's place: an existing destination is deleted first, and
-        /// source is gone afterwards.
-        /// </summary>
-        public static void Replace(string source, string destination) {
-            if (System.IO.File.Exists(destination)) {
-                System.IO.File.Delete(destination);
-            }
-            System.IO.File.Move(source, destination);
-        }
     }
 }
