@@ -6,18 +6,13 @@ namespace QuateLix
     /// <summary>Processor architectures reported by GetSystemInfo.</summary>
     public enum ProcessorArch : uint
     {
-        PROCESSOR_ARCHITECTURE_INTEL = 0,
-        PROCESSOR_ARCHITECTURE_IA64 = 6,
-        PROCESSOR_ARCHITECTURE_AMD64 = 9,
-        PROCESSOR_ARCHITECTURE_UNKNOWN = 0xFFFF
+        PROCESSOR_ARCHITECTURE_AMD64 = 9
     }
 
     /// <summary>Product types reported in OSVERSIONINFOEX.wProductType.</summary>
     public enum TypeOfOS : uint
     {
-        VER_NT_WORKSTATION = 1,
-        VER_NT_DOMAIN_CONTROLLER = 2,
-        VER_NT_SERVER = 3
+        VER_NT_WORKSTATION = 1
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -22,22 +22,16 @@ namespace WDDM
     }
 
     /// <summary>
-    /// Progress of a diagnostic on one drive. The status text is "start" when the test begins,
-    /// "progress" while it runs, "complete" at the end, "canceled" when cancelled and "failed"
-    /// when the drive found errors.
+    /// Progress of a diagnostic on one drive.
     /// </summary>
     public class DiagnosticStatusEventArgs : EventArgs
     {
         public DiagnosticStatusEventArgs(string deviceUniqueId, DiagnosticOperations operation, string status)
         {
             DeviceUniqueId = deviceUniqueId;
-            Operation = operation;
-            Status = status;
         }
 
         public string DeviceUniqueId { get; private set; }
-        public DiagnosticOperations Operation { get; private set; }
-        public string Status { get; private set; }
         public int PercentComplete { get; set; }
         public bool HasErrors { get; set; }
     }

@@ -43,7 +43,7 @@ namespace mshtml
         object getAttribute(string strAttributeName, int lFlags);
 
         [DispId(-2147417085)]
-        string innerText { get; set; }
+        string innerText { get; }
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ namespace mshtml
     public interface HTMLDocument
     {
         [DispId(1025)]
-        string url { get; set; }
+        string url { get; }
 
         [DispId(1087)]
         IHTMLElementCollection getElementsByTagName(string v);
