@@ -146,6 +146,8 @@ namespace QuateLix.Activate
 		{
 			_selectedOption = ActivationOption.Buy;
 			this.PART_Content.ContentTemplate = FindResource("Buy") as DataTemplate;
+			// Once however often Buy is chosen; removed again in OnClosing.
+			Buy.OnActivationResult -= App.DoActivationResult;
 			Buy.OnActivationResult += App.DoActivationResult;
 		}
 
