@@ -31,11 +31,6 @@ namespace QuateLix.Retrieve
             Information.ApplyBindings(PART_Notification);
         }
 
-        public override void SetHelpSource()
-        {
-            Information.HelpSource = Information.HelpSource;
-        }
-
         private void OnVolumeSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Clearing the list (SelectedVolumeIndex -1) keeps the volume the flow already holds.
