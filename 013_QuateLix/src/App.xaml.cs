@@ -615,7 +615,7 @@ namespace QuateLix
         {
             get
             {
-                // Created through COM from its CLSID on first use. A failure is logged and returns
+                // Created on first use. A failure is logged and returns
                 // null, and each later read tries again.
                 if (_backupManager == null)
                 {

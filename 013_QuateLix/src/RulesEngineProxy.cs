@@ -8,7 +8,7 @@ using MIVIRIO;
 namespace QuateLix
 {
     /// <summary>
-    /// Wraps the COM rules engine: every call builds a property dictionary and runs a named rule,
+    /// Wraps the rules engine: every call builds a property dictionary and runs a named rule,
     /// and the key spellings have to match what the engine expects exactly. Failures are logged and
     /// reported as false, never thrown.
     /// </summary>

@@ -30,7 +30,7 @@ namespace QuateLix.Backup {
 
     /// <summary>
     /// Read-only, lazily filled view over the backup service's error log. The count is taken once
-    /// at construction; entries are fetched from the COM object only when first indexed, then
+    /// at construction; entries are fetched from BackupErrors only when first indexed, then
     /// cached.
     /// </summary>
     public sealed class BackupErrorsList : IList<BackupError>, IList {
@@ -39,7 +39,7 @@ namespace QuateLix.Backup {
         uint _count;
 
         public BackupErrorsList(string source, string destination) {
-            //  instantiate the utility's COM instance...
+            //  instantiate the utility's instance...
             Errors = new BackupErrors();
             _count = Errors.Count(source, destination);
 
