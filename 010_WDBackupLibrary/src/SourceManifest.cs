@@ -259,13 +259,21 @@ namespace WDBackupLibrary
                     {
                         if (null == _commandShadowCopyDelete)
                         {
-                            // A recorded copy ends both the wait for a snapshot copy and the
-                            // pending (or failed) state that ErrorFiles holds for the file.
-                            _commandShadowCopyDelete = PrepareClearFileRetryCommand();
+                            _commandShadowCopyDelete = PrepareShadowCopyDeleteCommand();
                         }
                         _commandShadowCopyDelete.Parameters["@FileID"].Value = fileID;
                         _commandShadowCopyDelete.Parameters["@DirectoryID"].Value = destinationID;
                         _commandShadowCopyDelete.ExecuteNonQuery();
+
+                        // A recorded copy also ends the pending (or failed) state that ErrorFiles
+                        // holds for the file.
+                        if (null == _commandErrorDelete)
+                        {
+                            _commandErrorDelete = PrepareErrorDeleteCommand();
+                        }
+                        _commandErrorDelete.Parameters["@FileID"].Value = fileID;
+                        _commandErrorDelete.Parameters["@DirectoryID"].Value = destinationID;
+                        _commandErrorDelete.ExecuteNonQuery();
                     }
 
                     // Counted once per call, whether the row was inserted or updated, and whether
@@ -857,6 +865,7 @@ namespace WDBackupLibrary
                 protected SQLiteCommand _commandFileDestinationDelete;
                 protected SQLiteCommand _commandErrorInsert;
                 protected SQLiteCommand _commandErrorUpdate;
+                protected SQLiteCommand _commandErrorDelete;
                 protected SQLiteCommand _commandShadowCopyInsert;
                 protected SQLiteCommand _commandShadowCopyUpdate;
                 protected SQLiteCommand _commandShadowCopyDelete;
@@ -1099,6 +1108,18 @@ namespace WDBackupLibrary
                     command.Parameters.Add(GetInt64Param("@DirectoryID"));
                     command.Parameters.Add(GetInt64Param("@Bytes"));
                     command.Parameters.Add(GetInt32Param("@HRESULT"));
+                    command.Prepare();
+                    Add(command);
+                    return command;
+                }
+
+                protected SQLiteCommand PrepareErrorDeleteCommand()
+                {
+                    SQLiteCommand command = _connection.CreateCommand();
+                    command.Transaction = Transaction;
+                    command.CommandText = "DELETE FROM [ErrorFiles] WHERE [FileID] = @FileID AND [DirectoryID] = @DirectoryID";
+                    command.Parameters.Add(GetInt64Param("@FileID"));
+                    command.Parameters.Add(GetInt64Param("@DirectoryID"));
                     command.Prepare();
                     Add(command);
                     return command;
