@@ -255,13 +255,13 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// Imports LegacyRules.db3 when it exists; when absent this does nothing.
+        /// Refuses (NotSupportedException) when LegacyRules.db3 exists, whose import is not in the
+        /// source; when absent this does nothing.
         /// </summary>
         public void UpgradeFrom13(object punk)
         {
             try
             {
-                WDDictionary dictionary = (WDDictionary)punk;
                 string rules = LegacyRulesPath;
                 if (MIVIRIO.File.Exists(rules))
                 {
