@@ -1,7 +1,7 @@
 // Stand-in for the drive manager's device objects (WDDriveManager.IApolloDrive, IApolloDrives and
 // the ApolloDrive coclass): one attached drive as the drive manager service sees it. The service
-// talks to the device's firmware; here the device is its state in memory. Whoever attaches a
-// device (WDDriveManager.DriveManager.Attach) fills in what the device reports.
+// talks to the device's firmware; here the device is its state in memory. The drive manager
+// (WDDriveManager.DriveManager) makes a device for an attached volume and fills in what it reports.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -90,7 +90,7 @@ namespace WDDriveManager
         public bool IsLabelSupported { get; set; }
         public bool HasMediaErrors { get; set; }
         public bool DisableCDROM { get; set; }
-        /// <summary>True while the drive is listed by a drive manager.</summary>
+        /// <summary>True until the drive is ejected; a drive manager lists only attached drives.</summary>
         public bool IsAttached { get; set; }
 
         // What the device keeps and changes on request.
