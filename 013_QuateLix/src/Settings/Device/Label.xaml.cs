@@ -150,9 +150,10 @@ namespace QuateLix.Settings.Device
         {
             if (SelectedDrive != null)
             {
-                // Writes the upper-case text together with the inversion flag. Without a drive the
-                // click does nothing.
+                // Writes the upper-case text together with the inversion flag, then tells
+                // DeviceSettings the label is set. Without a drive the click does nothing.
                 SelectedDrive.SetLabel(Label1, IsInvertedDisplay);
+                OnPropertyChanged("IsLabelSet");
             }
         }
 
