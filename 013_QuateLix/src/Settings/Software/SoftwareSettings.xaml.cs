@@ -30,6 +30,8 @@ namespace QuateLix.Settings.Software
             // it again when the same section is shown next time.
             PART_FileHistoryButton.IsChecked = false;
             PART_RetrieveFolderButton.IsChecked = false;
+            PART_PreferencesButton.IsChecked = false;
+            PART_DropboxAccountButton.IsChecked = false;
             // _cc can still be null here if neither the template lookup nor the Loaded handler has
             // run yet.
             if (_cc != null)
