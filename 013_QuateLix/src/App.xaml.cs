@@ -1735,15 +1735,16 @@ namespace QuateLix
             if (!String.IsNullOrEmpty(onboard) || form.Equals("WIZARD", StringComparison.OrdinalIgnoreCase))
             {
                 this.MainWindow = new OnBording();
+                // Closing the wizard (Finished's button) opens FrontParlor, which then gets the
+                // exit handler.
+                this.MainWindow.Closed += new EventHandler(MainWindow_Closed);
             }
             else
             {
                 this.MainWindow = new FrontParlor();
+                // Closing the main window signals the exit event.
+                this.MainWindow.Closing += new CancelEventHandler(OnMainWindowClosing);
             }
-
-            // Every main window created here gets this handler, so closing it always signals the
-            // exit event.
-            this.MainWindow.Closing += new CancelEventHandler(OnMainWindowClosing);
             try
             {
                 this.MainWindow.FontFamily = LocaleMgr.Instance.Font;

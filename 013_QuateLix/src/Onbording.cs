@@ -684,6 +684,12 @@ namespace QuateLix
       backup.OnPropertyChanged("BackupActionText");
       OnPropertyChanged("ScheduledStatusVisibility");
     }
+
+    // The drive settings page's Continue goes on to Finished, as Next does.
+    private void OnContinueToHomeClick(object sender, RoutedEventArgs e)
+    {
+      OnNext(sender, e);
+    }
     #endregion
   }
 }
