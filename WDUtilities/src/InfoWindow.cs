@@ -7,7 +7,8 @@ namespace WDUtilities
 {
     /// <summary>
     /// The help window. A topic is a locale string id (the Tag of a help button, such as
-    /// "RETRIEVE_INFO_URL_FP_RTRV1A") whose text is the address of the help page shown.
+    /// "RETRIEVE_INFO_URL_FP_RTRV1A") whose text names the help page's file in the locale folder,
+    /// as the Support tab's topics do.
     /// </summary>
     public class InfoWindow : Window
     {
@@ -23,7 +24,12 @@ namespace WDUtilities
 
         public void TopicContent(string topic)
         {
-            _frame.Navigate(new Uri(LocaleMgr.Instance.LookupString(topic), UriKind.RelativeOrAbsolute));
+            string file = String.Format(@"{0}\{1}", LocaleMgr.Instance.LocaleDir, LocaleMgr.Instance.LookupString(topic));
+            // A missing file leaves the page shown as it is.
+            if (System.IO.File.Exists(file))
+            {
+                _frame.Navigate(new Uri(file, UriKind.Absolute));
+            }
         }
     }
 }
