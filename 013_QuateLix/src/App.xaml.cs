@@ -1736,7 +1736,8 @@ namespace QuateLix
             {
                 this.MainWindow = new OnBording();
                 // Closing the wizard (Finished's button) opens FrontParlor, which then gets the
-                // exit handler.
+                // exit handler. Until then closing the last window must not end the program.
+                this.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 this.MainWindow.Closed += new EventHandler(MainWindow_Closed);
             }
             else
