@@ -6,8 +6,7 @@ namespace QuateLix.Backup
     public partial class ErrorsDlg : DialogWindow
     {
         /// <summary>
-        /// The dialog's code never reads this list; anything it displays comes from outside this
-        /// code.
+        /// Set before the dialog is shown; PART_ListView lists it.
         /// </summary>
         protected BackupErrorsList _errors;
 
