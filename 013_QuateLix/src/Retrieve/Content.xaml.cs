@@ -229,6 +229,8 @@ namespace QuateLix.Retrieve
 
 				IsActiveBinding.Source = Information;
 				IsActiveBinding.Path = new PropertyPath( "IsRetrievingFiles" );
+				// Start stays checked while a retrieve runs; OnRetrieveCompleted clears it.
+				PART_Start.SetBinding( ToggleButton.IsCheckedProperty, IsActiveBinding );
 			}
 		}
 
@@ -970,8 +972,9 @@ namespace QuateLix.Retrieve
 				dlg.Owner = Application.Current.MainWindow;
 				dlg.ApplyTemplate();
 				bool? bStop = dlg.ShowDialog();
-				// The worker is cancelled only when the dialog returns false or is not shown.
-				if ( bStop == null || true == bStop.Value ) return;
+				// The worker is cancelled only when the stop is confirmed (Apply) or the dialog is
+				// not shown.
+				if ( bStop == null || false == bStop.Value ) return;
 			}
 
 			_worker.CancelAsync();
