@@ -47,7 +47,9 @@ namespace Security.Tests.BackupTask
             string volume = Path.GetPathRoot(source);
             Directory.CreateDirectory(source);
             Directory.CreateDirectory(destination);
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
             File.WriteAllText(Path.Combine(source, "a.txt"), "one");
+            File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "bee");
             // The rules the user interface sets for a scheduled backup of the folder.
             IBackupRules rules = new BackupRules();
             Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
@@ -60,6 +62,9 @@ namespace Security.Tests.BackupTask
             Assert.Equal(0, Run(volume, destination));
             string store = Directory.GetDirectories(Directory.GetDirectories(Directory.GetDirectories(destination, "*.swstor").Single()).Single()).Single();
             Assert.Equal("one", File.ReadAllText(Path.Combine(store, source.Substring(volume.Length), "a.txt")));
+            Assert.Equal("bee", File.ReadAllText(Path.Combine(store, source.Substring(volume.Length), "sub", "b.txt")));
+            // The backup has ended when Main returns.
+            Assert.False(new WDBackupManager().GetBackupStatus(destination));
 
             // HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)
             Assert.Equal(unchecked((int)0x80070003), Run(volume, Path.Combine(_root, "missing") + Path.DirectorySeparatorChar));

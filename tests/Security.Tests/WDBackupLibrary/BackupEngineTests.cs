@@ -1,10 +1,8 @@
 using System;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using WDBackupLibrary;
-using WDBackupLibrary.Scheduler;
 using WDCollections;
 using Xunit;
 using ItemAttributes = ValteFen.Functions.ItemAttributes;
@@ -12,9 +10,9 @@ using ItemAttributes = ValteFen.Functions.ItemAttributes;
 namespace Security.Tests.WDBackupLibrary
 {
     /// <summary>
-    /// The engine over temp folders: rules, backups through BackupManager.OnBackupNow and the
-    /// scheduler. A backup source is a volume (here the root of the temp folder) and the rules
-    /// pick the folders on it; each test uses its own folders and destination.
+    /// The engine over temp folders: rules and backups through BackupManager.OnBackupNow. A
+    /// backup source is a volume (here the root of the temp folder) and the rules pick the
+    /// folders on it; each test uses its own folders and destination.
     /// </summary>
     [Collection("WDBackupLibrary")]
     public class BackupEngineTests : BackupFolders
@@ -94,21 +92,15 @@ namespace Security.Tests.WDBackupLibrary
         }
 
         [Fact]
-        public void OnBackupNow_copies_the_tree_then_keeps_versions_up_to_MaxVersions()
+        public void OnBackupNow_keeps_versions_up_to_MaxVersions()
         {
             ushort maxVersions = BackupManager.MaxVersions;
             try
             {
                 BackupManager.MaxVersions = 2;
                 IncludeSource(new BackupRules());
-                Directory.CreateDirectory(Path.Combine(_source, "sub"));
                 File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
-                File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
-
                 BackupManager.OnBackupNow(_source, _destination);
-
-                Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
-                Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
 
                 // Two more changes: the first old copy becomes a version, the second pushes it out.
                 foreach (string text in new[] { "two", "three" })
@@ -126,27 +118,6 @@ namespace Security.Tests.WDBackupLibrary
             {
                 BackupManager.MaxVersions = maxVersions;
             }
-        }
-
-        [Fact]
-        public void OnBackupNow_records_an_unreadable_file_as_an_error()
-        {
-            IncludeSource(new BackupRules());
-            File.WriteAllText(Path.Combine(_source, "ok.txt"), "fine");
-            string locked = Path.Combine(_source, "locked.txt");
-            File.WriteAllText(locked, "busy");
-
-            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-            {
-                BackupManager.OnBackupNow(_source, _destination);
-            }
-
-            Assert.True(File.Exists(Path.Combine(Store, "ok.txt")));
-            Assert.False(File.Exists(Path.Combine(Store, "locked.txt")));
-            DataTable table = null;
-            SourceManifest.GetErrors(_volume, _destination, ref table, 0);
-            DataRow row = Assert.Single(table.Rows.Cast<DataRow>());
-            Assert.Equal("locked.txt", SourceManifest.GetBackupErrorItem(_volume, Convert.ToInt64(row["FileID"])).Name);
         }
 
         [Fact]
@@ -171,32 +142,6 @@ namespace Security.Tests.WDBackupLibrary
                 Assert.True(service.Join(20000));
                 // The pair is switched off, so no later service loop looks for this destination.
                 IncludeSource(new BackupRules(), false, false);
-            }
-        }
-
-        [Fact]
-        public void ScheduleDaily_is_read_back_with_its_next_run_and_deleted()
-        {
-            string store = Path.Combine(_root, "tasks.xml");
-            Environment.SetEnvironmentVariable("TASKSCHEDULER_STORE", store);
-            try
-            {
-                BackupScheduler.ScheduleDaily(_source, _destination, new DateTime(2000, 1, 1, 3, 30, 0), 1);
-
-                ushort interval, hour, minute, days, weeks;
-                BackupScheduler.GetSchedule(_source, _destination, out interval, out hour, out minute, out days, out weeks);
-                Assert.Equal(new ushort[] { 0, 3, 30, 0, 0 }, new[] { interval, hour, minute, days, weeks });
-
-                DateTime next = BackupScheduler.GetNextRunTime(_source, _destination);
-                DateTime today = DateTime.Today.AddHours(3).AddMinutes(30);
-                Assert.Equal(today > DateTime.Now ? today : today.AddDays(1), next);
-
-                BackupScheduler.DeleteSchedule(_source, _destination);
-                Assert.Throws<InvalidOperationException>(() => BackupScheduler.GetNextRunTime(_source, _destination));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TASKSCHEDULER_STORE", null);
             }
         }
     }

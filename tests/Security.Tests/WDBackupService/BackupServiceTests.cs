@@ -52,22 +52,6 @@ namespace Security.Tests.WDBackupService
         }
 
         [Fact]
-        public void BackupNow_copies_the_source_into_the_store_before_it_returns()
-        {
-            IncludeSource();
-            Directory.CreateDirectory(Path.Combine(_source, "sub"));
-            File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
-            File.WriteAllText(Path.Combine(_source, "sub", "b.txt"), "bee");
-
-            IWDBackupManager2 manager = new WDBackupManager();
-            manager.BackupNow(_volume, _destination);
-
-            Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
-            Assert.Equal("bee", File.ReadAllText(Path.Combine(Store, "sub", "b.txt")));
-            Assert.False(manager.GetBackupStatus(_destination));
-        }
-
-        [Fact]
         public void Statistics_report_the_files_backed_up_for_a_subscription()
         {
             IncludeSource();
@@ -116,6 +100,8 @@ namespace Security.Tests.WDBackupService
                 new WDBackupManager().BackupNow(_volume, _destination);
             }
 
+            Assert.True(File.Exists(Path.Combine(Store, "ok.txt")));
+            Assert.False(File.Exists(Path.Combine(Store, "locked.txt")));
             BackupErrors errors = new BackupErrors();
             Assert.Equal(1u, errors.Count(_volume, _destination));
             string source, file;
@@ -185,10 +171,13 @@ namespace Security.Tests.WDBackupService
                 Assert.Equal(new ushort[] { 0, 3, 30, 0, 0 }, new[] { interval, hour, minute, days, weeks });
                 _SYSTEMTIME next;
                 manager.GetNextRunTime(_source, _destination, out next);
-                Assert.Equal(new ushort[] { 3, 30 }, new[] { next.wHour, next.wMinute });
+                DateTime today = DateTime.Today.AddHours(3).AddMinutes(30);
+                DateTime expected = today > DateTime.Now ? today : today.AddDays(1);
+                Assert.Equal(new[] { expected.Year, expected.Month, expected.Day, 3, 30 },
+                    new int[] { next.wYear, next.wMonth, next.wDay, next.wHour, next.wMinute });
 
                 manager.DeleteSchedule(_source, _destination);
-                Assert.ThrowsAny<Exception>(() => manager.GetNextRunTime(_source, _destination, out next));
+                Assert.Throws<InvalidOperationException>(() => manager.GetNextRunTime(_source, _destination, out next));
             }
             finally
             {
