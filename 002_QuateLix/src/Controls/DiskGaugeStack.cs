@@ -22,7 +22,7 @@ namespace QuateLix.Controls
         #endregion //Delegates
 
         #region Dependency Properties
-        public static readonly DependencyProperty DriveProperty = DependencyProperty.Register("Drive", typeof(WdDrive), typeof(DiskGaugeStack));
+        public static readonly DependencyProperty DriveProperty = DependencyProperty.Register("Drive", typeof(WdDrive), typeof(DiskGaugeStack), new FrameworkPropertyMetadata(null, OnDriveChanged));
         public static readonly DependencyProperty SelectedPartitionProperty = DependencyProperty.Register("SelectedPartition", typeof(PartitionInfo), typeof(DiskGaugeStack), new FrameworkPropertyMetadata(null, OnSelectedPartitionChanged));
         public static readonly DependencyProperty GroupNameProperty = DependencyProperty.Register("GroupName", typeof(string), typeof(DiskGaugeStack), new PropertyMetadata(string.Empty));
         public static readonly DependencyProperty GaugeVisibilityProperty = DependencyProperty.Register("GaugeVisibility", typeof(Visibility), typeof(DiskGaugeStack), new PropertyMetadata(Visibility.Visible));
@@ -54,15 +54,20 @@ namespace QuateLix.Controls
         #endregion //Constructor
 
         #region Properties
+        // Worker tasks read Drive and SelectedPartition. The change callbacks keep them in these
+        // fields, which the getters return, so a read needs neither the UI thread nor the dispatcher.
+        private WdDrive _drive;
+        private PartitionInfo _selectedPartition;
+
         public WdDrive Drive
         {
-            get { return (WdDrive)GetValue(DriveProperty); }
+            get { return _drive; }
             set { SetValue(DriveProperty, value); }
         }
 
         public PartitionInfo SelectedPartition
         {
-            get { return (PartitionInfo)GetValue(SelectedPartitionProperty); }
+            get { return _selectedPartition; }
             set { SetValue(SelectedPartitionProperty, value); }
         }
 
@@ -156,9 +161,27 @@ namespace QuateLix.Controls
             }
         }
 
+        private static void OnDriveChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((DiskGaugeStack)d)._drive = (WdDrive)e.NewValue;
+        }
+
+        /// <summary>
+        /// The chosen partition becomes the drive's mount point (a NAS's share first), which opens
+        /// the drive's session.
+        /// </summary>
         private static void OnSelectedPartitionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             DiskGaugeStack stack = (DiskGaugeStack)d;
+            PartitionInfo partition = stack._selectedPartition = (PartitionInfo)e.NewValue;
+            if (partition != null && stack._drive != null)
+            {
+                if (stack._drive.IsNAS)
+                {
+                    stack._drive.Share = partition.Name;
+                }
+                stack._drive.MountPointWin32 = partition.URI;
+            }
             EventHandler handler = stack.SelectionChanged;
             if (handler != null)
             {

@@ -429,7 +429,7 @@ namespace QuateLix.Home
                             try
                             {
                                 WdDrive drive = sender as WdDrive;
-                                drive.DeviceAuthenticate(Application.Current.MainWindow.Dispatcher, Application.Current.MainWindow, null, OnDestDeviceAuthenticated);
+                                drive.DeviceAuthenticate(Application.Current.MainWindow.Dispatcher, Application.Current.MainWindow, this, OnDestDeviceAuthenticated);
                             }
                             finally
                             {

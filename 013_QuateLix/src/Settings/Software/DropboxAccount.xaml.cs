@@ -3,6 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Globalization;
 using LormeVia;
+using QuateLix.Controls;
+using QuateLix.Extensions;
 
 namespace QuateLix.Settings.Software
 {
@@ -35,8 +37,19 @@ namespace QuateLix.Settings.Software
 
         void DoSetFriendlyName()
         {
-            // The Dropbox source device's session holds the signed-in account's display name.
-            PART_CurrentAccount.Text = App.CloudDrive.FriendlyName;
+            // The names come from the sessions of the account devices Home lists, which an account
+            // switch signs in again.
+            foreach (DiskGaugeStack stack in App.EcoSystem)
+            {
+                if (stack.Drive is DropboxDevice)
+                {
+                    PART_CurrentAccount.Text = stack.Drive.FriendlyName;
+                }
+                else if (stack.Drive is BaiduDevice)
+                {
+                    PART_BaiduCurrentAccount.Text = stack.Drive.FriendlyName;
+                }
+            }
         }
         
 
