@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 using Microsoft.Win32;
 using MIVIRIO;
 using Licensing;
@@ -14,10 +17,60 @@ namespace WDBackupService
     /// <summary>
     /// The backup service's manager: backs up on request, keeps the schedules, the version depth,
     /// the update settings, and passes activation requests on to the licence server.
+    /// While the service host serves it (Serve), BackupNow in any other process runs in the host.
     /// </summary>
     [Guid("81213AB4-5937-4340-88CD-66B4BC80DF73")]
-    public class WDBackupManager : IWDBackupManager2
+    public class WDBackupManager : MarshalByRefObject, IWDBackupManager2
     {
+        private const string ObjectUri = "WDBackupManager";
+        private static bool _serving;
+        private static IpcClientChannel _client;
+        private static readonly object _clientLock = new object();
+
+        /// <summary>
+        /// The IPC port of the service host of this product (the ProductName setting): a named
+        /// pipe on Windows, a Unix socket of that name in the temp folder under Mono.
+        /// </summary>
+        private static string PortName
+        {
+            get { return "WDBackupService-" + SpecialFolderPath.ProductName(); }
+        }
+
+        /// <summary>
+        /// Called once by the service host: serves this class to the other processes of the
+        /// machine at ipc://PortName/WDBackupManager, and from then on backs up in this process.
+        /// </summary>
+        public static void Serve()
+        {
+            ChannelServices.RegisterChannel(new IpcServerChannel(PortName), false);
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(WDBackupManager), ObjectUri, WellKnownObjectMode.SingleCall);
+            _serving = true;
+        }
+
+        /// <summary>
+        /// Runs BackupNow in the service host; false when no host answers.
+        /// </summary>
+        private static bool BackupNowInService(string bstrSource, string bstrDestination)
+        {
+            lock (_clientLock)
+            {
+                if (null == _client)
+                {
+                    _client = new IpcClientChannel();
+                    ChannelServices.RegisterChannel(_client, false);
+                }
+            }
+            IWDBackupManager service = (IWDBackupManager)Activator.GetObject(typeof(IWDBackupManager), "ipc://" + PortName + "/" + ObjectUri);
+            try
+            {
+                service.BackupNow(bstrSource, bstrDestination);
+                return true;
+            }
+            catch (RemotingException)
+            {
+                return false;
+            }
+        }
         private static readonly HashSet<string> _activeDestinations = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
         static WDBackupManager()
@@ -55,8 +108,8 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// Backs the source up to the destination now; returns when the backup has ended.
-        /// A source or destination the backup cannot find fails the call with
+        /// Backs the source up to the destination now, in the service host when one runs;
+        /// returns when the backup has ended. A source or destination the backup cannot find fails the call with
         /// DirectoryNotFoundException (HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)).
         /// </summary>
         public void BackupNow(string bstrSource, string bstrDestination)
@@ -70,6 +123,10 @@ namespace WDBackupService
             WDBackupLibrary.BackupManager.DestinationNotFound += onDestinationNotFound;
             try
             {
+                if (!_serving && BackupNowInService(bstrSource, bstrDestination))
+                {
+                    return;
+                }
                 WDBackupLibrary.BackupManager.OnBackupNow(bstrSource, bstrDestination);
                 if (null != missing)
                 {

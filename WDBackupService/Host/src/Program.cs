@@ -4,8 +4,9 @@ using System.Threading;
 namespace WDBackupService
 {
     /// <summary>
-    /// The backup service: runs the continuous backups (WDBackupLibrary.BackupManager.Main) until
-    /// it is told to stop, by Ctrl+C at a terminal or the end of its standard input, and then sets the
+    /// The backup service: serves WDBackupManager to the other processes (their BackupNow runs
+    /// here) and runs the continuous backups (WDBackupLibrary.BackupManager.Main) until it is told
+    /// to stop, by Ctrl+C at a terminal or the end of its standard input, and then sets the
     /// exit event and waits for the backups to end.
     /// </summary>
     static class Program
@@ -34,6 +35,7 @@ namespace WDBackupService
             input.IsBackground = true;
             input.Start();
 
+            WDBackupManager.Serve();
             new WDBackupLibrary.BackupManager().Main(exitEvent);
             return 0;
         }
