@@ -244,9 +244,9 @@ namespace WDRegistry
 
         public static int GetTrialPeriod(string hiveLocation)
         {
-            // When neither store has a value, the TrialPeriod app setting is used. Convert.ToInt32
-            // turns a missing setting into 0.
-            int? trialPeriod = Convert.ToInt32(GetHiveValue("TrialPeriod", hiveLocation, ConfigurationManager.AppSettings["TrialPeriod"]));
+            // When neither store has a value, the TrialPeriod app setting is used, else 30 days.
+            object value = GetHiveValue("TrialPeriod", hiveLocation, ConfigurationManager.AppSettings["TrialPeriod"]);
+            int? trialPeriod = null == value ? (int?)null : Convert.ToInt32(value);
             if (!trialPeriod.HasValue)
             {
                 trialPeriod = 30;

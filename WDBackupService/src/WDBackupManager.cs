@@ -353,16 +353,16 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// The state the local trial values hold: the days of the trial left and whether it was
-        /// started. The software is activated only when the licence server accepts the stored
-        /// activation code.
+        /// The state the local trial values hold: the days of the trial left (the whole trial
+        /// period for a trial not yet started) and whether it was started. The software is
+        /// activated only when the licence server accepts the stored activation code.
         /// </summary>
         public void GetActivationInfo(out int freeDays, out bool trialStarted, out bool activated)
         {
             string hive = WDBackupLibrary.BackupManager.TrialHiveLocation;
             DateTime start = RegistrySettings.GetTrialStartTime(hive);
             trialStarted = start.Year > DateTime.MinValue.Year;
-            freeDays = 0;
+            freeDays = trialStarted ? 0 : RegistrySettings.GetTrialPeriod(hive);
             if (trialStarted && !WDBackupLibrary.BackupManager.IsTrialExpired)
             {
                 freeDays = Math.Max(0, (int)Math.Ceiling((start.AddDays(RegistrySettings.GetTrialPeriod(hive)) - DateTime.Now).TotalDays));

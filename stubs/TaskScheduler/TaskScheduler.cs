@@ -1,8 +1,10 @@
 // Stand-in for the Windows Task Scheduler 2.0 service (the TaskScheduler coclass of taskschd.dll
 // and the objects it hands out), which Linux does not have. It keeps the registered tasks, with
-// their triggers and exec action, in an XML file and answers next and last run times from the
-// triggers. It starts nothing itself. Compiled into WDBackupLibrary, next to the interop
+// their triggers and exec action, in an XML file and answers next run times from the triggers.
+// It starts nothing itself. Compiled into WDBackupLibrary, next to the interop
 // interfaces in 010_WDBackupLibrary/src/TaskScheduler/ITaskManager.cs that it implements.
+// A task's last run is the one recorded in its lastRun attribute, so a task nothing ran reports
+// the never-run time, as the scheduler does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -260,29 +262,16 @@ namespace TaskScheduler
             }
         }
 
-        private DateTime Registered
-        {
-            get { return XmlConvert.ToDateTime((string)_task.Attribute("registered"), XmlDateTimeSerializationMode.Unspecified); }
-        }
-
         /// <summary>
-        /// The latest trigger time between registration and now.
+        /// The time of the task's last recorded run (its lastRun attribute in the task file, which
+        /// whatever starts the task sets), else the never-run time.
         /// </summary>
         public DateTime LastRunTime
         {
             get
             {
-                DateTime now = DateTime.Now;
-                DateTime last = Never;
-                foreach (Trigger trigger in Definition.Triggers.Cast<Trigger>().Where(t => t.Enabled))
-                {
-                    DateTime time = trigger.Last(now);
-                    if (time >= Registered && time > last)
-                    {
-                        last = time;
-                    }
-                }
-                return last;
+                string last = (string)_task.Attribute("lastRun");
+                return string.IsNullOrEmpty(last) ? Never : XmlConvert.ToDateTime(last, XmlDateTimeSerializationMode.Unspecified);
             }
         }
 
@@ -524,32 +513,6 @@ namespace TaskScheduler
                 }
             }
             return DateTime.MaxValue;
-        }
-
-        /// <summary>
-        /// The last trigger time at or before the given time, or DateTime.MinValue.
-        /// </summary>
-        public DateTime Last(DateTime before)
-        {
-            DateTime start = Start;
-            if (start > before)
-            {
-                return DateTime.MinValue;
-            }
-            if (_TASK_TRIGGER_TYPE2.TASK_TRIGGER_DAILY == Type)
-            {
-                long periods = (before - start).Ticks / Period.Ticks;
-                return start.AddTicks(periods * Period.Ticks);
-            }
-            for (DateTime day = before.Date; day >= start.Date; day = day.AddDays(-1))
-            {
-                DateTime time = day + start.TimeOfDay;
-                if (time <= before && OnDay(day))
-                {
-                    return time;
-                }
-            }
-            return DateTime.MinValue;
         }
 
         internal XElement ToXml()

@@ -1,10 +1,17 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Xml.Linq;
+using Microsoft.Win32;
 using WDBackupService;
 using WDCollections;
 using Xunit;
 using Keys = WDBackupLibrary.BackupRules;
+using SpecialFolderPath = MIVIRIO.SpecialFolderPath;
 
 namespace Security.Tests.WDBackupService
 {
@@ -215,6 +222,78 @@ namespace Security.Tests.WDBackupService
             bool trialStartedAfter;
             manager.GetActivationInfo(out freeDaysAfter, out trialStartedAfter, out activated);
             Assert.Equal(new object[] { freeDays, trialStarted, false }, new object[] { freeDaysAfter, trialStartedAfter, activated });
+        }
+
+        [Fact]
+        public void A_trial_not_yet_started_reports_the_days_of_the_trial_period()
+        {
+            // No trial values in the registry or the hive file: the trial was never started.
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\SecurityTests\WDPA\Backup", false);
+            File.Delete(global::WDBackupLibrary.BackupManager.TrialHiveLocation);
+
+            int freeDays;
+            bool trialStarted, activated;
+            new WDBackupManager().GetActivationInfo(out freeDays, out trialStarted, out activated);
+            Assert.Equal(new object[] { 30, false, false }, new object[] { freeDays, trialStarted, activated });
+        }
+
+        [Fact]
+        public void BackupNow_runs_in_the_service_host_while_it_runs()
+        {
+            IncludeSource();
+            File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
+
+            // The host runs with the tests' settings but a company of its own, so it works on a
+            // copy of the rules and on manifests that this process does not hold open.
+            string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WDBackupServiceHost.exe");
+            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "CompanyName"), new XAttribute("value", "ServiceHostTests")));
+            config.Save(host + ".config");
+            string data = Path.Combine(SpecialFolderPath.ProgramData(), "ServiceHostTests", SpecialFolderPath.ProductName());
+            Directory.CreateDirectory(data);
+            File.Copy(Path.Combine(SpecialFolderPath.AppDataPath(), "BackupRules.db3"), Path.Combine(data, "BackupRules.db3"), true);
+
+            bool ranHere = false;
+            BackupStatusHandler onStatus = (destination, isActive) => ranHere = true;
+            WDBackupManager.BackupStatus += onStatus;
+            Process process = Process.Start(new ProcessStartInfo("mono", "\"" + host + "\"") { UseShellExecute = false, RedirectStandardInput = true });
+            try
+            {
+                // Waits until the host answers on its channel.
+                if (null == ChannelServices.GetChannel("ServiceHostTests"))
+                {
+                    ChannelServices.RegisterChannel(new IpcClientChannel("ServiceHostTests", new BinaryClientFormatterSinkProvider()), false);
+                }
+                IWDBackupManager service = (IWDBackupManager)Activator.GetObject(typeof(IWDBackupManager), "ipc://WDBackupService-" + SpecialFolderPath.ProductName() + "/WDBackupManager");
+                for (int i = 0; ; i++)
+                {
+                    try
+                    {
+                        service.GetBackupStatus(_destination);
+                        break;
+                    }
+                    catch (RemotingException) when (i < 600 && !process.HasExited)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                    }
+                }
+
+                new WDBackupManager().BackupNow(_volume, _destination);
+
+                Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
+                Assert.False(ranHere);
+            }
+            finally
+            {
+                WDBackupManager.BackupStatus -= onStatus;
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
+                process.WaitForExit();
+                process.Dispose();
+                Directory.Delete(data, true);
+            }
         }
     }
 }
