@@ -615,7 +615,7 @@ namespace QuateLix
         {
             get
             {
-                // Created through COM from its CLSID on first use. A failure is logged and returns
+                // Created on first use. A failure is logged and returns
                 // null, and each later read tries again.
                 if (_backupManager == null)
                 {
@@ -1735,15 +1735,17 @@ namespace QuateLix
             if (!String.IsNullOrEmpty(onboard) || form.Equals("WIZARD", StringComparison.OrdinalIgnoreCase))
             {
                 this.MainWindow = new OnBording();
+                // Closing the wizard (Finished's button) opens FrontParlor, which then gets the
+                // exit handler. Until then closing the last window must not end the program.
+                this.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                this.MainWindow.Closed += new EventHandler(MainWindow_Closed);
             }
             else
             {
                 this.MainWindow = new FrontParlor();
+                // Closing the main window signals the exit event.
+                this.MainWindow.Closing += new CancelEventHandler(OnMainWindowClosing);
             }
-
-            // Every main window created here gets this handler, so closing it always signals the
-            // exit event.
-            this.MainWindow.Closing += new CancelEventHandler(OnMainWindowClosing);
             try
             {
                 this.MainWindow.FontFamily = LocaleMgr.Instance.Font;
