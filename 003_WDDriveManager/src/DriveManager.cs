@@ -8,8 +8,9 @@
 // - A network volume stands for its server, listed once by NASDrives and named by its host (from
 //   the mapped share on Windows, from /proc/mounts on Linux); its shares are asked of the server.
 // - Any other attached volume is a drive listed by Drives, with that volume as its one partition
-//   and the volume's size and free space. The stand-in cannot tell the bus: every drive is
-//   removable on a bus it does not know (OtherRemovable), so none is a Pro drive. It is a generic
+//   and the volume's size and free space. A removable volume, or on Linux one whose block device
+//   udev found on a USB bus, is on USB, which makes it a Pro drive; any other is
+//   removable on a bus the stand-in does not know (OtherRemovable). It is a generic
 //   device of no known product (type External, PID 0000, model External, firmware 1000) whose
 //   settings, label and 256-bit security the device keeps in memory (WDDriveManager.ApolloDrive).
 // A device stays the same object while its volume is mounted, so what it keeps lasts between
@@ -92,7 +93,7 @@ namespace WDDriveManager
         {
             string label = volume.VolumeLabel;
             ApolloDrive device = new ApolloDrive(DriveRadioButtonTypes.External, String.IsNullOrEmpty(label) ? volume.Name : label, root);
-            device.BusType = WdDrive.enumBusType.OtherRemovable;
+            device.BusType = volume.DriveType == DriveType.Removable || IsOnUsb(volume) ? WdDrive.enumBusType.USB : WdDrive.enumBusType.OtherRemovable;
             device.PID = "0000";
             device.ModelNumber = "External";
             device.FirmwareVersion = "1000";
@@ -111,21 +112,33 @@ namespace WDDriveManager
         /// </summary>
         private static string Server(DriveInfo volume)
         {
-            string source = String.Empty;
-            if ('\\' == Path.DirectorySeparatorChar)
-                source = NetworkAPI.GetConnectionPath(volume.Name.TrimEnd('\\'));
-            else
-            {
-                // The last mount on the folder is the one in use; a space is written as \040.
-                foreach (string line in File.ReadAllLines("/proc/mounts"))
-                {
-                    string[] fields = line.Split(' ');
-                    if (fields.Length > 1 && fields[1].Replace("\\040", " ") == volume.RootDirectory.FullName)
-                        source = fields[0];
-                }
-            }
+            string source = '\\' == Path.DirectorySeparatorChar ? NetworkAPI.GetConnectionPath(volume.Name.TrimEnd('\\')) : MountSource(volume);
             string host = source.TrimStart('\\', '/').Split('\\', '/', ':')[0];
             return host.Substring(host.IndexOf('@') + 1);
+        }
+
+        /// <summary>What a volume is mounted from on Linux (/proc/mounts): "/dev/sdb1", "//NAS1/Public".</summary>
+        private static string MountSource(DriveInfo volume)
+        {
+            string source = String.Empty;
+            // The last mount on the folder is the one in use; a space is written as \040.
+            foreach (string line in File.ReadAllLines("/proc/mounts"))
+            {
+                string[] fields = line.Split(' ');
+                if (fields.Length > 1 && fields[1].Replace("\\040", " ") == volume.RootDirectory.FullName)
+                    source = fields[0];
+            }
+            return source;
+        }
+
+        /// <summary>On Linux, whether udev found the volume's block device on a USB bus.</summary>
+        private static bool IsOnUsb(DriveInfo volume)
+        {
+            if ('\\' == Path.DirectorySeparatorChar)
+                return false;
+            string device = "/sys/class/block/" + Path.GetFileName(MountSource(volume)) + "/dev";
+            string udev = File.Exists(device) ? "/run/udev/data/b" + File.ReadAllText(device).Trim() : String.Empty;
+            return File.Exists(udev) && Array.IndexOf(File.ReadAllLines(udev), "E:ID_BUS=usb") >= 0;
         }
     }
 
