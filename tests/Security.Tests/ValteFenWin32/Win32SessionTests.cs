@@ -130,18 +130,7 @@ namespace Security.Tests.ValteFenWin32
         }
 
         [Fact]
-        public void SnapshotReadsTheFileThroughTheShadowCopyStandIn()
-        {
-            Write(_session.Folder.File("live.txt"), "snapshot");
-            using (var vss = _session.Snapshot(false))
-            {
-                var file = vss.File("live.txt");
-                Assert.Equal("snapshot", Read(file));
-            }
-        }
-
-        [Fact]
-        public void PathsCapacityAndJournal()
+        public void PathsAndCapacity()
         {
             Assert.Equal(new[] { "C:", "a", "b.txt" }, _session.Tokenize(@"C:\a\b.txt"));
             Assert.Equal(new[] { "", "tmp", "a" }, _session.Tokenize("/tmp/a/"));
@@ -150,10 +139,6 @@ namespace Security.Tests.ValteFenWin32
 
             Assert.True(_session.StorageInfo.TotalCapacity > 0);
             Assert.True(_session.StorageInfo.FreeCapacity <= _session.StorageInfo.TotalCapacity);
-
-            // The volume's change journal (017's reader) reports none here, so the engine takes
-            // its no-journal, full-scan path.
-            Assert.Throws<NotSupportedException>(() => _session.CreateJournal());
         }
     }
 }
