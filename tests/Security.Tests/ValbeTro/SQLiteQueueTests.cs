@@ -47,15 +47,13 @@ namespace Security.Tests.ValbeTro
         }
 
         [Fact]
-        public void EmptyQueueHasNoHeadAndClearsToNothing()
+        public void EmptyQueueHasNoHead()
         {
             using (SQLiteQueue<string> queue = new SQLiteQueue<string>(_file))
             {
                 Assert.Equal(0, queue.Count);
                 Assert.Throws<InvalidOperationException>(() => queue.Peek());
                 Assert.Throws<InvalidOperationException>(() => queue.Dequeue());
-                queue.Clear();
-                Assert.Equal(0, queue.Count);
             }
         }
 

@@ -77,11 +77,17 @@ namespace Security.Tests.ValteFen
         }
 
         [Fact]
-        public void SessionFactoryLoadsWithNoPlugins()
+        public void SessionFactoryGivesAPathItsPluginAndRefusesAPathNoneClaims()
         {
-            // The static constructor composes the Plugins folder the build lays out; a path that
-            // no transport claims is refused.
-            Assert.Throws<NotSupportedException>(() => SessionFactory.GetSession("unclaimed-transport:x", string.Empty));
+            // The static constructor composes the Plugins folder the build lays out: the local
+            // disk plug-in claims a rooted path, and the factory itself refuses a path that no
+            // transport claims.
+            using (ISession session = SessionFactory.GetSession(System.IO.Path.GetTempPath(), string.Empty))
+            {
+                Assert.Equal("ValteFenWin32", session.GetType().Assembly.GetName().Name);
+            }
+            var refused = Assert.Throws<NotSupportedException>(() => SessionFactory.GetSession("unclaimed-transport:x", string.Empty));
+            Assert.Equal(typeof(SessionFactory), refused.TargetSite.DeclaringType);
         }
     }
 }

@@ -105,13 +105,14 @@ namespace Security.Tests.WDRegistry
             var start = new DateTime(2026, 1, 15, 8, 30, 0, DateTimeKind.Local);
             RegistrySettings.SetTrialStartTime(hive, start);
             RegistrySettings.SetTrialPeriod(hive, 30);
+            RegistrySettings.SetFreeTrialExpired(hive, true);
             Assert.True(File.Exists(hive));
 
             // Once the registry copy is gone, the values come back from the hive file.
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\SecurityTests\WDPA\Backup", false);
             Assert.Equal(start, RegistrySettings.GetTrialStartTime(hive));
             Assert.Equal(30, RegistrySettings.GetTrialPeriod(hive));
-            Assert.False(RegistrySettings.GetFreeTrialExpired(hive));
+            Assert.True(RegistrySettings.GetFreeTrialExpired(hive));
 
             // The values are stored encrypted, not as text.
             using (var key = Registry.LocalMachine.OpenSubKey(@"Software\SecurityTests\WDPA\Backup"))
