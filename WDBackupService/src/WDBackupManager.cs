@@ -71,6 +71,7 @@ namespace WDBackupService
                 return false;
             }
         }
+
         private static readonly HashSet<string> _activeDestinations = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
         static WDBackupManager()
@@ -109,8 +110,8 @@ namespace WDBackupService
 
         /// <summary>
         /// Backs the source up to the destination now, in the service host when one runs;
-        /// returns when the backup has ended. A source or destination the backup cannot find fails the call with
-        /// DirectoryNotFoundException (HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)).
+        /// returns when the backup has ended. A source or destination the backup cannot find
+        /// fails the call with DirectoryNotFoundException (HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND)).
         /// </summary>
         public void BackupNow(string bstrSource, string bstrDestination)
         {

@@ -238,7 +238,8 @@ namespace Security.Tests.WDBackupService
             XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
             config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "CompanyName"), new XAttribute("value", "ServiceHostTests")));
             config.Save(host + ".config");
-            string data = Path.Combine(SpecialFolderPath.ProgramData(), "ServiceHostTests", SpecialFolderPath.ProductName());
+            string company = Path.Combine(SpecialFolderPath.ProgramData(), "ServiceHostTests");
+            string data = Path.Combine(company, SpecialFolderPath.ProductName());
             Directory.CreateDirectory(data);
             File.Copy(Path.Combine(SpecialFolderPath.AppDataPath(), "BackupRules.db3"), Path.Combine(data, "BackupRules.db3"), true);
 
@@ -281,7 +282,7 @@ namespace Security.Tests.WDBackupService
                 }
                 process.WaitForExit();
                 process.Dispose();
-                Directory.Delete(data, true);
+                Directory.Delete(company, true);
             }
         }
     }
