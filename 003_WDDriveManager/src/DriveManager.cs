@@ -101,7 +101,7 @@ namespace WDDriveManager
             device.IsLabelSupported = true;
             device.PasswordLength = 32;
             device.VolumeGUIDs.Add(root);
-            device.DriveLetters = '\\' == Path.DirectorySeparatorChar ? volume.Name.Substring(0, 1) : String.Empty;
+            device.DriveLetters = VolumeInfo.IsWindows ? volume.Name.Substring(0, 1) : String.Empty;
             device.IsAttached = true;
             return device;
         }
@@ -112,7 +112,7 @@ namespace WDDriveManager
         /// </summary>
         private static string Server(DriveInfo volume)
         {
-            string source = '\\' == Path.DirectorySeparatorChar ? NetworkAPI.GetConnectionPath(volume.Name.TrimEnd('\\')) : MountSource(volume);
+            string source = VolumeInfo.IsWindows ? NetworkAPI.GetConnectionPath(volume.Name.TrimEnd('\\')) : MountSource(volume);
             string host = source.TrimStart('\\', '/').Split('\\', '/', ':')[0];
             return host.Substring(host.IndexOf('@') + 1);
         }
@@ -134,7 +134,7 @@ namespace WDDriveManager
         /// <summary>On Linux, whether udev found the volume's block device on a USB bus.</summary>
         private static bool IsOnUsb(DriveInfo volume)
         {
-            if ('\\' == Path.DirectorySeparatorChar)
+            if (VolumeInfo.IsWindows)
                 return false;
             string device = "/sys/class/block/" + Path.GetFileName(MountSource(volume)) + "/dev";
             string udev = File.Exists(device) ? "/run/udev/data/b" + File.ReadAllText(device).Trim() : String.Empty;

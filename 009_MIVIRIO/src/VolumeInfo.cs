@@ -17,7 +17,7 @@ namespace MIVIRIO
     {
         private const string VolumePrefix = @"\\?\";
 
-        private static bool IsWindows {
+        public static bool IsWindows {
             get { return '\\' == System.IO.Path.DirectorySeparatorChar; }
         }
 

@@ -17,11 +17,6 @@ namespace WDDM
     {
         private static readonly string[] AttachedFolders = { "/media/", "/mnt/", "/run/media/" };
 
-        private static bool IsWindows
-        {
-            get { return '\\' == Path.DirectorySeparatorChar; }
-        }
-
         /// <summary>The ready volumes of the machine that are attached drives.</summary>
         public static List<DriveInfo> AttachedDrives()
         {
@@ -62,12 +57,12 @@ namespace WDDM
             foreach (DriveInfo drive in DriveInfo.GetDrives())
             {
                 bool isAttached = drive.DriveType == DriveType.Removable || drive.DriveType == DriveType.Network;
-                if (!IsWindows)
+                if (!VolumeInfo.IsWindows)
                 {
                     string root = drive.RootDirectory.FullName.TrimEnd('/') + "/";
                     isAttached |= Array.Exists(AttachedFolders, folder => root.StartsWith(folder, StringComparison.Ordinal));
                 }
-                bool isComputer = !isAttached && (drive.DriveType == DriveType.Fixed || (!IsWindows && drive.DriveType == DriveType.Unknown));
+                bool isComputer = !isAttached && (drive.DriveType == DriveType.Fixed || (!VolumeInfo.IsWindows && drive.DriveType == DriveType.Unknown));
                 if ((attached ? isAttached : isComputer) && drive.IsReady)
                     found.Add(drive);
             }
