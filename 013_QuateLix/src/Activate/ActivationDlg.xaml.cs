@@ -139,6 +139,7 @@ namespace QuateLix.Activate
 			_selectedOption = ActivationOption.Activate;
 			this.PART_Content.ContentTemplate = FindResource("ActivateKey") as DataTemplate;
 			// Removed again in OnClosing.
+			ActivateKey.OnActivationResult -= App.DoActivationResult;
 			ActivateKey.OnActivationResult += App.DoActivationResult;
 		}
 
@@ -155,6 +156,7 @@ namespace QuateLix.Activate
 		{
 			_selectedOption = ActivationOption.Upgrade;
 			this.PART_Content.ContentTemplate = FindResource("Upgrade") as DataTemplate;
+			AutoFreeUpgrade.OnActivationResult -= App.DoActivationResult;
 			AutoFreeUpgrade.OnActivationResult += App.DoActivationResult;
 		}
 
