@@ -14,9 +14,10 @@ namespace ValteFenBaidu.Functions
 {
     /// <summary>
     /// A Baidu account as a session, over ElsaVio. Paths are "baidu:{id}\a\b.txt" (BasePath is
-    /// the account's root, "baidu:{id}\"); on the service they lie under the application's
-    /// folder, AppFolder. Identifier ("baidu:{id}") names the session configuration file in
-    /// configPath, where signing in keeps the tokens and the account's DisplayName.
+    /// the account's root, "baidu:{id}" and the system's separator); on the service they lie
+    /// under the application's folder, AppFolder. Identifier ("baidu:{id}") names the session
+    /// configuration file in configPath, where signing in keeps the tokens and the account's
+    /// DisplayName.
     /// </summary>
     public class BaiduSession : ISessionAuthentication
     {
@@ -34,8 +35,10 @@ namespace ValteFenBaidu.Functions
 
         public BaiduSession(string path, string configPath)
         {
-            BasePath = path;
-            Identifier = IdentifierExpression.Match(BasePath).Value;
+            Identifier = IdentifierExpression.Match(path).Value;
+            // The rules name a root with the system's separator, so on Linux the engine finds the
+            // rules of "baidu:{id}\" under "baidu:{id}/".
+            BasePath = Identifier + System.IO.Path.DirectorySeparatorChar;
             Blacklist = BlacklistFactory.GetBlacklist(BasePath);
             Tag = new Authorize().AuthorizationUrl;
             if (!string.IsNullOrEmpty(configPath))
