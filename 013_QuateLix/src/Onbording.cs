@@ -94,6 +94,8 @@ namespace QuateLix
     private DriveManager DriveManager { get { return ((App)Application.Current).DriveManager; } }
 
     private BackgroundWorker _ecoSystemWorker;
+    // Set when the wizard closes: the application outlives it, so its refresh loop ends then.
+    private IntPtr _hClosedEvent = WinApi.CreateEvent(IntPtr.Zero, true, false, string.Empty);
     private bool _canSelectDrive { get; set; }
     #region working sets
     private List<WdDrive> _workingSetDAS = new List<WdDrive>();
@@ -134,6 +136,14 @@ namespace QuateLix
 
       App app = Application.Current as App;
       app.PropertyChanged += new PropertyChangedEventHandler(OnPropertyChanged);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+      // Home takes over: the refresh loop and the subscription to App's changes end here.
+      WinApi.SetEvent(_hClosedEvent);
+      (Application.Current as App).PropertyChanged -= new PropertyChangedEventHandler(OnPropertyChanged);
+      base.OnClosed(e);
     }
 
     protected void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -601,7 +611,8 @@ namespace QuateLix
 
     #region event handlers
     /// <summary>
-    /// Runs on the background worker until the application exit event is signalled.
+    /// Runs on the background worker until the application exit event is signalled or the wizard
+    /// closes.
     /// </summary>
     protected void OnEcoSystemRefresh(object sender, DoWorkEventArgs e)
     {
@@ -609,6 +620,7 @@ namespace QuateLix
       recollectSW.Start();
 
       uint sleepInterval = 100;
+      IntPtr[] stopEvents = new IntPtr[] { App.hExitEvent, _hClosedEvent };
       do
       {
         try
@@ -654,7 +666,8 @@ namespace QuateLix
           }
         }
       }
-      while (WAIT_OBJECT_0 != WinApi.WaitForSingleObject(App.hExitEvent, sleepInterval));
+      // Goes on while neither event is signalled (the wait returns a signalled one's index).
+      while (WinApi.WaitForMultipleObjects((uint)stopEvents.Length, stopEvents, false, sleepInterval) >= stopEvents.Length);
     }
 
     private void OnSizeChanged(object sender, SizeChangedEventArgs e)
@@ -685,7 +698,8 @@ namespace QuateLix
       OnPropertyChanged("ScheduledStatusVisibility");
     }
 
-    // The drive settings page's Continue goes on to Finished, as Next does.
+    // The drive settings page's Continue (Finish in drive-settings-only mode) goes on to
+    // Finished, as Next does.
     private void OnContinueToHomeClick(object sender, RoutedEventArgs e)
     {
       OnNext(sender, e);
