@@ -176,9 +176,19 @@ namespace QuateLix.Backup
       {
         _onBoardingStartBackupVisibility = value;
         OnPropertyChanged("OnBoardingStartBackupVisibility");
+        OnPropertyChanged("OnBoardingStopBackupVisibility");
       }
     }
     Visibility _onBoardingStartBackupVisibility;
+
+    // Stop shows while Start is collapsed.
+    public Visibility OnBoardingStopBackupVisibility
+    {
+      get
+      {
+        return _onBoardingStartBackupVisibility == Visibility.Collapsed ? Visibility.Visible : Visibility.Collapsed;
+      }
+    }
 
 
     public BackupInformation Information
