@@ -17,7 +17,7 @@ namespace ElsaVio
             // Url used to get an authorisation token from the user
             AuthorizationUrl = String.Format("{0}/authorize?" +
                 "response_type=code&client_id={1}&redirect_uri=oob&scope=basic+netdisk",
-                BaiduRestCaller.OAuth2Url,
+                BaiduRestCaller.ServerUrl(BaiduRestCaller.OAuth2Url),
                 CLIENT_ID);
         }
 

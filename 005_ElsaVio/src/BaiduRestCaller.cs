@@ -37,6 +37,21 @@ namespace ElsaVio
         public const string DownloadUrl = "https://d.pcs.baidu.com/rest/2.0/pcs";
         public const string UploadUrl = "https://c.pcs.baidu.com/rest/2.0/pcs";
 
+        // The appSetting BaiduServer (a base address such as http://localhost:18799) takes the
+        // place of the scheme, host and port of Baidu's addresses; empty means Baidu's own. Read
+        // once, before System.Web's first use, which on Mono can hide the program's appSettings.
+        public static readonly string Server = System.Configuration.ConfigurationManager.AppSettings["BaiduServer"];
+
+        // A Baidu address with the scheme, host and port of BaiduServer when it is set
+        public static string ServerUrl(string url)
+        {
+            if (string.IsNullOrEmpty(Server) || !new Uri(url).Host.EndsWith(".baidu.com"))
+            {
+                return url;
+            }
+            return Server.TrimEnd('/') + url.Substring(url.IndexOf('/', url.IndexOf("://") + 3));
+        }
+
         #endregion
 
         #region Public Properties
@@ -198,7 +213,7 @@ namespace ElsaVio
             // Example: ApiUrl ".../pcs", Operation "file" and query "method=meta&path=%2fa" give
             // ".../pcs/file?method=meta&path=%2fa". Keys keep their insertion order.
             string requestString = string.Format("{0}/{1}?{2}", ApiUrl, Operation, queryString);
-            return requestString;
+            return ServerUrl(requestString);
         }
 
         // Configure a http request for sending
