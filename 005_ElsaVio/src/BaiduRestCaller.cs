@@ -251,13 +251,18 @@ namespace ElsaVio
             if (Body != null)
             {
                 // ContentLength is set before GetRequestStream and must equal the number of bytes
-                // written. With a null Body, neither a length nor a body is sent.
+                // written. With a null Body, a zero length and no body are sent.
                 request.ContentLength = Body.Length;
 
                 using (Stream requestStream = request.GetRequestStream())
                 {
                     requestStream.Write( Body, 0, Body.Length );
                 }
+            }
+            else
+            {
+                // Mono sends no length for an empty PUT or POST, and servers answer that with 411
+                request.ContentLength = 0;
             }
         }
 
