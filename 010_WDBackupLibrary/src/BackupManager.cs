@@ -169,13 +169,13 @@ namespace WDBackupLibrary
         {
             try
             {
-                if (destination.StartsWith(@"\\") || destination.StartsWith("//"))
+                if ((destination.StartsWith(@"\\") && !destination.StartsWith(@"\\?\")) || destination.StartsWith("//"))
                 {
                     return false;
                 }
                 if (System.IO.Path.IsPathRooted(destination) && !destination.Contains("://"))
                 {
-                    DriveType type = new DriveInfo(System.IO.Path.GetPathRoot(destination)).DriveType;
+                    DriveType type = new DriveInfo(VolumeInfo.VolumeDriveLetter(destination)).DriveType;
                     return !(DriveType.Fixed == type || DriveType.Network == type);
                 }
             }

@@ -267,13 +267,13 @@ namespace WDBackupLibrary
 
                         // A recorded copy also ends the pending (or failed) state that ErrorFiles
                         // holds for the file.
-                        if (null == _commandErrorDelete)
+                        if (null == _commandClearFileRetry)
                         {
-                            _commandErrorDelete = PrepareErrorDeleteCommand();
+                            _commandClearFileRetry = PrepareClearFileRetryCommand();
                         }
-                        _commandErrorDelete.Parameters["@FileID"].Value = fileID;
-                        _commandErrorDelete.Parameters["@DirectoryID"].Value = destinationID;
-                        _commandErrorDelete.ExecuteNonQuery();
+                        _commandClearFileRetry.Parameters["@FileID"].Value = fileID;
+                        _commandClearFileRetry.Parameters["@DirectoryID"].Value = destinationID;
+                        _commandClearFileRetry.ExecuteNonQuery();
                     }
 
                     // Counted once per call, whether the row was inserted or updated, and whether
@@ -865,7 +865,7 @@ namespace WDBackupLibrary
                 protected SQLiteCommand _commandFileDestinationDelete;
                 protected SQLiteCommand _commandErrorInsert;
                 protected SQLiteCommand _commandErrorUpdate;
-                protected SQLiteCommand _commandErrorDelete;
+                protected SQLiteCommand _commandClearFileRetry;
                 protected SQLiteCommand _commandShadowCopyInsert;
                 protected SQLiteCommand _commandShadowCopyUpdate;
                 protected SQLiteCommand _commandShadowCopyDelete;
@@ -1108,18 +1108,6 @@ namespace WDBackupLibrary
                     command.Parameters.Add(GetInt64Param("@DirectoryID"));
                     command.Parameters.Add(GetInt64Param("@Bytes"));
                     command.Parameters.Add(GetInt32Param("@HRESULT"));
-                    command.Prepare();
-                    Add(command);
-                    return command;
-                }
-
-                protected SQLiteCommand PrepareErrorDeleteCommand()
-                {
-                    SQLiteCommand command = _connection.CreateCommand();
-                    command.Transaction = Transaction;
-                    command.CommandText = "DELETE FROM [ErrorFiles] WHERE [FileID] = @FileID AND [DirectoryID] = @DirectoryID";
-                    command.Parameters.Add(GetInt64Param("@FileID"));
-                    command.Parameters.Add(GetInt64Param("@DirectoryID"));
                     command.Prepare();
                     Add(command);
                     return command;

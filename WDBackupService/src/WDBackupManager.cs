@@ -17,7 +17,8 @@ namespace WDBackupService
     /// <summary>
     /// The backup service's manager: backs up on request, keeps the schedules, the version depth,
     /// the update settings, and passes activation requests on to the licence server.
-    /// While the service host serves it (Serve), BackupNow in any other process runs in the host.
+    /// While the service host serves it (Serve), BackupNow in any other process runs in the host,
+    /// and GetBackupStatus there reports the host's backups.
     /// </summary>
     [Guid("81213AB4-5937-4340-88CD-66B4BC80DF73")]
     public class WDBackupManager : MarshalByRefObject, IWDBackupManager2
@@ -48,9 +49,9 @@ namespace WDBackupService
         }
 
         /// <summary>
-        /// Runs BackupNow in the service host; false when no host answers.
+        /// Makes the call on the service host's manager; false when no host answers.
         /// </summary>
-        private static bool BackupNowInService(string bstrSource, string bstrDestination)
+        private static bool InService(Action<IWDBackupManager> call)
         {
             lock (_clientLock)
             {
@@ -63,7 +64,7 @@ namespace WDBackupService
             IWDBackupManager service = (IWDBackupManager)Activator.GetObject(typeof(IWDBackupManager), "ipc://" + PortName + "/" + ObjectUri);
             try
             {
-                service.BackupNow(bstrSource, bstrDestination);
+                call(service);
                 return true;
             }
             catch (RemotingException)
@@ -124,7 +125,7 @@ namespace WDBackupService
             WDBackupLibrary.BackupManager.DestinationNotFound += onDestinationNotFound;
             try
             {
-                if (!_serving && BackupNowInService(bstrSource, bstrDestination))
+                if (!_serving && InService(service => service.BackupNow(bstrSource, bstrDestination)))
                 {
                     return;
                 }
@@ -146,8 +147,17 @@ namespace WDBackupService
             }
         }
 
+        /// <summary>
+        /// Whether a backup to the destination runs: in the service host when one runs, else in
+        /// this process.
+        /// </summary>
         public bool GetBackupStatus(string bstrDestination)
         {
+            bool active = false;
+            if (!_serving && InService(service => active = service.GetBackupStatus(bstrDestination)))
+            {
+                return active;
+            }
             lock (_activeDestinations)
             {
                 return _activeDestinations.Contains(bstrDestination);

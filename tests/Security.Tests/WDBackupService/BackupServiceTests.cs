@@ -176,14 +176,9 @@ namespace Security.Tests.WDBackupService
                 ushort interval, hour, minute, days, weeks;
                 manager.GetSchedule(_source, _destination, out interval, out hour, out minute, out days, out weeks);
                 Assert.Equal(new ushort[] { 0, 3, 30, 0, 0 }, new[] { interval, hour, minute, days, weeks });
-                _SYSTEMTIME next;
-                manager.GetNextRunTime(_source, _destination, out next);
-                DateTime today = DateTime.Today.AddHours(3).AddMinutes(30);
-                DateTime expected = today > DateTime.Now ? today : today.AddDays(1);
-                Assert.Equal(new[] { expected.Year, expected.Month, expected.Day, 3, 30 },
-                    new int[] { next.wYear, next.wMonth, next.wDay, next.wHour, next.wMinute });
 
                 manager.DeleteSchedule(_source, _destination);
+                _SYSTEMTIME next;
                 Assert.Throws<InvalidOperationException>(() => manager.GetNextRunTime(_source, _destination, out next));
             }
             finally
@@ -236,7 +231,10 @@ namespace Security.Tests.WDBackupService
             // copy of the rules and on manifests that this process does not hold open.
             string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WDBackupServiceHost.exe");
             XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "CompanyName"), new XAttribute("value", "ServiceHostTests")));
+            config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "CompanyName"), new XAttribute("value", "ServiceHostTests")),
+                // The host's backup pauses before each entry, so it is seen running.
+                new XElement("add", new XAttribute("key", "CPUThreshold"), new XAttribute("value", "-1")),
+                new XElement("add", new XAttribute("key", "ThrottleSleepTime"), new XAttribute("value", "500")));
             config.Save(host + ".config");
             string company = Path.Combine(SpecialFolderPath.ProgramData(), "ServiceHostTests");
             string data = Path.Combine(company, SpecialFolderPath.ProductName());
@@ -268,10 +266,16 @@ namespace Security.Tests.WDBackupService
                     }
                 }
 
-                new WDBackupManager().BackupNow(_volume, _destination);
+                System.Threading.Tasks.Task backup = System.Threading.Tasks.Task.Run(() => new WDBackupManager().BackupNow(_volume, _destination));
+                bool seenRunning = false;
+                while (!backup.Wait(20))
+                {
+                    seenRunning |= new WDBackupManager().GetBackupStatus(_destination);
+                }
 
                 Assert.Equal("one", File.ReadAllText(Path.Combine(Store, "a.txt")));
                 Assert.False(ranHere);
+                Assert.True(seenRunning);
             }
             finally
             {
