@@ -11,19 +11,19 @@ namespace ValteFenWin32.Functions
     /// <summary>
     /// A share of a NAS, reached as a local session on its UNC path. The user interface names a
     /// share "&lt;device&gt;\&lt;share&gt;\", and a NAS device's unique id is its host, so BasePath is
-    /// "\\&lt;host&gt;\&lt;share&gt;\". The account the share is opened with is kept in
-    /// SessionConfiguration: Domain, User and Password (protected for this machine).
+    /// "\\&lt;host&gt;\&lt;share&gt;\". The account the share is opened with is kept by 014 under the
+    /// share's name (NetworkUtilities.NetUseSave, read back and connected by NetUseAdd).
     /// </summary>
     public class NASSession : Win32Session, ISessionAuthentication
     {
+        private readonly string _share;
         private readonly LocaleLookupDelegate _localeLookup;
 
         public NASSession(string path, string configPath, LocaleLookupDelegate localeLookup)
             : base(@"\\" + path)
         {
+            _share = path;
             _localeLookup = localeLookup;
-            // The engine opens sessions without a configuration path; the share is then reached
-            // with the connections the machine has.
             if (!string.IsNullOrEmpty(configPath))
             {
                 SessionConfiguration = SessionConfigurationHelper.CreateOrOpenSessionConfiguration(configPath, this);
@@ -46,11 +46,9 @@ namespace ValteFenWin32.Functions
         /// </summary>
         public void Login()
         {
-            var user = Setting("User");
-            if (!HasValidCredentials && !string.IsNullOrEmpty(user))
+            if (!HasValidCredentials)
             {
-                var password = Setting("Password");
-                NetworkUtilities.NetUseAdd(Tokenize(BasePath)[0], Setting("Domain"), user, string.IsNullOrEmpty(password) ? string.Empty : password.ConvertToEncryptedSecureString().ConvertToUnsecureString());
+                NetworkUtilities.NetUseAdd(_share, Tokenize(BasePath)[0]);
             }
             if (!HasValidCredentials)
             {
@@ -65,7 +63,7 @@ namespace ValteFenWin32.Functions
         /// </summary>
         public void Authorize(object owner, object content)
         {
-            var user = new System.Windows.Controls.TextBox { Text = DomainUser };
+            var user = new System.Windows.Controls.TextBox();
             var password = new System.Windows.Controls.PasswordBox();
             var form = new System.Windows.Controls.StackPanel();
             form.Children.Add(new System.Windows.Controls.TextBlock { Text = Lookup("GENERIC_LABEL_USERNAME", "User name") });
@@ -82,7 +80,7 @@ namespace ValteFenWin32.Functions
 
         public void Authorize(RequestCredentials<ISession, Action<string>, Action<SecureString>> requestCredentials)
         {
-            var user = DomainUser;
+            string user = null;
             SecureString password = null;
             if (requestCredentials(this, value => user = value, value => password = value))
             {
@@ -92,35 +90,13 @@ namespace ValteFenWin32.Functions
         }
 
         /// <summary>
-        /// The kept account as "domain\user", or "user" without a domain.
-        /// </summary>
-        private string DomainUser
-        {
-            get { return string.IsNullOrEmpty(Setting("Domain")) ? Setting("User") : Setting("Domain") + "\\" + Setting("User"); }
-        }
-
-        private string Setting(string name)
-        {
-            var setting = SessionConfiguration == null ? null : SessionConfiguration.AppSettings.Settings[name];
-            return setting == null ? string.Empty : setting.Value;
-        }
-
-        /// <summary>
-        /// Keeps "domain\user" (or "user") and the password; without a configuration nothing is kept.
+        /// Keeps "domain\user" (or "user") and the password for the share.
         /// </summary>
         private void Keep(string domainUser, SecureString password)
         {
-            if (SessionConfiguration == null) return;
             domainUser = domainUser ?? string.Empty;
             var separator = domainUser.IndexOf('\\');
-            var settings = SessionConfiguration.AppSettings.Settings;
-            settings.Remove("Domain");
-            settings.Add("Domain", separator < 0 ? string.Empty : domainUser.Substring(0, separator));
-            settings.Remove("User");
-            settings.Add("User", domainUser.Substring(separator + 1));
-            settings.Remove("Password");
-            settings.Add("Password", password == null || password.Length == 0 ? string.Empty : password.ConvertToEncryptedString());
-            SessionConfiguration.Save(ConfigurationSaveMode.Modified);
+            NetworkUtilities.NetUseSave(_share, separator < 0 ? string.Empty : domainUser.Substring(0, separator), domainUser.Substring(separator + 1), password == null ? string.Empty : password.ConvertToUnsecureString());
         }
 
         /// <summary>
