@@ -3,14 +3,16 @@
 // collection). The server finds the drives and NAS devices on the machine and its network; this
 // one lists the drives attached to the machine, read anew from the machine's volume list
 // (System.IO.DriveInfo) each time Drives or NASDrives is asked. How a drive is chosen:
-// WDDM.MachineVolumes takes the removable and network volumes, and on Linux every volume mounted
-// under /media, /mnt or /run/media; the other fixed volumes are the computer's own.
+// WDDM.MachineVolumes takes the removable and network volumes, on Windows those on a disk whose
+// interface is USB (WMI), and on Linux every volume mounted under /media, /mnt or /run/media; the
+// other fixed volumes are the computer's own.
 // - A network volume stands for its server, listed once by NASDrives and named by its host (from
 //   the mapped share on Windows, from /proc/mounts on Linux); its shares are asked of the server.
 // - Any other attached volume is a drive listed by Drives, with that volume as its one partition
-//   and the volume's size and free space. A removable volume, or on Linux one whose block device
-//   udev found on a USB bus, is on USB, which makes it a Pro drive; any other is
-//   removable on a bus the stand-in does not know (OtherRemovable). It is a generic
+//   and the volume's size and free space. A removable volume, on Windows one on a disk whose
+//   interface is USB, or on Linux one whose block device udev found on a USB bus, is on USB,
+//   which makes it a Pro drive; any other is removable on a bus the stand-in does not know
+//   (OtherRemovable). It is a generic
 //   device of no known product (type External, PID 0000, model External, firmware 1000) whose
 //   settings, label and 256-bit security the device keeps in memory (WDDriveManager.ApolloDrive).
 // A device stays the same object while its volume is mounted, so what it keeps lasts between
@@ -131,11 +133,14 @@ namespace WDDriveManager
             return source;
         }
 
-        /// <summary>On Linux, whether udev found the volume's block device on a USB bus.</summary>
+        /// <summary>
+        /// Whether the volume's disk is on USB: on Windows its interface (WMI), on Linux the bus udev
+        /// found its block device on.
+        /// </summary>
         private static bool IsOnUsb(DriveInfo volume)
         {
             if (VolumeInfo.IsWindows)
-                return false;
+                return MachineVolumes.UsbVolumes().Contains(volume.Name);
             string device = "/sys/class/block/" + Path.GetFileName(MountSource(volume)) + "/dev";
             string udev = File.Exists(device) ? "/run/udev/data/b" + File.ReadAllText(device).Trim() : String.Empty;
             return File.Exists(udev) && Array.IndexOf(File.ReadAllLines(udev), "E:ID_BUS=usb") >= 0;

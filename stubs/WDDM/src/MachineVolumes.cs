@@ -1,14 +1,17 @@
 // Stand-in for how the drive manager service sorts the machine's volumes (System.IO.DriveInfo's
 // list) into the computer's own (WdDrive.SourcePartitions) and the drives attached to it
 // (WDDriveManager.DriveManager). The rule, plainly:
-// - a removable or network volume is an attached drive; on Linux so is every volume mounted
-//   under /media, /mnt or /run/media, where desktops and users mount drives;
+// - a removable or network volume is an attached drive; on Windows so is a volume on a disk whose
+//   interface is USB (WMI: Win32_DiskDrive's InterfaceType, through its partitions to the logical
+//   disk), as a USB hard disk reports itself fixed; on Linux so is every volume mounted under
+//   /media, /mnt or /run/media, where desktops and users mount drives;
 // - every other fixed volume is the computer's own; on Linux also a volume whose file system
 //   Mono does not know (DriveType Unknown, as an overlay root in a container);
 // - the rest (CD-ROM, RAM disks) is neither. Mono leaves the system's pseudo file systems out.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Management;
 using VolumeInfo = MIVIRIO.VolumeInfo;
 
 namespace WDDM
@@ -54,10 +57,13 @@ namespace WDDM
         private static List<DriveInfo> Find(bool attached)
         {
             List<DriveInfo> found = new List<DriveInfo>();
+            List<string> usb = VolumeInfo.IsWindows ? UsbVolumes() : null;
             foreach (DriveInfo drive in DriveInfo.GetDrives())
             {
                 bool isAttached = drive.DriveType == DriveType.Removable || drive.DriveType == DriveType.Network;
-                if (!VolumeInfo.IsWindows)
+                if (VolumeInfo.IsWindows)
+                    isAttached |= usb.Contains(drive.Name);
+                else
                 {
                     string root = drive.RootDirectory.FullName.TrimEnd('/') + "/";
                     isAttached |= Array.Exists(AttachedFolders, folder => root.StartsWith(folder, StringComparison.Ordinal));
@@ -67,6 +73,17 @@ namespace WDDM
                     found.Add(drive);
             }
             return found;
+        }
+
+        /// <summary>On Windows, the volumes ("E:\") on disks whose interface is USB, asked of WMI.</summary>
+        public static List<string> UsbVolumes()
+        {
+            List<string> volumes = new List<string>();
+            foreach (ManagementObject disk in new ManagementObjectSearcher("SELECT DeviceID FROM Win32_DiskDrive WHERE InterfaceType = 'USB'").Get())
+                foreach (ManagementObject partition in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskDrive.DeviceID='" + disk["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
+                    foreach (ManagementObject logical in new ManagementObjectSearcher("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + partition["DeviceID"] + "'} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
+                        volumes.Add(logical["DeviceID"] + "\\");
+            return volumes;
         }
     }
 }
