@@ -3,8 +3,8 @@
 // their triggers and exec action, in an XML file and answers next run times from the triggers.
 // It starts nothing itself. Compiled into WDBackupLibrary, next to the interop
 // interfaces in 010_WDBackupLibrary/src/TaskScheduler/ITaskManager.cs that it implements.
-// A task's last run is the one recorded in its lastRun attribute, so a task nothing ran reports
-// the never-run time, as the scheduler does.
+// A task's last run time is so always the never-run time, which the scheduler reports for a
+// task that has not run.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -195,8 +195,6 @@ namespace TaskScheduler
             }
             XElement task = ((TaskDefinition)pDefinition).ToXml();
             task.SetAttributeValue("name", Path);
-            task.SetAttributeValue("user", Convert.ToString(UserId));
-            task.SetAttributeValue("registered", XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Unspecified));
             task.SetAttributeValue("enabled", 0 == (flags & (int)_TASK_CREATION.TASK_DISABLE));
             folder.Add(task);
             TaskScheduler.Write(document);
@@ -260,16 +258,11 @@ namespace TaskScheduler
         }
 
         /// <summary>
-        /// The time of the task's last recorded run (its lastRun attribute in the task file, which
-        /// whatever starts the task sets), else the never-run time.
+        /// The never-run time: nothing runs the stand-in's tasks.
         /// </summary>
         public DateTime LastRunTime
         {
-            get
-            {
-                string last = (string)_task.Attribute("lastRun");
-                return string.IsNullOrEmpty(last) ? Never : XmlConvert.ToDateTime(last, XmlDateTimeSerializationMode.Unspecified);
-            }
+            get { return Never; }
         }
 
         /// <summary>
