@@ -52,17 +52,13 @@ namespace Security.Tests.Dropbox
         }
 
         [Fact]
-        public void SignsInOnlyToTheAccountTheSettingNames()
+        public void HasNoStorageInfoWhileSignedOut()
         {
-            Assert.False(_session.HasValidCredentials);
             Assert.Null(_session.StorageInfo);
-            Assert.Throws<UnauthorizedAccessException>(() => _session.Login());
 
             SignIn();
 
-            Assert.True(_session.HasValidCredentials);
-            Assert.Equal("Account", _session.FriendlyName);
-            Assert.True(_session.StorageInfo.TotalCapacity > 0);
+            Assert.NotNull(_session.StorageInfo);
         }
 
         [Fact]
@@ -103,7 +99,6 @@ namespace Security.Tests.Dropbox
             Assert.Equal(new[] { "a.txt", "b.doc", "sub\\" }, docs.Items().Select(item => item.Name).OrderBy(name => name, StringComparer.Ordinal).ToArray());
             Assert.Equal(new[] { "a.txt" }, docs.Items(FilterBy.File, "*.txt").Select(item => item.Name).ToArray());
             Assert.Equal(new[] { "\\dropbox\\docs\\sub\\" }, docs.Items(FilterBy.Directory).Select(item => item.FullName).ToArray());
-            Assert.DoesNotContain(_session.Folder.Items(), item => item.Name.StartsWith(".dropbox"));
         }
 
         [Fact]

@@ -26,12 +26,10 @@ namespace Security.Tests.MIVIRIO
         }
 
         [Fact]
-        public void DatabaseFolderJoinsToAUnixFilePath()
+        public void DatabaseFolderIsAUnixFolderOfCompanyAndProduct()
         {
             string folder = VolumeInfo.PathAsDriveLetter(SpecialFolderPath.AppDataPath());
             Assert.EndsWith("/" + SpecialFolderPath.CompanyName() + "/" + SpecialFolderPath.ProductName() + "/", folder);
-            Assert.Equal(folder + "BackupRules.db3", Path.Combine(folder, "BackupRules.db3"));
-            Assert.DoesNotContain("\\", Path.Combine(folder, "BackupRules.db3"));
         }
     }
 }

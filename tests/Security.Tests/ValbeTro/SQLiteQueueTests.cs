@@ -47,17 +47,6 @@ namespace Security.Tests.ValbeTro
         }
 
         [Fact]
-        public void EmptyQueueHasNoHead()
-        {
-            using (SQLiteQueue<string> queue = new SQLiteQueue<string>(_file))
-            {
-                Assert.Equal(0, queue.Count);
-                Assert.Throws<InvalidOperationException>(() => queue.Peek());
-                Assert.Throws<InvalidOperationException>(() => queue.Dequeue());
-            }
-        }
-
-        [Fact]
         public void FullQueuePeeksWithoutRemovingAndClearEmptiesIt()
         {
             using (SQLiteQueue<int[]> queue = new SQLiteQueue<int[]>(_file))
@@ -78,6 +67,7 @@ namespace Security.Tests.ValbeTro
 
                 Assert.Equal(0, queue.Count);
                 Assert.Throws<InvalidOperationException>(() => queue.Peek());
+                Assert.Throws<InvalidOperationException>(() => queue.Dequeue());
                 queue.Enqueue(new int[] { 7 });
                 Assert.Equal(new int[] { 7 }, queue.Dequeue());
             }

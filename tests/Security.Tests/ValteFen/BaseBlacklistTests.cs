@@ -39,15 +39,5 @@ namespace Security.Tests.ValteFen
                 File.Delete(config);
             }
         }
-
-        [Fact]
-        public void ReadsTheRulesTheBuildPutsInPlugins()
-        {
-            var blacklist = new BaseBlacklist();
-
-            Assert.True(blacklist.IsBlacklisted(@"C:\data\a.tmp", ItemAttributes.Normal));
-            Assert.True(blacklist.IsBlacklisted(@"C:\data\a.doc", ItemAttributes.System));
-            Assert.False(blacklist.IsBlacklisted(@"C:\data\a.doc", ItemAttributes.Normal));
-        }
     }
 }

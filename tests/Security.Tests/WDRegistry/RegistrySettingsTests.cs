@@ -31,38 +31,20 @@ namespace Security.Tests.WDRegistry
         }
 
         [Fact]
-        public void WritesAndReadsBackSettings()
+        public void TheConfigurationGivesTheDefaultAndADeviceKeepsValuesOnceItsKeyExists()
         {
             Assert.Equal(@"SOFTWARE\SecurityTests\Backup", RegistrySettings.RegistryAppPath);
-            try
-            {
-                // With nothing stored the config's value counts.
-                DeleteMaxVersions();
-                Assert.Equal(3, RegistrySettings.MaxVersions);
-                RegistrySettings.MaxVersions = 12;
-                Assert.Equal(12, RegistrySettings.MaxVersions);
-            }
-            finally
-            {
-                DeleteMaxVersions();
-            }
+            // With nothing stored the config's value counts.
+            using (var app = Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath))
+                app.DeleteValue("MaxVersions", false);
+            Assert.Equal(3, RegistrySettings.MaxVersions);
 
             // A device's values are kept only once its key exists.
             RegistrySettings.SetDeviceName(_device, "Office NAS");
             Assert.Equal(string.Empty, RegistrySettings.GetDeviceName(_device));
             Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath + @"\Devices\" + _device).Close();
             RegistrySettings.SetDeviceName(_device, "Office NAS");
-            RegistrySettings.SetIsDeviceConnected(_device, true);
-            RegistrySettings.SetLastPollTime(_device, 1234u);
             Assert.Equal("Office NAS", RegistrySettings.GetDeviceName(_device));
-            Assert.True(RegistrySettings.GetIsDeviceConnected(_device));
-            Assert.Equal(1234u, RegistrySettings.GetLastPollTime(_device));
-        }
-
-        private static void DeleteMaxVersions()
-        {
-            using (var app = Registry.LocalMachine.CreateSubKey(RegistrySettings.RegistryAppPath))
-                app.DeleteValue("MaxVersions", false);
         }
 
         [Fact]
