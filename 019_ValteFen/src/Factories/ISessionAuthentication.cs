@@ -11,8 +11,8 @@ namespace ValteFen.Factories
     public delegate bool RequestCredentials<T1, T2, T3>(T1 session, T2 setDomainUser, T3 setPassword);
 
     /// <summary>
-    /// A session that needs credentials (NAS, cloud). The credentials are kept in
-    /// SessionConfiguration.
+    /// A session that needs credentials (NAS, cloud). A cloud session keeps them in
+    /// SessionConfiguration; a NAS share's account is kept by 014 under the share's name.
     /// </summary>
     public interface ISessionAuthentication : ISession
     {
