@@ -666,8 +666,8 @@ namespace QuateLix
           }
         }
       }
-      // Goes on while neither event is signalled (the wait returns a signalled one's index).
-      while (WinApi.WaitForMultipleObjects((uint)stopEvents.Length, stopEvents, false, sleepInterval) >= stopEvents.Length);
+      // Goes on while neither event is signalled (the wait returns WAIT_OBJECT_0 + a signalled one's index).
+      while (WinApi.WaitForMultipleObjects((uint)stopEvents.Length, stopEvents, false, sleepInterval) - WAIT_OBJECT_0 >= stopEvents.Length);
     }
 
     private void OnSizeChanged(object sender, SizeChangedEventArgs e)
