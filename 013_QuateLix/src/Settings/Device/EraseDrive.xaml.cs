@@ -198,6 +198,7 @@ namespace QuateLix.Settings.Device
                             Timer.Stop();
                             Information.ProgressBarVisibility = Visibility.Collapsed;
                             Information.BarberPoleVisibility = Visibility.Collapsed;
+                            SendEraseDriveStatusMessage(false);
                             return;
                         }
                     }
