@@ -64,7 +64,7 @@ namespace ValteFenDropbox.Functions
       FullName = System.IO.Path.Combine(Parent.FullName, name);
       Name = name;
       // Every "\dropbox\" segment is removed from BasePath before FullName is appended.
-      TransportPath = Session.BasePath.Replace(@"\dropbox\", string.Empty) + FullName;
+      TransportPath = Session.BasePath.Replace(@"\dropbox" + System.IO.Path.DirectorySeparatorChar, string.Empty) + FullName;
     }
 
     public DropboxFile(string name, IFolder parent, ulong size)

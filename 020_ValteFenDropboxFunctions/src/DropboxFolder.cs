@@ -78,7 +78,7 @@ namespace ValteFenDropbox.Functions
 
             // The "\dropbox\" segment is stripped from the base path before prefixing, so it does
             // not appear in the transport path.
-            TransportPath = Session.BasePath.Replace("\\dropbox\\", string.Empty) + FullName;
+            TransportPath = Session.BasePath.Replace("\\dropbox" + System.IO.Path.DirectorySeparatorChar, string.Empty) + FullName;
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace ValteFenDropbox.Functions
 
             FullName = Name;
 
-            TransportPath = Session.BasePath.Replace("\\dropbox\\", string.Empty) + FullName;
+            TransportPath = Session.BasePath.Replace("\\dropbox" + System.IO.Path.DirectorySeparatorChar, string.Empty) + FullName;
         }
 
         #region IFolder Members

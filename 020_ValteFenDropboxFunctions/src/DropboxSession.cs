@@ -22,7 +22,9 @@ namespace ValteFenDropbox.Functions
 
         public DropboxSession(string path, string configPath)
         {
-            BasePath = path;
+            // The rules name a root with the system's separator, so on Linux the engine finds the
+            // rules of "dropbox:{id}\dropbox\" under "dropbox:{id}\dropbox/".
+            BasePath = path.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             Identifier = IdentifierExpression.Match(BasePath).Value;
             Blacklist = BlacklistFactory.GetBlacklist(BasePath);
             // The engine opens sessions without a configuration path; its sessions then take the
@@ -48,7 +50,8 @@ namespace ValteFenDropbox.Functions
 
         public IFolder Folder
         {
-            get { return _folder ?? (_folder = new DropboxFolder(BasePath, this)); }
+            // The folder ends its name with a backslash, whatever the root's separator.
+            get { return _folder ?? (_folder = new DropboxFolder(BasePath.TrimEnd('\\', '/'), this)); }
         }
 
         public IBlacklist Blacklist { get; private set; }
@@ -101,12 +104,14 @@ namespace ValteFenDropbox.Functions
         }
 
         /// <summary>
-        /// The account's root comes first: "dropbox:{id}\dropbox\a\b.txt" and "\dropbox\a\b.txt"
-        /// both give {"dropbox", "a", "b.txt"}.
+        /// The account's root comes first, as the rules key it: "dropbox:{id}\dropbox\a\b.txt" and
+        /// "\dropbox\a\b.txt" both give {"dropbox:{id}\dropbox", "a", "b.txt"}.
         /// </summary>
         public string[] Tokenize(string path)
         {
-            return DropboxAPI.ConvertPath(BasePath, path).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var tokens = DropboxAPI.ConvertPath(BasePath, path).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (tokens.Length > 0) tokens[0] = Identifier + "\\" + tokens[0];
+            return tokens;
         }
 
         public bool Exists(string path)

@@ -128,13 +128,14 @@ namespace ValteFenBaidu.Functions
         }
 
         /// <summary>
-        /// The path in the session's form: "\a" and "a" lie under the account's root.
+        /// The path in the session's form: "\a" and "a" lie under the account's root, and one
+        /// separator follows the root, also when the engine adds the system's ("baidu:{id}\/a").
         /// </summary>
         internal string FullPath(string path)
         {
             path = path.Replace('/', '\\');
-            if (path.StartsWith("baidu:", StringComparison.OrdinalIgnoreCase)) return path;
-            return Identifier + "\\" + path.TrimStart('\\');
+            string root = path.StartsWith("baidu:", StringComparison.OrdinalIgnoreCase) ? IdentifierExpression.Match(path).Value : string.Empty;
+            return (root.Length > 0 ? root : Identifier) + "\\" + path.Substring(root.Length).TrimStart('\\');
         }
 
         /// <summary>

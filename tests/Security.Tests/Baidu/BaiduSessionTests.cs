@@ -16,7 +16,8 @@ namespace Security.Tests.Baidu
 {
     /// <summary>
     /// A Baidu account from SessionFactory, served by the stand-in (stubs/Baidu) over a temp
-    /// folder at the address of the tests' BaiduServer setting. ElsaVio's first use of System.Web
+    /// folder at the address of the tests' BaiduServer setting, or a Dropbox account, whose
+    /// stand-in (stubs/Dropbox) is that folder. ElsaVio's first use of System.Web
     /// hides the process's appSettings on Mono (see ElsaVioTests), so each test runs in an
     /// AppDomain of its own with the tests' configuration, and BackupTask runs as a program.
     /// </summary>
@@ -70,19 +71,30 @@ namespace Security.Tests.Baidu
         private sealed class Account : Security.Tests.WDBackupLibrary.BackupFolders, IDisposable
         {
             public readonly string Folder;
+            public readonly string Files;
             public readonly string Config;
-            public readonly string Path = "baidu:" + Guid.NewGuid().ToString("D") + "\\";
+            public readonly string Path;
             public readonly ISessionAuthentication Session;
             private readonly Process _server;
 
-            public Account()
+            /// <summary>
+            /// The account's own files lie in Files: the folder of a Dropbox account, the
+            /// application's folder in that of a Baidu account.
+            /// </summary>
+            public Account(bool dropbox = false)
                 : base("baidu-")
             {
                 Folder = System.IO.Path.Combine(_root, "Account");
+                Files = Directory.CreateDirectory(dropbox ? Folder : System.IO.Path.Combine(Folder, "apps", "DALMEVIA SmartWare")).FullName;
+                Path = dropbox ? "dropbox:" + Guid.NewGuid().ToString("D") + "\\dropbox\\" : "baidu:" + Guid.NewGuid().ToString("D") + "\\";
                 Config = Directory.CreateDirectory(System.IO.Path.Combine(_root, "config")).FullName;
                 string server = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BaiduServer.exe");
                 _server = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", server, Folder, new Uri(global::ElsaVio.BaiduRestCaller.Server).Port)) { UseShellExecute = false, RedirectStandardInput = true });
                 Session = (ISessionAuthentication)SessionFactory.GetSession(Path, Config);
+                if (dropbox)
+                {
+                    Session.SessionConfiguration.AppSettings.Settings.Add("DropboxAccountFolder", Folder);
+                }
             }
 
             public new void Dispose()
@@ -113,17 +125,26 @@ namespace Security.Tests.Baidu
             }
 
             /// <summary>
-            /// Sets the rules the user interface sets for a scheduled backup of the source folder
-            /// to the account, with its configuration folder for the sessions.
+            /// As BaiduDevice.Authorize: the dialog gets the address from Tag and gives the code
+            /// back in it. Dropbox's stand-in signs in to the folder its setting names.
             /// </summary>
-            public void IncludeSource()
+            public void SignIn()
+            {
+                Session.Authorize((session, user, password) => { if (session is ValteFenBaidu.Functions.BaiduSession) session.Tag = Code(session.Tag); return true; });
+            }
+
+            /// <summary>
+            /// Sets the rules the user interface sets for a scheduled backup of the folder on the
+            /// volume to the destination, with the account's configuration folder for the sessions.
+            /// </summary>
+            public void Include(string folder, string volume, string destination)
             {
                 IBackupRules rules = new BackupRules();
                 Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
-                    Keys.keyPath, _source, Keys.keyDestination, Path, Keys.keyInclude, true, Keys.keyEnabled, true)));
+                    Keys.keyPath, folder, Keys.keyDestination, destination, Keys.keyInclude, true, Keys.keyEnabled, true)));
                 Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("CacheFileFolderApply", Parameters(Keys.keyScheduled, true)));
                 Assert.Equal(WorkflowResult.Success, rules.ExecuteRule("EnableBackupByUser", Parameters(
-                    Keys.keySource, _volume, Keys.keyDestination, Path, Keys.keyCategoryBackup, false,
+                    Keys.keySource, volume, Keys.keyDestination, destination, Keys.keyCategoryBackup, false,
                     Keys.keyEnabled, true, Keys.keyScheduled, true, Keys.keySessionConfigPath, Config)));
             }
 
@@ -132,19 +153,60 @@ namespace Security.Tests.Baidu
                 get { return _source; }
             }
 
+            public string Volume
+            {
+                get { return _volume; }
+            }
+
+            public string Destination
+            {
+                get { return _destination; }
+            }
+
             /// <summary>
-            /// BackupTask.exe, with this domain's settings, backs the source's volume up to the account.
+            /// BackupTask.exe, with this domain's settings, backs the source up to the destination.
             /// </summary>
-            public int BackupTask()
+            public static int BackupTask(string source, string destination)
             {
                 string program = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupTask.exe");
-                // The account path ends with a backslash, doubled before the closing quote.
-                using (Process task = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"{2}\\\"", program, _volume, Path)) { UseShellExecute = false }))
+                // An account path ends with a backslash, doubled before the closing quote.
+                Func<string, string> argument = path => "\"" + (path.EndsWith("\\") ? path + "\\" : path) + "\"";
+                using (Process task = Process.Start(new ProcessStartInfo("mono", string.Join(" ", argument(program), argument(source), argument(destination))) { UseShellExecute = false }))
                 {
                     task.WaitForExit();
                     return task.ExitCode;
                 }
             }
+        }
+
+        /// <summary>
+        /// A cloud destination is Pro: the licence server's stand-in refuses, so the test starts the trial.
+        /// </summary>
+        private static int InTrial(Func<int> backup)
+        {
+            string hive = global::WDBackupLibrary.BackupManager.TrialHiveLocation;
+            RegistrySettings.SetTrialStartTime(hive, DateTime.Now);
+            try
+            {
+                return backup();
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"Software\SecurityTests\WDPA\Backup", false);
+                File.Delete(hive);
+            }
+        }
+
+        private static void WriteFolder(string folder)
+        {
+            File.WriteAllText(System.IO.Path.Combine(folder, "a.txt"), "one");
+            Directory.CreateDirectory(System.IO.Path.Combine(folder, "sub"));
+            File.WriteAllText(System.IO.Path.Combine(folder, "sub", "b.txt"), "bee");
+        }
+
+        private static string ReadSingle(string folder, string name)
+        {
+            return File.ReadAllText(Directory.GetFiles(folder, name, SearchOption.AllDirectories).Single());
         }
 
         [Fact]
@@ -157,33 +219,84 @@ namespace Security.Tests.Baidu
         {
             using (var account = new Account())
             {
-                File.WriteAllText(System.IO.Path.Combine(account.Source, "a.txt"), "one");
-                Directory.CreateDirectory(System.IO.Path.Combine(account.Source, "sub"));
-                File.WriteAllText(System.IO.Path.Combine(account.Source, "sub", "b.txt"), "bee");
-                account.IncludeSource();
-                // A cloud destination is Pro: the licence server's stand-in refuses, so the test starts the trial.
-                string hive = global::WDBackupLibrary.BackupManager.TrialHiveLocation;
-                RegistrySettings.SetTrialStartTime(hive, DateTime.Now);
-                try
+                WriteFolder(account.Source);
+                account.Include(account.Source, account.Volume, account.Path);
+                account.SignIn();
+                using (var kept = (ISessionAuthentication)SessionFactory.GetSession(account.Path, account.Config))
                 {
-                    // As BaiduDevice.Authorize: the dialog gets the address from Tag and gives the code back in it.
-                    account.Session.Authorize((session, user, password) => { session.Tag = Account.Code(session.Tag); return true; });
-                    using (var kept = (ISessionAuthentication)SessionFactory.GetSession(account.Path, account.Config))
-                    {
-                        Assert.True(kept.HasValidCredentials);
-                        Assert.Equal("Account", kept.FriendlyName);
-                    }
-
-                    Assert.Equal(0, account.BackupTask());
-                }
-                finally
-                {
-                    Registry.LocalMachine.DeleteSubKeyTree(@"Software\SecurityTests\WDPA\Backup", false);
-                    File.Delete(hive);
+                    Assert.True(kept.HasValidCredentials);
+                    Assert.Equal("Account", kept.FriendlyName);
                 }
 
-                Assert.Equal("one", File.ReadAllText(Directory.GetFiles(account.Folder, "a.txt", SearchOption.AllDirectories).Single()));
-                Assert.Equal("bee", File.ReadAllText(Directory.GetFiles(account.Folder, "b.txt", SearchOption.AllDirectories).Single()));
+                Assert.Equal(0, InTrial(() => Account.BackupTask(account.Volume, account.Path)));
+
+                Assert.Equal("one", ReadSingle(account.Folder, "a.txt"));
+                Assert.Equal("bee", ReadSingle(account.Folder, "b.txt"));
+            }
+        }
+
+        /// <summary>
+        /// On Linux the rules name the Dropbox account's root "dropbox:{id}\dropbox/", which its
+        /// session's root must be for the engine to find them.
+        /// </summary>
+        [Fact]
+        public void BackupTask_backs_a_folder_up_to_a_Dropbox_account()
+        {
+            InADomainOfItsOwn(BackUpToDropbox);
+        }
+
+        private static void BackUpToDropbox()
+        {
+            using (var account = new Account(true))
+            {
+                WriteFolder(account.Source);
+                account.SignIn();
+                account.Include(account.Source, account.Volume, account.Path);
+
+                Assert.Equal(0, InTrial(() => Account.BackupTask(account.Volume, account.Path)));
+
+                Assert.Equal("one", ReadSingle(account.Folder, "a.txt"));
+                Assert.Equal("bee", ReadSingle(account.Folder, "b.txt"));
+            }
+        }
+
+        /// <summary>
+        /// The account as the source, to a local folder: the file at the account's root lands
+        /// in the store, not at the root of this machine.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BackupTask_backs_an_account_up_with_the_file_at_its_root(bool dropbox)
+        {
+            InADomainOfItsOwn(dropbox ? (CrossAppDomainDelegate)BackUpDropbox : BackUpBaidu);
+        }
+
+        private static void BackUpBaidu()
+        {
+            BackUpAccount(false);
+        }
+
+        private static void BackUpDropbox()
+        {
+            BackUpAccount(true);
+        }
+
+        private static void BackUpAccount(bool dropbox)
+        {
+            using (var account = new Account(dropbox))
+            {
+                string top = "top-" + Guid.NewGuid().ToString("N") + ".txt";
+                File.WriteAllText(System.IO.Path.Combine(account.Files, top), "top");
+                WriteFolder(account.Files);
+                account.SignIn();
+                account.Include(account.Path, account.Path, account.Destination);
+
+                Assert.Equal(0, Account.BackupTask(account.Path, account.Destination));
+
+                Assert.Equal("top", ReadSingle(account.Destination, top));
+                Assert.Equal("bee", ReadSingle(account.Destination, "b.txt"));
+                Assert.False(File.Exists(System.IO.Path.Combine(System.IO.Path.GetPathRoot(account.Destination), top)));
             }
         }
 
