@@ -219,8 +219,6 @@ namespace Security.Tests.Baidu
         {
             using (var account = new Account())
             {
-                WriteFolder(account.Source);
-                account.Include(account.Source, account.Volume, account.Path);
                 account.SignIn();
                 using (var kept = (ISessionAuthentication)SessionFactory.GetSession(account.Path, account.Config))
                 {
@@ -228,11 +226,22 @@ namespace Security.Tests.Baidu
                     Assert.Equal("Account", kept.FriendlyName);
                 }
 
-                Assert.Equal(0, InTrial(() => Account.BackupTask(account.Volume, account.Path)));
-
-                Assert.Equal("one", ReadSingle(account.Folder, "a.txt"));
-                Assert.Equal("bee", ReadSingle(account.Folder, "b.txt"));
+                BackUpAFolderTo(account);
             }
+        }
+
+        /// <summary>
+        /// BackupTask backs a source folder of a.txt and sub/b.txt up to the signed-in account.
+        /// </summary>
+        private static void BackUpAFolderTo(Account account)
+        {
+            WriteFolder(account.Source);
+            account.Include(account.Source, account.Volume, account.Path);
+
+            Assert.Equal(0, InTrial(() => Account.BackupTask(account.Volume, account.Path)));
+
+            Assert.Equal("one", ReadSingle(account.Folder, "a.txt"));
+            Assert.Equal("bee", ReadSingle(account.Folder, "b.txt"));
         }
 
         /// <summary>
@@ -249,14 +258,8 @@ namespace Security.Tests.Baidu
         {
             using (var account = new Account(true))
             {
-                WriteFolder(account.Source);
                 account.SignIn();
-                account.Include(account.Source, account.Volume, account.Path);
-
-                Assert.Equal(0, InTrial(() => Account.BackupTask(account.Volume, account.Path)));
-
-                Assert.Equal("one", ReadSingle(account.Folder, "a.txt"));
-                Assert.Equal("bee", ReadSingle(account.Folder, "b.txt"));
+                BackUpAFolderTo(account);
             }
         }
 
