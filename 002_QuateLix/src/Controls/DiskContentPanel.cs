@@ -42,10 +42,10 @@ namespace QuateLix.Controls
             }
 
             double steps = 0.5;
-            // Re-measures with a constraint 0.5 smaller each pass until the stack fits. With
-            // MaxHeight 300 the passes use 299.5, 299, and so on. An infinite MaxHeight never
-            // enters the loop.
-            while (childHeights > MaxHeight)
+            // Re-measures with a constraint 0.5 smaller each pass until the stack fits or the
+            // constraint would reach zero. With MaxHeight 300 the passes use 299.5, 299, and so
+            // on. An infinite MaxHeight never enters the loop.
+            while (childHeights > MaxHeight && steps < MaxHeight)
             {
                 childHeights = 0;
                 constraint = new Size(this.ActualWidth, MaxHeight - steps);
