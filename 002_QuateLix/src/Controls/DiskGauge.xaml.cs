@@ -142,14 +142,14 @@ namespace QuateLix.Controls
         }
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<long> IsLockedChanged
+        public event RoutedPropertyChangedEventHandler<bool> IsLockedChanged
         {
             add { AddHandler(IsLockedChangedEvent, value); }
             remove { RemoveHandler(IsLockedChangedEvent, value); }
         }
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<long> IsUnpartitionedChanged
+        public event RoutedPropertyChangedEventHandler<bool> IsUnpartitionedChanged
         {
             add { AddHandler(IsUnpartitionedChangedEvent, value); }
             remove { RemoveHandler(IsUnpartitionedChangedEvent, value); }
