@@ -31,7 +31,7 @@ namespace QuateLix.Controls
 
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> UsedCapacityChanged
+        public event RoutedPropertyChangedEventHandler<long> UsedCapacityChanged
         {
             add { AddHandler(UsedCapacityChangedEvent, value); }
             remove { RemoveHandler(UsedCapacityChangedEvent, value); }
@@ -39,7 +39,7 @@ namespace QuateLix.Controls
         public static readonly RoutedEvent FilesBackedUpChangedEvent = EventManager.RegisterRoutedEvent("FilesBackedUpChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<long>), typeof(DiskGaugeContent));
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> FilesBackedUpChanged
+        public event RoutedPropertyChangedEventHandler<long> FilesBackedUpChanged
         {
             add { AddHandler(FilesBackedUpChangedEvent, value); }
             remove { RemoveHandler(FilesBackedUpChangedEvent, value); }
@@ -47,7 +47,7 @@ namespace QuateLix.Controls
         public static readonly RoutedEvent BytesBackedUpChangedEvent = EventManager.RegisterRoutedEvent("BytesBackedUpChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<long>), typeof(DiskGaugeContent));
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> BytesBackedUpChanged
+        public event RoutedPropertyChangedEventHandler<long> BytesBackedUpChanged
         {
             add { AddHandler(BytesBackedUpChangedEvent, value); }
             remove { RemoveHandler(BytesBackedUpChangedEvent, value); }
@@ -55,7 +55,7 @@ namespace QuateLix.Controls
         public static readonly RoutedEvent FilesChangedEvent = EventManager.RegisterRoutedEvent("FilesChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<long>), typeof(DiskGaugeContent));
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> FilesChanged
+        public event RoutedPropertyChangedEventHandler<long> FilesChanged
         {
             add { AddHandler(FilesChangedEvent, value); }
             remove { RemoveHandler(FilesChangedEvent, value); }
@@ -63,7 +63,7 @@ namespace QuateLix.Controls
         public static readonly RoutedEvent IsExcludedChangedEvent = EventManager.RegisterRoutedEvent("IsExcludedChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<bool>), typeof(DiskGaugeContent));
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> IsExcludedChanged
+        public event RoutedPropertyChangedEventHandler<bool> IsExcludedChanged
         {
             add { AddHandler(IsExcludedChangedEvent, value); }
             remove { RemoveHandler(IsExcludedChangedEvent, value); }
@@ -71,7 +71,7 @@ namespace QuateLix.Controls
         public static readonly RoutedEvent IsActiveChangedEvent = EventManager.RegisterRoutedEvent("IsActiveChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<bool>), typeof(DiskGaugeContent));
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> IsActiveChanged
+        public event RoutedPropertyChangedEventHandler<bool> IsActiveChanged
         {
             add { AddHandler(IsActiveChangedEvent, value); }
             remove { RemoveHandler(IsActiveChangedEvent, value); }
@@ -506,6 +506,9 @@ namespace QuateLix.Controls
             RoutedPropertyChangedEventArgs<long> args = new RoutedPropertyChangedEventArgs<long>(oldValue, newValue);
             args.RoutedEvent = UsedCapacityChangedEvent;
             RaiseEvent(args);
+            // The MinHeight kept from a used size goes, so the next measure can hide the segment.
+            if (newValue <= 0)
+                this.MinHeight = 0;
             Content = GetContent();
             CalculateBackgroundBrush();
             SetToolTip();
