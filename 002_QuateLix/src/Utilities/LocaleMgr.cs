@@ -59,7 +59,7 @@ namespace QuateLix.Utilities
             {
                 if (_instance == null)
                 {
-                    _instance = new LocaleMgr();
+                    return new LocaleMgr();
                 }
 
                 return _instance;
