@@ -71,7 +71,7 @@ namespace ValteFenWin32.Functions
                 {
                     sb.AppendFormat(@"{0}\", fold[i]);
                 }
-                Win32VssFolder fa = new Win32VssFolder(sb.ToString(), this.Session);
+                Win32VssFolder fa = new Win32VssFolder(sb.ToString(), this);
                 return new Win32VssFolder(fold[fold.Length - 1], fa);
             }
             else
@@ -100,9 +100,9 @@ namespace ValteFenWin32.Functions
                 {
                     sb.AppendFormat(@"{0}\", fold[i]);
                 }
-                // This intermediate folder takes a reference on the volume snapshot; the snapshot
-                // stays open until it is disposed.
-                Win32VssFolder fa = new Win32VssFolder(sb.ToString(), this.Session);
+                // The intermediate folder is built inside this one, so the file reads through this
+                // folder's snapshot and takes no reference of its own.
+                Win32VssFolder fa = new Win32VssFolder(sb.ToString(), this);
                 return new Win32VssFile(fold[fold.Length - 1], fa);
             }
             else
