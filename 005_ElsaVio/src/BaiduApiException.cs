@@ -32,7 +32,14 @@ namespace ElsaVio
                 using (var stream = webException.Response.GetResponseStream())
                 {
                     var serializer = new DataContractJsonSerializer(typeof(ErroredResponse));
-                    Response = serializer.ReadObject(stream) as ErroredResponse;
+                    try
+                    {
+                        Response = serializer.ReadObject(stream) as ErroredResponse;
+                    }
+                    catch (SerializationException)
+                    {
+                        Response = null;
+                    }
                 }
             }
         }
