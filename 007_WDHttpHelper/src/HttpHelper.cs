@@ -628,6 +628,7 @@ namespace WDHttpHelper
             {
                 throw ex;
             }
+            if (null != httpResponse) { httpResponse.Close(); }
         }
 
         public void GetWebExceptionResponse(Exception ex, out string response, out HttpStatusCode status)
