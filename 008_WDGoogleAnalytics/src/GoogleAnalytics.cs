@@ -175,6 +175,10 @@ namespace WDGoogleAnalytics
         HttpWebRequest request = _httpHelper.GetRequest(_urlToUse, info.Info, logInfo: info.LogInfo);
         _httpHelper.GetResponse(request, logInfo: info.LogInfo, incrementRetActivity: false)?.Close();
       }
+      catch (WebException ex)
+      {
+        ex.Response?.Close();
+      }
       catch
       {
       }
@@ -200,7 +204,10 @@ namespace WDGoogleAnalytics
         string info = string.Format("collect?{0}", _httpHelper.GetParameters(data));
         AnalyticInfo analyticInfo = new AnalyticInfo( info, logInfo );
         // Exceptions here, including a null version, are swallowed, so the event is silently lost.
-        _infoQueue.Enqueue( analyticInfo );
+        lock (_infoQueue)
+        {
+          _infoQueue.Enqueue( analyticInfo );
+        }
         StartProcessingQueue();
       }
       catch
@@ -226,9 +233,14 @@ namespace WDGoogleAnalytics
           if (CancellationEvent.WaitOne(0) || Continue.Token.WaitHandle.WaitOne(0))
             return;
 
-          if ( _infoQueue.Count > 0 )
+          AnalyticInfo info = null;
+          lock (_infoQueue)
           {
-            var info = _infoQueue.Dequeue();
+            if ( _infoQueue.Count > 0 )
+              info = _infoQueue.Dequeue();
+          }
+          if ( info != null )
+          {
             DoSendInfo( info );
             onceMore = true;
           }
