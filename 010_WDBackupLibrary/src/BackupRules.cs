@@ -1014,12 +1014,12 @@ namespace WDBackupLibrary
                 }
                 foreach (BackupRule rule in found)
                 {
-                    string key = string.Format("%s*%s*%s", rule.SourcePath, rule.Destination, rule.SourceFile);
+                    string key = string.Format("{0}*{1}*{2}", rule.SourcePath, rule.Destination, rule.SourceFile);
                     _rulesUserCache.Remove(key);
                     _rulesUserCachePurge.Remove(key);
                     if (string.IsNullOrEmpty(rule.SourceFile))
                     {
-                        key = string.Format("%s*%s", rule.SourcePath, rule.Destination);
+                        key = string.Format("{0}*{1}", rule.SourcePath, rule.Destination);
                         _rulesBySourceDestinationCache.Remove(key);
                     }
                 }
@@ -1070,7 +1070,7 @@ namespace WDBackupLibrary
                 BackupRule r = new BackupRule(rule);
                 r.Include = ruleSrc.Include;
                 r.IncludeSubDirectories = ruleSrc.IncludeSubDirectories;
-                string key = string.Format("%s*%s*%s", r.SourcePath, r.Destination, r.SourceFile);
+                string key = string.Format("{0}*{1}*{2}", r.SourcePath, r.Destination, r.SourceFile);
                 _rulesUserCachePurge[key] = r;
             }
         }
@@ -1372,6 +1372,8 @@ namespace WDBackupLibrary
                     string[] tokens = session.Tokenize(path);
                     string source=tokens[0];
                     RulesManifest.SetRetrieveContentsFolder(user, tokens);
+                    _retrievedContents = new List<string>();
+                    foreach (string u in RulesManifest.GetUsers()) CreateExcludedRetrivedContentsRule(u);
                     string[] destinations = RulesManifest.GetEnabledBackupDestinations(new string[] { source });
                     foreach (string destination in destinations)
                     {
