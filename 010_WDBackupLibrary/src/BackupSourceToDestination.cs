@@ -436,11 +436,11 @@ namespace WDBackupLibrary
 
                                                                         long.TryParse(startUSN, out i64JournalStartUSN);
 
-                                                                        // The outer Max is undone by the Min, so the result
-                                                                        // always equals the folder's stored cursor. For
-                                                                        // example, with StartUSN 500 and a stored value of
-                                                                        // 300, Max gives 500 and Min gives 300.
-                                                                        i64StartUSN = Math.Min(Math.Max(i64StartUSN, i64JournalStartUSN), i64JournalStartUSN);
+                                                                        // The lower cursor is kept, so playback starts early
+                                                                        // enough for every folder. For example, with
+                                                                        // StartUSN 500 and a stored value of 300, the
+                                                                        // result is 300.
+                                                                        i64StartUSN = Math.Min(i64StartUSN, i64JournalStartUSN);
 
                                                                         StartUSN = i64StartUSN.ToString();
 
@@ -699,6 +699,10 @@ namespace WDBackupLibrary
                                     SetFileErrorForDestination(path, file, hResult);
 
                                     EventLogger.Singleton.LogError("BackupSourceToDestination.ProcessEntry", String.Format("path={0}, file={1} - {2}", path, file, ex.ToString()));
+                                }
+                                else
+                                {
+                                    SetFileErrorForDestination(path, file, ex);
                                 }
                             }
                             else
@@ -1614,6 +1618,8 @@ namespace WDBackupLibrary
                         break;
                 }
             }
+
+            timer.Dispose();
         }
 
         private void PerformContinuousBackup()
@@ -1791,9 +1797,9 @@ namespace WDBackupLibrary
 
                 string name = parts[parts.Length - 1];
 
-                // Every occurrence of the name is removed, not just the last segment, which
-                // matters when a folder has the same text as the file.
-                string path = fullpath.Replace(name, String.Empty);
+                // Only the last occurrence of the name is removed, which matters when a folder
+                // has the same text as the file.
+                string path = fullpath.Substring(0, fullpath.LastIndexOf(name));
 
                 string extension = MIVIRIO.Path.GetExtension(name);
 
@@ -1827,7 +1833,7 @@ namespace WDBackupLibrary
 
                 string name = parts[parts.Length - 1];
 
-                string path = fullpath.Replace(name, String.Empty);
+                string path = fullpath.Substring(0, fullpath.LastIndexOf(name));
 
                 string extension = MIVIRIO.Path.GetExtension(name);
 
