@@ -71,9 +71,8 @@ namespace WDBackupLibrary
                 filetimeWrite = SourceManifest.GetFileModifiedDateTimeForDestination(src.Session.BasePath, fileid, destinationID, filetimeWrite);
             }
 
-            // FromFileTime converts to local time while the source side stays UTC, so both sides
-            // agree only if the manifest value makes up that offset.
-            string dstFileTimeSystemTime = DateTime.FromFileTime(filetimeWrite).ToString("yyyyMMddHHmmss");
+            // FromFileTimeUtc keeps the destination time in UTC, matching the source side.
+            string dstFileTimeSystemTime = DateTime.FromFileTimeUtc(filetimeWrite).ToString("yyyyMMddHHmmss");
 
             #endregion
 
