@@ -1923,7 +1923,15 @@ namespace WDBackupLibrary
         public RulesManifest()
         {
             Monitor.Enter(Rules);
-            Rules.Open();
+            try
+            {
+                Rules.Open();
+            }
+            catch
+            {
+                Monitor.Exit(Rules);
+                throw;
+            }
         }
 
         #region IDisposable Members
