@@ -682,10 +682,10 @@ namespace WDBackupLibrary.Scheduler
             int hr = 0;
             object p;
             ITaskScheduler scheduler = CreateTaskScheduler();
-            // Activate fails with an HRESULT when no work item has this name, and TestHR turns
-            // that into an exception.
+            // Activate fails with an HRESULT when no work item has this name, and that is raised
+            // as InvalidOperationException so GetSchedule returns its defaults.
             hr = scheduler.Activate(taskname, ref IID_ITask, out p);
-            TestHR(hr);
+            if (hr != 0) throw new InvalidOperationException(null, Marshal.GetExceptionForHR(hr));
             ITask task = p as ITask;
             if (task != null)
             {
@@ -693,7 +693,7 @@ namespace WDBackupLibrary.Scheduler
                 // Only the first trigger (index 0) is read, which is the only one the Schedule
                 // methods create.
                 hr = task.GetTrigger(0, out o);
-                TestHR(hr);
+                if (hr != 0) throw new InvalidOperationException(null, Marshal.GetExceptionForHR(hr));
                 ITaskTrigger trigger = o as ITaskTrigger;
                 if (trigger != null)
                 {
@@ -714,9 +714,9 @@ namespace WDBackupLibrary.Scheduler
                     else if (trigInfo.TriggerType == TASK_TRIGGER_TYPE.TASK_TIME_TRIGGER_MONTHLYDOW)
                     {
                         days = trigInfo.Type.MonthlyDOW.rgfDaysOfTheWeek;
-                        // Returns the 1.0 week index (1 to 5) as stored, not the flag the caller
-                        // originally passed.
-                        weeks = trigInfo.Type.MonthlyDOW.wWhichWeek;
+                        // Converts the stored 1.0 week index (1 to 5) back to the one-bit week
+                        // flag the caller originally passed.
+                        weeks = (ushort)(1 << (trigInfo.Type.MonthlyDOW.wWhichWeek - 1));
                     }
                     hour = trigInfo.wStartHour;
                     minute = trigInfo.wStartMinute;
@@ -922,7 +922,7 @@ namespace WDBackupLibrary.Scheduler
             ITask task = p as ITask;
             SYSTEMTIME o;
             hr = task.GetMostRecentRunTime(out o);
-            TestHR(hr);
+            Marshal.ThrowExceptionForHR(hr);
             // A task that has never run reports a zeroed SYSTEMTIME. Year, month and day 0 make
             // the DateTime constructor throw.
             try
