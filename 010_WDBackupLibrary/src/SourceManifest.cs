@@ -1848,7 +1848,15 @@ namespace WDBackupLibrary
                     if (null != manifest)
                     {
                         Monitor.Enter(manifest);
-                        manifest.Open();
+                        try
+                        {
+                            manifest.Open();
+                        }
+                        catch
+                        {
+                            Monitor.Exit(manifest);
+                            throw;
+                        }
                     }
                     return (manifest);
                 }
