@@ -213,6 +213,14 @@ namespace ValbeTro
                 // is kept and reused by Open.
                 if (_connection.State == ConnectionState.Open)
                 {
+                    // The empty transaction started by the commit is released with the connection.
+                    if (null != _transaction)
+                    {
+                        object transaction = _transaction;
+                        DisposeOf(ref transaction);
+                        _transaction = null;
+                    }
+
                     _connection.Close();
                     _connection = null;
                 }
