@@ -40,16 +40,16 @@ namespace TelroRel
         }
 
         /// <summary>
-        /// Builds one self-closing LogEntry element; message and location are inserted unescaped,
-        /// so quotes or angle brackets make the text unparsable.
+        /// Builds one self-closing LogEntry element; message and location are XML-escaped
+        /// before insertion.
         /// </summary>
         protected override string FormatDetails(Severity severity, string message, string location = "", Exception ex = null)
         {
             string details = string.Format("<LogEntry Time=\"{0}\" Severity=\"{1}\"{2}{3}",
                                             DateTime.Now.ToString(),
                                             severity.ToString(),
-                                            string.IsNullOrEmpty(message) ? string.Empty : " Message=\"" + message.Replace("\0", string.Empty) + "\"",
-                                            string.IsNullOrEmpty(location) ? string.Empty : " Location=\"" + location + "\"");
+                                            string.IsNullOrEmpty(message) ? string.Empty : " Message=\"" + System.Security.SecurityElement.Escape(message.Replace("\0", string.Empty)) + "\"",
+                                            string.IsNullOrEmpty(location) ? string.Empty : " Location=\"" + System.Security.SecurityElement.Escape(location) + "\"");
             details += GetExceptionInfo(ex);
             details += " />";
 
