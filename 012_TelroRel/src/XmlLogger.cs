@@ -110,7 +110,7 @@ namespace TelroRel
                         // in the message.
                         log.XmlResolver = null;
                         log.LoadXml(message);
-                        var element = log.DocumentElement;
+                        var element = (XmlElement)_logFile.ImportNode(log.DocumentElement, true);
 
                         if (null != e)
                             element = AddExceptionInfo(element, e);
