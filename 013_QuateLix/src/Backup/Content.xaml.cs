@@ -262,6 +262,11 @@ namespace QuateLix.Backup
 			catch (Exception err)
 			{
 				ApplicationLog.Instance.LogEvent("Backup.Content.ShowErrors - " + err.ToString());
+				dispatcher.Invoke((Action)(() =>
+				{
+					Application.Current.MainWindow.Cursor = null;
+					((UIElement)Application.Current.MainWindow.Content).IsEnabled = true;
+				}));
 			}
 		};
 
@@ -1748,7 +1753,7 @@ namespace QuateLix.Backup
 					}
 					else
 					{
-						if (Rules.IsBackupEnabled(Environment.UserName, Source, Destination.MountPointRules, !IsFileFolder))
+						if (Rules.IsBackupEnabled(Environment.UserName, Source, Destination.MountPointRules, IsFileFolder))
 						{
 							var dlg = new ChangingPeferredBackupPlanDlg();
 							dlg.Owner = Application.Current.MainWindow;
