@@ -131,11 +131,11 @@ namespace QuateLix.Dialogs
             {
                 error.Visibility = Visibility.Hidden;
  
-                // Only SecurityState.Disabled counts as a successful unlock; any other state is
-                // handled as a wrong password.
+                // SecurityState.Unlocked or SecurityState.Disabled counts as a successful unlock;
+                // any other state is handled as a wrong password.
                 SecurityState securityState = _drive.UnlockDrive(pass);
 
-                if (securityState != SecurityState.Disabled)
+                if (securityState != SecurityState.Unlocked && securityState != SecurityState.Disabled)
                 {
                     System.Threading.Thread.Sleep(200);
 
