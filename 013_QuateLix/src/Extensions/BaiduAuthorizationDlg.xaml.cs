@@ -85,6 +85,13 @@ namespace QuateLix.Extensions
             DialogResult = true;
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            ClipboardTimer.Stop();
+            ClipboardTimer.Dispose();
+            base.OnClosed(e);
+        }
+
         #region Event Handlers
         private void SignInClick(object sender, RoutedEventArgs e)
         {
