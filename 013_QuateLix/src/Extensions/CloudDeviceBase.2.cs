@@ -262,9 +262,12 @@ namespace QuateLix.Extensions
 
                         if (Session != null)
                         {
-                            // The old session is disposed before any new one is opened. An empty
-                            // value leaves Session null and the drive locked.
-                            Session.Dispose();
+                            // An owned old session is disposed before any new one is opened. An
+                            // empty value leaves Session null and the drive locked.
+                            if (OwnsSession)
+                            {
+                                Session.Dispose();
+                            }
                             Session = null;
                         }
 
@@ -310,6 +313,7 @@ namespace QuateLix.Extensions
                         token.ThrowIfCancellationRequested();
                         device.HasValidCredentials = false;
                         device.Session = SessionFactory.GetSession(path, App.ConfigPath) as ISessionAuthentication;
+                        device.OwnsSession = true;
                         device.HasValidCredentials = device.Session.HasValidCredentials;
                         device.MountPointLabel = device.BackupLocationLabel;
 
