@@ -452,9 +452,12 @@ namespace QuateLix.Extensions
 
                         if (Session != null)
                         {
-                            // The old session is disposed and cleared before a new one opens, so
-                            // the drive reads as locked in between.
-                            Session.Dispose();
+                            // The old session is disposed when owned and cleared before a new one
+                            // opens, so the drive reads as locked in between.
+                            if (OwnsSession)
+                            {
+                                Session.Dispose();
+                            }
 
                             Session = null;
                         }
@@ -497,6 +500,8 @@ namespace QuateLix.Extensions
                     path,
                     App.ConfigPath,
                     null) as ISessionAuthentication;
+                // The session just opened belongs to this device.
+                device.OwnsSession = true;
                 // If the factory result is not an ISessionAuthentication, Session is null here and
                 // this line throws. The exception is logged and the drive stays locked.
                 device.HasValidCredentials = device.Session.HasValidCredentials;
