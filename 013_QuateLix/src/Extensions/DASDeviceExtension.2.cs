@@ -44,7 +44,8 @@ namespace QuateLix.Extensions
                     int index = device.Partitions.BinarySearch(newPartition);
                     if (index < 0)
                     {
-                        newPartitions.Insert(~index, newPartition);
+                        int newIndex = newPartitions.BinarySearch(newPartition);
+                        newPartitions.Insert(newIndex < 0 ? ~newIndex : newIndex, newPartition);
                         //check for an upgrade
                         string part = volume;
                         // The upgrade check runs in the background and is not awaited. Its result
