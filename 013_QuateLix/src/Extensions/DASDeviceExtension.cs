@@ -43,7 +43,8 @@ namespace QuateLix.Extensions
                     var i = device.Partitions.BinarySearch(cp);
                     if (i < 0)
                     {
-                        partitions.Insert(~i, cp);
+                        var j = partitions.BinarySearch(cp);
+                        partitions.Insert(j < 0 ? ~j : j, cp);
 
 						// The lambda needs its own copy of the loop variable. Before C# 5, a
 						// foreach variable was shared across iterations, so every task could see
