@@ -303,9 +303,9 @@ namespace QuateLix.Extensions
                         MountPointRules = value;
                         if (Session != null)
                         { // clear out any old property..assume Transfer no longer works
-                            // The old session is disposed before any replacement, so an empty
-                            // value leaves the drive locked with no session.
-                            Session.Dispose();
+                            // An owned old session is disposed before any replacement, and an
+                            // empty value leaves the drive locked with no session.
+                            if (OwnsSession) Session.Dispose();
                             Session = null;
                         }
                         // The token is only checked when the setup starts, so cancelling stops a
@@ -315,6 +315,7 @@ namespace QuateLix.Extensions
                         if (!String.IsNullOrEmpty(value))
                         {
 
+                            OwnsSession = true;
                             SessionCancellationToken = new CancellationTokenSource();
                             var task = Task.Factory.StartNew(() => asyncSetMountPoint(this, value, SessionCancellationToken.Token));
                             // Wait blocks the caller, while holding the type lock, until setup
