@@ -284,16 +284,18 @@ namespace QuateLix.Extensions
                 // Locking on the type serialises mount point changes across all instances.
                 lock (typeof(DropboxDevice))
                 {
-                    // Setting the same value is a no-op. Otherwise the old session is disposed and
-                    // any pending load is cancelled before a new one starts.
+                    // Setting the same value is a no-op. Otherwise an owned old session is disposed
+                    // and any pending load is cancelled before a new one starts.
                     if (string.Compare(value, MountPointRules) != 0)
                     {
                         MountPointRules = value;
                         if (Session != null)
                         {
-                            Session.Dispose();
+                            if (OwnsSession)
+                                Session.Dispose();
                             Session = null;
                         }
+                        OwnsSession = true;
 
                         if (SessionCancellationToken != null)
                             SessionCancellationToken.Cancel();
