@@ -435,9 +435,11 @@ namespace QuateLix.Extensions
                         // if there is an existing session object, let it go
                         if (this.Session != null)
                         {
-                            this.Session.Dispose();
+                            if (this.OwnsSession)
+                                this.Session.Dispose();
                             this.Session = null;
                         }
+                        this.OwnsSession = true;
                         
                         // if there is an existing session establishment attempt, let it go
                         if (this.SessionCancellationToken != null)
@@ -451,7 +453,8 @@ namespace QuateLix.Extensions
 
                         // start an asynchronous session establishment attempt
                         this.SessionCancellationToken = new CancellationTokenSource();
-                        Task.Factory.StartNew(() => this.asyncSetMountPoint(this, value, this.SessionCancellationToken.Token));
+                        CancellationToken sessionToken = this.SessionCancellationToken.Token;
+                        Task.Factory.StartNew(() => this.asyncSetMountPoint(this, value, sessionToken));
                     }
                 }
             }
