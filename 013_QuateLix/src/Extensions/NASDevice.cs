@@ -383,9 +383,11 @@ namespace QuateLix.Extensions
 
 						if (Session != null)
 						{
-							((IDisposable)Session).Dispose();
+							if (OwnsSession)
+								((IDisposable)Session).Dispose();
 							Session = null;
 						}
+						OwnsSession = true;
 
 						if (SessionCancellationToken != null)
 							SessionCancellationToken.Cancel();
@@ -395,11 +397,12 @@ namespace QuateLix.Extensions
 						this.RefreshProperties();
 
 						SessionCancellationToken = new CancellationTokenSource();
+						var sessionToken = SessionCancellationToken.Token;
 
 						// The earlier task is cancelled before a new source replaces it, so only
 						// the task for the latest path is meant to publish credentials. The lambda
-						// reads SessionCancellationToken when it runs, not when it is queued.
-						Task.Factory.StartNew(() => asyncSetMountPoint(this, value, SessionCancellationToken.Token));
+						// uses the token captured when it is queued.
+						Task.Factory.StartNew(() => asyncSetMountPoint(this, value, sessionToken));
 					}
 				}
 			}
@@ -537,6 +540,8 @@ namespace QuateLix.Extensions
 
 								device.Session.Authorize(dlg, dlg.PART_Content);
 							}), new object[] { owner });
+
+							device.HasValidCredentials = device.Session.HasValidCredentials;
 						}
 						catch (System.Exception ex)
 						{
