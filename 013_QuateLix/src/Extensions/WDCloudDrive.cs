@@ -118,9 +118,8 @@ namespace QuateLix.Extensions
         public CloudSourceDevice(CloudSourceDevice src)
             :base(DriveRadioButtonTypes.DropboxPublic, LocaleMgr.Instance.LookupString("DROPBOX_lbl"))
         {
-            // The copy shares the source's session object, and Dispose is empty. Disposing the
-            // session through one device, as the MountPointWin32 setter does, affects every copy
-            // that holds it.
+            // The copy shares the source's session object and does not own it, so its
+            // MountPointWin32 setter leaves that session to the source.
             OwnsSession = false;
             
             this.Session = src.Session;
@@ -404,11 +403,13 @@ namespace QuateLix.Extensions
 
                         if (Session != null)
                         {
-                            // The old session is disposed even when it is shared with copies made
-                            // by the copy constructor.
-                            Session.Dispose();
+                            // The old session is disposed only when this device owns it. A session
+                            // shared from another device is left for its owner.
+                            if (OwnsSession)
+                                Session.Dispose();
                             Session = null;
                         }
+                        OwnsSession = true;
 
                         // cancel any other mountpoint setting in progress
                         if (SessionCancellationToken != null)
