@@ -44,14 +44,22 @@ namespace QuateLix
             // The overlay follows its target: owner moves and target resizes both reposition it.
             Window owner = Window.GetWindow(placementTarget);
 
-            owner.LocationChanged += (o, e) =>
+            EventHandler ownerLocationChanged = (o, e) =>
             {
                 OnSizeLocationChanged();
             };
+            owner.LocationChanged += ownerLocationChanged;
 
-            _placementTarget.SizeChanged += (o, e) =>
+            SizeChangedEventHandler targetSizeChanged = (o, e) =>
             {
                 OnSizeLocationChanged();
+            };
+            _placementTarget.SizeChanged += targetSizeChanged;
+
+            Closed += (o, e) =>
+            {
+                owner.LocationChanged -= ownerLocationChanged;
+                _placementTarget.SizeChanged -= targetSizeChanged;
             };
 
             // WPF refuses an Owner that has not been shown yet, so ownership and Show wait until
