@@ -70,8 +70,8 @@ namespace QuateLix.Home
         public HomeNotificationInformation Information { get; private set; }
 
         /// <summary>
-        /// Change notifications for this value are raised under the name "SelectedDrive", not
-        /// "SelectedSourceDrive".
+        /// Change notifications for this value are raised under the name "SelectedSourceDrive",
+        /// and also under "SelectedDrive".
         /// </summary>
         public WdDrive SelectedSourceDrive
         {
@@ -149,7 +149,7 @@ namespace QuateLix.Home
         {
             switch (e.PropertyName)
             {
-                case "SelectedDrive": OnPropertyChanged("SelectedDrive"); break;
+                case "SelectedDrive": OnPropertyChanged("SelectedDrive"); OnPropertyChanged("SelectedSourceDrive"); break;
                 case "Source": OnPropertyChanged("Source"); break;
                 default: break;
             }
