@@ -589,7 +589,8 @@ namespace QuateLix.Retrieve
                 IItems items = retrieve.Items( StorePath );
                 Dictionary<string, BackupFile> files = new Dictionary<string, BackupFile>(
                     StringComparer.InvariantCultureIgnoreCase );
-                Dictionary<string, List<IItem>> groups = new Dictionary<string, List<IItem>>();
+                Dictionary<string, List<IItem>> groups = new Dictionary<string, List<IItem>>(
+                    StringComparer.InvariantCultureIgnoreCase );
 
                 while( items.MoveNext() )
                 {
@@ -659,8 +660,8 @@ namespace QuateLix.Retrieve
                                 // no file exists at its source path.
                                 backupFile.IsDeleted = !retrieve.DestinationFileExists( System.IO.Path.Combine( backupFile.SourcePath, backupFile.Name ) );
                                 backupFile.StorePath = string.Format( "{0}{1}",
-                                    StoreLocation + fileName,
-                                    SourcePath.Replace( OriginalSourceVolume, string.Empty ) );
+                                    StoreLocation + SourcePath.Replace( OriginalSourceVolume, string.Empty ),
+                                    fileName );
 
                                 files.Add( fileName, backupFile );
                                 groups.Add( fileName, new List<IItem>() );
