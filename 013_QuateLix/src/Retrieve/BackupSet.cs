@@ -471,6 +471,8 @@ namespace QuateLix.Retrieve
         /// </summary>
         public void Dispose()
         {
+            _worker.CancelAsync();
+
             this.CancelFilter();
             
             if (FolderItems.Count > 0)
@@ -568,7 +570,7 @@ namespace QuateLix.Retrieve
                         IItems items = Retrieve.Items(node.StorePath);
 
                         Dictionary<string, BackupFile> files = new Dictionary<string, BackupFile>(StringComparer.InvariantCultureIgnoreCase);
-                        Dictionary<string, List<IItem>> file_instances = new Dictionary<string, List<IItem>>();
+                        Dictionary<string, List<IItem>> file_instances = new Dictionary<string, List<IItem>>(StringComparer.InvariantCultureIgnoreCase);
 
                         List<IItem> directories = new List<IItem>();
 
@@ -633,8 +635,8 @@ namespace QuateLix.Retrieve
 
                                         file.StorePath = String.Format(
                                             "{0}{1}",
-                                            StoreLocation + fileNameWithoutGUID,
-                                            node.SourcePath.Replace(OriginalSourceVolume, String.Empty)
+                                            StoreLocation + node.SourcePath.Replace(OriginalSourceVolume, String.Empty),
+                                            fileNameWithoutGUID
                                             );
 									
                                         // Without sneaking a peek at the local map file, there is no way
@@ -701,14 +703,20 @@ namespace QuateLix.Retrieve
                                 // search.
                                 if (instances.Count > 1)
                                 {
-                                    SearchExpand.Add(file);
+                                    lock (SyncRoot)
+                                    {
+                                        SearchExpand.Add(file);
+                                    }
                                 }
 
                                 // Recorded even when deleted files are hidden, so
                                 // RefreshDeletedCollection can show them later.
                                 if (file.IsDeleted)
                                 {
-                                    SearchDeleted.Add(file);
+                                    lock (SyncRoot)
+                                    {
+                                        SearchDeleted.Add(file);
+                                    }
                                 }
 
                                 // Insert in SORTED order
@@ -852,7 +860,7 @@ namespace QuateLix.Retrieve
                     // Holds the entire contents of the current directory node
                     // in preparation of parsing files and folders
                     Dictionary<string, BackupFile> files = new Dictionary<string, BackupFile>(StringComparer.InvariantCultureIgnoreCase);
-                    Dictionary<string, List<IItem>> file_instances = new Dictionary<string, List<IItem>>();
+                    Dictionary<string, List<IItem>> file_instances = new Dictionary<string, List<IItem>>(StringComparer.InvariantCultureIgnoreCase);
 
                     List<IItem> directories = new List<IItem>();
 
@@ -903,8 +911,8 @@ namespace QuateLix.Retrieve
 
                                 file.StorePath = String.Format(
                                     "{0}{1}",
-                                    StoreLocation + fileNameWithoutGUID,
-                                    node.SourcePath.Replace(OriginalSourceVolume, String.Empty)
+                                    StoreLocation + node.SourcePath.Replace(OriginalSourceVolume, String.Empty),
+                                    fileNameWithoutGUID
                                     );
                              
                                 // Without sneaking a peek at the local map file, there is no way
@@ -1239,6 +1247,7 @@ namespace QuateLix.Retrieve
         public void RefreshVersionsCollection()
         {
             // Remove or insert version file instances
+            lock (SyncRoot)
             foreach (RetrieveItem item in SearchExpand)
             {
                 BackupFile file = item as BackupFile;
@@ -1310,6 +1319,7 @@ namespace QuateLix.Retrieve
         public void RefreshDeletedCollection()
         {
             // Remove or insert file instances that are flagged as deleted
+            lock (SyncRoot)
             foreach (RetrieveItem item in SearchDeleted)
             {
                 BackupFile file = item as BackupFile;
@@ -1419,7 +1429,7 @@ namespace QuateLix.Retrieve
 
                                     foreach (RetrieveItem instance in bfile.Instances)
                                     {
-                                        FolderItems.Insert(++index, instance);
+                                        FolderItems.Insert(index++, instance);
                                     }
                                 }
                             }
