@@ -837,7 +837,7 @@ namespace QuateLix.Retrieve
             {
                 // A new value is taken only when nothing is chosen or the volume name differs,
                 // ignoring case; picking the same volume again keeps the open set.
-                if ((_backupSet == null) || String.IsNullOrEmpty(CurrentBackupVolume) || (String.Compare(_backupSet.Volume, CurrentBackupVolume, true) != 0))
+                if ((_backupSet == null) || String.IsNullOrEmpty(CurrentBackupVolume) || (value != null && String.Compare(value.Volume, CurrentBackupVolume, true) != 0))
                 {
                     _backupSet = value;
 
