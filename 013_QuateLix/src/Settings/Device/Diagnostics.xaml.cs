@@ -505,6 +505,7 @@ namespace QuateLix.Settings.Device
                                     IsQuickDriveTestCancel = true;
                                     IsQuickSMARTStatusEnabled = false;
                                     IsCompleteDriveTestEnabled = false;
+                                    _isPerformingQuickDriveTest = true;
 
                                     var e = new DiagnosticStatusEventArgs(SelectedDrive.DeviceUniqueId, DiagnosticOperations.QuickDriveTest, "");
                                     UpdateProgress(this, e);
@@ -516,6 +517,7 @@ namespace QuateLix.Settings.Device
                                     IsCompleteDriveTestCancel = true;
                                     IsQuickSMARTStatusEnabled = false;
                                     IsQuickDriveTestEnabled = false;
+                                    _isPerformingQuickDriveTest = false;
 
                                     var e = new DiagnosticStatusEventArgs(SelectedDrive.DeviceUniqueId, DiagnosticOperations.CompleteDriveTest, "");
                                     UpdateProgress(this, e);
