@@ -237,6 +237,8 @@ namespace QuateLix.Settings.Device
                 }
                 catch (Exception ex)
                 {
+                    Timer.Stop();
+                    PART_CheckboxIUnderstand.IsEnabled = true;
                     SendEraseDriveStatusMessage(false);
                     Information.NotificationForground = SettingsNotification.WarningBrush;
                     Information.Notification = LocaleMgr.Instance.LookupString("GENERIC_ERROR_ERASEDRIVE");
