@@ -99,17 +99,17 @@ namespace WDUtilities
                                 // service pack text is returned.
                                 if(os.Version.Minor == 0) {
 
-                                    // wProductType is tested with a bitwise AND against
+                                    // wProductType is compared for equality with
                                     // VER_NT_WORKSTATION. Any other product type gets the server
                                     // name.
-                                    if ((info.wProductType & (uint)TypeOfOS.VER_NT_WORKSTATION) > 0) {
+                                    if (info.wProductType == (uint)TypeOfOS.VER_NT_WORKSTATION) {
                                         verName = LormeVia.LocaleMgr.Instance.LookupString("GENERIC_OS_WINDOWSVISTA");
                                     } else {
                                         verName = LormeVia.LocaleMgr.Instance.LookupString("GENERIC_OS_WINDOWSSERVER2008");
                                     }
                                 } else if(os.Version.Minor == 1) {
 
-                                    if ((info.wProductType & (uint)TypeOfOS.VER_NT_WORKSTATION) > 0) {
+                                    if (info.wProductType == (uint)TypeOfOS.VER_NT_WORKSTATION) {
                                         verName = LormeVia.LocaleMgr.Instance.LookupString("GENERIC_OS_WINDOWS7");
                                     } else {
                                         verName = LormeVia.LocaleMgr.Instance.LookupString("GENERIC_OS_WINDOWSSERVER2008R2");
@@ -127,10 +127,10 @@ namespace WDUtilities
                         verName = LormeVia.LocaleMgr.Instance.LookupString("GENERIC_OS_WINDOWS32LAYER");
                         break;
 
-                    // Win32Windows covers the older consumer line, which is told apart by major
+                    // Win32Windows covers the older consumer line, which is told apart by minor
                     // version.
                     case PlatformID.Win32Windows:
-                        switch (os.Version.Major) {
+                        switch (os.Version.Minor) {
 
                             case 0:
                                 verName = LormeVia.LocaleMgr.Instance.LookupString("GENERIC_OS_WINDOWS95");
