@@ -10,10 +10,11 @@ namespace QuateLix.Utilities
     /// </summary>
     public static class ConverterReader {
         public static int Read(Stream stm, ref byte storage) {
-            // ReadByte returns -1 at end of stream, and the cast turns that into 255. This
-            // overload reports 1 either way.
-            storage = (byte)stm.ReadByte();
-            return 1;
+            // ReadByte returns -1 at end of stream; the value is then zero and 0 bytes are
+            // reported.
+            int b = stm.ReadByte();
+            storage = (byte)(b < 0 ? 0 : b);
+            return b < 0 ? 0 : 1;
         }
 
         public static int Read(Stream stm, ref bool storage) {
