@@ -166,9 +166,12 @@ namespace QuateLix.Utilities.IO
 			}
 			else
 			{
-				// Any other style only overwrites the first byte of the style field with zero; the
-				// rest of the block keeps what AllocHGlobal left there.
-				Marshal.WriteByte(ptr, offset + 0, 0);
+				// Any other style keeps the style field as written and clears the union area with
+				// zeros.
+				for (int i = 32; i < PartitionInformationEx.StructureSize; i++)
+				{
+					Marshal.WriteByte(ptr, offset + i, 0);
+				}
 			}
 		}
 	}
