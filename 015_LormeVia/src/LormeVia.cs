@@ -957,7 +957,7 @@ namespace LormeVia
                     xmlSource = LocaleFilePath;
                 }
 
-                _instance.InvalidLocalizationContent = _instance.AddLocalizationContent(xmlSource, isFilePath, appName);
+                _instance.InvalidLocalizationContent = !_instance.AddLocalizationContent(xmlSource, isFilePath, appName);
             }
             catch
             {
