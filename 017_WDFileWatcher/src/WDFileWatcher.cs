@@ -375,9 +375,8 @@ COMMIT TRANSACTION;
 				
 					_addCommand = _connection.CreateCommand(); 
 					
-					// The transaction is bound only when the command is first built. Later calls
-					// reuse the cached command with whatever transaction it got then, and the
-					// transaction passed on those calls is ignored.
+					// The transaction passed on each call is bound again below, before the
+					// cached command runs.
 					if (null != transaction) { _addCommand.Transaction = transaction; }
 					
 					_addFRNParameter = _addCommand.CreateParameter( ); 
@@ -406,6 +405,7 @@ COMMIT TRANSACTION;
 					_addCommand.Prepare();
 				}
 				
+				_addCommand.Transaction = transaction;
 				_addFRNParameter.Value = item.frn;
 				_addPFRNParameter.Value = item.pfrn;
 				// A null or empty name is stored as an empty string, so the name column never
@@ -576,8 +576,8 @@ COMMIT TRANSACTION;
 				// GetPath walks from the entry to the root, one row per step: each row's parent
 				// number becomes the next lookup key, and the name is prepended. Example: entry 7
 				// named "b" with parent 5, and 5 named "a" with a parent that has no row, gives
-				// "a\b\". The loop ends only when a lookup finds no row; a cycle of parent numbers
-				// in the table would never end it.
+				// "a\b\". The loop ends when a lookup finds no row or fails; a cycle of parent
+				// numbers in the table would never end it.
 				while (-1 != lParent) {
 					
 					_getPathFRNParameter.Value = Index;
@@ -590,7 +590,7 @@ COMMIT TRANSACTION;
 							
 							// Column 0 is the row ID, not a parent number. It is kept only to
 							// differ from -1 so the loop goes on; an exception inside the inner
-							// try leaves it unchanged, so the same lookup runs again.
+							// try ends the walk.
 							lParent = reader.GetInt64(0);
 							Index = reader.GetInt64(1);
 							if (apath.Length > 0) { apath.Insert(0, "\\"); }
@@ -602,6 +602,7 @@ COMMIT TRANSACTION;
 					} catch (Exception Ex) { 
 						
 						EventLogger.Singleton.LogError("ChangeJournalDB::GetPath", Ex.ToString());
+						lParent = -1;
 					} finally {
 						
 						if (null != reader) { reader.Close(); }
