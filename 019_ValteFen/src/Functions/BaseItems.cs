@@ -55,7 +55,7 @@ namespace ValteFen.Functions
             Item = null;
             // Turns a wildcard into an anchored pattern: for example "*.txt" becomes ^.*\.txt$.
             // Here '?' matches zero or one character, not exactly one.
-            Pattern = new Regex(string.Format("^{0}$", find.Trim().Replace(".", "\\.").Replace("*", ".*").Replace("?", ".?")));
+            Pattern = new Regex(string.Format("^{0}$", Regex.Escape(find.Trim()).Replace("\\*", ".*").Replace("\\?", ".?")));
             FilterBy = by;
             Folder = folder;
         }
