@@ -521,7 +521,7 @@ namespace ValteFen.Helpers
 
         public virtual bool IsBlacklisted(string path)
         {
-            return IsBlacklisted(path, ItemAttributes.All);
+            return IsBlacklisted(path, ItemAttributes.None);
         }
 
         public virtual bool IsBlacklisted(string path, ItemAttributes attributes)
