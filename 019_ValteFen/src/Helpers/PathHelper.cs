@@ -8,7 +8,7 @@ namespace ValteFen.Helpers
 {
     public static class PathHelper
     {
-        public static Regex ParentExpression = new Regex(@"^.+[\\/]", RegexOptions.Compiled);
+        public static Regex ParentExpression = new Regex(@"^.*[\\/]", RegexOptions.Compiled);
         /// <summary>
         /// The trailing "|$" alternative means a path ending in a separator yields an empty match
         /// rather than no match.
