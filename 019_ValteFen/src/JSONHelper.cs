@@ -11,7 +11,8 @@ namespace ValteFen
         public static T Deserialize<T>(string json)
         {
             // remove empty array brackets from json
-            json = json.Trim('[', ']');
+            if (typeof(T) == typeof(string) || !typeof(System.Collections.IEnumerable).IsAssignableFrom(typeof(T)))
+                json = json.Trim('[', ']');
 
             using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
             {
