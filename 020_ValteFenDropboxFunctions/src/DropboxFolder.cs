@@ -2,6 +2,7 @@ using ValteFen.Factories;
 using ValteFen.Functions;
 using System;
 using System.Threading.Tasks;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO;
@@ -201,7 +202,7 @@ namespace ValteFenDropbox.Functions
                 if (info != null)
                 {
                     // All three timestamps take the single modified time the service reports.
-                    CreationTimeUTC = LastAccessTimeUTC = LastWriteTimeUTC = DateTime.Parse(info.Modified);
+                    CreationTimeUTC = LastAccessTimeUTC = LastWriteTimeUTC = DateTime.Parse(info.Modified, null, DateTimeStyles.AdjustToUniversal);
                     Attributes = ItemAttributes.Directory | ItemAttributes.Normal;
 
                     // An unreported issue...the bytes element is returned as this just a string
