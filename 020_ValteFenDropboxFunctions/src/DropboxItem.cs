@@ -38,7 +38,7 @@ namespace ValteFenDropbox.Functions
           if(Session != null)
             _isBlacklisted = Session.Blacklist.IsBlacklisted(FullName, Attributes);
           else
-            _isBlacklisted = Session.Blacklist.IsBlacklisted(FullName);
+            _isBlacklisted = false;
         }
         return (bool)_isBlacklisted;
       }
