@@ -80,7 +80,11 @@ namespace ValteFenDropbox.Functions
                     }
                 }
 
-                // If cancelled mid-page the cursor still advances past the unprocessed entries.
+                // If cancelled mid-page the cursor is kept, so the page is read again next time.
+                if (cancellationToken.WaitHandle.WaitOne(0))
+                {
+                    break;
+                }
                 journal.Cursor = delta.Cursor;
 
             } while (delta.HasMore || delta.reset);
