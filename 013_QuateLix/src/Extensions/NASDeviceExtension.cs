@@ -132,6 +132,7 @@ namespace QuateLix.Extensions
                             dlg.Owner = w;
                             device.Session.Authorize(dlg, dlg.PART_Content);
                         }), owner);
+                        device.HasValidCredentials = device.Session.HasValidCredentials;
                     }
                     catch (Exception outerException)
                     {
