@@ -220,6 +220,13 @@ namespace QuateLix.Extensions
             DialogResult = true;
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            ClipboardTimer.Stop();
+            ClipboardTimer.Dispose();
+            base.OnClosed(e);
+        }
+
         private void SignInClick(object sender, RoutedEventArgs e)
         {
             try
