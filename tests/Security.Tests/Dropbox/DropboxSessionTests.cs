@@ -149,5 +149,24 @@ namespace Security.Tests.Dropbox
             Assert.Equal(new[] { "\\dropbox\\docs\\c.txt" }, reported.ToArray());
             Assert.NotEqual(cursor, journal.Cursor);
         }
+
+        [Fact]
+        public async Task ADeltaCancelledMidPageIsReadAgain()
+        {
+            SignIn();
+            File.WriteAllText(Path.Combine(_account, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(_account, "b.txt"), "b");
+            var journal = _session.CreateJournal();
+            var reported = new List<string>();
+            using (var cancel = new CancellationTokenSource())
+            {
+                await journal.NotifyChanges((item, reason) => { reported.Add(item.FullName); cancel.Cancel(); }, cancel.Token);
+            }
+            Assert.Single(reported);
+
+            reported.Clear();
+            await journal.NotifyChanges((item, reason) => reported.Add(item.FullName), CancellationToken.None);
+            Assert.Equal(2, reported.Count);
+        }
     }
 }

@@ -84,6 +84,11 @@ namespace Security.Tests.ValteFenWin32
             Assert.IsAssignableFrom<IFile>(files[0]);
             Assert.Equal(new[] { "dir" }, _session.Folder.Items(FilterBy.Folder).Select(i => i.Name));
             Assert.Equal(3, _session.Folder.Items().Count());
+
+            // Wildcards only: a name's own parentheses match themselves.
+            Write(_session.Folder.File("report (1)@v1.doc"), "x");
+            Write(_session.Folder.File("report 1@v1.doc"), "x");
+            Assert.Equal(new[] { "report (1)@v1.doc" }, _session.Folder.Items(FilterBy.Files, "report (1)@*.doc").Select(i => i.Name));
         }
 
         [Fact]
