@@ -135,6 +135,19 @@ namespace Security.Tests.ValteFenWin32
         }
 
         [Fact]
+        public void SnapshotClosesAfterReadingAFileInASubfolder()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "a", "b"));
+            var path = Path.Combine(_root, "a", "b", "note.txt");
+            File.WriteAllText(path, "hello");
+            using (var vss = _session.Snapshot(false))
+            {
+                Assert.Equal("hello", Read(vss.Folder("/a/b").File("note.txt")));
+            }
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        }
+
+        [Fact]
         public void PathsAndCapacity()
         {
             Assert.Equal(new[] { "C:", "a", "b.txt" }, _session.Tokenize(@"C:\a\b.txt"));
