@@ -92,6 +92,20 @@ namespace Security.Tests.WDBackupLibrary
         }
 
         [Fact]
+        public void A_folder_rule_replaces_a_pending_file_rule_below_it()
+        {
+            BackupRules rules = new BackupRules();
+            Assert.Equal(Result.Success, rules.ExecuteRule("CacheSetFileFolderRule", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyFile, "skip.txt", BackupRules.keyDestination, _destination,
+                BackupRules.keyInclude, false, BackupRules.keyEnabled, true)));
+            IncludeSource(rules);
+
+            Assert.NotEqual(Result.ExcludedExplicit, rules.ExecuteRule("IsIncludedByUser", Parameters(
+                BackupRules.keyPath, _source, BackupRules.keyFile, "skip.txt", BackupRules.keyDestination, _destination,
+                BackupRules.keyAttributes, ItemAttributes.Normal)));
+        }
+
+        [Fact]
         public void OnBackupNow_keeps_versions_up_to_MaxVersions()
         {
             ushort maxVersions = BackupManager.MaxVersions;
@@ -99,20 +113,27 @@ namespace Security.Tests.WDBackupLibrary
             {
                 BackupManager.MaxVersions = 2;
                 IncludeSource(new BackupRules());
-                File.WriteAllText(Path.Combine(_source, "a.txt"), "one");
+                // The second file has the name of the folder it is in.
+                string[] names = { "a.txt", "src" };
+                foreach (string name in names) File.WriteAllText(Path.Combine(_source, name), "one");
                 BackupManager.OnBackupNow(_source, _destination);
 
                 // Two more changes: the first old copy becomes a version, the second pushes it out.
                 foreach (string text in new[] { "two", "three" })
                 {
-                    File.WriteAllText(Path.Combine(_source, "a.txt"), text);
-                    File.SetLastWriteTimeUtc(Path.Combine(_source, "a.txt"), DateTime.UtcNow.AddMinutes(text.Length));
+                    foreach (string name in names)
+                    {
+                        File.WriteAllText(Path.Combine(_source, name), text);
+                        File.SetLastWriteTimeUtc(Path.Combine(_source, name), DateTime.UtcNow.AddMinutes(text.Length));
+                    }
                     BackupManager.OnBackupNow(_source, _destination);
                 }
 
                 Assert.Equal("three", File.ReadAllText(Path.Combine(Store, "a.txt")));
                 string[] versions = Directory.GetFiles(Store, "a@*.txt");
                 Assert.Equal("two", File.ReadAllText(Assert.Single(versions)));
+                Assert.Equal("three", File.ReadAllText(Path.Combine(Store, "src")));
+                Assert.Equal("two", File.ReadAllText(Assert.Single(Directory.GetFiles(Store, "src@*"))));
             }
             finally
             {
