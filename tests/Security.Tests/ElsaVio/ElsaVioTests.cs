@@ -54,6 +54,8 @@ namespace Security.Tests.ElsaVio
                     LoopbackServer.Reply(context, 200, "application/json",
                         "{\"list\":[{\"path\":\"/apps/backup/docs/a.txt\",\"ctime\":1,\"mtime\":2,\"size\":12,\"isdir\":false}," +
                         "{\"path\":\"/apps/backup/docs/sub\",\"ctime\":3,\"mtime\":4,\"size\":0,\"isdir\":true}]}");
+                else if (q["path"] == "/apps/backup/gateway")
+                    LoopbackServer.Reply(context, 502, "text/html", "<html><body>Bad Gateway</body></html>");
                 else
                     LoopbackServer.Reply(context, 404, "application/json", "{\"error_code\":31066,\"error_msg\":\"file does not exist\"}");
             }))
@@ -72,6 +74,8 @@ namespace Security.Tests.ElsaVio
 
                 var ex = Assert.Throws<BaiduApiException>(() => new Folder(session).List("/apps/backup/missing"));
                 Assert.Equal(31066, ex.Code);
+                // An error page that is not JSON still arrives as the API's error.
+                Assert.Equal(0, Assert.Throws<BaiduApiException>(() => new Folder(session).List("/apps/backup/gateway")).Code);
             }
         }
     }
