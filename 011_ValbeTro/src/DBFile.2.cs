@@ -54,7 +54,7 @@ namespace ValbeTro
         /// Releases the commands in the list, the identity command, the transaction and the
         /// connection, once. Pending work that was not committed is rolled back.
         /// </summary>
-        private void gr()
+        private void ReleaseOnce()
         {
             if (_disposed)
             {

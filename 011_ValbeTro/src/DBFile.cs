@@ -444,7 +444,7 @@ namespace ValbeTro
                 ReleaseResources();
                 return;
             }
-            gr();
+            ReleaseOnce();
             return;
         }
 
@@ -461,7 +461,7 @@ namespace ValbeTro
 
         private void ReleaseResources()
         {
-            gr();
+            ReleaseOnce();
         }
 
         public DBFile()
