@@ -79,7 +79,7 @@ namespace QuateLix.Controls
         public static readonly RoutedEvent CategoryChangedEvent = EventManager.RegisterRoutedEvent("CategoryChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<string>), typeof(DiskGaugeContent));
 
         [Category("Behavior")]
-        public event RoutedPropertyChangedEventHandler<string> FreeCapacityChanged
+        public event RoutedPropertyChangedEventHandler<string> CategoryChanged
         {
             add { AddHandler(CategoryChangedEvent, value); }
             remove { RemoveHandler(CategoryChangedEvent, value); }
