@@ -167,14 +167,14 @@ namespace ElsaVio
             string requestString = FormatUri();
 
             // Create a Uri object
-            Uri dropboxUri = new Uri(requestString);
+            Uri requestUri = new Uri(requestString);
 
             // Use standard web client methods to upload the values
             try
             {
                 using (WebClient webClient = new WebClient())
                 {
-                    webClient.UploadValues(dropboxUri, values);
+                    webClient.UploadValues(requestUri, values);
                 }
             }
             catch (WebException ex)

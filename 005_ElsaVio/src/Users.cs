@@ -17,8 +17,8 @@ namespace ElsaVio
             // Setting this after creation overrides whatever URL CreateRestCaller built, since
             // this call goes to a different service path.
             client.ApiUrl = "https://openapi.baidu.com/rest/2.0/passport/users";
-            var folder = client.GetRequest(typeof(UserInformation)) as UserInformation;
-            return folder;
+            var userInformation = client.GetRequest(typeof(UserInformation)) as UserInformation;
+            return userInformation;
         }
     }
 }

@@ -747,8 +747,8 @@ namespace WDHttpHelper
         {
             using (var stream = new MemoryStream())
             {
-                var deserializer = new DataContractJsonSerializer(objectToSerialize.GetType());
-                deserializer.WriteObject(stream, objectToSerialize);
+                var serializer = new DataContractJsonSerializer(objectToSerialize.GetType());
+                serializer.WriteObject(stream, objectToSerialize);
                 // The stream is rewound so the reader starts at the serialized JSON rather than at
                 // its end.
                 stream.Position = 0;

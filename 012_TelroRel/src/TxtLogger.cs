@@ -250,13 +250,13 @@ namespace TelroRel
             try
             {
                 var logFileExt = Path.GetExtension(LogFilePath);
-                var logFileExtNoDot = Path.GetFileNameWithoutExtension(LogFilePath);
+                var logFileNameNoExt = Path.GetFileNameWithoutExtension(LogFilePath);
                 var directory = Path.GetDirectoryName(LogFilePath);
 
                 const string dateFormat = "-yyyy-MM-dd_HH-mm-ss-fff";
                 var periodInfo = DateTime.Now.ToString(dateFormat);
 
-                var newPath = Path.Combine(directory, logFileExtNoDot + periodInfo + logFileExt);
+                var newPath = Path.Combine(directory, logFileNameNoExt + periodInfo + logFileExt);
                 File.Move(LogFilePath, newPath);
                 PurgeLogFiles();
             }
@@ -271,17 +271,17 @@ namespace TelroRel
             try
             {
                 var logFileExt = Path.GetExtension(LogFilePath);
-                var logFileExtNoDot = Path.GetFileNameWithoutExtension(LogFilePath);
+                var logFileNameNoExt = Path.GetFileNameWithoutExtension(LogFilePath);
 
                 const string dateFormat = "[0-9]{4}-[0-9]{2}-[0-9]{2}";
                 const string timeFormat = @"[0-9]{2}-[0-9]{2}-[0-9]{2}-[0-9]{3}";
 
                 // Only files matching the exact timestamp pattern are considered, so other files
                 // sharing the prefix are never deleted.
-                var regEx = "^" + Regex.Escape(logFileExtNoDot) + "-" + dateFormat + "_" + timeFormat + Regex.Escape(logFileExt) + "$";
+                var regEx = "^" + Regex.Escape(logFileNameNoExt) + "-" + dateFormat + "_" + timeFormat + Regex.Escape(logFileExt) + "$";
                 var directory = Path.GetDirectoryName(LogFilePath);
                 var folder = new DirectoryInfo(directory);
-                var fileList = folder.GetFiles(logFileExtNoDot + "-*" + logFileExt).Where(info => Regex.IsMatch(info.Name, regEx)).OrderByDescending(info => info.LastWriteTime).ToList();
+                var fileList = folder.GetFiles(logFileNameNoExt + "-*" + logFileExt).Where(info => Regex.IsMatch(info.Name, regEx)).OrderByDescending(info => info.LastWriteTime).ToList();
 
                 // Keeps the two most recently written rotated files and deletes the rest.
                 var keepers = fileList.Take(Math.Max(0, 2)).ToList();
