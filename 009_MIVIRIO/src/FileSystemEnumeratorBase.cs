@@ -78,10 +78,10 @@ namespace MIVIRIO
         }
 
         /// <summary>
-        /// Closes the folder walk; from the finalizer (b false) there is nothing left to close.
+        /// Closes the folder walk; from the finalizer (disposing false) there is nothing left to close.
         /// </summary>
-        protected virtual void Dispose(bool b) {
-            if (b && null != _entries) {
+        protected virtual void Dispose(bool disposing) {
+            if (disposing && null != _entries) {
                 _entries.Dispose();
                 _entries = null;
             }

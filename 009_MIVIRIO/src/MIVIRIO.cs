@@ -41,8 +41,8 @@ namespace MIVIRIO
         /// Lets disposal run even when a corrupted-state exception is being handled.
         /// </summary>
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
-        protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool b) {
-            if (b) {
+        protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
+            if (disposing) {
                 // Clearing the current path sits in try so the base disposal in finally still runs
                 // if it throws.
                 try {
