@@ -618,7 +618,7 @@ namespace WDHttpHelper
                     // If there is no response, the null dereference is swallowed by the catch, so
                     // nothing is logged.
                     WriteLog(string.Format("{0}{1} - {2}", hdr, httpResponse.StatusDescription, ex.Message), string.Empty, !ignoreCode);
-                    WriteLog((Stream)httpResponse.GetResponseStream(), string.Empty, !ignoreCode);
+                    WriteLog(httpResponse.GetResponseStream(), string.Empty, !ignoreCode);
                 }
             }
             catch { }

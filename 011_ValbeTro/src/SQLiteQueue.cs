@@ -101,7 +101,7 @@ namespace ValbeTro
             {
                 if (null != c)
                 {
-                    ((IDisposable)c).Dispose();
+                    c.Dispose();
                 }
             }
         }

@@ -75,13 +75,13 @@ namespace QuateLix.Controls
             // Both capacities start at Int64.MinValue rather than zero, so any real value,
             // including 0, counts as a change and fills in the label text. Until a value is set,
             // the Total and Free labels stay empty.
-            FrameworkPropertyMetadata metadata = new FrameworkPropertyMetadata((long)Int64.MinValue,
+            FrameworkPropertyMetadata metadata = new FrameworkPropertyMetadata(Int64.MinValue,
                 FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsRender,
                 OnFreeCapacityChanged);
 
             FreeCapacityProperty = DependencyProperty.Register("FreeCapacity", typeof(long), typeof(DiskGauge), metadata);
 
-            FrameworkPropertyMetadata metadataTotal = new FrameworkPropertyMetadata((long)Int64.MinValue,
+            FrameworkPropertyMetadata metadataTotal = new FrameworkPropertyMetadata(Int64.MinValue,
                 FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsRender,
                 OnTotalCapacityChanged);
 

@@ -605,7 +605,7 @@ namespace QuateLix.Controls
                     // Setting MinHeight keeps the arranged segment from being squeezed below its
                     // text.
                     this.MinHeight = desired.Height;
-                    return new Size(desired.Width, Math.Max(desired.Height, constraint.Height * Math.Min(1.0, (double)((double)UsedCapacity / (double)TotalCapacity))));
+                    return new Size(desired.Width, Math.Max(desired.Height, constraint.Height * Math.Min(1.0, (double)UsedCapacity / (double)TotalCapacity)));
                 }
                 else
                     return new Size(desired.Width, 0);//hide the control by setting height to 0.
