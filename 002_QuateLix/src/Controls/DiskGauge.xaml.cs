@@ -548,9 +548,6 @@ namespace QuateLix.Controls
 
         public void AddContent(DiskGaugeContent content, bool managed)
         {
-            Binding bind = new Binding();
-            bind.Source = this.TotalCapacity;
-
             if (_categoryToContent == null)
             {
                 _categoryToContent = new Dictionary<string, DiskGaugeContent>();
