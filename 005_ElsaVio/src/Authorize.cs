@@ -75,7 +75,7 @@ namespace ElsaVio
         {
             // Set API information for this call
             BaiduRestCaller caller = new BaiduRestCaller(null);
-            caller.ApiUrl = "https://openapi.baidu.com/oauth/2.0";
+            caller.ApiUrl = BaiduRestCaller.OAuth2Url;
             caller.Operation = "token";
             caller.QueryParameters["client_id"] = CLIENT_ID;
             caller.QueryParameters["client_secret"] = CLIENT_SECRET;

@@ -197,13 +197,13 @@ namespace ElsaVio
 
         private BaiduRestCaller CreateDownloadRestCaller()
         {
-            BaiduRestCaller restCaller = this.CreateRestCallerWithApiUrl("download", "https://d.pcs.baidu.com/rest/2.0/pcs");
+            BaiduRestCaller restCaller = this.CreateRestCallerWithApiUrl("download", BaiduRestCaller.DownloadUrl);
             return restCaller;
         }
 
         private BaiduRestCaller CreateUploadRestCaller()
         {
-            BaiduRestCaller restCaller = this.CreateRestCallerWithApiUrl("upload", "https://c.pcs.baidu.com/rest/2.0/pcs");
+            BaiduRestCaller restCaller = this.CreateRestCallerWithApiUrl("upload", BaiduRestCaller.UploadUrl);
             return restCaller;
         }
 

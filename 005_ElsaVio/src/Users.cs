@@ -16,7 +16,7 @@ namespace ElsaVio
 
             // Setting this after creation overrides whatever URL CreateRestCaller built, since
             // this call goes to a different service path.
-            client.ApiUrl = "https://openapi.baidu.com/rest/2.0/passport/users";
+            client.ApiUrl = BaiduRestCaller.UsersUrl;
             var userInformation = client.GetRequest(typeof(UserInformation)) as UserInformation;
             return userInformation;
         }
