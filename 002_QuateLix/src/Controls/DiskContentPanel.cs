@@ -16,7 +16,7 @@ namespace QuateLix.Controls
 
         protected override Size MeasureOverride(Size availableSize)
         {
-            UIElementCollection child = this.Children;
+            UIElementCollection children = this.Children;
             // Children are measured against the current ActualWidth and MaxHeight, not against
             // availableSize.
             Size constraint = new Size(this.ActualWidth, this.MaxHeight);
@@ -24,14 +24,14 @@ namespace QuateLix.Controls
             double childWidth = 0;
             double childHeights = 0;
 
-            var childrenCount = child.Count;
+            var childrenCount = children.Count;
             // A child whose Measure throws is skipped and adds nothing to the totals.
-            foreach (UIElement child1 in child)
+            foreach (UIElement child in children)
             {
                 try
                 {
-                    child1.Measure(constraint);
-                    var childSize = child1.DesiredSize;
+                    child.Measure(constraint);
+                    var childSize = child.DesiredSize;
                     childWidth = Math.Max(childWidth, childSize.Width);
                     childHeights += childSize.Height;
                 }
@@ -53,25 +53,25 @@ namespace QuateLix.Controls
                 {
                     try
                     {
-                        var child1 = child[i] as DiskGaugeContent;
-                        if (child1 != null)
+                        var child = children[i] as DiskGaugeContent;
+                        if (child != null)
                         {
                             // Gauges already at MinHeight keep their size. Within the loop,
                             // children that are not DiskGaugeContent no longer count toward the
                             // height.
-                            if (child1.DesiredSize.Height > child1.MinHeight)
+                            if (child.DesiredSize.Height > child.MinHeight)
                             {
-                                child1.Measure(constraint);
+                                child.Measure(constraint);
                             }
-                            childHeights += child1.DesiredSize.Height;
+                            childHeights += child.DesiredSize.Height;
                         }
                         else
                         {
-                            child1 = child[i] as DiskGaugeContent;
-                            if (child1 != null)
+                            child = children[i] as DiskGaugeContent;
+                            if (child != null)
                             {
-                                child1.Measure(constraint);
-                                childHeights += child1.DesiredSize.Height;
+                                child.Measure(constraint);
+                                childHeights += child.DesiredSize.Height;
                             }
                         }
 
