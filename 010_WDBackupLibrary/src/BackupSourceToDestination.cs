@@ -708,13 +708,13 @@ namespace WDBackupLibrary
                             else
                             {
                                 // ERROR_DISK_FULL
-                                if (Macros.MAKE_HRESULT(1, 7, 112) == Marshal.GetHRForException(ex))
+                                if (Macros.MAKE_HRESULT(Macros.SEVERITY_ERROR, Macros.FACILITY_WIN32, Macros.ERROR_DISK_FULL) == Marshal.GetHRForException(ex))
                                 {
                                     throw (new DriveFullException());
                                 }
 
                                 // ERROR_HANDLE_DISK_FULL
-                                if (Macros.MAKE_HRESULT(1, 7, 39) == Marshal.GetHRForException(ex))
+                                if (Macros.MAKE_HRESULT(Macros.SEVERITY_ERROR, Macros.FACILITY_WIN32, Macros.ERROR_HANDLE_DISK_FULL) == Marshal.GetHRForException(ex))
                                 {
                                     throw (new DriveFullException());
                                 }
@@ -1975,8 +1975,8 @@ namespace WDBackupLibrary
                                             Int32 hr = Marshal.GetHRForException(ex);
 
                                             // ERROR_SHARING_VIOLATION or ERROR_LOCK_VIOLATION
-                                            if ((Macros.MAKE_HRESULT(1, 7, 32) == hr) ||
-                                                (Macros.MAKE_HRESULT(1, 7, 33) == hr))
+                                            if ((Macros.MAKE_HRESULT(Macros.SEVERITY_ERROR, Macros.FACILITY_WIN32, Macros.ERROR_SHARING_VIOLATION) == hr) ||
+                                                (Macros.MAKE_HRESULT(Macros.SEVERITY_ERROR, Macros.FACILITY_WIN32, Macros.ERROR_LOCK_VIOLATION) == hr))
                                             {
                                                 done_success = false;
 

@@ -1957,7 +1957,7 @@ namespace WDBackupLibrary
         {
             // Fixed HRESULT recorded for files still waiting in a shadow copy. The same value is
             // built in TrySetFilePendingBackup, so both paths store the same code in ErrorFiles.
-            int hr = Macros.MAKE_HRESULT(0u, 4u, 512u);
+            int hr = Macros.MAKE_HRESULT(Macros.SEVERITY_SUCCESS, Macros.FACILITY_ITF, (uint)BackupErrorCode.ShadowCopyRequired);
             using (SourceManifest manifest = new SourceManifest(source))
             {
                 long pathID = manifest.Manifest.GetDirectoryID(pathTokens);
@@ -2061,7 +2061,7 @@ namespace WDBackupLibrary
         {
             try
             {
-                int hr = Macros.MAKE_HRESULT(0u, 4u, 512u);
+                int hr = Macros.MAKE_HRESULT(Macros.SEVERITY_SUCCESS, Macros.FACILITY_ITF, (uint)BackupErrorCode.ShadowCopyRequired);
                 // Any failure is logged and swallowed. Callers get no signal that the pending
                 // entry was not stored.
                 SetFilePendingBackup(source, destinationID, bytes, hr, pathTokens, file);
