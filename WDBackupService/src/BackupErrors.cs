@@ -37,7 +37,7 @@ namespace WDBackupService
                 {
                     if (!string.IsNullOrEmpty(item))
                     {
-                        SourceManifest.GetErrors(item, bstrDestination, ref _table, (long)_sources.Count);
+                        SourceManifest.GetErrors(item, bstrDestination, ref _table, _sources.Count);
                         _sources.Add(item);
                     }
                 }

@@ -874,7 +874,7 @@ namespace WDBackupLibrary.Scheduler
             // disabled one, gives a failing HRESULT that TestHR throws.
             hr = task.GetNextRunTime(ref o);
             TestHR(hr);
-            return new DateTime((int)o.Year, (int)o.Month, (int)o.Day, (int)o.Hour, (int)o.Minute, (int)o.Second);
+            return new DateTime(o.Year, o.Month, o.Day, o.Hour, o.Minute, o.Second);
         }
 
         private static DateTime GetNextRunTime_2_0(string source, string destination)
@@ -927,7 +927,7 @@ namespace WDBackupLibrary.Scheduler
             // the DateTime constructor throw.
             try
             {
-                return new DateTime((int)o.Year, (int)o.Month, (int)o.Day, (int)o.Hour, (int)o.Minute, (int)o.Second);
+                return new DateTime(o.Year, o.Month, o.Day, o.Hour, o.Minute, o.Second);
             }
             catch
             {
