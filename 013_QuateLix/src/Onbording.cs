@@ -34,30 +34,30 @@ namespace QuateLix
     /// Lock-free add and remove: each loop retries the CompareExchange until no other thread has
     /// swapped the handler list between the read and the write.
     /// </summary>
-    private PropertyChangedEventHandler hi;
+    private PropertyChangedEventHandler _propertyChanged;
 
     public event PropertyChangedEventHandler PropertyChanged
     {
       add
       {
         Delegate c;
-        Delegate e = hi;
+        Delegate e = _propertyChanged;
         do
         {
           c = e;
           Delegate d = Delegate.Combine(c, value);
-          e = Interlocked.CompareExchange(ref hi, (PropertyChangedEventHandler)d, (PropertyChangedEventHandler)c);
+          e = Interlocked.CompareExchange(ref _propertyChanged, (PropertyChangedEventHandler)d, (PropertyChangedEventHandler)c);
         } while ((object)e != (object)c);
       }
       remove
       {
         Delegate c;
-        Delegate e = hi;
+        Delegate e = _propertyChanged;
         do
         {
           c = e;
           Delegate d = Delegate.Remove(c, value);
-          e = Interlocked.CompareExchange(ref hi, (PropertyChangedEventHandler)d, (PropertyChangedEventHandler)c);
+          e = Interlocked.CompareExchange(ref _propertyChanged, (PropertyChangedEventHandler)d, (PropertyChangedEventHandler)c);
         } while ((object)e != (object)c);
       }
     }
@@ -65,9 +65,9 @@ namespace QuateLix
     protected void OnPropertyChanged(String name)
     {
       // Copied to a local so the list cannot become null between the check and the call.
-      PropertyChangedEventHandler l = hi;
-      if (l != null)
-        l(this, new PropertyChangedEventArgs(name));
+      PropertyChangedEventHandler handler = _propertyChanged;
+      if (handler != null)
+        handler(this, new PropertyChangedEventArgs(name));
     }
     #endregion
 
