@@ -18,10 +18,10 @@ namespace QuateLix
         /// </summary>
         class InstanceCategory
         {
-            public InstanceCategory(string id, bool a, bool s)
+            public InstanceCategory(string id, bool active, bool selected)
             {
-                Active = a;
-                Selected = s;
+                Active = active;
+                Selected = selected;
 
                 // IDs are compared in lower case. An unrecognised ID leaves Category at the enum's
                 // default zero value, which adds nothing when OR-ed into a set.
@@ -96,13 +96,13 @@ namespace QuateLix
                     string[] parts = pair.Key.Split(new char[] { '*' }, StringSplitOptions.RemoveEmptyEntries);
 
                     bool active = false;
-                    CategoryFlags csc = CategoryFlags.None;
+                    CategoryFlags categories = CategoryFlags.None;
                     foreach (InstanceCategory x in pair.Value)
                     {
                         active |= x.Active;
                         if (x.Selected)
                         {
-                            csc |= x.Category;
+                            categories |= x.Category;
                         }
                     }
 
@@ -115,7 +115,7 @@ namespace QuateLix
                     dict.Add("Include", true);
                     dict.Add("Include Sub-Directories", true);
 
-                    dict.Add("Included Categories", csc);
+                    dict.Add("Included Categories", categories);
                     dict.Add("Current User Folder", VolumeInfo.PathAsVolume(SpecialFolderPath.CurrentUser()));
                     dict.Add("Application Data Folder", VolumeInfo.PathAsVolume(string.Format("{0}\\", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData))));
                     dict.Add("Local Application Data Folder", VolumeInfo.PathAsVolume(string.Format("{0}\\", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))));
@@ -146,7 +146,7 @@ namespace QuateLix
                     WDBackupService.WDBackupManager manager = new WDBackupManager();
                     manager.UpgradeFrom12(active, dict);
                     
-                    Console.WriteLine("Upgrading backup of {0} to {1} [ {2}, {3} ]", parts[0], parts[1], active ? "Active" : "Inactive", csc);
+                    Console.WriteLine("Upgrading backup of {0} to {1} [ {2}, {3} ]", parts[0], parts[1], active ? "Active" : "Inactive", categories);
                 }
                 catch (Exception e)
                 {
