@@ -1523,8 +1523,7 @@ namespace QuateLix.Statistics
 						// binds its own element.
 						DiskGaugeContent x = category;
 
-						Dispatcher kf = dispatcher;
-						kf.BeginInvoke(new Action<DiskGaugeContent, Dispatcher>(delegate(DiskGaugeContent y, Dispatcher z)
+						dispatcher.BeginInvoke(new Action<DiskGaugeContent, Dispatcher>(delegate(DiskGaugeContent y, Dispatcher z)
 						{
 							switch (y.CategoryID)
 							{
@@ -1563,8 +1562,7 @@ namespace QuateLix.Statistics
 
 					if (files != null || bytes != null || filesError != null || bytesError != null)
 					{
-						Dispatcher kf = dispatcher;
-						kf.BeginInvoke(new Action<FrameworkElement, FrameworkElement, FrameworkElement, FrameworkElement, bool>(delegate(FrameworkElement f, FrameworkElement b, FrameworkElement fe, FrameworkElement be, bool isD)
+						dispatcher.BeginInvoke(new Action<FrameworkElement, FrameworkElement, FrameworkElement, FrameworkElement, bool>(delegate(FrameworkElement f, FrameworkElement b, FrameworkElement fe, FrameworkElement be, bool isD)
 						{
 							stats.Bind(f, b, fe, be, isD);
 
