@@ -22,7 +22,7 @@ namespace QuateLix
             {
                 // Abs before negating makes the result never positive: 5 and -5 both give -5. The
                 // value must be a boxed double, or the cast throws InvalidCastException.
-                return (double)(Math.Abs((double)value) * -1);
+                return Math.Abs((double)value) * -1;
             }
 
             /// <summary>
@@ -36,7 +36,7 @@ namespace QuateLix
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
                 // The result is always non-negative: -5 gives 5. The value must be a boxed double.
-                return (double)Math.Abs((double)value);
+                return Math.Abs((double)value);
             }
         }
 }
