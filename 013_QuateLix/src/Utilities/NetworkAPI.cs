@@ -168,8 +168,8 @@ namespace QuateLix.Utilities
                         //  within the buffer.
                         //
 
-                        SHARE_INFO_2 shi1 = (SHARE_INFO_2)Marshal.PtrToStructure(currentPtr, typeof(SHARE_INFO_2));
-                        ShareInfos.Add(shi1);
+                        SHARE_INFO_2 shareInfo = (SHARE_INFO_2)Marshal.PtrToStructure(currentPtr, typeof(SHARE_INFO_2));
+                        ShareInfos.Add(shareInfo);
                         // ToInt64 keeps the pointer arithmetic from overflowing on 64-bit
                         // processes, where ToInt32 would throw for high addresses.
                         currentPtr = new IntPtr(currentPtr.ToInt64() + nStructSize);
@@ -281,17 +281,17 @@ namespace QuateLix.Utilities
             nr.lpProvider = null;
             // The password is copied to unmanaged memory only for the duration of the call and
             // zeroed in the finally block, so the plain text never lives in a managed string.
-            IntPtr secFTPpass = Marshal.SecureStringToGlobalAllocUnicode(password);
+            IntPtr passwordPtr = Marshal.SecureStringToGlobalAllocUnicode(password);
             try
             {
                 // The conditional binds looser than the OR, so saving credentials passes
                 // CONNECT_CMD_SAVECRED alone, otherwise CONNECT_UPDATE_PROFILE together with
                 // CONNECT_REDIRECT.
-                return WNetAddConnection2(nr, secFTPpass, user, savecredentials ? NetworkAPI.CONNECT_CMD_SAVECRED : NetworkAPI.CONNECT_UPDATE_PROFILE | NetworkAPI.CONNECT_REDIRECT);
+                return WNetAddConnection2(nr, passwordPtr, user, savecredentials ? NetworkAPI.CONNECT_CMD_SAVECRED : NetworkAPI.CONNECT_UPDATE_PROFILE | NetworkAPI.CONNECT_REDIRECT);
             }
             finally
             {
-                Marshal.ZeroFreeGlobalAllocUnicode(secFTPpass);
+                Marshal.ZeroFreeGlobalAllocUnicode(passwordPtr);
             }
         }
 
