@@ -160,7 +160,7 @@ namespace QuateLix.Settings.Device
 
                 if ( source.Handle != IntPtr.Zero )
                 {
-                    WinApi.SendMessage( source.Handle, (uint)WinApi.WM_APP_DRIVEVOLUMENAMECHANGED, IntPtr.Zero, IntPtr.Zero );
+                    WinApi.SendMessage( source.Handle, WinApi.WM_APP_DRIVEVOLUMENAMECHANGED, IntPtr.Zero, IntPtr.Zero );
                 }
 
                 if( SelectedDrive != null && SelectedDrive.DriveType == DriveRadioButtonTypes.CDROM )
