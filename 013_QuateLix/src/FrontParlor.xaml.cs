@@ -311,7 +311,7 @@ namespace QuateLix
             this.IsDriveSettingsOnly = false;
             break;
 
-          case 32781:
+          case (int)WinApi.WM_APP_DRIVEVOLUMENAMECHANGED:
             break;
         }
       }
