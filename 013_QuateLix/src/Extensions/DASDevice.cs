@@ -62,14 +62,14 @@ namespace QuateLix.Extensions
             {
                 // Falls back to the base name for any product ID not listed. The comparison is
                 // case-sensitive, so the IDs must match the uppercase hex used here.
-                string kname = base.DriveName;
+                string name = base.DriveName;
                 switch (PID)
                 {
                     case "0816":
                     case "0826":
                     case "0836":
                     case "0846":
-                        kname = LocaleMgr.Instance.LookupString("GENERIC_DEVICE_MYPASSPORT_AIR");
+                        name = LocaleMgr.Instance.LookupString("GENERIC_DEVICE_MYPASSPORT_AIR");
                         break;
 
                     case "0741":
@@ -92,11 +92,11 @@ namespace QuateLix.Extensions
                     case "259E":
                     case "259F":
                     case "25A0":
-                        kname = LocaleMgr.Instance.LookupString("GENERIC_DEVICE_MYPASSPORT_ULTRA");
+                        name = LocaleMgr.Instance.LookupString("GENERIC_DEVICE_MYPASSPORT_ULTRA");
                         break;
                 }
 
-                return kname;
+                return name;
             }
         }
 
@@ -106,18 +106,18 @@ namespace QuateLix.Extensions
             {
                 // Only the listed product IDs get a second-line edition name. All others keep the
                 // base value.
-                String kname2 = base.DriveName2;
+                String name2 = base.DriveName2;
                 switch (this.PID)
                 {
                     case "082A":
                     case "082B":
                     case "083A":
                     case "083B":
-                        kname2 = LocaleMgr.Instance.LookupString("GENERIC_DEVICE_METALEDITION");
+                        name2 = LocaleMgr.Instance.LookupString("GENERIC_DEVICE_METALEDITION");
                         break;
                 }
 
-                return kname2;
+                return name2;
             }
         }
         #endregion
