@@ -1488,19 +1488,19 @@ namespace QuateLix.Home
                             ObservableCollection<rssChannelItem> alerts = new ObservableCollection<rssChannelItem>();
                             XmlSerializer ser = new XmlSerializer(typeof(rss));
 
-                            rss alertsJunk = null;
+                            rss feed = null;
                             lock (drive.syncRoot)
                             {
                                 if (drive.Alerts != null)
                                 {
                                     StringReader reader = new StringReader(drive.Alerts);
 
-                                    alertsJunk = ser.Deserialize(reader) as rss;
+                                    feed = ser.Deserialize(reader) as rss;
                                 }
                             }
-                            if (alertsJunk != null)
+                            if (feed != null)
                             {
-                                foreach (rssChannel channel in alertsJunk.channel)
+                                foreach (rssChannel channel in feed.channel)
                                 {
                                     foreach (rssChannelItem item in channel.item)
                                     {
