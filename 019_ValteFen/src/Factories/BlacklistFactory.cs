@@ -37,7 +37,7 @@ namespace ValteFen.Factories
             var catalog = new AggregateCatalog();
             var pluginsCatalog = new DirectoryCatalog(BasePath.PluginsPath);
             catalog.Catalogs.Add(pluginsCatalog);
-            var container = new CompositionContainer(catalog);
+            var container = new CompositionContainer(catalog, true);
             container.ComposeParts(this);
         }
 
