@@ -624,7 +624,7 @@ namespace QuateLix.Home
             {
                 ServicePointManager.ServerCertificateValidationCallback = CertificateValidationCallback;
 
-                string rawUri = string.Format("http://{0}/api/1.0/rest/shutdown?owner=admin&pw={1}", drive.IPAddress, Convert.ToBase64String(Encoding.Default.GetBytes(password)));
+                string rawUri = string.Format("https://{0}/api/1.0/rest/shutdown?owner=admin&pw={1}", drive.IPAddress, Convert.ToBase64String(Encoding.Default.GetBytes(password)));
                 WebClient client = new WebClient();
                 client.UploadString(rawUri, "PUT", "state=halt");
             }
