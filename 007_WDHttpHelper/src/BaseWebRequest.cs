@@ -8,8 +8,8 @@ using System.ComponentModel;
 namespace WDHttpHelper
 {
     /// <summary>
-    /// One instance runs one request: a second BeginAsync throws on the worker thread, and the
-    /// shared wait handle is signalled once per completion.
+    /// One instance runs one request: a second BeginAsync throws to its caller, and the shared
+    /// wait handle is signalled once per completion.
     /// </summary>
     public abstract class BaseWebRequest<T> :ICancelableRequest where T : BaseRequestEventArgs, new()
     {
@@ -74,13 +74,16 @@ namespace WDHttpHelper
         /// <param name="callback">Callback executed with the request results</param>
         public void BeginAsync(object userToken = null, CompletedCallback callback = null)
         {
-            // Setup runs on a pool thread, so the "already started" exception is raised there and
-            // never reaches the caller of BeginAsync.
-            ThreadPool.QueueUserWorkItem(_ =>
+            // Setup runs on a pool thread, so the "already started" check is made before it is
+            // queued, where the exception reaches the caller of BeginAsync.
+            lock (_waitHandle)
             {
                 if (_started)
                     throw new InvalidOperationException("Request already started");
                 _started = true;
+            }
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
                 _callback = callback;
                 _webClient = new WebClient();
                 
@@ -95,8 +98,8 @@ namespace WDHttpHelper
                 if (!Uri.IsWellFormedUriString(url, UriKind.Absolute))
                     url = Uri.EscapeUriString(url);
 
-                // Only GET, PUT, POST and DELETE start a request; any other method starts nothing,
-                // so EndAsync waits out its whole timeout.
+                // Only GET, PUT, POST and DELETE start a request; any other method completes at
+                // once as a NetworkError with a NotSupportedException.
                 switch (Method)
                 {
                     case "GET":
@@ -108,6 +111,9 @@ namespace WDHttpHelper
                     case "DELETE":
                         _webClient.UploadStringCompleted += _webClient_UploadStringCompleted;
                         _webClient.UploadStringAsync(new Uri(url), Method, BodyData, userToken);
+                        break;
+                    default:
+                        _webClient_Completed(_webClient, new AsyncCompletedEventArgs(new NotSupportedException(Method), false, userToken), null);
                         break;
                 }
             }, null);

@@ -97,8 +97,9 @@ namespace Security.Tests.WDHttpHelper
     public class TextRequest : BaseWebRequest<TextRequestArgs>
     {
         private readonly string _url;
-        public TextRequest(string url) { _url = url; }
-        protected override string Method { get { return "GET"; } }
+        private readonly string _method;
+        public TextRequest(string url, string method = "GET") { _url = url; _method = method; }
+        protected override string Method { get { return _method; } }
         protected override string Url { get { return _url; } }
         protected override string BodyData { get { return null; } }
         protected override TextRequestArgs GetResults(object result)
@@ -133,6 +134,7 @@ namespace Security.Tests.WDHttpHelper
                 var results = request.Begin(5000);
                 Assert.Equal(BaseRequestEventArgs.ResultType.Success, results.Result);
                 Assert.Equal("done", results.Body);
+                Assert.Throws<InvalidOperationException>(() => request.BeginAsync());
 
                 var slow = new TextRequest(server.Url + "slow");
                 slow.BeginAsync("token");
@@ -143,6 +145,10 @@ namespace Security.Tests.WDHttpHelper
                 Assert.Equal(BaseRequestEventArgs.ResultType.Cancelled, cancelled.Result);
                 Assert.Equal("token", cancelled.UserToken);
                 Assert.Same(results, raised);
+
+                var head = new TextRequest(server.Url + "fast", "HEAD").Begin(5000);
+                Assert.Equal(BaseRequestEventArgs.ResultType.NetworkError, head.Result);
+                Assert.IsType<NotSupportedException>(head.Ex);
             }
         }
     }
