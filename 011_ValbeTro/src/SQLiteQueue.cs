@@ -206,13 +206,13 @@ namespace ValbeTro
             T v;
 
             // Peek throws on an empty queue, so the delete below only runs after Peek has just set
-            // _ID to the head row.
-            v = Peek();
-
+            // _ID to the head row. The lock spans both, so no other caller takes the same row.
             Monitor.Enter(_syncRoot);
 
             try
             {
+                v = Peek();
+
                 _dq.Parameters["@ID"].Value = _ID;
                 _dq.ExecuteNonQuery();
             }

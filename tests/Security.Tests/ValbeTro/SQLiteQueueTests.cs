@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using ValbeTro;
 using Xunit;
 
@@ -70,6 +74,31 @@ namespace Security.Tests.ValbeTro
                 Assert.Throws<InvalidOperationException>(() => queue.Dequeue());
                 queue.Enqueue(new int[] { 7 });
                 Assert.Equal(new int[] { 7 }, queue.Dequeue());
+            }
+        }
+
+        [Fact]
+        public void ThreadsDequeuingTogetherTakeEachItemOnce()
+        {
+            using (SQLiteQueue<int> queue = new SQLiteQueue<int>(_file))
+            {
+                for (int i = 0; i < 2000; i++)
+                {
+                    queue.Enqueue(i);
+                }
+
+                var taken = new ConcurrentBag<int>();
+                var left = 2000;
+                Parallel.For(0, 16, new ParallelOptions { MaxDegreeOfParallelism = 16 }, worker =>
+                {
+                    while (Interlocked.Decrement(ref left) >= 0)
+                    {
+                        taken.Add(queue.Dequeue());
+                    }
+                });
+
+                Assert.Equal(Enumerable.Range(0, 2000), taken.OrderBy(item => item));
+                Assert.Equal(0, queue.Count);
             }
         }
     }
