@@ -47,15 +47,16 @@ namespace ValteFen
 
         public void BeginAsync(Object userToken = null, CompletedCallback callback = null)
         {
+            // Checked before the work is queued, so a second call throws to its caller.
+            lock (_waitHandle)
+            {
+                if (_started)
+                    throw new InvalidOperationException("Request already started");
+                _started = true;
+            }
+
             ThreadPool.QueueUserWorkItem(o =>
                                 {
-                                    // Checked on a pool thread, so a second call throws there
-                                    // instead of to the caller, and two quick calls can both pass
-                                    // the check.
-                                    if (_started)
-                                        throw new InvalidOperationException("Request already started");
-                                    _started = true;
-
                                     _callback = callback;
 
                                     _webClient = new WebClient();
@@ -73,8 +74,8 @@ namespace ValteFen
                                     if (!Uri.IsWellFormedUriString(urlToCreate, UriKind.Absolute))
                                         urlToCreate = Uri.EscapeUriString(urlToCreate);
 
-                                    // Any other method starts nothing, so the wait handle is never
-                                    // set and EndAsync only ever returns on timeout.
+                                    // Any other method starts no request and completes at once as
+                                    // a NetworkError with a NotSupportedException.
                                     switch (Method)
                                     {
                                         case "GET":
@@ -86,6 +87,9 @@ namespace ValteFen
                                         case "DELETE":
                                             _webClient.UploadStringCompleted += _webClient_UploadStringCompleted;
                                             _webClient.UploadStringAsync(new Uri(urlToCreate), Method, BodyData, userToken);
+                                            break;
+                                        default:
+                                            _webClient_Completed(_webClient, new AsyncCompletedEventArgs(new NotSupportedException(Method), false, userToken), null);
                                             break;
                                     }
                                 });
@@ -146,9 +150,9 @@ namespace ValteFen
                         BaseRequestEventArgs.ResultType type = BaseRequestEventArgs.ResultType.NetworkError;
                         WebExceptionStatus status = ((WebException)e.Error).Status;
                         // Response is null for errors without a reply, such as a failed name
-                        // lookup; the cast then throws, and the outer catch records a NetworkError
-                        // with no exception attached.
-                        HttpStatusCode code = ((HttpWebResponse)((WebException)e.Error).Response).StatusCode;
+                        // lookup; such an error stays a NetworkError.
+                        HttpWebResponse response = ((WebException)e.Error).Response as HttpWebResponse;
+                        HttpStatusCode code = response != null ? response.StatusCode : 0;
 
                         switch (status)
                         {
@@ -212,8 +216,8 @@ namespace ValteFen
         #region Public Methods
         public void CancelRequest()
         {
-            // Throws if called before BeginAsync's work item has created the client.
-            if (_webClient.IsBusy)
+            // Before BeginAsync's work item has created the client, this does nothing.
+            if (_webClient != null && _webClient.IsBusy)
             {
                 _webClient.CancelAsync();
             }
