@@ -132,7 +132,7 @@ namespace WDBackupLibrary.Scheduler
             ITaskScheduler scheduler = CreateTaskScheduler();
             object o = null;
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
             // An existing work item with the same name would make NewWorkItem fail, so it is
             // removed first. A missing one surfaces as FileNotFoundException and is ignored.
             try { scheduler.Delete(taskname); }
@@ -210,7 +210,7 @@ namespace WDBackupLibrary.Scheduler
         private static void ScheduleHourly_2_0(string source, string destination)
         {
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
 
             TaskScheduler.TaskScheduler ts = new TaskScheduler.TaskScheduler();
             ts.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
@@ -292,7 +292,7 @@ namespace WDBackupLibrary.Scheduler
             ITaskScheduler scheduler = CreateTaskScheduler();
             object o = null;
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
             try { scheduler.Delete(taskname); }
             catch (System.IO.FileNotFoundException) { }
             hr = scheduler.NewWorkItem(taskname, ref CLSID_ITask, ref IID_ITask, out o);
@@ -347,7 +347,7 @@ namespace WDBackupLibrary.Scheduler
         private static void ScheduleDaily_2_0(string source, string destination, DateTime at, int recurs)
         {
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
 
             TaskScheduler.TaskScheduler ts = new TaskScheduler.TaskScheduler();
             ts.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
@@ -414,7 +414,7 @@ namespace WDBackupLibrary.Scheduler
             ITaskScheduler scheduler = CreateTaskScheduler();
             object o = null;
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
             try { scheduler.Delete(taskname); }
             catch (System.IO.FileNotFoundException) { }
             hr = scheduler.NewWorkItem(taskname, ref CLSID_ITask, ref IID_ITask, out o);
@@ -470,7 +470,7 @@ namespace WDBackupLibrary.Scheduler
         private static void ScheduleWeekly_2_0(string source, string destination, DateTime at, ushort days)
         {
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
 
             TaskScheduler.TaskScheduler ts = new TaskScheduler.TaskScheduler();
             ts.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
@@ -536,7 +536,7 @@ namespace WDBackupLibrary.Scheduler
             ITaskScheduler scheduler = CreateTaskScheduler();
             object o = null;
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
             try { scheduler.Delete(taskname); }
             catch (System.IO.FileNotFoundException) { }
             hr = scheduler.NewWorkItem(taskname, ref CLSID_ITask, ref IID_ITask, out o);
@@ -607,7 +607,7 @@ namespace WDBackupLibrary.Scheduler
         private static void ScheduleMonthly_2_0(string source, string destination, DateTime at, ushort days, ushort weeks)
         {
             string taskname = TaskName(source, destination);
-            string parms = source + " " + destination;
+            string parms = Argument(source) + " " + Argument(destination);
 
             TaskScheduler.TaskScheduler ts = new TaskScheduler.TaskScheduler();
             ts.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
@@ -1045,6 +1045,15 @@ namespace WDBackupLibrary.Scheduler
         public static string TaskName(string source, string destination)
         {
             return Regex.Replace(source, @"\W", "_") + Regex.Replace(destination, @"\W", "_");
+        }
+
+        /// <summary>
+        /// The path as one command-line argument: quoted, so a space does not split it, and with a
+        /// trailing backslash doubled, so "E:\" does not escape the closing quote.
+        /// </summary>
+        private static string Argument(string path)
+        {
+            return "\"" + path + (path.EndsWith("\\") ? "\\" : string.Empty) + "\"";
         }
 
     }

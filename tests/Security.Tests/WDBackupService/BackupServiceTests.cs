@@ -171,15 +171,18 @@ namespace Security.Tests.WDBackupService
             try
             {
                 IWDBackupManager2 manager = new WDBackupManager();
-                manager.ScheduleDaily(_source, _destination, 3, 30, 1);
+                string source = Path.Combine(_source, "my documents");
+                manager.ScheduleDaily(source, _destination, 3, 30, 1);
 
                 ushort interval, hour, minute, days, weeks;
-                manager.GetSchedule(_source, _destination, out interval, out hour, out minute, out days, out weeks);
+                manager.GetSchedule(source, _destination, out interval, out hour, out minute, out days, out weeks);
                 Assert.Equal(new ushort[] { 0, 3, 30, 0, 0 }, new[] { interval, hour, minute, days, weeks });
+                var exec = XDocument.Load(Path.Combine(_root, "tasks.xml")).Descendants("exec").Single();
+                Assert.Equal("\"" + source + "\" \"" + _destination + "\"", (string)exec.Attribute("arguments"));
 
-                manager.DeleteSchedule(_source, _destination);
+                manager.DeleteSchedule(source, _destination);
                 _SYSTEMTIME next;
-                Assert.Throws<InvalidOperationException>(() => manager.GetNextRunTime(_source, _destination, out next));
+                Assert.Throws<InvalidOperationException>(() => manager.GetNextRunTime(source, _destination, out next));
             }
             finally
             {
