@@ -226,11 +226,11 @@ namespace ValteFenDropbox.Functions
         }
 
         /// <summary>
-        /// The recursive flag is ignored; the delete is always recursive.
+        /// A folder that still holds items is deleted only when recursive is true.
         /// </summary>
         public void Delete(bool recursive = true)
         {
-            DropboxAPI.Delete(Session, FullName, true);
+            DropboxAPI.Delete(Session, FullName, recursive);
         }
 
         public override void Move(string path, bool overwrite)

@@ -120,6 +120,9 @@ namespace Security.Tests.Dropbox
             Assert.Equal("a", File.ReadAllText(Path.Combine(_account, "b.txt")));
 
             var docs = _session.Folder.Folder("docs");
+            File.WriteAllText(Path.Combine(_account, "docs", "c.txt"), "c");
+            Assert.Throws<IOException>(() => docs.Delete(false));
+            Assert.True(docs.Exists);
             docs.Delete();
             Assert.False(docs.Exists);
             Assert.False(_session.Exists("\\dropbox\\docs\\"));
