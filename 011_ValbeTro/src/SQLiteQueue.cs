@@ -34,12 +34,14 @@ namespace ValbeTro
         {
             get
             {
-                Open();
-
                 Monitor.Enter(_syncRoot);
 
                 try
                 {
+                    // Opened under the lock, so a Peek that finds the queue empty cannot close it
+                    // in between.
+                    Open();
+
                     object v;
 
                     v = _count.ExecuteScalar();
@@ -133,12 +135,11 @@ namespace ValbeTro
             m = new MemoryStream();
             b.Serialize(m, item);
 
-            Open();
-
             Monitor.Enter(_syncRoot);
 
             try
             {
+                Open();
                 _q.Parameters["@Object"].Value = m.GetBuffer();
                 _q.ExecuteNonQuery();
             }
@@ -150,12 +151,11 @@ namespace ValbeTro
 
         public virtual void Clear()
         {
-            Open();
-
             Monitor.Enter(_syncRoot);
 
             try
             {
+                Open();
                 _clear.ExecuteNonQuery();
             }
             finally
@@ -236,9 +236,6 @@ namespace ValbeTro
             int L;
             T v;
 
-            Open();
-
-
             try
             {
                 r = null;
@@ -247,6 +244,7 @@ namespace ValbeTro
 
                 try
                 {
+                    Open();
                     r = _peek.ExecuteReader(CommandBehavior.SingleRow);
 
                     if (r.Read())
